@@ -1,0 +1,1 @@
+namespace Rhino; public static class RhinoApp { public static void WriteLine(string message) => Console.WriteLine(message); }

@@ -1,4 +1,3 @@
-using BriroLor.Core.Common;
 using BriroLor.Core.CommonTruss;
 
 namespace BriroLor.Rhino.CommonTruss;
@@ -86,8 +85,8 @@ internal static partial class CommonTrussAssemblyService
         // Connector plates are calculated from the geometry as built, while the members handed on
         // are the soffit-adjusted ones.
         return BuildModQueenData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             ModQueenMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -210,8 +209,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildDoubleFinkData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             DoubleFinkMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -329,8 +328,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildDoubleHoweData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             DoubleHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -447,8 +446,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildModFanData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             ModFanMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -565,8 +564,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildTripleFinkData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             TripleFinkMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -683,8 +682,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildTripleHoweData(
-            normalGeometry.RenderGeometry,
-            normalGeometry.AdjustedNormalMembers,
+            normalGeometry.Geometry,
+            normalGeometry.Members,
             TripleHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,

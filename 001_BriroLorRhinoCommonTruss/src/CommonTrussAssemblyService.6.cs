@@ -1,6 +1,5 @@
 using BriroLor.Core.CommonTruss;
 using BriroLor.Core.Settings;
-using BriroLor.Rhino.DryIn;
 using BriroLor.Rhino.Infrastructure;
 using Rhino;
 using Rhino.DocObjects;

@@ -1,7 +1,5 @@
 using BriroLor.Core.Assemblies;
 using BriroLor.Core.CommonTruss;
-using BriroLor.Core.Manufacturing;
-using BriroLor.Core.Services;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Rhino;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rhino.DocObjects.Tables;
 using Rhino.Render;
 using BriroLor.Core.Settings;

@@ -1,9 +1,9 @@
-namespace BriroLor.Rhino.CommonTruss;
-
 using BriroLor.Core.CommonTruss;
 using Rhino;
 using Rhino.Geometry;
 using System.Globalization;
+
+namespace BriroLor.Rhino.CommonTruss;
 
 /// <summary>
 /// Builds capped Rhino solids for a ceiling-gypsum plan: one gypsum sheet first, then each batten

@@ -1,5 +1,3 @@
-using BriroLor.Core.Library;
-using BriroLor.Core.Nodes;
 using BriroLor.Licensing;
 using Rhino.Display;
 using Rhino.DocObjects;

@@ -169,7 +169,7 @@ internal static class CommonTrussGableCladdingPresentation {
             CommonTrussNativeTexturePresentation.ApplyMapping(
                 doc,
                 rhinoObject,
-                ObjectMaterialSource.MaterialFromObject,
+                1,
                 mapping);
         }
     }

@@ -73,7 +73,7 @@ internal static class CommonTrussMetalPlateRhinoGeometry
         Plane plane = extrusionDirection < 0.0
             ? new Plane(new Point3d(0.0, profileY, 0.0), Vector3d.XAxis, Vector3d.ZAxis)
             : new Plane(new Point3d(0.0, profileY, 0.0), Vector3d.XAxis, -Vector3d.ZAxis);
-        Extrusion extrusion = Extrusion.Create(curve, plane, thickness, capped: true);
+        Extrusion extrusion = Extrusion.Create(curve, plane, thickness, cap: true);
         if (extrusion is null || !extrusion.IsValid)
         {
             throw new CommonTrussCalculationException(

@@ -89,7 +89,7 @@ internal static class CommonTrussNativeTexturePresentation
             {
                 FileName = fullTexturePath,
                 Enabled = true,
-                ProjectionMode = TextureProjectionModes.MeshMappingChannel,
+                ProjectionMode = TextureProjectionModes.MappingChannel,
                 WrapU = TextureUvwWrapping.Repeat,
                 WrapV = TextureUvwWrapping.Repeat,
                 WrapW = TextureUvwWrapping.Repeat
@@ -307,7 +307,7 @@ internal static class CommonTrussNativeTexturePresentation
                    new Interval(-0.5 * uModel, 0.5 * uModel),
                    new Interval(-0.5 * vModel, 0.5 * vModel),
                    new Interval(-0.5 * wModel, 0.5 * wModel),
-                   divideW: true)
+                   capped: true)
                ?? throw new InvalidOperationException("Rhino could not create native box texture mapping.");
     }
 

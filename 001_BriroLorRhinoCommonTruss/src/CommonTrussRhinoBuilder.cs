@@ -169,7 +169,7 @@ internal static class PentaHoweRhinoGeometry
             new Point3d(0.0, -ply, 0.0),
             Vector3d.XAxis,
             -Vector3d.ZAxis);
-        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, capped: true);
+        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, cap: true);
         if (extrusion is null || !extrusion.IsValid)
         {
             throw new CommonTrussCalculationException(
@@ -381,7 +381,7 @@ internal static class QuadFinkRhinoGeometry
             new Point3d(0.0, -ply, 0.0),
             Vector3d.XAxis,
             -Vector3d.ZAxis);
-        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, capped: true);
+        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, cap: true);
         if (extrusion is null || !extrusion.IsValid)
         {
             throw new CommonTrussCalculationException(

@@ -94,7 +94,7 @@ internal static class CommonTrussRoofCladdingRhinoGeometry
                 scaleFromInches,
                 tolerance);
             // The ridge cap has no single outward normal, so no normal keys are written and the
-            // leaf's Normal is null. Its pitch comes straight from the spec.
+            // leaf's OutwardNormal is null. Its pitch comes straight from the spec.
             AttachMetadata(
                 brep,
                 ridgeCap.Name,
@@ -113,7 +113,7 @@ internal static class CommonTrussRoofCladdingRhinoGeometry
                 "RIDGE",
                 ridgeCap.MaterialId,
                 ridgeCap.PhiRadians,
-                Normal: null));
+                OutwardNormal: null));
         }
 
         return leaves;

@@ -183,15 +183,14 @@ internal static class CommonTrussRoofReturnCladdingPresentation
             // run across the slope at their real size.
             TextureMapping mapping = CommonTrussNativeTexturePresentation.CreatePlanarMapping(
                 doc,
-                normal: transverse,
                 uAxis: slope,
-                uSizeInches: asset.UInches,
-                vSizeInches: asset.VInches,
-                solidSegment: null);
+                vAxis: Vector3d.CrossProduct(transverse, slope),
+                uInches: asset.UInches,
+                vInches: asset.VInches);
             CommonTrussNativeTexturePresentation.ApplyMapping(
                 doc,
                 runtimeObject,
-                materialIndex: 1,
+                channel: 1,
                 mapping: mapping);
             appliedAny = true;
         }

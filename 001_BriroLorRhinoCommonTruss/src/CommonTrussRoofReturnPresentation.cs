@@ -148,7 +148,7 @@ namespace BriroLor.Rhino.CommonTruss
 
             return CommonTrussNativeTexturePresentation.CreateBoxMapping(
                 doc, geometry, grain, transverse,
-                width: 120.0, height: 5.0, depth: 5.0);
+                uInches: 120.0, vInches: 5.0, wInches: 5.0);
         }
 
         private static void SetMetadata(

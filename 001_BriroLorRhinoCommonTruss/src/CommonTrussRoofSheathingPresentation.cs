@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Globalization;
-using BriroLor.Core.Commands;
 using BriroLor.Core.Materials;
 using BriroLor.Core.Settings;
 using Rhino;

@@ -8,13 +8,6 @@ using Rhino.Geometry;
 
 namespace BriroLor.Rhino.CommonTruss;
 
-internal sealed record FanRhinoBuild(
-    FanGeometry Geometry,
-    IReadOnlyList<GeometryBase> NormalMembers,
-    Transform InstanceTransform,
-    string InstanceName,
-    string GroupName);
-
 internal static class FanRhinoGeometry
 {
     public static FanRhinoBuild Build(

@@ -1,4 +1,3 @@
-using BriroLor.Core.Domain;
 
 namespace BriroLor.Rhino.CommonTruss;
 

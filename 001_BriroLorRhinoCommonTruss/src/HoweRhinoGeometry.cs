@@ -8,13 +8,6 @@ using Rhino.Geometry;
 
 namespace BriroLor.Rhino.CommonTruss;
 
-internal sealed record HoweRhinoBuild(
-    HoweGeometry Geometry,
-    IReadOnlyList<GeometryBase> NormalMembers,
-    Transform InstanceTransform,
-    string InstanceName,
-    string GroupName);
-
 internal static class HoweRhinoGeometry
 {
     public static HoweRhinoBuild Build(

@@ -225,7 +225,7 @@ internal static class QueenPostRhinoGeometry
             curve,
             frame,
             ply,
-            capped: true);
+            cap: true);
 
         if (extrusion is null || !extrusion.IsValid)
         {

@@ -207,7 +207,7 @@ internal static class SliderFinkRhinoGeometry
             Vector3d.XAxis,
             -Vector3d.ZAxis);
 
-        var extrusion = Extrusion.Create(curve, frame, ply, capped: true);
+        var extrusion = Extrusion.Create(curve, frame, ply, cap: true);
 
         if (extrusion is null || !extrusion.IsValid)
         {

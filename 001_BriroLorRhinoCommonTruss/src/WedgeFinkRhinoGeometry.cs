@@ -136,7 +136,7 @@ internal static class WedgeFinkRhinoGeometry
         // Plane X is world X and plane Y is -Z, so the plane normal is +Y. Extruding by ply then
         // runs from Y = -ply back to Y = 0.
         Plane plane = new(new Point3d(0, -ply, 0), Vector3d.XAxis, -Vector3d.ZAxis);
-        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, capped: true);
+        Extrusion? extrusion = Extrusion.Create(curve, plane, ply, cap: true);
         if (extrusion == null || !extrusion.IsValid)
             throw new CommonTrussCalculationException("Rhino could not create the " + profile.Name + " Fink member extrusion.");
         return extrusion;

@@ -59,7 +59,7 @@ public sealed class TalbelixRoofTrussCommand : Command
             initial.TrussName = string.Equals(settings.General.RoofPrefix, "NULLPREFIX", StringComparison.Ordinal)
                 ? indexText : settings.General.RoofPrefix + indexText;
             CommonTrussSession session = new(
-                CommonTrussSessionMode.Create, initial,
+                CommonTrussSessionMode.Draw, initial,
                 CommonTrussLegacySections.CreateDefaults(settings), null);
             using CommonTrussDialog dialog = new(plugIn, session, doc.ModelUnitSystem);
             dialog.Owner = RhinoEtoApp.MainWindowForDocument(doc);

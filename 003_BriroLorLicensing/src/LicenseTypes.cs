@@ -20,11 +20,11 @@ public static class LicenseConstants
 
 public enum LicenseState
 {
-    TrialActive,
-    TrialExpired,
+    TrialValid,
+    BlockedTrialExpired,
     Full,
-    FullExpired,
-    Unverified
+    EntitlementExpired,
+    BlockedOnlineLicenseRequired
 }
 
 public enum SerialKind

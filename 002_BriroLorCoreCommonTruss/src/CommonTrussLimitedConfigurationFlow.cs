@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using BriroLor.Core.Geometry;
 using BriroLor.Core.Settings;
 
 namespace BriroLor.Core.CommonTruss

@@ -1,5 +1,3 @@
-using BriroLor.Core.Catalog;
-using BriroLor.Core.Validation;
 
 namespace BriroLor.Core.CommonTruss;
 

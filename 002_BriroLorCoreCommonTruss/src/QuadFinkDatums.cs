@@ -1,6 +1,4 @@
 #nullable enable
-using BriroLor.CoreLogic;
-using BriroLor.DbData.Logic;
 
 namespace BriroLor.Core.CommonTruss;
 

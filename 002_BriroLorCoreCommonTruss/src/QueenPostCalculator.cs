@@ -77,7 +77,7 @@ public static class QueenPostCalculator
         var bottomChordTop = shared.BottomChordTopInches;
         // A wedge heel requires the outer geometry to supply a wedge depth; Value throws when it
         // is missing.
-        var wedgeTop = bottomChordTop + shared.WedgeDepthInches!.Value;
+        var wedgeTop = bottomChordTop + shared.WedgeDepthInches;
         // Wedges are triangles sitting on the bottom chord top, from the bottom-chord scarf end to
         // the full scarf, rising by the wedge depth.
         members.Add(Profile("WDGL", 0.0,
@@ -123,7 +123,7 @@ public static class QueenPostCalculator
         var phi = shared.PhiRadians;
         var span = shared.SpanInches;
         var bottomTop = shared.BottomChordTopInches;
-        var depth = shared.SliderDepthInches!.Value;
+        var depth = shared.SliderDepthInches;
         // The slider scarf centre is at one eighth of the span; a 240-inch span puts it at 30
         // inches.
         var scarfCenterX = span / 8.0;

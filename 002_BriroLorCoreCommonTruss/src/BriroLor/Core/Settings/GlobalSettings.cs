@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BriroLor.Core.Geometry;
 
 namespace BriroLor.Core.Settings;
 

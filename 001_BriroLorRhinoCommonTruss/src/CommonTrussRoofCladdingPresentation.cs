@@ -185,9 +185,9 @@ internal static class CommonTrussRoofCladdingPresentation
 
     /// <summary>
     /// A sheet is mapped on its roof plane: U runs along the slope (the normal turned 90 degrees
-    /// in XZ, direction set by side, as for the sheathing), W is the outward normal and V = W × U,
-    /// so the image reads unmirrored from outside on both sides. The ridge cap is box-mapped with
-    /// U along the ridge (Y), V across it (X) and W up (Z).
+    /// in XZ, direction set by side, as for the sheathing) and W is the outward normal. The ridge
+    /// cap is box-mapped with U along the ridge (Y) and W up (Z). In both, V = W × U, so the image
+    /// reads unmirrored from outside on either side of the roof.
     /// </summary>
     private static RoofCladdingNativeMappingSpec MappingSpec(
         string role,
@@ -201,7 +201,7 @@ internal static class CommonTrussRoofCladdingPresentation
         if (role == RidgeCapRole)
         {
             return new RoofCladdingNativeMappingSpec(
-                fileName, uInches, vInches, role, Vector3d.YAxis, Vector3d.XAxis, Vector3d.ZAxis);
+                fileName, uInches, vInches, role, Vector3d.YAxis, Vector3d.CrossProduct(Vector3d.ZAxis, Vector3d.YAxis), Vector3d.ZAxis);
         }
 
         if (!normal.Unitize())

@@ -57,7 +57,7 @@ public class ObjectAttributes : CommonObject
     /// <summary>The user string for the key, or null when there is none.</summary>
     public string GetUserString(string key) => key is not null && _userStrings.TryGetValue(key, out string value) ? value : null;
 
-    internal ObjectAttributes Duplicate()
+    public ObjectAttributes Duplicate()
     {
         var copy = (ObjectAttributes)MemberwiseClone();
         copy._userStrings = new Dictionary<string, string>(_userStrings);
@@ -77,7 +77,7 @@ public class RhinoObject
 
     public Guid Id { get; }
     public GeometryBase Geometry { get; }
-    public ObjectAttributes Attributes { get; }
+    public ObjectAttributes Attributes { get; internal set; }
 
     /// <summary>The object that holds the geometry: an InstanceObject for a block reference.</summary>
     internal static RhinoObject Create(Guid id, GeometryBase geometry, ObjectAttributes attributes)

@@ -41,6 +41,15 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         return true;
     }
 
+    /// <summary>Gives the document's object (found by id) a copy of the new attributes; false when it is not in the document.</summary>
+    public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet)
+    {
+        RhinoObject target = obj is null ? null : FindId(obj.Id);
+        if (target is null || newAttributes is null) return false;
+        target.Attributes = newAttributes.Duplicate();
+        return true;
+    }
+
     /// <summary>Sets the texture mapping of a channel on the object (documents' objects and block objects alike).</summary>
     public bool ModifyTextureMapping(RhinoObject obj, int channel, TextureMapping mapping)
     {

@@ -27,6 +27,14 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         return obj.Id;
     }
 
+    /// <summary>Adds a line (a LineCurve object) on the current layer.</summary>
+    public Guid AddLine(Point3d from, Point3d to)
+    {
+        var obj = RhinoObject.Create(Guid.NewGuid(), new LineCurve(from, to), new ObjectAttributes { LayerIndex = _doc.Layers.CurrentLayerIndex });
+        _objects.Add(obj);
+        return obj.Id;
+    }
+
     public RhinoObject FindId(Guid id) => _objects.Find(o => o.Id == id);
 
     public bool Delete(Guid objectId, bool quiet) => _objects.RemoveAll(o => o.Id == objectId) > 0;

@@ -27,6 +27,14 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         return obj.Id;
     }
 
+    /// <summary>Adds a line (a LineCurve object) on the current layer.</summary>
+    public Guid AddLine(Point3d from, Point3d to)
+    {
+        var obj = RhinoObject.Create(Guid.NewGuid(), new LineCurve(from, to), new ObjectAttributes { LayerIndex = _doc.Layers.CurrentLayerIndex });
+        _objects.Add(obj);
+        return obj.Id;
+    }
+
     public RhinoObject FindId(Guid id) => _objects.Find(o => o.Id == id);
 
     public bool Delete(Guid objectId, bool quiet) => _objects.RemoveAll(o => o.Id == objectId) > 0;
@@ -38,6 +46,15 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         if (index < 0 || geometry is null) return false;
         if (geometry is InstanceReferenceGeometry reference && _doc.InstanceDefinitions.FindById(reference.DefinitionId) is null) return false;
         _objects[index] = RhinoObject.Create(objectId, geometry.Duplicate(), _objects[index].Attributes);
+        return true;
+    }
+
+    /// <summary>Gives the document's object (found by id) a copy of the new attributes; false when it is not in the document.</summary>
+    public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet)
+    {
+        RhinoObject target = obj is null ? null : FindId(obj.Id);
+        if (target is null || newAttributes is null) return false;
+        target.Attributes = newAttributes.Duplicate();
         return true;
     }
 

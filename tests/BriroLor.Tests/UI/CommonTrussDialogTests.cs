@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using BriroLor.Core.CommonTruss;
 using BriroLor.Core.Settings;
 using BriroLor.Rhino.UI;
+using BriroLor.Tests.Plugin;
 using Eto.Forms;
 using Rhino;
 using Rhino.Hosting;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace BriroLor.Tests.UI;
 
-[Collection(FreshPlugIn.Collection)]
+[Collection(PlugInCollection.Name)]
 public class CommonTrussDialogTests
 {
     private sealed record Outcome(CommonTrussSession Session, int Succeeded, IReadOnlyList<string> Scripts);

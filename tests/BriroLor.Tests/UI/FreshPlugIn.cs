@@ -7,13 +7,11 @@ namespace BriroLor.Tests.UI;
 /// <summary>
 /// A BriroLorPlugIn created over a fresh HOME, so its licence record and settings.json are its own;
 /// a given record is first written there by LicensePersistence's own Save. Dispose puts back the
-/// environment and the previous BriroLorPlugIn.Instance. Users share the "BriroLor plug-in"
-/// collection: HOME and Instance are process-wide.
+/// environment and the previous BriroLorPlugIn.Instance. Users are in the plug-in collection: HOME
+/// and Instance are process-wide.
 /// </summary>
 internal sealed class FreshPlugIn : IDisposable
 {
-    public const string Collection = "BriroLor plug-in";
-
     private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
     private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
     private readonly BriroLorPlugIn? _previous = BriroLorPlugIn.Instance;

@@ -1,4 +1,5 @@
 using BriroLor.Rhino.UI;
+using BriroLor.Tests.Plugin;
 using Eto.Forms;
 using Rhino;
 using Rhino.Hosting;
@@ -6,7 +7,7 @@ using Xunit;
 
 namespace BriroLor.Tests.UI;
 
-[Collection(FreshPlugIn.Collection)]
+[Collection(PlugInCollection.Name)]
 public class GlobalSettingsDialogTests
 {
     /// <summary>Shows the dialog, sets the boxes and clicks OK while it is open; returns the message it then shows.</summary>

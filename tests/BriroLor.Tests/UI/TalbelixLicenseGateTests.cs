@@ -1,10 +1,11 @@
 using BriroLor.Licensing;
 using BriroLor.Rhino.Services;
+using BriroLor.Tests.Plugin;
 using Xunit;
 
 namespace BriroLor.Tests.UI;
 
-[Collection(FreshPlugIn.Collection)]
+[Collection(PlugInCollection.Name)]
 public class TalbelixLicenseGateTests
 {
     [Fact]

@@ -2,6 +2,7 @@ using BriroLor.Core.CommonTruss;
 using BriroLor.Core.Settings;
 using BriroLor.Rhino.CommonTruss;
 using BriroLor.Rhino.Persistence;
+using BriroLor.Tests.Plugin;
 using Rhino;
 using Rhino.DocObjects;
 using RhinoHost;
@@ -14,7 +15,7 @@ namespace BriroLor.Tests.Host;
 /// has a fresh HOME (its own trial and settings) and its own plug-in instance, so the tests share the
 /// plug-in collection (Instance and HOME are process-wide).
 /// </summary>
-[Collection("BriroLor plug-in")]
+[Collection(PlugInCollection.Name)]
 public sealed class RhinoHostTests : IDisposable
 {
     private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];

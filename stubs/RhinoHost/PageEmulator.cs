@@ -87,7 +87,7 @@ sealed class PageEmulator
             : null;
         if (function == "setSection" && args is [var name, var text])
             page.Sections[name] = [.. text.Split('|')];
-        else if (function == "showMessages" && args is [var messages])
+        else if (function == "showMessages" && args is [{ Length: > 0 } messages])
             Console.WriteLine($"Page messages: {messages}");
     }
 }

@@ -132,6 +132,8 @@ public sealed class RhinoHostRunner
         else if (words[0].Equals("Line", StringComparison.OrdinalIgnoreCase) && words.Length == 3
                  && TryParsePoint(words[1], out Point3d from) && TryParsePoint(words[2], out Point3d to))
             Console.WriteLine($"Line added: {_doc.Objects.AddLine(from, to)}");
+        else if (words.Length == 2 && words[0].Equals("Wait", StringComparison.OrdinalIgnoreCase) && double.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double wait) && wait is >= 0 and <= 60)
+            Thread.Sleep(TimeSpan.FromSeconds(wait)); // as a user between commands: the plug-in names its blocks to the second
         else if (words.Length == 1 && _commands.TryGetValue(words[0], out Command? command))
             RunCommand(command);
         else

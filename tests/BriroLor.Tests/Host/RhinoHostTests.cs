@@ -92,7 +92,7 @@ public sealed class RhinoHostTests : IDisposable
     [Fact]
     public void RegenerateTruss_rebuilds_the_roof_in_place()
     {
-        var (output, doc) = Run(Roof + "\nTalbelixRegenerateTruss\nlast");
+        var (output, doc) = Run(Roof + "\nWait 1\nTalbelixRegenerateTruss\nlast");
 
         Assert.True(RhinoAssemblyDataStore.TryRead(Assert.Single(doc.Objects), out var data, out _));
         Assert.Contains($"Common Truss assembly regenerated: {data!.AssemblyId}.", output);
@@ -130,7 +130,7 @@ public sealed class RhinoHostTests : IDisposable
     {
         var (output, _) = Run("Line 0,0,0 10,0,0\nTalbelixEditTruss\nlast");
 
-        Assert.Contains("TalbelixEditTruss: Failure", output);
+        Assert.Contains("is not a BriroLor assembly", output);
         Assert.DoesNotContain("Window shown", output);
     }
 

@@ -23,7 +23,8 @@ public class BriroLorPlugInTests(PlugInFixture fixture)
     [Fact]
     public void RoofIndex_StartsFromTheSettings_AndMovesOnlyWhenCommitted()
     {
-        fixture.PlugIn.GlobalSettingsStore.Save(new GlobalSettings { General = new GeneralSettings { RoofIndex = 7 } });
+        // A plug-in of this fixture's HOME becomes Instance again (other tests of the collection load their own).
+        new BriroLorPlugIn().GlobalSettingsStore.Save(new GlobalSettings { General = new GeneralSettings { RoofIndex = 7 } });
         var doc = RhinoDoc.CreateHeadless(null);
 
         Assert.Equal(7, RhinoRoofIndexStore.GetNextIndex(doc));

@@ -66,7 +66,14 @@ public sealed class RhinoHostRunner
         HostInput.ObjectProvider = host.GetObject;
         try
         {
-            host.LoadPlugIn(options.PlugInAssembly);
+            try
+            {
+                host.LoadPlugIn(options.PlugInAssembly);
+            }
+            catch (Exception ex) when (ex is IOException or BadImageFormatException or InvalidOperationException or ReflectionTypeLoadException or TargetInvocationException)
+            {
+                host._error = $"the plug-in could not be loaded: {ex.Message}";
+            }
             string? line;
             while (host._error is null && (line = host._script.Next()) is not null)
                 host.Execute(line);

@@ -2,6 +2,7 @@ using BriroLor.Core.CommonTruss;
 using BriroLor.Core.Settings;
 using BriroLor.Rhino.CommonTruss;
 using BriroLor.Rhino.Persistence;
+using BriroLor.Tests.Plugin;
 using Rhino;
 using Rhino.DocObjects;
 using RhinoHost;
@@ -14,7 +15,7 @@ namespace BriroLor.Tests.Host;
 /// has a fresh HOME (its own trial and settings) and its own plug-in instance, so the tests share the
 /// plug-in collection (Instance and HOME are process-wide).
 /// </summary>
-[Collection("BriroLor plug-in")]
+[Collection(PlugInCollection.Name)]
 public sealed class RhinoHostTests : IDisposable
 {
     private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
@@ -91,7 +92,7 @@ public sealed class RhinoHostTests : IDisposable
     [Fact]
     public void RegenerateTruss_rebuilds_the_roof_in_place()
     {
-        var (output, doc) = Run(Roof + "\nTalbelixRegenerateTruss\nlast");
+        var (output, doc) = Run(Roof + "\nWait 1\nTalbelixRegenerateTruss\nlast");
 
         Assert.True(RhinoAssemblyDataStore.TryRead(Assert.Single(doc.Objects), out var data, out _));
         Assert.Contains($"Common Truss assembly regenerated: {data!.AssemblyId}.", output);
@@ -129,7 +130,7 @@ public sealed class RhinoHostTests : IDisposable
     {
         var (output, _) = Run("Line 0,0,0 10,0,0\nTalbelixEditTruss\nlast");
 
-        Assert.Contains("TalbelixEditTruss: Failure", output);
+        Assert.Contains("is not a BriroLor assembly", output);
         Assert.DoesNotContain("Window shown", output);
     }
 

@@ -18,9 +18,7 @@ namespace BriroLor.Tests.Host;
 [Collection(PlugInCollection.Name)]
 public sealed class RhinoHostTests : IDisposable
 {
-    private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-    private readonly string _home = Directory.CreateTempSubdirectory("brirolor-host-").FullName;
+    private readonly FreshPlugIn _home = new(load: false);
 
     private const string Roof = """
         TalbelixRoofTruss
@@ -30,18 +28,7 @@ public sealed class RhinoHostTests : IDisposable
         288,480,0
         """;
 
-    public RhinoHostTests()
-    {
-        Environment.SetEnvironmentVariable("HOME", _home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-    }
-
-    public void Dispose()
-    {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        Directory.Delete(_home, true);
-    }
+    public void Dispose() => _home.Dispose();
 
     private static (string Output, RhinoDoc Doc) Run(string script)
     {

@@ -2,11 +2,11 @@ using BriroLor.Core.Settings;
 using BriroLor.Licensing;
 using BriroLor.Rhino;
 
-namespace BriroLor.Tests.UI;
+namespace BriroLor.Tests.Plugin;
 
 /// <summary>
-/// A BriroLorPlugIn created over a fresh HOME, so its licence record and settings.json are its own;
-/// a given record is first written there by LicensePersistence's own Save. Dispose puts back the
+/// A fresh HOME, so the licence record and settings.json of the BriroLorPlugIn created over it (or
+/// of the host's) are its own; a given record is first written there by LicensePersistence's own Save. Dispose puts back the
 /// environment and the previous BriroLorPlugIn.Instance. Users are in the plug-in collection: HOME
 /// and Instance are process-wide.
 /// </summary>
@@ -17,7 +17,7 @@ internal sealed class FreshPlugIn : IDisposable
     private readonly BriroLorPlugIn? _previous = BriroLorPlugIn.Instance;
     private readonly string _home = Directory.CreateTempSubdirectory("brirolor-home-").FullName;
 
-    public FreshPlugIn(LicenseRecord? stored = null)
+    public FreshPlugIn(LicenseRecord? stored = null, bool load = true)
     {
         // On Linux GetFolderPath gives "" for a folder that does not exist.
         Environment.SetEnvironmentVariable("HOME", _home);
@@ -27,7 +27,7 @@ internal sealed class FreshPlugIn : IDisposable
         {
             new LicensePersistence(TalbelixDataPaths.ForCurrentUser()).Save(stored);
         }
-        PlugIn = new BriroLorPlugIn();
+        PlugIn = load ? new BriroLorPlugIn() : null!;
     }
 
     public BriroLorPlugIn PlugIn { get; }

@@ -179,12 +179,12 @@ internal static class CommonTrussRoofReturnCladdingPresentation
                     resolvedCustom.TexturePath,
                     resolvedCustom.UInches,
                     resolvedCustom.VInches);
-            // The plane is normal to the transverse axis with U along the slope, so shingle rows
+            // The plane holds U along the slope and V along the transverse axis, so shingle rows
             // run across the slope at their real size.
             TextureMapping mapping = CommonTrussNativeTexturePresentation.CreatePlanarMapping(
                 doc,
                 uAxis: slope,
-                vAxis: Vector3d.CrossProduct(transverse, slope),
+                vAxis: transverse,
                 uInches: asset.UInches,
                 vInches: asset.VInches);
             CommonTrussNativeTexturePresentation.ApplyMapping(

@@ -75,8 +75,7 @@ public static class QueenPostCalculator
             .ToList();
 
         var bottomChordTop = shared.BottomChordTopInches;
-        // A wedge heel requires the outer geometry to supply a wedge depth; Value throws when it
-        // is missing.
+        // A wedge heel takes its wedge depth from the outer geometry.
         var wedgeTop = bottomChordTop + shared.WedgeDepthInches;
         // Wedges are triangles sitting on the bottom chord top, from the bottom-chord scarf end to
         // the full scarf, rising by the wedge depth.

@@ -1,6 +1,6 @@
 // Stand-in for Rhino itself: the headless web view runs no JavaScript, so the host does what the truss
 // dialog's page script would do (see notes on the page contract): it keeps the page's sections, applies the
-// dialog's setSection/showMessages calls, and navigates to brirolor://apply or brirolor://cancel.
+// dialog's setField/showMessages calls, and navigates to brirolor://apply or brirolor://cancel.
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Eto.Forms;
@@ -74,7 +74,7 @@ sealed class PageEmulator
         return page;
     }
 
-    // setSection("name", "text") replaces a section's fields; showMessages("text") shows the messages.
+    // setField("name", index, "value") sets one field of a section; showMessages("text") shows the messages.
     static void Run(Page page, string script)
     {
         script = script.Trim().TrimEnd(';');
@@ -82,12 +82,13 @@ sealed class PageEmulator
         if (open < 0 || !script.EndsWith(')'))
             return;
         string function = script[..open].Trim();
-        string[]? args = function is "setSection" or "showMessages"
-            ? JsonSerializer.Deserialize<string[]>("[" + script[(open + 1)..^1] + "]")
+        JsonElement[]? args = function is "setField" or "showMessages"
+            ? JsonSerializer.Deserialize<JsonElement[]>("[" + script[(open + 1)..^1] + "]")
             : null;
-        if (function == "setSection" && args is [var name, var text])
-            page.Sections[name] = [.. text.Split('|')];
-        else if (function == "showMessages" && args is [{ Length: > 0 } messages])
-            Console.WriteLine($"Page messages: {messages}");
+        if (function == "setField" && args is [var name, var index, var value]
+            && page.Sections.TryGetValue(name.GetString()!, out List<string>? fields))
+            fields[index.GetInt32()] = value.GetString()!;
+        else if (function == "showMessages" && args is [var messages] && messages.GetString() is { Length: > 0 } text)
+            Console.WriteLine($"Page messages: {text}");
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon: Rhino.Commands (Command, Result, RunMode) and Rhino.PlugIns (PlugIn, LoadReturnCode,
-// PlugInLoadTime). The host (Rhino.Hosting.HostCommands) runs commands and loads plug-ins as Rhino does.
+// Stand-in for RhinoCommon: Rhino.Commands (Command, Result, RunMode) and Rhino.PlugIns (PlugIn, LoadReturnCode).
+// The host (Rhino.Hosting.HostCommands) runs commands and loads plug-ins as Rhino does.
 #nullable disable // like RhinoCommon, the API carries no nullable annotations
 
 namespace Rhino.Commands
@@ -40,18 +40,9 @@ namespace Rhino.PlugIns
         ErrorNoDialog = 3
     }
 
-    public enum PlugInLoadTime
-    {
-        Disabled = 0,
-        AtStartup = 1,
-        WhenNeeded = 2
-    }
-
     public abstract class PlugIn
     {
         protected PlugIn() { }
-
-        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 

@@ -98,52 +98,49 @@ public abstract class Curve : GeometryBase
         return polyline is not null;
     }
 
-    /// <summary>Joins the curves end to end into one point chain. Pieces are taken in their own direction
-    /// when they fit that way, else reversed; a piece that touches nothing is appended across the gap, so the
-    /// result is always exactly one curve. It is closed when its two ends meet within the join tolerance.</summary>
+    /// <summary>Joins the curves end to end into point chains. Pieces are taken in their own direction
+    /// when they fit that way, else reversed (unless preserveDirection); a piece that touches no open chain
+    /// starts another curve. A chain is closed when its two ends meet within the join tolerance.</summary>
     public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
     {
         var pieces = inputCurves.Where(c => c is not null && c.Points.Count > 0).ToList();
-        if (pieces.Count == 0) return [];
         double tolerance = Math.Max(joinTolerance, RhinoMath.ZeroTolerance);
         bool Meets(Point3d a, Point3d b) => a.DistanceTo(b) <= tolerance;
-
-        var chain = new List<Point3d>(pieces[0].Points);
-        bool straight = pieces[0].Straight;
-        pieces.RemoveAt(0);
+        var joined = new List<Curve>();
         while (pieces.Count > 0)
         {
-            int pick = 0, how = -1;
-            for (int i = 0; i < pieces.Count && how < 0; i++)
+            var chain = new List<Point3d>(pieces[0].Points);
+            bool straight = pieces[0].Straight;
+            pieces.RemoveAt(0);
+            while (true)
             {
-                List<Point3d> p = pieces[i].Points;
-                how = Meets(chain[^1], p[0]) ? 0 : Meets(p[^1], chain[0]) ? 1 : -1;
-                if (how < 0 && !preserveDirection) how = Meets(chain[^1], p[^1]) ? 2 : Meets(p[0], chain[0]) ? 3 : -1;
-                pick = i;
-            }
-            if (how < 0)
-            {
-                for (int i = 0; i < pieces.Count && how < 0; i++)
-                {
-                    List<Point3d> p = pieces[i].Points;
-                    how = Meets(chain[^1], p[^1]) ? 2 : Meets(p[0], chain[0]) ? 3 : -1;
-                    pick = i;
-                }
-                if (how < 0) { pick = 0; how = 0; }
+                int pick = -1, how = -1;
+                for (int pass = 0; pass < (preserveDirection ? 1 : 2) && how < 0; pass++)
+                    for (int i = 0; i < pieces.Count && how < 0; i++)
+                    {
+                        List<Point3d> p = pieces[i].Points;
+                        how = pass == 0
+                            ? Meets(chain[^1], p[0]) ? 0 : Meets(p[^1], chain[0]) ? 1 : -1
+                            : Meets(chain[^1], p[^1]) ? 2 : Meets(p[0], chain[0]) ? 3 : -1;
+                        pick = i;
+                    }
+                if (how < 0 || (chain.Count >= 3 && Meets(chain[0], chain[^1]))) break;
+
+                var points = new List<Point3d>(pieces[pick].Points);
+                straight &= pieces[pick].Straight;
+                pieces.RemoveAt(pick);
+                if (how >= 2) points.Reverse();
+                if (how == 0 || how == 2)
+                    chain.AddRange(points.Skip(1));
+                else
+                    chain.InsertRange(0, points.Take(points.Count - 1));
             }
 
-            var points = new List<Point3d>(pieces[pick].Points);
-            straight &= pieces[pick].Straight;
-            pieces.RemoveAt(pick);
-            if (how >= 2) points.Reverse();
-            if (how == 0 || how == 2)
-                chain.AddRange(Meets(chain[^1], points[0]) ? points.Skip(1) : points);
-            else
-                chain.InsertRange(0, Meets(points[^1], chain[0]) ? points.Take(points.Count - 1) : points);
+            if (chain.Count >= 4 && Meets(chain[0], chain[^1])) chain[^1] = chain[0];
+            joined.Add(straight ? new PolylineCurve(chain) : new NurbsCurve(chain, false));
         }
 
-        if (chain.Count >= 4 && Meets(chain[0], chain[^1])) chain[^1] = chain[0];
-        return [straight ? new PolylineCurve(chain) : new NurbsCurve(chain, false)];
+        return [.. joined];
     }
 
     internal override IEnumerable<Point3d> DefiningPoints() => Points;

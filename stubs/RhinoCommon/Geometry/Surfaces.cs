@@ -83,6 +83,8 @@ namespace Rhino.Geometry
             if (holes is not null) Holes = holes.Select(h => h.ToList()).ToList();
         }
 
+        internal IEnumerable<List<Point3d>> Loops() => Holes.Prepend(Ring0);
+
         public int MaterialChannelIndex { get; set; }
 
         public void ClearMaterialChannelIndex() => MaterialChannelIndex = 0;
@@ -166,14 +168,51 @@ namespace Rhino.Geometry
             return [FromRings(rings, false, closed)];
         }
 
-        /// <summary>One Brep carrying every face of the inputs, taken as one closed solid.</summary>
+        /// <summary>The inputs' faces joined along shared edges: one Brep per connected group, solid when each
+        /// edge of its faces is covered once by other faces' edges (collinear pieces within the tolerance).</summary>
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
         {
-            var parts = brepsToJoin?.Where(b => b is not null).ToList() ?? [];
-            if (parts.Count == 0) return [];
-            var joined = new Brep { Solid = true };
-            joined.FaceList.AddRange(parts.SelectMany(b => b.FaceList).Select(f => (BrepFace)f.Duplicate()));
-            return [joined];
+            var faces = brepsToJoin?.Where(b => b is not null).SelectMany(b => b.FaceList).Select(f => (BrepFace)f.Duplicate()).ToList() ?? [];
+            if (faces.Count == 0) return [];
+            double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+            var edges = faces.Select(f => f.Loops().SelectMany(Segments).ToList()).ToList();
+            int[] group = Enumerable.Range(0, faces.Count).ToArray();
+            int Root(int i) => group[i] == i ? i : group[i] = Root(group[i]);
+            var open = new bool[faces.Count];
+            for (int i = 0; i < faces.Count; i++)
+                foreach (var (a, b) in edges[i])
+                {
+                    double covered = 0.0;
+                    for (int j = 0; j < faces.Count; j++)
+                    {
+                        if (j == i) continue;
+                        double shared = edges[j].Sum(e => Overlap(a, b, e.A, e.B, tol));
+                        if (shared > tol) group[Root(j)] = Root(i);
+                        covered += shared;
+                    }
+                    open[i] |= Math.Abs(covered - a.DistanceTo(b)) > tol;
+                }
+
+            return Enumerable.Range(0, faces.Count).GroupBy(Root).Select(g =>
+            {
+                var joined = new Brep { Solid = g.All(i => !open[i]) };
+                joined.FaceList.AddRange(g.Select(i => faces[i]));
+                return joined;
+            }).ToArray();
+        }
+
+        private static IEnumerable<(Point3d A, Point3d B)> Segments(List<Point3d> loop) =>
+            loop.Zip(loop.Skip(1).Append(loop[0])).Where(s => s.First.DistanceTo(s.Second) > 0.0);
+
+        // Length of segment c-d lying along segment a-b (both points of c-d on a-b's line within tol).
+        private static double Overlap(Point3d a, Point3d b, Point3d c, Point3d d, double tol)
+        {
+            Vector3d dir = b - a;
+            double length = dir.Length;
+            dir.Unitize();
+            double tc = (c - a) * dir, td = (d - a) * dir;
+            if ((a + dir * tc).DistanceTo(c) > tol || (a + dir * td).DistanceTo(d) > tol) return 0.0;
+            return Math.Max(0.0, Math.Min(length, Math.Max(tc, td)) - Math.Max(0.0, Math.Min(tc, td)));
         }
 
         // Side quads between consecutive rings (and from the last back to the first when loftClosed). For closed

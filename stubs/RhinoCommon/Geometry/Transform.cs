@@ -28,10 +28,10 @@ public struct Transform
     public double M21 { readonly get => _m[9]; set => _m[9] = value; }
     public double M22 { readonly get => _m[10]; set => _m[10] = value; }
     public double M23 { readonly get => _m[11]; set => _m[11] = value; }
-    public double M30 { readonly get => _m[12]; set => _m[12] = value; }
-    public double M31 { readonly get => _m[13]; set => _m[13] = value; }
-    public double M32 { readonly get => _m[14]; set => _m[14] = value; }
-    public double M33 { readonly get => _m[15]; set => _m[15] = value; }
+    internal double M30 { readonly get => _m[12]; set => _m[12] = value; }
+    internal double M31 { readonly get => _m[13]; set => _m[13] = value; }
+    internal double M32 { readonly get => _m[14]; set => _m[14] = value; }
+    internal double M33 { readonly get => _m[15]; set => _m[15] = value; }
 
     public static Transform Identity => new() { M00 = 1.0, M11 = 1.0, M22 = 1.0, M33 = 1.0 };
 

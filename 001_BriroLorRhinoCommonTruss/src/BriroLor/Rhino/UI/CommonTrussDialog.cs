@@ -20,6 +20,9 @@ internal sealed class CommonTrussDialog : Form
     /// <summary>ParseAdvanced reads the 50 advanced fields, without the custom material lists.</summary>
     private const int AdvancedFieldCount = 50;
 
+    /// <summary>Span and building length among the basic fields.</summary>
+    private const int SpanField = 1, BuildingLengthField = 11;
+
     private readonly CommonTrussSession _session;
     private readonly CommonTrussHtmlCodec _codec;
     private readonly string _licenseMode;
@@ -59,9 +62,16 @@ internal sealed class CommonTrussDialog : Form
     /// <summary>Closes the form once the command has finished, without requesting a cancel.</summary>
     public void CloseForCompletion() => Close();
 
-    /// <summary>Sends the span and building length the placement set to the page's basic section.</summary>
-    public Task PushPlacementDimensionsAsync() =>
-        _page.ExecuteScriptAsync($"setSection(\"basic\", {JsonSerializer.Serialize(FormatBasic(_session.Working))})");
+    /// <summary>
+    /// Sends the span and building length the placement set to those two basic fields of the page;
+    /// the other fields keep what the user typed.
+    /// </summary>
+    public Task PushPlacementDimensionsAsync()
+    {
+        string[] basic = FormatBasic(_session.Working).Split('|');
+        return Task.WhenAll(new[] { SpanField, BuildingLengthField }.Select(index =>
+            _page.ExecuteScriptAsync($"setField(\"basic\", {index}, {JsonSerializer.Serialize(basic[index])})")));
+    }
 
     private Dictionary<string, string> FormatSections()
     {

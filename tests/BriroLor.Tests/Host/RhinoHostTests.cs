@@ -48,7 +48,8 @@ public sealed class RhinoHostTests : IDisposable
     [Fact]
     public void RoofTruss_builds_the_roof_of_the_truss_type_set_on_the_page()
     {
-        var (output, doc) = Run(Roof.Replace("click COMMON", "click COMMON\npage set basic 0 Howe\npage apply"));
+        // Applied between the picks: the span pushed after the second pick keeps the typed truss type.
+        var (output, doc) = Run(Roof.Replace("click COMMON", "click COMMON\npage set basic 0 Howe").Replace("288,0,0", "288,0,0\npage apply"));
 
         Assert.Contains("Common Truss assembly created", output);
         var roof = Assert.IsType<InstanceObject>(Assert.Single(doc.Objects));

@@ -89,8 +89,9 @@ public sealed class RhinoHostTests : IDisposable
     [Fact]
     public void Settings_ok_saves_the_changed_setting()
     {
-        Run("BriroLorSettings\nset general.roofPrefix SHED\nclick ok");
+        var (output, _) = Run("BriroLorSettings\nset general.roofPrefix SHED\nclick ok");
 
+        Assert.Contains("BriroLor settings saved.", output);
         var store = new JsonGlobalSettingsStore(TalbelixDataPaths.ForCurrentUser().SettingsFilePath);
         Assert.Equal("SHED", store.Load().General.RoofPrefix);
     }

@@ -106,6 +106,7 @@ internal sealed class GlobalSettingsDialog : Dialog
         }
 
         _store.Save(settings);
+        RhinoApp.WriteLine("BriroLor settings saved.");
         Close();
     }
 

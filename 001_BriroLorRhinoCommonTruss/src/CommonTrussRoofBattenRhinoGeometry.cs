@@ -32,83 +32,25 @@ internal static class CommonTrussRoofBattenRhinoGeometry
             return Array.Empty<CommonTrussRoofBattenRhinoLeaf>();
         }
 
-        // Inches to model units, e.g. 25.4 for millimetres; unitless or custom units are refused.
-        double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
-        if (!(scale > 0.0) || !double.IsFinite(scale))
-        {
-            throw new InvalidOperationException($"Unsupported Rhino model unit system for roof battens: {units}.");
-        }
-
-        // Taken by magnitude with a floor, so capping never runs with a zero tolerance.
-        double tolerance = Math.Max(Math.Abs(absoluteTolerance), RhinoMath.ZeroTolerance);
+        double scale = CommonTrussProfileSolidRhinoGeometry.ModelScale(units, "roof battens");
+        double tolerance = CommonTrussProfileSolidRhinoGeometry.Tolerance(absoluteTolerance);
         var leaves = new List<CommonTrussRoofBattenRhinoLeaf>(plan.Solids.Count);
         foreach (CommonTrussRoofBattenSolidSpec spec in plan.Solids)
         {
-            Brep brep = BuildSolid(spec, scale, tolerance);
+            var profile = spec.Profile.Select(point => (point.X, point.Z)).ToList();
+            Brep brep = CommonTrussProfileSolidRhinoGeometry.Build(
+                spec.Name, "batten", profile, spec.YMinInches, spec.YMaxInches, scale, tolerance);
             AttachMetadata(brep, spec);
+            CommonTrussProfileSolidRhinoGeometry.AttachShape(brep, spec.YMinInches, spec.YMaxInches, profile);
             leaves.Add(new CommonTrussRoofBattenRhinoLeaf(brep, spec));
         }
 
         return leaves;
     }
 
-    private static Brep BuildSolid(CommonTrussRoofBattenSolidSpec spec, double scale, double tolerance)
-    {
-        if (spec.Profile.Count < 3)
-        {
-            throw new InvalidOperationException($"{spec.Name} requires at least three profile points.");
-        }
-
-        double yMin = spec.YMinInches * scale;
-        double depth = spec.YMaxInches * scale - yMin;
-        // The negated comparison also rejects a NaN depth.
-        if (!(depth > tolerance) || !double.IsFinite(depth))
-        {
-            throw new InvalidOperationException($"{spec.Name} has no valid Y extrusion depth.");
-        }
-
-        Point3d[] points = spec.Profile
-            .Select(point => new Point3d(point.X * scale, yMin, point.Z * scale))
-            .ToArray();
-        if (points.Any(point => !point.IsValid))
-        {
-            throw new InvalidOperationException($"{spec.Name} contains a non-finite profile point.");
-        }
-
-        // Repeating the first point closes the polyline, so capping can make a solid.
-        var polyline = new Polyline(points.Length + 1);
-        foreach (Point3d point in points)
-        {
-            polyline.Add(point);
-        }
-
-        polyline.Add(points[0]);
-        if (!polyline.IsValid || !polyline.IsClosed)
-        {
-            throw new InvalidOperationException($"Rhino could not form the closed {spec.Name} profile.");
-        }
-
-        using var profileCurve = new PolylineCurve(polyline);
-        Surface surface = Surface.CreateExtrusion(profileCurve, new Vector3d(0.0, depth, 0.0))
-            ?? throw new InvalidOperationException($"Rhino could not extrude the {spec.Name} batten profile.");
-        Brep? extruded = surface.ToBrep();
-        if (extruded is null || !extruded.IsValid)
-        {
-            throw new InvalidOperationException($"Rhino could not create the {spec.Name} batten Brep.");
-        }
-
-        Brep? solid = extruded.CapPlanarHoles(tolerance);
-        if (solid is null || !solid.IsValid || !solid.IsSolid)
-        {
-            throw new InvalidOperationException($"Rhino could not cap {spec.Name} as a valid closed batten solid.");
-        }
-
-        return solid;
-    }
-
     /// <summary>
     /// The object type and grain keys are the ones CommonTrussRoofBattenPresentation reads back;
-    /// numbers use "R" with the invariant culture, and Y extents and profile stay in inches.
+    /// numbers use "R" with the invariant culture.
     /// </summary>
     private static void AttachMetadata(Brep brep, CommonTrussRoofBattenSolidSpec spec)
     {
@@ -123,13 +65,5 @@ internal static class CommonTrussRoofBattenRhinoGeometry
         brep.SetUserString(
             "talbelix_grain_angle_radians",
             spec.GrainAngleRadians.ToString("R", CultureInfo.InvariantCulture));
-        brep.SetUserString("talbelix_y_min_inches", spec.YMinInches.ToString("R", CultureInfo.InvariantCulture));
-        brep.SetUserString("talbelix_y_max_inches", spec.YMaxInches.ToString("R", CultureInfo.InvariantCulture));
-        // "x,z" pairs joined by ";", without the closing repeat of the first point.
-        brep.SetUserString(
-            "talbelix_profile_inches",
-            string.Join(";", spec.Profile.Select(point =>
-                point.X.ToString("R", CultureInfo.InvariantCulture) + "," +
-                point.Z.ToString("R", CultureInfo.InvariantCulture))));
     }
 }

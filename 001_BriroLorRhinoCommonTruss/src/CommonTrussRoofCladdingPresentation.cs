@@ -10,7 +10,8 @@ namespace BriroLor.Rhino.CommonTruss;
 
 /// <summary>
 /// Layer and cladding material for the main roof-cladding sheets and the ridge cap, and the
-/// texture mappings laid on them once they sit in the block definition.
+/// texture mappings laid on them once they sit in the block definition. The asset table and the
+/// material names are the Roof Return cladding's, so both share the document materials.
 /// </summary>
 internal static class CommonTrussRoofCladdingPresentation
 {
@@ -83,10 +84,10 @@ internal static class CommonTrussRoofCladdingPresentation
                 else
                 {
                     // Throws for an unknown id before any material is made for this piece.
-                    (string fileName, _, _) = Asset(leaf.MaterialId);
+                    string fileName = CommonTrussRoofReturnCladdingPresentation.Asset(leaf.MaterialId).FileName;
                     attribute.MaterialIndex = CommonTrussNativeTexturePresentation.EnsureImageMaterial(
                         doc,
-                        MaterialName(leaf.MaterialId),
+                        CommonTrussRoofReturnCladdingPresentation.MaterialName(leaf.MaterialId),
                         fileName,
                         1);
                 }
@@ -158,8 +159,8 @@ internal static class CommonTrussRoofCladdingPresentation
             }
 
             (string fileName, double uInches, double vInches) = custom is null
-                ? Asset(materialId)
-                : (custom.TexturePath!, custom.UInches, custom.VInches);
+                ? CommonTrussRoofReturnCladdingPresentation.Asset(materialId)
+                : new CommonTrussRoofReturnCladdingPresentation.RoofCladdingAsset(custom.TexturePath!, custom.UInches, custom.VInches);
             RoofCladdingNativeMappingSpec spec = MappingSpec(role, side, normal, fileName, uInches, vInches, item);
             TextureMapping mapping = spec.Kind == RidgeCapRole
                 ? CommonTrussNativeTexturePresentation.CreateBoxMapping(
@@ -266,33 +267,6 @@ internal static class CommonTrussRoofCladdingPresentation
     private static bool TryDouble(string text, out double value) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
         && double.IsFinite(value);
-
-    /// <summary>
-    /// The same asset table as the Roof Return cladding, so both share the document materials.
-    /// Ids match ignoring case and surrounding spaces; U and V are one tile's size in inches along
-    /// and across the slope.
-    /// </summary>
-    private static (string FileName, double UInches, double VInches) Asset(string id) =>
-        id.Trim().ToUpperInvariant() switch
-        {
-            "DB" => ("Cambridge_Dual_Black.jpg", 55.200, 35.372),
-            "WW" => ("Cambridge_Weatherwood.jpg", 55.200, 35.372),
-            "DW" => ("Cambridge_Driftwood.jpg", 55.200, 35.372),
-            "EC" => ("Cambridge_Earthtone_Cedar.jpg", 55.200, 35.372),
-            "HS" => ("Cambridge_Harvard_Slate.jpg", 55.200, 35.372),
-            "AR" => ("Cambridge_Aged_Redwood.jpg", 55.200, 35.372),
-            "DG" => ("Cambridge_Dual_Grey.jpg", 55.200, 35.372),
-            "DR" => ("Cambridge_Dual_Brown.jpg", 55.200, 35.372),
-            "CG" => ("Cambridge_Charcoal_Grey.jpg", 55.200, 35.372),
-            "FABRAL_5V_AB" => ("Fabral_5V_Antique_Bronze.jpg", 24.000, 24.000),
-            "FABRAL_5V_BR" => ("Fabral_5V_Brick_Red.jpg", 24.000, 24.000),
-            "FABRAL_5V_EG" => ("Fabral_5V_Evergreen.jpg", 24.000, 24.000),
-            "WOOD_SHINGLES" => ("CEDAR_SHINGLES.jpg", 55.000, 55.000),
-            _ => throw new InvalidOperationException($"Unsupported Common/Fink roof-cladding material '{id}'.")
-        };
-
-    private static string MaterialName(string materialId) =>
-        $"{MaterialPrefix}_{materialId.Trim().ToLowerInvariant()}";
 
     private static int EnsureFlatLayer(RhinoDoc doc, string? configuredName, string fallbackName)
     {

@@ -308,7 +308,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
                && double.IsFinite(value);
     }
 
-    private static RoofCladdingAsset Asset(string id)
+    internal static RoofCladdingAsset Asset(string id)
     {
         // Ids are matched case-insensitively and ignoring surrounding spaces. U and V are one
         // texture tile's size in inches along and across the slope.
@@ -332,7 +332,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
         };
     }
 
-    private static string MaterialName(string materialId)
+    internal static string MaterialName(string materialId)
     {
         // Lower-casing and trimming means ids differing only in case or spacing share one document
         // material.
@@ -376,7 +376,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
         string.Equals(value, "YES", StringComparison.OrdinalIgnoreCase)
         || string.Equals(value, "ON", StringComparison.OrdinalIgnoreCase);
 
-    private sealed record RoofCladdingAsset(
+    internal sealed record RoofCladdingAsset(
         string FileName,
         double UInches,
         double VInches);

@@ -77,8 +77,13 @@ internal static class TrussAssemblyActions
                     // Placement is resized from the applied parameters before the payload is
                     // built, so span and building length changes move the placement along with the
                     // geometry.
-                    var resizedPlacement = CommonTrussAssemblyService.ResizePlacement(
+                    var syncedPlacement = CommonTrussAssemblyService.SyncPlacementFromAssembly(
+                        obj,
                         payload.Placement,
+                        payload.Parameters,
+                        doc.ModelUnitSystem);
+                    var resizedPlacement = CommonTrussAssemblyService.ResizePlacement(
+                        syncedPlacement,
                         session.Applied,
                         doc.ModelUnitSystem);
                     session.SetPlacement(
@@ -105,7 +110,7 @@ internal static class TrussAssemblyActions
                         currentData = updatedData;
                     }
 
-                    // Later applies resize from this payload's placement, so keeping it current
+                    // Later applies sync from this payload's placement, so keeping it current
                     // makes each resize start from the last saved state rather than the one first
                     // read.
                     payload = editedPayload;

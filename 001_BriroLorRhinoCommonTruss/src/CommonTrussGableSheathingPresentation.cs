@@ -185,7 +185,7 @@ internal static class CommonTrussGableSheathingPresentation
         {
             "OSB" => new(normalized, osb, null),
             "OSB_HORZ" => new(normalized, Image("WOOD_OSB_HORZ.jpg", 96, 96), null),
-            "OSB_VERT" => new(normalized, Image("WOOD_OSB_VERT.jpg", 48, 9.888), null),
+            "OSB_VERT" => new(normalized, Image("WOOD_OSB_VERT.jpg", 48, 96), null),
             "OSB_TYVEK" => new(normalized, osb, Image("TYVEK.jpg", 72.48, 96)),
             "OSB_FELT" => new(normalized, osb, Image("FELT.png", 36, 34)),
             "PLY" => new(normalized, Image("WOOD_PLYWOOD2.jpg", 96, 48), null),

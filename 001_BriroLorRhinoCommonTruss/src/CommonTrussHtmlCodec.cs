@@ -93,7 +93,7 @@ internal sealed class CommonTrussHtmlCodec
         // millimetre section in metric.
         if (values.Length > 13)
         {
-            values[13] = Metric ? ToMetricLumber(values[13]) : ToImperialLumber(values[13]);
+            values[13] = Metric ? ToMetricLumber(values[13]) : values[13];
         }
 
         if (values.Length > AdvancedSoffitCutIndex)
@@ -148,9 +148,9 @@ internal sealed class CommonTrussHtmlCodec
 
         if (next.Advanced.Length > 13)
         {
-            // Stored lumber is always imperial; any value other than "38x140" becomes "2x4",
-            // including an imperial value that is already "2x6".
-            next.Advanced[13] = ToImperialLumber(next.Advanced[13]);
+            // Stored lumber is always imperial; a metric value other than "38x140" becomes "2x4",
+            // while an imperial value is kept as sent.
+            next.Advanced[13] = Metric ? ToImperialLumber(next.Advanced[13]) : next.Advanced[13];
         }
 
         if (next.Advanced.Length > AdvancedSoffitCutIndex)

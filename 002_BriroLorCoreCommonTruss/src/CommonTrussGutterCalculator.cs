@@ -292,7 +292,9 @@ public static class CommonTrussGutterCalculator
         else
         {
             gutterStart = -returnExtension - rakeWidth;
-            gutterLength = arrayPlan.ArrayLengthInches + returnExtension * 2.0;
+            gutterLength = arrayPlan.GableMode == "FRONT"
+                ? arrayPlan.ArrayLengthInches + returnExtension + rakeWidth
+                : arrayPlan.ArrayLengthInches + returnExtension * 2.0 + rakeWidth * 2.0;
         }
 
         var gutterEnd = gutterStart + gutterLength;

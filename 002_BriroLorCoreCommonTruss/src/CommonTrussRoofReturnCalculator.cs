@@ -484,7 +484,7 @@ public static class CommonTrussRoofReturnCalculator
         {
             // Full returns space rafters over the span less both inward offsets and 1.5 plies.
             // Only the left base is repeated.
-            fullSpacingSourceLength = parameters.SpanInches - 2.0 * (returnExt2 + returnExt2Mod - parameters.OverhangLeftInches) - ply * 1.5;
+            fullSpacingSourceLength = parameters.SpanInches + parameters.OverhangLeftInches + parameters.OverhangRightInches - 2.0 * (returnExt2 + returnExt2Mod) - ply * 1.5;
             if (fullSpacingSourceLength >= arrayPlan.SpacingInches + ply)
             {
                 double remaining = fullSpacingSourceLength;

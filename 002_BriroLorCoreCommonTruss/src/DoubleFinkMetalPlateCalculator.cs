@@ -17,15 +17,15 @@ public static class DoubleFinkMetalPlateCalculator
                b = geometry.BottomChordTopInches,
                phi = geometry.PhiRadians;
         // Angle of the line from the PL2 datum to X11 at the bottom-chord top, measured from
-        // vertical; PL2 and PL4 use it with opposite signs so the two sides mirror.
+        // vertical; PL2 and PL6 use it with opposite signs so the two sides mirror.
         double tcAngle = Math.Atan((d.X11 - d.X2) / (d.Y2 - b));
         switch (geometry.HeelType)
         {
             case "STANDARD":
                 plates.Add(Plate("PL1", T / 2d, b / 2d, 5d, 3d));
-                plates.Add(Plate("PL5", S - T / 2d, b / 2d, 5d, 3d));
+                plates.Add(Plate("PL7", S - T / 2d, b / 2d, 5d, 3d));
                 plates.Add(Plate("PL2", d.X2, d.Y2, 2d, 4d, -tcAngle));
-                plates.Add(Plate("PL4", d.X6, d.Y2, 2d, 4d, tcAngle));
+                plates.Add(Plate("PL6", d.X6, d.Y2, 2d, 4d, tcAngle));
                 break;
             case "WEDGE":
                 {
@@ -35,7 +35,7 @@ public static class DoubleFinkMetalPlateCalculator
                     plates.Add(Plate("PLHL", T / 2d, b, 4d, height));
                     plates.Add(Plate("PLHR", S - T / 2d, b, 4d, height));
                     plates.Add(Plate("PL2", d.X2, d.Y2, 2d, 4d, -tcAngle));
-                    plates.Add(Plate("PL4", d.X6, d.Y2, 2d, 4d, tcAngle));
+                    plates.Add(Plate("PL6", d.X6, d.Y2, 2d, 4d, tcAngle));
                     break;
                 }
             case "SLIDER_2X4" or "SLIDER_2X6":
@@ -59,7 +59,7 @@ public static class DoubleFinkMetalPlateCalculator
                     plates.Add(Plate("PLHL", T / 2d, splitDepth, width, 3d, Math.PI / 2d));
                     plates.Add(Plate("PLHR", S - T / 2d, splitDepth, width, 3d, Math.PI / 2d));
                     plates.Add(Plate("PL2", d.X2, d.Y2, 2d, 4d, -tcAngle));
-                    plates.Add(Plate("PL4", d.X6, d.Y2, 2d, 4d, tcAngle));
+                    plates.Add(Plate("PL6", d.X6, d.Y2, 2d, 4d, tcAngle));
                     plates.Add(Plate("PLSL", plateDepthX, plateDepthZ, 4d, 3d, -phi));
                     // The right side mirrors about the span, so X becomes S minus the left X while
                     // Z and the rotation magnitude stay the same.
@@ -72,7 +72,7 @@ public static class DoubleFinkMetalPlateCalculator
                 plates.Add(Plate("PLHLT", T / 2d, T / 2d * Math.Tan(phi), 4d, 2d, Math.PI / 2d));
                 plates.Add(Plate("PLHRT", S - T / 2d, T / 2d * Math.Tan(phi), 4d, 2d, Math.PI / 2d));
                 plates.Add(Plate("PL2", d.W4x3, d.W4y3, 5d, 4d, -phi));
-                plates.Add(Plate("PL4", S - d.W4x3, d.W4y3, 5d, 4d, phi));
+                plates.Add(Plate("PL6", S - d.W4x3, d.W4y3, 5d, 4d, phi));
                 break;
             default:
                 throw new CommonTrussCalculationException(

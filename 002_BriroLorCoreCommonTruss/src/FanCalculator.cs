@@ -94,10 +94,10 @@ public static class FanCalculator
         // The lap end is offset perpendicular to the top chord by the slider depth. That is why X
         // steps back by depth·sin(phi) and Z rises by depth·cos(phi).
         double lapEndNeutralZ = lapEndTopZ + sliderDepth * Math.Cos(phi);
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0, 0), (0, bottom), (shared.ScarfTotalInches, bottom),
             (peakX, lapEndTopZ), (lapEndX, lapEndNeutralZ)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0), (span, bottom), (span - shared.ScarfTotalInches, bottom),
             (span - peakX, lapEndTopZ), (span - lapEndX, lapEndNeutralZ)));
         // Validation runs again because the heel members are added after CoreMembers has already

@@ -49,16 +49,16 @@ public static class FanMetalPlateCalculator
             throw new CommonTrussCalculationException("The Fan TC-web plate angle is invalid.");
         }
         // Angle is the run X9−X2 over the rise Y2−baseZ, so a zero rise is rejected above before
-        // the divide; the same magnitude is mirrored as −angle at PL2 and +angle at PL4.
+        // the divide; the same magnitude is mirrored as −angle at PL2 and +angle at PL6.
         double plateAngle = Math.Atan((datums.X9 - datums.X2) / plateDeltaZ);
 
         switch (geometry.HeelType)
         {
             case "STANDARD":
                 plates.Add(Plate("PL1", scarf / 2d, baseZ / 2d, 5d, 3d, 0d));
-                plates.Add(Plate("PL5", span - (scarf / 2d), baseZ / 2d, 5d, 3d, 0d));
+                plates.Add(Plate("PL7", span - (scarf / 2d), baseZ / 2d, 5d, 3d, 0d));
                 plates.Add(Plate("PL2", datums.X2, datums.Y2, 2d, 4d, -plateAngle));
-                plates.Add(Plate("PL4", datums.X6, datums.Y2, 2d, 4d, plateAngle));
+                plates.Add(Plate("PL6", datums.X6, datums.Y2, 2d, 4d, plateAngle));
                 break;
             case "WEDGE":
                 // Heels of 5 inches or less take a 4-inch-high plate; anything taller takes 5.
@@ -66,7 +66,7 @@ public static class FanMetalPlateCalculator
                 plates.Add(Plate("PLHL", scarf / 2d, baseZ, 4d, wedgePlateHeight, 0d));
                 plates.Add(Plate("PLHR", span - (scarf / 2d), baseZ, 4d, wedgePlateHeight, 0d));
                 plates.Add(Plate("PL2", datums.X2, datums.Y2, 2d, 4d, -plateAngle));
-                plates.Add(Plate("PL4", datums.X6, datums.Y2, 2d, 4d, plateAngle));
+                plates.Add(Plate("PL6", datums.X6, datums.Y2, 2d, 4d, plateAngle));
                 break;
             case "VERTICAL":
                 plates.Add(Plate("PLHL", scarf, baseZ, 5d, 4d, 0d));
@@ -78,7 +78,7 @@ public static class FanMetalPlateCalculator
                 plates.Add(Plate("PL2", datums.W3x3, datums.W3y3, 5d, 4d, -phi));
                 // Right-hand plates mirror left ones about the span: x becomes span − x and the
                 // rotation sign flips.
-                plates.Add(Plate("PL4", span - datums.W3x3, datums.W3y3, 5d, 4d, phi));
+                plates.Add(Plate("PL6", span - datums.W3x3, datums.W3y3, 5d, 4d, phi));
                 break;
             case "SLIDER_2X4":
             case "SLIDER_2X6":
@@ -103,7 +103,7 @@ public static class FanMetalPlateCalculator
                     plates.Add(Plate("PLHL", scarf / 2d, fakePlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
                     plates.Add(Plate("PLHR", span - (scarf / 2d), fakePlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
                     plates.Add(Plate("PL2", datums.X2, datums.Y2, 2d, 4d, -plateAngle));
-                    plates.Add(Plate("PL4", datums.X6, datums.Y2, 2d, 4d, plateAngle));
+                    plates.Add(Plate("PL6", datums.X6, datums.Y2, 2d, 4d, plateAngle));
                     plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4d, 3d, -phi));
                     plates.Add(Plate("PLSR", span - sliderPlateCenterX, sliderPlateCenterZ, 4d, 3d, phi));
                 }

@@ -71,13 +71,13 @@ public static class ModFanCalculator
         var bottomX = datumX - depth * Math.Sin(phi);
         var topZ = Math.Tan(phi) * (datumX - shared.ScarfTotalInches) + bottom;
         var endZ = topZ + depth * Math.Cos(phi);
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0, 0),
             (0, bottom),
             (shared.ScarfTotalInches, bottom),
             (datumX, topZ),
             (bottomX, endZ)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0),
             (span, bottom),
             (span - shared.ScarfTotalInches, bottom),

@@ -28,7 +28,7 @@ public static class ModFanMetalPlateCalculator
                 plates.Add(Plate("PLHL", scarf / 2.0, chordTop, 4.0, wedgePlateHeight, 0.0));
                 plates.Add(Plate("PLHR", span - scarf / 2.0, chordTop, 4.0, wedgePlateHeight, 0.0));
                 plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -topAngle));
-                plates.Add(Plate("PL4", datums.X8, datums.Y2, 2.0, 4.0, topAngle));
+                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, topAngle));
                 break;
             case "SLIDER_2X4":
             case "SLIDER_2X6":
@@ -56,7 +56,7 @@ public static class ModFanMetalPlateCalculator
                 plates.Add(Plate("PLHL", scarf / 2.0, heelCenterZ, heelPlateWidth, heelPlateHeight, Math.PI / 2.0));
                 plates.Add(Plate("PLHR", span - scarf / 2.0, heelCenterZ, heelPlateWidth, heelPlateHeight, Math.PI / 2.0));
                 plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -topAngle));
-                plates.Add(Plate("PL4", datums.X8, datums.Y2, 2.0, 4.0, topAngle));
+                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, topAngle));
                 plates.Add(Plate("PLSL", slideCenterX, slideCenterZ, 4.0, 3.0, -phi));
                 // Right slider plate is mirrored about the span, with the angle sign flipped.
                 plates.Add(Plate("PLSR", span - slideCenterX, slideCenterZ, 4.0, 3.0, phi));
@@ -78,7 +78,7 @@ public static class ModFanMetalPlateCalculator
         // These plates are common to every heel style and are added after the heel-specific ones,
         // so their order in the list is fixed.
         plates.Add(Plate("PL5", datums.X5, geometry.PeakZInches, 4.0, 4.0, 0.0));
-        // Wedge and slider heels also add a plate named PL4 above, so names are not unique in the
+        // Every heel style adds its own mirror web plate PL8 above, so this is the only PL4 in the
         // result.
         plates.Add(Plate("PL4", datums.X4, datums.Y4, 4.0, 4.0, -phi));
         plates.Add(Plate("PL6", datums.X6, datums.Y4, 4.0, 4.0, phi));

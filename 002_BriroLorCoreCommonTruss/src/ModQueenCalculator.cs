@@ -100,10 +100,10 @@ public static class ModQueenCalculator
         var innerZ = innerX - depth * Math.Sin(phi);
         var innerTop = Math.Tan(phi) * (innerX - shared.ScarfTotalInches) + tc;
         var outerTop = innerTop + depth * Math.Cos(phi);
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0, 0), (0, tc), (shared.ScarfTotalInches, tc),
             (innerX, innerTop), (innerZ, outerTop)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0), (span, tc), (span - shared.ScarfTotalInches, tc),
             (span - innerX, innerTop), (span - innerZ, outerTop)));
         ValidateProfiles(members);

@@ -58,7 +58,7 @@ public static class PentaHoweMetalPlateCalculator
         {
             case "STANDARD":
                 plates.Add(Plate("PL1", scarf / 2d, bottomTop / 2d, 7, 5, 0));
-                plates.Add(Plate("PL7", span - scarf / 2d, bottomTop / 2d, 7, 5, 0));
+                plates.Add(Plate("PL9", span - scarf / 2d, bottomTop / 2d, 7, 5, 0));
                 // Right-hand plates sit at span minus the left-hand X. Angled plates also flip the
                 // sign of their rotation to mirror the left side.
                 plates.Add(Plate("PL10", span - datum.X5_16, bottomTop, 4, 2, Math.PI / 2d));
@@ -128,7 +128,7 @@ public static class PentaHoweMetalPlateCalculator
                     $"Unsupported Penta Howe heel type for metal plates: {geometry.HeelType}.");
         }
 
-        plates.Add(Plate("PL4", datum.X5, geometry.PeakZInches, 4, 4, 0d));
+        plates.Add(Plate("PL5", datum.X5, geometry.PeakZInches, 4, 4, 0d));
         plates.Add(Plate("PL2", datum.W6x2, datum.W6y3, 5, 3, -phi));
         plates.Add(Plate("PL2B", datum.W8x2, datum.W8y3, 5, 3, -phi));
         plates.Add(Plate("PL2C", datum.W10x2, datum.W10y3, 5, 3, -phi));

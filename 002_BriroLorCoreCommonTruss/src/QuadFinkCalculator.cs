@@ -74,10 +74,10 @@ public static class QuadFinkCalculator
         // perpendicular to the top chord.
         var sliderStart = t10 - s * Math.Sin(phi);
 
-        core.Add(Profile("SLDRL", -phi, (0.0, 0.0), (0.0, bc), (shared.ScarfTotalInches, bc), (t10, slideLinear), (sliderStart, slideMax)));
+        core.Add(Profile("SLDRL", phi, (0.0, 0.0), (0.0, bc), (shared.ScarfTotalInches, bc), (t10, slideLinear), (sliderStart, slideMax)));
         // Right-hand profiles mirror x about the span and negate the grain angle, and every
         // mirrored pair in this file follows that rule.
-        core.Add(Profile("SLDRR", phi, (span, 0.0), (span, bc), (span - shared.ScarfTotalInches, bc), (span - t10, slideLinear), (span - sliderStart, slideMax)));
+        core.Add(Profile("SLDRR", -phi, (span, 0.0), (span, bc), (span - shared.ScarfTotalInches, bc), (span - t10, slideLinear), (span - sliderStart, slideMax)));
         ValidateProfiles(core);
         return Result(
             heel,

@@ -69,9 +69,9 @@ namespace BriroLor.Core.CommonTruss
             // tuple as (X, Z), so this value lands in Z.
             double x1 = z0 + slider * Math.Cos(phi);
             // Left and right sliders mirror each other about the span. The grain angle follows the
-            // top chord, negative on the left and positive on the right.
-            members.Add(Profile("SLDRL", -phi, (0,0), (0,ztbc), (shared.ScarfTotalInches,ztbc), (halfSlope,z0), (x0,x1)));
-            members.Add(Profile("SLDRR", phi, (span,0), (span,ztbc), (span-shared.ScarfTotalInches,ztbc), (span-halfSlope,z0), (span-x0,x1)));
+            // top chord, positive on the left and negative on the right.
+            members.Add(Profile("SLDRL", phi, (0,0), (0,ztbc), (shared.ScarfTotalInches,ztbc), (halfSlope,z0), (x0,x1)));
+            members.Add(Profile("SLDRR", -phi, (span,0), (span,ztbc), (span-shared.ScarfTotalInches,ztbc), (span-halfSlope,z0), (span-x0,x1)));
             ValidateProfiles(members);
             return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, cx, cz, parameters, members, null, slider, shared);
         }

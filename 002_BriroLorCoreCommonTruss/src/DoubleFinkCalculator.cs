@@ -182,11 +182,11 @@ public static class DoubleFinkCalculator
         var leftBottomZ = Math.Tan(phi) * (spanForge - shared.ScarfTotalInches) + bottom;
         var leftTopZ = leftBottomZ + (depth * Math.Cos(phi));
 
-        // The grain angle is negative on the left and positive on the right, which is the reverse
-        // sign convention from the top-chord-parallel webs.
+        // The grain angle is positive on the left and negative on the right, following the top
+        // chords.
         members.Add(Profile(
             "SLDRL",
-            -phi,
+            phi,
             (0.0, 0.0),
             (0.0, bottom),
             (shared.ScarfTotalInches, bottom),
@@ -199,7 +199,7 @@ public static class DoubleFinkCalculator
 
         members.Add(Profile(
             "SLDRR",
-            phi,
+            -phi,
             (span, 0.0),
             (span, bottom),
             (rightBottomX, bottom),

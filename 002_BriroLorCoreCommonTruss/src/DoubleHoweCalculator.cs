@@ -100,10 +100,10 @@ public static class DoubleHoweCalculator
         // non-square cut and leave the slider/chord connection in contact only
         // at the heel point.
 
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0d, 0d), (0d, baseZ), (shared.ScarfTotalInches, baseZ),
             (sliderX, lowerZ), (lowerX, upperZ)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0d), (span, baseZ), (span - shared.ScarfTotalInches, baseZ),
             (span - sliderX, lowerZ), (span - lowerX, upperZ)));
         ValidateProfiles(members);

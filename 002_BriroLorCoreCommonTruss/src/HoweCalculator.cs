@@ -141,7 +141,7 @@ public static class HoweCalculator
 
         members.Add(Profile(
             "SLDRL",
-            -phi,
+            phi,
             (0.0, 0.0),
             (0.0, bottomZ),
             (shared.ScarfTotalInches, bottomZ),
@@ -149,7 +149,7 @@ public static class HoweCalculator
             (innerX, innerZ)));
         members.Add(Profile(
             "SLDRR",
-            phi,
+            -phi,
             (span, 0.0),
             (span, bottomZ),
             (span - shared.ScarfTotalInches, bottomZ),

@@ -142,11 +142,11 @@ public static class KingPostCalculator
         var innerBottomZ = Math.Tan(phi) * (quarter - shared.ScarfTotalInches) + bottomZ;
         var innerTopZ = innerBottomZ + depth * Math.Cos(phi);
 
-        // Grain angle -phi follows the left top chord's slope; the right slider mirrors it with
-        // +phi.
+        // Grain angle phi follows the left top chord's slope; the right slider mirrors it with
+        // -phi.
         members.Add(Profile(
             "SLDRL",
-            -phi,
+            phi,
             (0.0, 0.0),
             (0.0, bottomZ),
             (shared.ScarfTotalInches, bottomZ),
@@ -154,7 +154,7 @@ public static class KingPostCalculator
             (innerBottomX, innerTopZ)));
         members.Add(Profile(
             "SLDRR",
-            phi,
+            -phi,
             (span, 0.0),
             (span, bottomZ),
             (span - shared.ScarfTotalInches, bottomZ),

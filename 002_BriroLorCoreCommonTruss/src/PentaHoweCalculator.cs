@@ -94,10 +94,10 @@ public static class PentaHoweCalculator
         var left3Z = Math.Tan(phi) * (s10 - shared.ScarfTotalInches) + bottomTop;
         var left4Z = left3Z + depth * Math.Cos(phi);
 
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0, 0), (0, bottomTop), (shared.ScarfTotalInches, bottomTop), (s10, left3Z), (left3X, left4Z)));
         // The right slider mirrors the left about x = span, with its grain angle negated.
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0), (span, bottomTop), (span - shared.ScarfTotalInches, bottomTop), (span - s10, left3Z), (span - left3X, left4Z)));
         ValidateProfiles(members);
         return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, sliderDepth: depth, sharedOuter: shared);

@@ -82,8 +82,8 @@ public static class QuadHoweCalculator
         // Z of the top chord at the datum, measured from the scarf end above the bottom-chord top.
         var sinkZ = Tan(phi) * (datum - shared.ScarfTotalInches) + bottom;
         var bottomSinkZ = sinkZ + depth * Cos(phi);
-        members.Add(Profile("SLDRL", -phi, (0, 0), (0, bottom), (shared.ScarfTotalInches, bottom), (datum, sinkZ), (sinkX, bottomSinkZ)));
-        members.Add(Profile("SLDRR", phi, (span, 0), (span, bottom), (span - shared.ScarfTotalInches, bottom), (span - datum, sinkZ), (span - sinkX, bottomSinkZ)));
+        members.Add(Profile("SLDRL", phi, (0, 0), (0, bottom), (shared.ScarfTotalInches, bottom), (datum, sinkZ), (sinkX, bottomSinkZ)));
+        members.Add(Profile("SLDRR", -phi, (span, 0), (span, bottom), (span - shared.ScarfTotalInches, bottom), (span - datum, sinkZ), (span - sinkX, bottomSinkZ)));
         ValidateProfiles(members);
 
         return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches,

@@ -132,15 +132,15 @@ public static class QueenPostCalculator
         var sliderStartZ = Math.Tan(phi) * (scarfCenterX - shared.ScarfTotalInches) + bottomTop;
         var sliderEndZ = sliderStartZ + depth * Math.Cos(phi);
 
-        // The left slider uses -phi as its grain angle and the right uses +phi, mirroring about
+        // The left slider uses phi as its grain angle and the right uses -phi, mirroring about
         // mid-span.
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0.0, 0.0),
             (0.0, bottomTop),
             (shared.ScarfTotalInches, bottomTop),
             (scarfCenterX, sliderStartZ),
             (sliderStartX, sliderEndZ)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0.0),
             (span, bottomTop),
             (span - shared.ScarfTotalInches, bottomTop),

@@ -135,10 +135,10 @@ public static class TripleHoweCalculator
         var sliderBottomX = sliderX - (depth * Math.Sin(phi));
         var sliderTopZ = (Math.Tan(phi) * (sliderX - shared.ScarfTotalInches)) + bottomZ;
         var sliderTopEndZ = sliderTopZ + (depth * Math.Cos(phi));
-        members.Add(Profile("SLDRL", -phi,
+        members.Add(Profile("SLDRL", phi,
             (0.0, 0.0), (0.0, bottomZ), (shared.ScarfTotalInches, bottomZ),
             (sliderX, sliderTopZ), (sliderBottomX, sliderTopEndZ)));
-        members.Add(Profile("SLDRR", phi,
+        members.Add(Profile("SLDRR", -phi,
             (span, 0.0), (span, bottomZ), (span - shared.ScarfTotalInches, bottomZ),
             (span - sliderX, sliderTopZ), (span - sliderBottomX, sliderTopEndZ)));
         ValidateProfiles(members);

@@ -40,7 +40,7 @@ public static class ModQueenMetalPlateCalculator
                     0.0));
 
                 plates.Add(Plate(
-                    "PL5",
+                    "PL7",
                     span - scarf / 2.0,
                     baseTop / 2.0,
                     5.0,
@@ -56,7 +56,7 @@ public static class ModQueenMetalPlateCalculator
                     -plateX2Angle));
 
                 plates.Add(Plate(
-                    "PL4",
+                    "PL6",
                     datums.X6,
                     datums.Y2,
                     2.0,
@@ -98,7 +98,7 @@ public static class ModQueenMetalPlateCalculator
                     -plateX2Angle));
 
                 plates.Add(Plate(
-                    "PL4",
+                    "PL6",
                     datums.X6,
                     datums.Y2,
                     2.0,
@@ -177,7 +177,7 @@ public static class ModQueenMetalPlateCalculator
                     -plateX2Angle));
 
                 plates.Add(Plate(
-                    "PL4",
+                    "PL6",
                     datums.X6,
                     datums.Y2,
                     2.0,
@@ -252,7 +252,7 @@ public static class ModQueenMetalPlateCalculator
                     -phi));
 
                 plates.Add(Plate(
-                    "PL4",
+                    "PL6",
                     span - datums.W4x3,
                     datums.W4y3,
                     5.0,
@@ -268,7 +268,6 @@ public static class ModQueenMetalPlateCalculator
                     ".");
         }
 
-        // The peak plate reuses the name PL4, so names are not unique within the returned list.
         plates.Add(Plate(
             "PL4",
             geometry.PeakXInches,

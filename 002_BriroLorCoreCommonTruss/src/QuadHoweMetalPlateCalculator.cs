@@ -24,7 +24,7 @@ public static class QuadHoweMetalPlateCalculator
         {
             case "STANDARD":
                 plates.Add(Plate("PL1", scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
-                plates.Add(Plate("PL7", span - scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
+                plates.Add(Plate("PL9", span - scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
                 plates.Add(Plate("PL10", span - datums.X4_16, bottomTop, 4, 2, Math.PI / 2.0));
                 plates.Add(Plate("PL16", datums.X4_16, bottomTop, 4, 2, Math.PI / 2.0));
                 break;
@@ -86,12 +86,10 @@ public static class QuadHoweMetalPlateCalculator
 
         // These web and peak plates are added for every heel type after the heel-specific ones, so
         // the list always ends with them.
-        plates.Add(Plate("PL4", datums.X5, geometry.PeakZInches, 4, 4, 0));
+        plates.Add(Plate("PL5", datums.X5, geometry.PeakZInches, 4, 4, 0));
         plates.Add(Plate("PL2", datums.W6x2, datums.W6y3, 5, 3, -phi));
         plates.Add(Plate("PL2B", datums.W8x2, datums.W8y3, 5, 3, -phi));
         plates.Add(Plate("PL3", datums.W4x2, datums.W4y3, 5, 3, -phi));
-        // The names PL4 and PL7 can appear twice in one list, so consumers must not key plates by
-        // name alone.
         plates.Add(Plate("PL4", datums.W2x2, datums.W2y3, 5, 3, -phi));
         plates.Add(Plate("PL6", datums.W2x2r, datums.W2y3, 5, 3, phi));
         plates.Add(Plate("PL7", datums.W4x2r, datums.W4y3, 5, 3, phi));

@@ -26,7 +26,7 @@ public static class TripleHoweMetalPlateCalculator
         {
             case "STANDARD":
                 plates.Add(Plate("PL1", scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
-                plates.Add(Plate("PL7", span - scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
+                plates.Add(Plate("PL9", span - scarf * 0.5, bottomTop * 0.5, 6, 4, 0));
                 plates.Add(Plate("PL10", span - datums.X16, bottomTop, 4, 2, Math.PI / 2.0));
                 plates.Add(Plate("PL16", datums.X16, bottomTop, 4, 2, Math.PI / 2.0));
                 break;
@@ -76,9 +76,8 @@ public static class TripleHoweMetalPlateCalculator
                 throw new CommonTrussCalculationException($"Unsupported Triple Howe heel type for metal plates: {geometry.HeelType}.");
         }
 
-        // Web and peak plates are the same for every heel type. As in the other Howe layouts, PL4
-        // and PL7 can appear twice, so consumers must not key plates by name alone.
-        plates.Add(Plate("PL4", datums.X5, geometry.PeakZInches, 4, 4, 0));
+        // Web and peak plates are the same for every heel type.
+        plates.Add(Plate("PL5", datums.X5, geometry.PeakZInches, 4, 4, 0));
         plates.Add(Plate("PL2", datums.W6x2, datums.W6y3, 5, 3, -phi));
         plates.Add(Plate("PL3", datums.W4x2, datums.W4y3, 5, 3, -phi));
         plates.Add(Plate("PL4", datums.W2x2, datums.W2y3, 5, 3, -phi));

@@ -130,6 +130,18 @@ public class RoofLayerTests
     }
 
     [Fact]
+    public void FullReturnRaftersStayBetweenTheReturnCommonsWhenTheOverhangsDiffer()
+    {
+        var roof = new Roof((24, "YES"), (19, "YES"));
+        roof.L.RoofReturn = ["Full", "4", "12", "60"];
+        roof.P.OverhangLeftInches = 36;
+        var plan = roof.Return;
+        var rafters = plan.FramingSolids.Where(solid => solid.Kind == "RETURN_COMMON_RAFTER" && solid.Side == "LEFT" && solid.Location == "FRONT").ToList();
+        double lastX = rafters.Max(solid => solid.Base.Max(point => point.X) + solid.Extrusion.X);
+        Assert.InRange(lastX, plan.RightCommonXInches - roof.P.TrussSpacingInches - 1.5, plan.RightCommonXInches);
+    }
+
+    [Fact]
     public void ReturnIsEmptyWhenOffTooShortIsRejectedAndAFrontGableHasNoBackReturn()
     {
         var off = new Roof((19, "YES"));

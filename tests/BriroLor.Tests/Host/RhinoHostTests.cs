@@ -5,6 +5,7 @@ using BriroLor.Rhino.Persistence;
 using BriroLor.Tests.Plugin;
 using Rhino;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using RhinoHost;
 using Xunit;
 
@@ -36,6 +37,24 @@ public sealed class RhinoHostTests : IDisposable
         int code = RhinoHostRunner.Run(new StringReader(script), output, new HostOptions(), out RhinoDoc doc);
         Assert.True(code == 0, output.ToString());
         return (output.ToString(), doc);
+    }
+
+    /// <summary>The script's lines; before <paramref name="line"/> is first read, the user does <paramref name="act"/>.</summary>
+    private sealed class UserBetweenLines(string script, string line, Action act) : TextReader
+    {
+        private readonly StringReader _lines = new(script);
+        private bool _done;
+
+        public override string? ReadLine()
+        {
+            string? next = _lines.ReadLine();
+            if (!_done && next == line)
+            {
+                _done = true;
+                act();
+            }
+            return next;
+        }
     }
 
     private static CommonTrussAssemblyPayload Payload(RhinoObject obj)
@@ -75,6 +94,37 @@ public sealed class RhinoHostTests : IDisposable
         var roof = Assert.Single(doc.Objects);
         Assert.Equal(360, Payload(roof).Parameters.SpanInches, 3);
         Assert.True(roof.Geometry.GetBoundingBox(true).Max.X >= 360);
+    }
+
+    [Fact]
+    public void EditTruss_apply_keeps_a_move_made_while_the_dialog_is_open()
+    {
+        var output = new StringWriter();
+        var script = new UserBetweenLines(Roof + "\nTalbelixEditTruss\n1\npage set basic 1 30\npage apply", "page apply", () =>
+        {
+            // The user moves the roof 120 in along Y in the viewport.
+            var roof = (InstanceObject)Assert.Single(RhinoDoc.ActiveDoc.Objects);
+            var moved = new InstanceReferenceGeometry(roof.InstanceDefinition.Id, Transform.Translation(0, 120, 0) * roof.InstanceXform);
+            Assert.True(RhinoDoc.ActiveDoc.Objects.Replace(roof.Id, moved, true));
+        });
+        Assert.True(RhinoHostRunner.Run(script, output, new HostOptions(), out RhinoDoc doc) == 0, output.ToString());
+
+        var roof = Assert.Single(doc.Objects);
+        Assert.Equal(120, Payload(roof).Placement.FrontLeft.Y, 6);
+        Assert.Equal(120, roof.Geometry.GetBoundingBox(true).Min.Y, 6);
+        Assert.Equal(360, Payload(roof).Parameters.SpanInches, 3);
+    }
+
+    [Fact]
+    public void EditTruss_apply_keeps_the_larger_lumber_size_picked_in_an_inch_document()
+    {
+        // Advanced field 13 is the lumber size; the edit applies another change and sends it back as shown.
+        var (_, doc) = Run(Roof.Replace("click COMMON", "click COMMON\npage set advanced 13 2x6\npage apply")
+            + "\nTalbelixEditTruss\n1\npage set basic 1 30\npage apply");
+
+        var payload = Payload(Assert.Single(doc.Objects));
+        Assert.Equal(360, payload.Parameters.SpanInches, 3);
+        Assert.Equal("2x6", payload.LegacySections.Advanced[13]);
     }
 
     [Fact]

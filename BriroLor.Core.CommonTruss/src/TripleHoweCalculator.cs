@@ -273,49 +273,49 @@ public static class TripleHoweCalculator
         TripleHoweDatums d)
     {
         var half = webDepth * 0.5;
-        var topZ = webDepth;
-        var topX = Math.Tan(phi) * webDepth;
+        var heelInnerX = webDepth;
+        var heelTopZ = Math.Tan(phi) * webDepth;
         var members = new List<CommonTrussMemberProfile>(4);
         members.Add(Profile("HWL", Math.PI / 2.0,
-            (0.0, 0.0), (0.0, bottomZ), (topZ, bottomZ), (topZ, topX)));
+            (0.0, 0.0), (0.0, bottomZ), (heelInnerX, bottomZ), (heelInnerX, heelTopZ)));
         members.Add(Profile("HWR", Math.PI / 2.0,
-            (span, 0.0), (span, bottomZ), (span - topZ, bottomZ), (span - topZ, topX)));
+            (span, 0.0), (span, bottomZ), (span - heelInnerX, bottomZ), (span - heelInnerX, heelTopZ)));
         // The heel strut runs from the foot of W6 back to the top of the heel vertical, so its run
         // is measured from W6x1 to the vertical's inner face.
         var heelX = d.W6x1;
         var bottomZTarget = bottomZ;
-        var heelRun = heelX - topZ;
+        var heelRun = heelX - heelInnerX;
         EnsureDenominator(heelRun, "Triple Howe heel-strut run");
-        var theta = Math.Atan((topX - bottomZTarget) / heelRun);
+        var theta = Math.Atan((heelTopZ - bottomZTarget) / heelRun);
         // Above ten degrees the strut keeps its computed angle and gets a six-point scarfed
         // outline; at or below it the angle is re-solved so the strut's full web depth fits under
         // the vertical top.
         const double MinimumScarfAngleDegrees = 10.0;
         if ((theta * 180.0 / Math.PI) > MinimumScarfAngleDegrees)
         {
-            var adjustedTheta = theta;
-            var c = Math.Cos(adjustedTheta);
-            var s = Math.Sin(adjustedTheta);
+            var strutAngle = theta;
+            var c = Math.Cos(strutAngle);
+            var s = Math.Sin(strutAngle);
             // sin(theta + phi) is the angle between the strut and the top chord; it scales the
             // half-depth offset along the chord to where the strut edge meets it.
-            var outerAngle = Math.Sin(adjustedTheta + phi);
+            var sinStrutChord = Math.Sin(strutAngle + phi);
             EnsureDenominator(c, "scarfed Triple Howe strut cosine");
             EnsureDenominator(s, "scarfed Triple Howe strut sine");
-            EnsureDenominator(outerAngle, "scarfed Triple Howe strut top-chord intersection");
+            EnsureDenominator(sinStrutChord, "scarfed Triple Howe strut top-chord intersection");
             var stlX0 = heelX;
             var stlY0 = bottomZTarget + (half / c);
-            var stlX1 = topZ;
-            var stlY1 = topX;
-            var stlX2 = topZ;
-            var stlY2 = topX - (half / c);
-            var stlTopX3 = topZ + (Math.Cos(phi) * half / outerAngle);
-            var stlTopY3 = topX + (Math.Sin(phi) * half / outerAngle);
+            var stlX1 = heelInnerX;
+            var stlY1 = heelTopZ;
+            var stlX2 = heelInnerX;
+            var stlY2 = heelTopZ - (half / c);
+            var stlTopX3 = heelInnerX + (Math.Cos(phi) * half / sinStrutChord);
+            var stlTopY3 = heelTopZ + (Math.Sin(phi) * half / sinStrutChord);
             var stlX4 = heelX - (half / s);
             var stlY4 = bottomZTarget;
-            members.Add(Profile("STL", -adjustedTheta,
+            members.Add(Profile("STL", -strutAngle,
                 (heelX, bottomZTarget), (stlX0, stlY0), (stlTopX3, stlTopY3),
                 (stlX1, stlY1), (stlX2, stlY2), (stlX4, stlY4)));
-            members.Add(Profile("STR", adjustedTheta,
+            members.Add(Profile("STR", strutAngle,
                 (span - heelX, bottomZTarget), (span - stlX0, stlY0), (span - stlTopX3, stlTopY3),
                 (span - stlX1, stlY1), (span - stlX2, stlY2), (span - stlX4, stlY4)));
         }
@@ -326,28 +326,28 @@ public static class TripleHoweCalculator
             // The angle depends on its own cosine through the half-depth offset, so it is found by
             // fixed-point iteration: one first estimate plus two refinements, each using the
             // cosine of the previous angle.
-            var adjustedTheta = Math.Atan((((topX - bottomZTarget) - half / cosTheta) / heelRun));
+            var adjustedTheta = Math.Atan((((heelTopZ - bottomZTarget) - half / cosTheta) / heelRun));
 
             for (var i = 0; i < 2; i++)
             {
                 var refinedCos = Math.Cos(adjustedTheta);
                 EnsureDenominator(refinedCos, "Triple Howe low-angle refined strut cosine");
                 adjustedTheta =
-                    Math.Atan((((topX - bottomZTarget) - half / refinedCos) / heelRun));
+                    Math.Atan((((heelTopZ - bottomZTarget) - half / refinedCos) / heelRun));
             }
 
             var c = Math.Cos(adjustedTheta);
-            var outerAngle = Math.Sin(adjustedTheta + phi);
+            var sinStrutChord = Math.Sin(adjustedTheta + phi);
             EnsureDenominator(c, "Triple Howe low-angle strut cosine");
-            EnsureDenominator(outerAngle, "Triple Howe low-angle strut top-chord intersection");
+            EnsureDenominator(sinStrutChord, "Triple Howe low-angle strut top-chord intersection");
             var stlX0 = heelX;
             var stlY0 = bottomZTarget + (webDepth / c);
-            var stlX1 = topZ;
-            var stlY1 = topX;
-            var stlTopX3 = topZ + (Math.Cos(phi) * half / outerAngle);
-            var stlTopY3 = topX + (Math.Sin(phi) * half / outerAngle);
-            var stlX4 = topZ;
-            var stlY4 = topX - (half / c);
+            var stlX1 = heelInnerX;
+            var stlY1 = heelTopZ;
+            var stlTopX3 = heelInnerX + (Math.Cos(phi) * half / sinStrutChord);
+            var stlTopY3 = heelTopZ + (Math.Sin(phi) * half / sinStrutChord);
+            var stlX4 = heelInnerX;
+            var stlY4 = heelTopZ - (half / c);
             members.Add(Profile("STL", -adjustedTheta,
                 (heelX, bottomZTarget), (stlX0, stlY0), (stlTopX3, stlTopY3),
                 (stlX1, stlY1), (stlX4, stlY4)));
@@ -382,84 +382,84 @@ public static class TripleHoweCalculator
         var sin = Math.Sin(phi);
         var cos = Math.Cos(phi);
         var halfWeb = webDepth * 0.5;
-        // The clear span between the two scarf ends is split into eight equal segments; x1..x3 are
+        // The clear span between the two scarf ends is split into eight equal segments; x2..x4 are
         // the first three panel points from the left. Example: span 288, scarfTotal 24 gives
-        // segment 30, so x1 54, x2 84, x3 114.
+        // segment 30, so x2 54, x3 84, x4 114.
         var segment = (span - (2.0 * scarfTotal)) / 8.0;
 
-        var x1 = scarfTotal + segment;
-        var x2 = scarfTotal + (2.0 * segment);
-        var x3 = scarfTotal + (3.0 * segment);
-        var kpx1 = peakX;
-        var kpx4 = span - x3;
-        var kpy2 = span - x2;
-        var kpy3 = span - x1;
-        var w56RunFromL = scarfTotal + segment;
-        var w34RunFromL = scarfTotal + (2.0 * segment);
-        var w12RunFromL = scarfTotal + (3.0 * segment);
-        var w12PeakX = peakX;
-        var w56HeelX = span - w56RunFromL;
-        var w34HeelX = span - w34RunFromL;
-        var w12HeelX = span - w12RunFromL;
-        var w56HeelY = w56RunFromL * tan;
-        var w34HeelY = w34RunFromL * tan;
-        var w12HeelY = w12RunFromL * tan;
-        var w12TopIntersectionX = peakX + halfWeb;
-        var w12BottomIntersectionX = peakX - halfWeb;
-        var w12BottomHalfZ = peakZ - (halfWeb * tan);
-        var w12TargetX2 = x3 - halfWeb;
-        var w12TargetX3 = x3 + halfWeb;
-        var w12TargetY3 = w12HeelY + (halfWeb * tan);
-        var w12TargetY2 = w12HeelY - (halfWeb * tan);
-        var w21TargetX2 = span - w12TargetX2;
-        var w21TargetX3 = span - w12TargetX3;
-        // W1 rises from the bottom chord to the top-chord target above x3; its run is the gap from
-        // x3 to the peak less one full web depth so the web fits between the king post and the
-        // vertical at x3.
-        var w12Theta = ComputeDiagonalTheta(w12TargetY3 - bottomZ, peakX - x3 - webDepth, "Triple Howe W1");
-        var w12 = ComputeDiagonal(
-            w12BottomIntersectionX,
-            w12TargetX3,
-            w12TargetY3,
-            w12Theta,
+        var x2 = scarfTotal + segment;
+        var x3 = scarfTotal + (2.0 * segment);
+        var x4 = scarfTotal + (3.0 * segment);
+        var x5 = peakX;
+        var x6 = span - x4;
+        var x7 = span - x3;
+        var x8 = span - x2;
+        var x16 = scarfTotal + segment;
+        var x15 = scarfTotal + (2.0 * segment);
+        var x14 = scarfTotal + (3.0 * segment);
+        var x13 = peakX;
+        var x10 = span - x16;
+        var x11 = span - x15;
+        var x12 = span - x14;
+        var y2 = x16 * tan;
+        var y3 = x15 * tan;
+        var y4 = x14 * tan;
+        var kpx1 = peakX + halfWeb;
+        var kpx4 = peakX - halfWeb;
+        var kpy2 = peakZ - (halfWeb * tan);
+        var w2x1 = x4 - halfWeb;
+        var w2x2 = x4 + halfWeb;
+        var w2y3 = y4 + (halfWeb * tan);
+        var w2y4 = y4 - (halfWeb * tan);
+        var w2x1r = span - w2x1;
+        var w2x2r = span - w2x2;
+        // W1 rises from the bottom chord to the top-chord target above x4; its run is the gap from
+        // x4 to the peak less one full web depth so the web fits between the king post and the
+        // vertical at x4.
+        var theta1 = ComputeDiagonalTheta(w2y3 - bottomZ, peakX - x4 - webDepth, "Triple Howe W1");
+        var w1 = ComputeDiagonal(
+            kpx4,
+            w2x2,
+            w2y3,
+            theta1,
             phi,
             halfWeb,
             bottomZ,
             cos,
             sin,
             "Triple Howe W1");
-        var w34TopIntersectionX = x2 - halfWeb;
-        var w34TopIntersectionX2 = x2 + halfWeb;
-        var w34TargetY3 = w34HeelY + (halfWeb * tan);
-        var w34TargetY2 = w34HeelY - (halfWeb * tan);
-        var w43TargetX2 = span - w34TopIntersectionX;
-        var w43TargetX3 = span - w34TopIntersectionX2;
-        var w34Theta = ComputeDiagonalTheta(w34TargetY3 - bottomZ, x3 - x2 - webDepth, "Triple Howe W3");
+        var w4x1 = x3 - halfWeb;
+        var w4x2 = x3 + halfWeb;
+        var w4y3 = y3 + (halfWeb * tan);
+        var w4y4 = y3 - (halfWeb * tan);
+        var w4x1r = span - w4x1;
+        var w4x2r = span - w4x2;
+        var theta2 = ComputeDiagonalTheta(w4y3 - bottomZ, x4 - x3 - webDepth, "Triple Howe W3");
         // Each diagonal starts at the previous diagonal's lower-left target, so W3 and W5 chain
         // outward from W1; computing them in this order keeps the panel points consistent.
-        var w34 = ComputeDiagonal(
-            w12TargetX2,
-            w34TopIntersectionX2,
-            w34TargetY3,
-            w34Theta,
+        var w3 = ComputeDiagonal(
+            w2x1,
+            w4x2,
+            w4y3,
+            theta2,
             phi,
             halfWeb,
             bottomZ,
             cos,
             sin,
             "Triple Howe W3");
-        var w56TopIntersectionX = x1 - halfWeb;
-        var w56TopIntersectionX2 = x1 + halfWeb;
-        var w56TargetY3 = w56HeelY + (halfWeb * tan);
-        var w56TargetY2 = w56HeelY - (halfWeb * tan);
-        var w65TargetX2 = span - w56TopIntersectionX;
-        var w65TargetX3 = span - w56TopIntersectionX2;
-        var w56Theta = ComputeDiagonalTheta(w56TargetY3 - bottomZ, x2 - x1 - webDepth, "Triple Howe W5");
-        var w56 = ComputeDiagonal(
-            w34TopIntersectionX,
-            w56TopIntersectionX2,
-            w56TargetY3,
-            w56Theta,
+        var w6x1 = x2 - halfWeb;
+        var w6x2 = x2 + halfWeb;
+        var w6y3 = y2 + (halfWeb * tan);
+        var w6y4 = y2 - (halfWeb * tan);
+        var w6x1r = span - w6x1;
+        var w6x2r = span - w6x2;
+        var theta3 = ComputeDiagonalTheta(w6y3 - bottomZ, x3 - x2 - webDepth, "Triple Howe W5");
+        var w5 = ComputeDiagonal(
+            w4x1,
+            w6x2,
+            w6y3,
+            theta3,
             phi,
             halfWeb,
             bottomZ,
@@ -468,22 +468,22 @@ public static class TripleHoweCalculator
             "Triple Howe W5");
 
         return new TripleHoweDatums(
-            x1, w56HeelY, x2, w34HeelY, x3, w12HeelY,
-            kpx1, kpx4, kpy2, kpy3,
-            w56HeelX, w34HeelX, w12HeelX, w12PeakX,
-            w12RunFromL, w34RunFromL, w56RunFromL,
-            w12TopIntersectionX, w12BottomIntersectionX, w12BottomHalfZ,
-            w12TargetX2, w12TargetX3, w12TargetY3, w12TargetY2, w21TargetX2, w21TargetX3,
-            w12Theta,
-            w12.X1, w12.Y2, w12.X3, w12.Y3, w12.X4, w12.Y4, w12.X5, w12.Y5, w12.X6,
-            w34TopIntersectionX, w34TopIntersectionX2, w34TargetY3, w34TargetY2,
-            w43TargetX2, w43TargetX3,
-            w34Theta,
-            w34.X1, w34.Y2, w34.X3, w34.Y3, w34.X4, w34.Y4, w34.X5, w34.Y5, w34.X6,
-            w56TopIntersectionX, w56TopIntersectionX2, w56TargetY3, w56TargetY2,
-            w65TargetX2, w65TargetX3,
-            w56Theta,
-            w56.X1, w56.Y2, w56.X3, w56.Y3, w56.X4, w56.Y4, w56.X5, w56.Y5, w56.X6);
+            x2, y2, x3, y3, x4, y4,
+            x5, x6, x7, x8,
+            x10, x11, x12, x13,
+            x14, x15, x16,
+            kpx1, kpx4, kpy2,
+            w2x1, w2x2, w2y3, w2y4, w2x1r, w2x2r,
+            theta1,
+            w1.X1, w1.Y2, w1.X3, w1.Y3, w1.X4, w1.Y4, w1.X5, w1.Y5, w1.X6,
+            w4x1, w4x2, w4y3, w4y4,
+            w4x1r, w4x2r,
+            theta2,
+            w3.X1, w3.Y2, w3.X3, w3.Y3, w3.X4, w3.Y4, w3.X5, w3.Y5, w3.X6,
+            w6x1, w6x2, w6y3, w6y4,
+            w6x1r, w6x2r,
+            theta3,
+            w5.X1, w5.Y2, w5.X3, w5.Y3, w5.X4, w5.Y4, w5.X5, w5.Y5, w5.X6);
     }
 
     private static double ComputeDiagonalTheta(double rise, double run, string label)

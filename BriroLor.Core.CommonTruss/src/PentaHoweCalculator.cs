@@ -210,18 +210,18 @@ public static class PentaHoweCalculator
         var heelWidth = webDepth;
         // The heel upright is one web depth wide and its inner top corner sits on the pitch line
         // through the origin.
-        var bottomZ2 = Math.Tan(phi) * webDepth;
+        var heelTopZ = Math.Tan(phi) * webDepth;
         var members = new List<CommonTrussMemberProfile>(4)
         {
-            Profile("HWL", Math.PI / 2, (0, 0), (0, bottomZ), (heelWidth, bottomZ), (heelWidth, bottomZ2)),
-            Profile("HWR", Math.PI / 2, (span, 0), (span, bottomZ), (span - heelWidth, bottomZ), (span - heelWidth, bottomZ2))
+            Profile("HWL", Math.PI / 2, (0, 0), (0, bottomZ), (heelWidth, bottomZ), (heelWidth, heelTopZ)),
+            Profile("HWR", Math.PI / 2, (span, 0), (span, bottomZ), (span - heelWidth, bottomZ), (span - heelWidth, heelTopZ))
         };
 
         // The heel strut runs from the outermost upright's inner face back to the heel upright.
-        var x = d.W10x1 - heelWidth;
-        var z2 = bottomZ2;
-        EnsureDenominator(x, "Penta Howe heel-strut run");
-        var theta = Math.Atan((z2 - bottomZ) / x);
+        var strutRun = d.W10x1 - heelWidth;
+        var z2 = heelTopZ;
+        EnsureDenominator(strutRun, "Penta Howe heel-strut run");
+        var theta = Math.Atan((z2 - bottomZ) / strutRun);
         // Struts steeper than 10 degrees get a scarfed six-point profile; flatter ones take the
         // five-point profile in the else branch.
         if (theta * 180.0 / Math.PI > 10.0)
@@ -233,10 +233,10 @@ public static class PentaHoweCalculator
             EnsureDenominator(s, "scarfed Penta Howe strut sine");
             EnsureDenominator(topIntersection, "scarfed Penta Howe strut top-chord intersection");
             var tx1 = d.W10x1; var tz1 = bottomZ + webHalf / c;
-            var tx2 = heelWidth; var tz2 = bottomZ2;
-            var tx3 = heelWidth; var tz3 = bottomZ2 - webHalf / c;
+            var tx2 = heelWidth; var tz2 = heelTopZ;
+            var tx3 = heelWidth; var tz3 = heelTopZ - webHalf / c;
             var tx4 = heelWidth + Math.Cos(phi) * webHalf / topIntersection;
-            var tz4 = bottomZ2 + Math.Sin(phi) * webHalf / topIntersection;
+            var tz4 = heelTopZ + Math.Sin(phi) * webHalf / topIntersection;
             var tx5 = d.W10x1 - webHalf / s; var tz5 = bottomZ;
             members.Add(Profile("STL", -theta, (d.W10x1, bottomZ), (tx1, tz1), (tx4, tz4), (tx2, tz2), (tx3, tz3), (tx5, tz5)));
             members.Add(Profile("STR", theta, (span - d.W10x1, bottomZ), (span - tx1, tz1), (span - tx4, tz4), (span - tx2, tz2), (span - tx3, tz3), (span - tx5, tz5)));
@@ -248,12 +248,12 @@ public static class PentaHoweCalculator
             // For a flat strut, the angle depends on its own cosine through the webHalf / cos
             // offset; starting from the first estimate, the two passes below re-solve that fixed
             // point.
-            var refinedTheta = Math.Atan((bottomZ2 - bottomZ - webHalf / c) / x);
+            var refinedTheta = Math.Atan((heelTopZ - bottomZ - webHalf / c) / strutRun);
             for (var i = 0; i < 2; i++)
             {
                 var refinedCos = Math.Cos(refinedTheta);
                 EnsureDenominator(refinedCos, "Penta Howe low-angle refined strut cosine");
-                refinedTheta = Math.Atan((bottomZ2 - bottomZ - webHalf / refinedCos) / x);
+                refinedTheta = Math.Atan((heelTopZ - bottomZ - webHalf / refinedCos) / strutRun);
             }
             var c2 = Math.Cos(refinedTheta);
             var topIntersection = Math.Sin(refinedTheta + phi);
@@ -262,10 +262,10 @@ public static class PentaHoweCalculator
             // The low-angle strut's top edge at W10x1 is raised by a full web depth rather than
             // half.
             var tx1 = d.W10x1; var tz1 = bottomZ + webDepth / c2;
-            var tx2 = heelWidth; var tz2 = bottomZ2;
-            var tx3 = heelWidth; var tz3 = bottomZ2 - webHalf / c2;
+            var tx2 = heelWidth; var tz2 = heelTopZ;
+            var tx3 = heelWidth; var tz3 = heelTopZ - webHalf / c2;
             var tx4 = heelWidth + Math.Cos(phi) * webHalf / topIntersection;
-            var tz4 = bottomZ2 + Math.Sin(phi) * webHalf / topIntersection;
+            var tz4 = heelTopZ + Math.Sin(phi) * webHalf / topIntersection;
             members.Add(Profile("STL", -refinedTheta, (d.W10x1, bottomZ), (tx1, tz1), (tx4, tz4), (tx2, tz2), (tx3, tz3)));
             members.Add(Profile("STR", refinedTheta, (span - d.W10x1, bottomZ), (span - tx1, tz1), (span - tx4, tz4), (span - tx2, tz2), (span - tx3, tz3)));
         }
@@ -298,76 +298,76 @@ public static class PentaHoweCalculator
         // Panel width: the span between the two scarfs split into twelve equal panels, so the six
         // panels on each side meet at the peak. With span 300 and scarfTotal 6 this gives 24 in,
         // putting panel points at 30, 54, 78, 102 and 126.
-        var ps10 = (span - 2.0 * scarfTotal) / 12.0;
-        var kpx1 = scarfTotal + ps10;
+        var panelWidth = (span - 2.0 * scarfTotal) / 12.0;
+        var x5_2 = scarfTotal + panelWidth;
         // Panel-point heights are tanPhi * x with no bottom-chord offset, so they sit on a line
         // through the origin at pitch phi.
-        var kpy2 = tanPhi * kpx1;
-        var kpx2 = kpx1;
-        var kpx3 = scarfTotal + 2.0 * ps10;
-        var kpy3 = tanPhi * kpx3;
-        var kpx4 = kpx3;
-        var kpx5 = scarfTotal + 3.0 * ps10;
-        var kpy5 = tanPhi * kpx5;
-        var kpx7 = scarfTotal + 4.0 * ps10;
-        var kpy7 = tanPhi * kpx7;
-        var kpx9 = scarfTotal + 5.0 * ps10;
-        var kpy9 = tanPhi * kpx9;
-        var kpx10 = peakX;
-        var kpx11 = span - kpx9;
-        var kpx12 = span - kpx7;
-        var kpx13 = span - kpx5;
-        // kpx14 to kpx16 repeat kpx5, kpx7 and kpx9; web8 takes kpx15 as its x, so the two must
-        // stay equal.
-        var kpx14 = scarfTotal + 3.0 * ps10;
-        var kpx15 = scarfTotal + 4.0 * ps10;
-        var kpx16 = scarfTotal + 5.0 * ps10;
-        var kpx17 = peakX;
-        var kpx18 = span - kpx14;
-        var kpx19 = span - kpx15;
-        var kpx20 = span - kpx16;
-        var kpx21 = peakX + webHalf;
-        var kpx22 = peakX - webHalf;
-        var kpy13 = peakZ - webHalf * tanPhi;
+        var y5_2 = tanPhi * x5_2;
+        var x5_16 = x5_2;
+        var x4_2 = scarfTotal + 2.0 * panelWidth;
+        var y4_2 = tanPhi * x4_2;
+        var x4_16 = x4_2;
+        var x2 = scarfTotal + 3.0 * panelWidth;
+        var y2 = tanPhi * x2;
+        var x3 = scarfTotal + 4.0 * panelWidth;
+        var y3 = tanPhi * x3;
+        var x4 = scarfTotal + 5.0 * panelWidth;
+        var y4 = tanPhi * x4;
+        var x5 = peakX;
+        var x6 = span - x4;
+        var x7 = span - x3;
+        var x8 = span - x2;
+        // x16, x15 and x14 repeat x2, x3 and x4; w4 takes x15 as its x, so x15 and x3 must stay
+        // equal.
+        var x16 = scarfTotal + 3.0 * panelWidth;
+        var x15 = scarfTotal + 4.0 * panelWidth;
+        var x14 = scarfTotal + 5.0 * panelWidth;
+        var x13 = peakX;
+        var x10 = span - x16;
+        var x11 = span - x15;
+        var x12 = span - x14;
+        var kpx1 = peakX + webHalf;
+        var kpx4 = peakX - webHalf;
+        var kpy2 = peakZ - webHalf * tanPhi;
 
         // Upright webs are built from the peak outward, and each diagonal below starts at the
         // inner face (X1) of the upright one panel nearer the peak, so these must be computed
         // before the diagonals.
-        var web10 = VerticalWeb(kpx9, kpy9, span, webHalf, tanPhi);
-        var web8 = VerticalWeb(kpx15, kpy7, span, webHalf, tanPhi);
-        var web6 = VerticalWeb(kpx5, kpy5, span, webHalf, tanPhi);
-        var web4 = VerticalWeb(kpx3, kpy3, span, webHalf, tanPhi);
-        var web2 = VerticalWeb(kpx1, kpy2, span, webHalf, tanPhi);
+        var w2 = VerticalWeb(x4, y4, span, webHalf, tanPhi);
+        var w4 = VerticalWeb(x15, y3, span, webHalf, tanPhi);
+        var w6 = VerticalWeb(x2, y2, span, webHalf, tanPhi);
+        var w8 = VerticalWeb(x4_2, y4_2, span, webHalf, tanPhi);
+        var w10 = VerticalWeb(x5_2, y5_2, span, webHalf, tanPhi);
 
         // The rise runs from the bottom chord top to the upright's upper corner, and the run is
         // the panel width less one web depth, since the diagonal spans from the face of one
         // upright to the face of the next.
-        var theta10 = DiagonalTheta(web10.Y3 - bottomZ, kpx10 - kpx9 - webDepth, "Penta Howe W1");
+        var theta1 = DiagonalTheta(w2.Y3 - bottomZ, x5 - x4 - webDepth, "Penta Howe W1");
         // W1 begins at the king post's left face (peakX - webHalf) instead of at an upright.
-        var d10 = Diagonal(kpx22, web10.X2, web10.Y3, theta10, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W1");
-        var theta8 = DiagonalTheta(web8.Y3 - bottomZ, kpx9 - kpx7 - webDepth, "Penta Howe W3");
-        var d8 = Diagonal(web10.X1, web8.X2, web8.Y3, theta8, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W3");
-        var theta6 = DiagonalTheta(web6.Y3 - bottomZ, kpx7 - kpx5 - webDepth, "Penta Howe W5");
-        var d6 = Diagonal(web8.X1, web6.X2, web6.Y3, theta6, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W5");
-        var theta4 = DiagonalTheta(web4.Y3 - bottomZ, kpx5 - kpx3 - webDepth, "Penta Howe W7");
-        var d4 = Diagonal(web6.X1, web4.X2, web4.Y3, theta4, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W7");
-        var theta2 = DiagonalTheta(web2.Y3 - bottomZ, kpx3 - kpx1 - webDepth, "Penta Howe W9");
-        var d2 = Diagonal(web4.X1, web2.X2, web2.Y3, theta2, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W9");
+        var w1 = Diagonal(kpx4, w2.X2, w2.Y3, theta1, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W1");
+        var theta2 = DiagonalTheta(w4.Y3 - bottomZ, x4 - x3 - webDepth, "Penta Howe W3");
+        var w3 = Diagonal(w2.X1, w4.X2, w4.Y3, theta2, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W3");
+        var theta3 = DiagonalTheta(w6.Y3 - bottomZ, x3 - x2 - webDepth, "Penta Howe W5");
+        var w5 = Diagonal(w4.X1, w6.X2, w6.Y3, theta3, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W5");
+        var theta4 = DiagonalTheta(w8.Y3 - bottomZ, x2 - x4_2 - webDepth, "Penta Howe W7");
+        var w7 = Diagonal(w6.X1, w8.X2, w8.Y3, theta4, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W7");
+        var theta5 = DiagonalTheta(w10.Y3 - bottomZ, x4_2 - x5_2 - webDepth, "Penta Howe W9");
+        var w9 = Diagonal(w8.X1, w10.X2, w10.Y3, theta5, phi, webHalf, bottomZ, cosPhi, sinPhi, "Penta Howe W9");
 
         return new PentaHoweDatums(
-            kpx1, kpy2, kpx2, kpx3, kpy3, kpx4, kpx5, kpy5, kpx7, kpy7, kpx9, kpy9,
-            kpx10, kpx11, kpx12, kpx13, kpx18, kpx19, kpx20, kpx17, kpx16, kpx15, kpx14,
-            kpx21, kpx22, kpy13,
-            web10.X1, web10.X2, web10.Y3, web10.Y4, web10.X1r, web10.X2r, theta10,
-            d10.X1, d10.Y2, d10.X3, d10.Y3, d10.X4, d10.Y4, d10.X5, d10.Y5, d10.X6,
-            web8.X1, web8.X2, web8.Y3, web8.Y4, web8.X1r, web8.X2r, theta8,
-            d8.X1, d8.Y2, d8.X3, d8.Y3, d8.X4, d8.Y4, d8.X5, d8.Y5, d8.X6,
-            web6.X1, web6.X2, web6.Y3, web6.Y4, web6.X1r, web6.X2r, theta6,
-            d6.X1, d6.Y2, d6.X3, d6.Y3, d6.X4, d6.Y4, d6.X5, d6.Y5, d6.X6,
-            web4.X1, web4.X2, web4.Y3, web4.Y4, web4.X1r, web4.X2r, theta4,
-            d4.X1, d4.Y2, d4.X3, d4.Y3, d4.X4, d4.Y4, d4.X5, d4.Y5, d4.X6,
-            web2.X1, web2.X2, web2.Y3, web2.Y4, web2.X1r, web2.X2r, theta2,
-            d2.X1, d2.Y2, d2.X3, d2.Y3, d2.X4, d2.Y4, d2.X5, d2.Y5, d2.X6);
+            x5_2, y5_2, x5_16, x4_2, y4_2, x4_16, x2, y2, x3, y3, x4, y4,
+            x5, x6, x7, x8, x10, x11, x12, x13, x14, x15, x16,
+            kpx1, kpx4, kpy2,
+            w2.X1, w2.X2, w2.Y3, w2.Y4, w2.X1r, w2.X2r, theta1,
+            w1.X1, w1.Y2, w1.X3, w1.Y3, w1.X4, w1.Y4, w1.X5, w1.Y5, w1.X6,
+            w4.X1, w4.X2, w4.Y3, w4.Y4, w4.X1r, w4.X2r, theta2,
+            w3.X1, w3.Y2, w3.X3, w3.Y3, w3.X4, w3.Y4, w3.X5, w3.Y5, w3.X6,
+            w6.X1, w6.X2, w6.Y3, w6.Y4, w6.X1r, w6.X2r, theta3,
+            w5.X1, w5.Y2, w5.X3, w5.Y3, w5.X4, w5.Y4, w5.X5, w5.Y5, w5.X6,
+            w8.X1, w8.X2, w8.Y3, w8.Y4, w8.X1r, w8.X2r, theta4,
+            w7.X1, w7.Y2, w7.X3, w7.Y3, w7.X4, w7.Y4, w7.X5, w7.Y5, w7.X6,
+            w10.X1, w10.X2, w10.Y3, w10.Y4, w10.X1r, w10.X2r, theta5,
+            w9.X1, w9.Y2, w9.X3, w9.Y3, w9.X4, w9.Y4, w9.X5, w9.Y5, w9.X6);
     }
 
     private static PentaHoweVerticalDatums VerticalWeb(double x, double y, double span, double webHalf, double tanPhi)

@@ -81,11 +81,11 @@ public static class PentaHoweMetalPlateCalculator
             {
                 // This is the rise over one web depth at angle phi. For example, if tan(phi) is
                 // 0.5 and the web depth is 3.5, the plate centre sits at Z 1.75.
-                var vertical = Math.Tan(phi) * geometry.WebDepthInches;
+                var heelTopZ = Math.Tan(phi) * geometry.WebDepthInches;
                 plates.Add(Plate("PLHL", scarf / 2d, bottomTop, 4, 2, Math.PI / 2d));
                 plates.Add(Plate("PLHR", span - scarf / 2d, bottomTop, 4, 2, Math.PI / 2d));
-                plates.Add(Plate("PLHLT", scarf, vertical, 4, 3, -phi));
-                plates.Add(Plate("PLHRT", span - scarf, vertical, 4, 3, phi));
+                plates.Add(Plate("PLHLT", scarf, heelTopZ, 4, 3, -phi));
+                plates.Add(Plate("PLHRT", span - scarf, heelTopZ, 4, 3, phi));
                 plates.Add(Plate("PL10", span - datum.X5_16 + halfWeb, bottomTop, 5, 3, 0));
                 plates.Add(Plate("PL16", datum.X5_16 - halfWeb, bottomTop, 5, 3, 0));
                 break;
@@ -108,18 +108,16 @@ public static class PentaHoweMetalPlateCalculator
                 // The top member face is fixed at one tenth of the span. For example, a 240 span
                 // places it at X 24.
                 var topMemberFaceX = span / 10d;
-                var left = topMemberFaceX - slider * Math.Sin(phi);
-                var right = Math.Tan(phi) * (topMemberFaceX - scarf) + bottomTop + slider * Math.Cos(phi);
-                // The left value is an X and the right value is a Z. PLSL uses both, and PLSR
-                // mirrors only the X.
-                var leftCenterX = left - 2d * Math.Cos(phi);
-                var rightCenterZ = right - 2d * Math.Sin(phi);
+                var sliderCornerX = topMemberFaceX - slider * Math.Sin(phi);
+                var sliderCornerZ = Math.Tan(phi) * (topMemberFaceX - scarf) + bottomTop + slider * Math.Cos(phi);
+                var sliderPlateCenterX = sliderCornerX - 2d * Math.Cos(phi);
+                var sliderPlateCenterZ = sliderCornerZ - 2d * Math.Sin(phi);
                 plates.Add(Plate("PLHL", scarf / 2d, plateCenterZ, width, 3, Math.PI / 2d));
                 plates.Add(Plate("PLHR", span - scarf / 2d, plateCenterZ, width, 3, Math.PI / 2d));
                 plates.Add(Plate("PL10", span - datum.X5_16, bottomTop, 4, 2, Math.PI / 2d));
                 plates.Add(Plate("PL16", datum.X5_16, bottomTop, 4, 2, Math.PI / 2d));
-                plates.Add(Plate("PLSL", leftCenterX, rightCenterZ, 4, 3, -phi));
-                plates.Add(Plate("PLSR", span - leftCenterX, rightCenterZ, 4, 3, phi));
+                plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4, 3, -phi));
+                plates.Add(Plate("PLSR", span - sliderPlateCenterX, sliderPlateCenterZ, 4, 3, phi));
                 break;
             }
 

@@ -52,7 +52,7 @@ public static class QuadFinkMetalPlateCalculator
         var scarf = geometry.ScarfTotalInches;
         var bottom = geometry.BottomChordTopInches;
         var phi = geometry.PhiRadians;
-        // Tilt of the vertical webs at PL2/PL10: horizontal offset from X2 to X19 over the rise
+        // Tilt of web W8 at PL2/PL10: horizontal offset from X2 to X19 over the rise
         // from the bottom chord top to Y2. If Y2 equals the bottom chord top the division gives
         // infinity and Atan returns a right angle rather than throwing.
         var vertAngle = Math.Atan((datums.X19 - datums.X2) / (datums.Y2 - bottom));
@@ -79,27 +79,27 @@ public static class QuadFinkMetalPlateCalculator
                 // instead of placing plates at NaN.
                 var slider = geometry.SliderDepthInches ??
                     throw new CommonTrussCalculationException("The Quad Fink slider plate geometry is incomplete.");
-                var heelX = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
+                var heelPlateWidth = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
                 // Slider heel plates sit halfway up the bottom chord, raised by the chord slope
                 // over a 1.5 inch run.
-                var slopeY = bottom / 2.0 + 1.5 * Math.Tan(phi);
+                var heelPlateCenterZ = bottom / 2.0 + 1.5 * Math.Tan(phi);
                 // For example, a 240 inch span gives 24 here, so the slider plate distances scale
                 // with span.
-                var height = span / 10.0;
-                var slope1 = height - slider * Math.Sin(phi);
-                var slope2 = Math.Tan(phi) * (height - scarf) + bottom + slider * Math.Cos(phi);
+                var sliderEndX = span / 10.0;
+                var sliderCornerX = sliderEndX - slider * Math.Sin(phi);
+                var sliderCornerZ = Math.Tan(phi) * (sliderEndX - scarf) + bottom + slider * Math.Cos(phi);
                 // Steps 2 inches back along the top chord slope from the slider end to reach the
                 // plate center.
-                var plx = slope1 - 2.0 * Math.Cos(phi);
-                var ply = slope2 - 2.0 * Math.Sin(phi);
-                plates.Add(Plate("PLHL", scarf / 2.0, slopeY, heelX, 3, 0.5 * Math.PI));
-                plates.Add(Plate("PLHR", span - scarf / 2.0, slopeY, heelX, 3, 0.5 * Math.PI));
+                var sliderPlateCenterX = sliderCornerX - 2.0 * Math.Cos(phi);
+                var sliderPlateCenterZ = sliderCornerZ - 2.0 * Math.Sin(phi);
+                plates.Add(Plate("PLHL", scarf / 2.0, heelPlateCenterZ, heelPlateWidth, 3, 0.5 * Math.PI));
+                plates.Add(Plate("PLHR", span - scarf / 2.0, heelPlateCenterZ, heelPlateWidth, 3, 0.5 * Math.PI));
                 plates.Add(Plate("PL2", datums.X2, datums.Y2, 2, 4, -vertAngle));
                 plates.Add(Plate("PL10", datums.X10, datums.Y2, 2, 4, vertAngle));
-                plates.Add(Plate("PLSL", plx, ply, 4, 3, -phi));
+                plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4, 3, -phi));
                 // The right slider plate mirrors the left about the span and reverses the rotation
                 // sign.
-                plates.Add(Plate("PLSR", span - plx, ply, 4, 3, phi));
+                plates.Add(Plate("PLSR", span - sliderPlateCenterX, sliderPlateCenterZ, 4, 3, phi));
                 break;
             case "VERTICAL":
                 plates.Add(Plate("PLHL", scarf, bottom, 5, 4, 0));

@@ -46,11 +46,11 @@ public static class QuadFinkCalculator
         var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
         var bc = shared.BottomChordTopInches;
-        var wdepth = bc + shared.WedgeDepthInches;
+        var wedgeTopZ = bc + shared.WedgeDepthInches;
         // Each wedge is a triangle filling the gap between the bottom-chord scarf and the full
         // scarf, from bc up to bc plus the wedge depth. Its grain runs horizontally.
-        members.Add(Profile("WDGL", 0.0, (shared.ScarfBottomChordInches, bc), (shared.ScarfTotalInches, bc), (shared.ScarfTotalInches, wdepth)));
-        members.Add(Profile("WDGR", 0.0, (shared.SpanInches - shared.ScarfBottomChordInches, bc), (shared.SpanInches - shared.ScarfTotalInches, bc), (shared.SpanInches - shared.ScarfTotalInches, wdepth)));
+        members.Add(Profile("WDGL", 0.0, (shared.ScarfBottomChordInches, bc), (shared.ScarfTotalInches, bc), (shared.ScarfTotalInches, wedgeTopZ)));
+        members.Add(Profile("WDGR", 0.0, (shared.SpanInches - shared.ScarfBottomChordInches, bc), (shared.SpanInches - shared.ScarfTotalInches, bc), (shared.SpanInches - shared.ScarfTotalInches, wedgeTopZ)));
         ValidateProfiles(members);
         return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, wedgeDepth: shared.WedgeDepthInches, sharedOuter: shared);
     }
@@ -66,18 +66,18 @@ public static class QuadFinkCalculator
         var s = shared.SliderDepthInches;
         // The slider reaches one tenth of the span in from each end. Its top edge follows the
         // chord slope from the scarf and is then squared off s deep, perpendicular to the chord.
-        var t10 = span / 10.0;
+        var sliderEndX = span / 10.0;
 
-        var slideLinear = Math.Tan(phi) * (t10 - shared.ScarfTotalInches) + bc;
+        var slideLinear = Math.Tan(phi) * (sliderEndX - shared.ScarfTotalInches) + bc;
         var slideMax = slideLinear + s * Math.Cos(phi);
         // The upper corner is pulled back horizontally by s*sin(phi) so that the end cut stays
         // perpendicular to the top chord.
-        var sliderStart = t10 - s * Math.Sin(phi);
+        var sliderStart = sliderEndX - s * Math.Sin(phi);
 
-        core.Add(Profile("SLDRL", phi, (0.0, 0.0), (0.0, bc), (shared.ScarfTotalInches, bc), (t10, slideLinear), (sliderStart, slideMax)));
+        core.Add(Profile("SLDRL", phi, (0.0, 0.0), (0.0, bc), (shared.ScarfTotalInches, bc), (sliderEndX, slideLinear), (sliderStart, slideMax)));
         // Right-hand profiles mirror x about the span and negate the grain angle, and every
         // mirrored pair in this file follows that rule.
-        core.Add(Profile("SLDRR", -phi, (span, 0.0), (span, bc), (span - shared.ScarfTotalInches, bc), (span - t10, slideLinear), (span - sliderStart, slideMax)));
+        core.Add(Profile("SLDRR", -phi, (span, 0.0), (span, bc), (span - shared.ScarfTotalInches, bc), (span - sliderEndX, slideLinear), (span - sliderStart, slideMax)));
         ValidateProfiles(core);
         return Result(
             heel,
@@ -171,49 +171,49 @@ public static class QuadFinkCalculator
         members.Add(Profile("HWL", verticalAngle, (0.0, 0.0), (0.0, bottomZ), (webDepth, bottomZ), (webDepth, Math.Tan(phi) * webDepth)));
         members.Add(Profile("HWR", verticalAngle, (span, 0.0), (span, bottomZ), (span - webDepth, bottomZ), (span - webDepth, Math.Tan(phi) * webDepth)));
 
-        var ax = d.W8x3;
-        var ay = d.W8y3;
+        var w8CornerX = d.W8x3;
+        var w8CornerZ = d.W8y3;
         // The strut starts at the inner face of the vertical heel web, webDepth from each end. If
         // W8's chord point lies at that same x, the run is zero and this throws.
-        EnsureDenominator(ax - webDepth, "Quad Fink heel-strut run");
-        var atan = Math.Atan((ay - bottomZ) / (ax - webDepth));
+        EnsureDenominator(w8CornerX - webDepth, "Quad Fink heel-strut run");
+        var strutAngle = Math.Atan((w8CornerZ - bottomZ) / (w8CornerX - webDepth));
         // A strut that climbs more than 10 degrees steeper than the top chord gets a scarfed end
         // along the chord. Below that it ends in a square cut against W8 instead.
-        var diff = atan - phi;
-        if (diff * 180.0 / Math.PI > 10.0)
+        var angleDelta = strutAngle - phi;
+        if (angleDelta * 180.0 / Math.PI > 10.0)
         {
-            var cosAtan = Math.Cos(atan);
-            var sinAtan = Math.Sin(atan);
-            var sinDiff = Math.Sin(diff);
-            var cosW8 = Math.Cos(-Math.PI / 2.0 + d.Theta8 + atan);
-            EnsureDenominator(cosAtan, "scarfed Quad Fink strut cosine");
-            EnsureDenominator(sinAtan, "scarfed Quad Fink strut sine");
-            EnsureDenominator(sinDiff, "scarfed Quad Fink strut/top-chord intersection");
+            var cosStrut = Math.Cos(strutAngle);
+            var sinStrut = Math.Sin(strutAngle);
+            var sinAngleDelta = Math.Sin(angleDelta);
+            var cosW8 = Math.Cos(-Math.PI / 2.0 + d.Theta8 + strutAngle);
+            EnsureDenominator(cosStrut, "scarfed Quad Fink strut cosine");
+            EnsureDenominator(sinStrut, "scarfed Quad Fink strut sine");
+            EnsureDenominator(sinAngleDelta, "scarfed Quad Fink strut/top-chord intersection");
             EnsureDenominator(cosW8, "scarfed Quad Fink strut/W8 intersection");
-            var qy = webDepth;
-            var qz = bottomZ + halfWeb / cosAtan;
-            var wy = webDepth + halfWeb / sinAtan;
-            var wz = bottomZ;
-            var swx = ax - Math.Cos(phi) * halfWeb / sinDiff;
-            var swy = ay - Math.Sin(phi) * halfWeb / sinDiff;
-            var sbx = ax + Math.Cos(d.Theta8) * halfWeb / cosW8;
-            var sby = ay - Math.Sin(d.Theta8) * halfWeb / cosW8;
-            members.Add(Profile("STL", atan, (webDepth, bottomZ), (qy, qz), (swx, swy), (ax, ay), (sbx, sby), (wy, wz)));
-            members.Add(Profile("STR", -atan, (span - webDepth, bottomZ), (span - qy, qz), (span - swx, swy), (span - ax, ay), (span - sbx, sby), (span - wy, wz)));
+            var strutHeelX = webDepth;
+            var strutHeelZ = bottomZ + halfWeb / cosStrut;
+            var strutToeX = webDepth + halfWeb / sinStrut;
+            var strutToeZ = bottomZ;
+            var swx = w8CornerX - Math.Cos(phi) * halfWeb / sinAngleDelta;
+            var swy = w8CornerZ - Math.Sin(phi) * halfWeb / sinAngleDelta;
+            var sbx = w8CornerX + Math.Cos(d.Theta8) * halfWeb / cosW8;
+            var sby = w8CornerZ - Math.Sin(d.Theta8) * halfWeb / cosW8;
+            members.Add(Profile("STL", strutAngle, (webDepth, bottomZ), (strutHeelX, strutHeelZ), (swx, swy), (w8CornerX, w8CornerZ), (sbx, sby), (strutToeX, strutToeZ)));
+            members.Add(Profile("STR", -strutAngle, (span - webDepth, bottomZ), (span - strutHeelX, strutHeelZ), (span - swx, swy), (span - w8CornerX, w8CornerZ), (span - sbx, sby), (span - strutToeX, strutToeZ)));
         }
         else
         {
-            var cosAtan = Math.Cos(atan);
-            EnsureDenominator(cosAtan, "Quad Fink low-angle strut cosine");
+            var cosStrut = Math.Cos(strutAngle);
+            EnsureDenominator(cosStrut, "Quad Fink low-angle strut cosine");
             // Fixed-point solve for the strut angle. The aim line starts halfWeb / cos(a) above
             // the bottom chord, and that offset itself depends on a. It always runs exactly three
             // passes, the first plus two refinements, with no test for convergence.
-            var a = Math.Atan((ay - bottomZ - halfWeb / cosAtan) / (ax - webDepth));
+            var a = Math.Atan((w8CornerZ - bottomZ - halfWeb / cosStrut) / (w8CornerX - webDepth));
             for (var i = 0; i < 2; i++)
             {
                 var cosA = Math.Cos(a);
                 EnsureDenominator(cosA, "Quad Fink low-angle refined strut cosine");
-                a = Math.Atan((ay - bottomZ - halfWeb / cosA) / (ax - webDepth));
+                a = Math.Atan((w8CornerZ - bottomZ - halfWeb / cosA) / (w8CornerX - webDepth));
             }
             var cA = Math.Cos(a);
             var sA = Math.Sin(a);
@@ -221,16 +221,16 @@ public static class QuadFinkCalculator
             EnsureDenominator(cA, "Quad Fink low-angle strut cosine");
             EnsureDenominator(sA, "Quad Fink low-angle strut sine");
             EnsureDenominator(cosW8, "Quad Fink low-angle W8 intersection");
-            var qy = webDepth;
-            var qz = bottomZ + halfWeb / cA;
-            var wy = webDepth + halfWeb / sA;
-            var wz = bottomZ;
+            var strutHeelX = webDepth;
+            var strutHeelZ = bottomZ + halfWeb / cA;
+            var strutToeX = webDepth + halfWeb / sA;
+            var strutToeZ = bottomZ;
             // The low-angle end is offset by a full webDepth along W8 rather than half, so the
             // strut's far edge reaches the far side of W8.
-            var tbx = ax + Math.Cos(d.Theta8) * webDepth / cosW8;
-            var tby = ay - Math.Sin(d.Theta8) * webDepth / cosW8;
-            members.Add(Profile("STL", a, (webDepth, bottomZ), (qy, qz), (ax, ay), (tbx, tby), (wy, wz)));
-            members.Add(Profile("STR", -a, (span - webDepth, bottomZ), (span - qy, qz), (span - ax, ay), (span - tbx, tby), (span - wy, wz)));
+            var tbx = w8CornerX + Math.Cos(d.Theta8) * webDepth / cosW8;
+            var tby = w8CornerZ - Math.Sin(d.Theta8) * webDepth / cosW8;
+            members.Add(Profile("STL", a, (webDepth, bottomZ), (strutHeelX, strutHeelZ), (w8CornerX, w8CornerZ), (tbx, tby), (strutToeX, strutToeZ)));
+            members.Add(Profile("STR", -a, (span - webDepth, bottomZ), (span - strutHeelX, strutHeelZ), (span - w8CornerX, w8CornerZ), (span - tbx, tby), (span - strutToeX, strutToeZ)));
         }
         return members;
     }
@@ -252,10 +252,10 @@ public static class QuadFinkCalculator
     }
 
     /// <summary>
-    /// Top-chord panel points x1..x4 split the clear span (span minus both scarfs) into tenths, and
+    /// Top-chord panel points x2..x5 split the clear span (span minus both scarfs) into tenths, and
     /// bottom-chord points x16..x19 split it into ninths, so the two sets never line up and every
     /// web has a nonzero run. Example: span 240, scarfTotal 10 gives clear 220, offset1 22, offset2
-    /// 24.44, so x1 = 32 and x16 = 34.44. Right-hand points come from span minus the left ones,
+    /// 24.44, so x2 = 32 and x19 = 34.44. Right-hand points come from span minus the left ones,
     /// which keeps the truss symmetric about peakX.
     /// </summary>
     internal static QuadFinkDatums CalculateDatums(double span, double scarfTotal, double peakX, double peakZ, double bottomZ, double rawPhi, double webDepth)
@@ -265,33 +265,33 @@ public static class QuadFinkCalculator
 
         var offset1 = (span - 2.0 * scarfTotal) / 10.0;
         var offset2 = (span - 2.0 * scarfTotal) / 9.0;
-        var x1 = scarfTotal + offset1;
-        var x2 = scarfTotal + 2.0 * offset1;
-        var x3 = scarfTotal + 3.0 * offset1;
-        var x4 = scarfTotal + 4.0 * offset1;
-        var xm = peakX;
-        var x12 = span - x4;
-        var x13 = span - x3;
-        var x14 = span - x2;
-        var x15 = span - x1;
-        var x16 = scarfTotal + offset2;
-        var x17 = scarfTotal + 2.0 * offset2;
-        var x18 = scarfTotal + 3.0 * offset2;
-        var x19 = scarfTotal + 4.0 * offset2;
-        var x5 = span - x19;
-        var x6 = span - x18;
-        var x7 = span - x17;
-        var x8 = span - x16;
+        var x2 = scarfTotal + offset1;
+        var x3 = scarfTotal + 2.0 * offset1;
+        var x4 = scarfTotal + 3.0 * offset1;
+        var x5 = scarfTotal + 4.0 * offset1;
+        var x6 = peakX;
+        var x7 = span - x5;
+        var x8 = span - x4;
+        var x9 = span - x3;
+        var x10 = span - x2;
+        var x19 = scarfTotal + offset2;
+        var x18 = scarfTotal + 2.0 * offset2;
+        var x17 = scarfTotal + 3.0 * offset2;
+        var x16 = scarfTotal + 4.0 * offset2;
+        var x15 = span - x16;
+        var x14 = span - x17;
+        var x13 = span - x18;
+        var x12 = span - x19;
         // Top-chord heights use tanPhi times x from the origin, so the chord line is taken to pass
         // through (0, 0) at slope phi.
-        var y1 = tanPhi * x1;
         var y2 = tanPhi * x2;
         var y3 = tanPhi * x3;
         var y4 = tanPhi * x4;
+        var y5 = tanPhi * x5;
 
-        // W1 runs from the peak down to x19, the bottom point nearest the centre. If span and
-        // scarf make x19 reach peakX, the run is zero and the check throws.
-        var dw1x = peakX - x19;
+        // W1 runs from the peak down to x16, the bottom point nearest the centre. If span and
+        // scarf make x16 reach peakX, the run is zero and the check throws.
+        var dw1x = peakX - x16;
         EnsureDenominator(dw1x, "Quad Fink W1 run");
         var theta1 = Math.Atan((peakZ - bottomZ) / dw1x);
         var sTheta1 = Math.Sin(theta1);
@@ -304,16 +304,16 @@ public static class QuadFinkCalculator
         // to its edge, and divided by sin(theta) it is the horizontal offset. Both grow without
         // limit as the web nears flat or upright, which is why both trig values are checked.
         var w1y2 = peakZ - halfWeb / cTheta1;
-        var w1x3 = x19 + halfWeb / sTheta1;
-        var w1y3 = bottomZ + halfWeb / cTheta1;
+        var w1x3 = x16 + halfWeb / sTheta1;
+        var w1y5 = bottomZ + halfWeb / cTheta1;
         // This is the point where the web's upper edge meets the top chord. It divides by
         // sin(theta - phi), so a web lying parallel to the chord makes it blow up.
         var w1x6 = peakX - Math.Cos(rawPhi) * halfWeb / sTheta1Phi;
         var w1y6 = peakZ - Math.Sin(rawPhi) * halfWeb / sTheta1Phi;
 
-        var dw2x = x19 - x4;
+        var dw2x = x16 - x5;
         EnsureDenominator(dw2x, "Quad Fink W2 run");
-        var theta2 = Math.Atan((y4 - bottomZ) / dw2x);
+        var theta2 = Math.Atan((y5 - bottomZ) / dw2x);
         var sTheta2 = Math.Sin(theta2);
         var cTheta2 = Math.Cos(theta2);
         // Even-numbered webs lean the other way from odd ones. cos(pi/2 - theta - phi) equals
@@ -322,116 +322,116 @@ public static class QuadFinkCalculator
         EnsureDenominator(sTheta2, "Quad Fink W2 sine");
         EnsureDenominator(cTheta2, "Quad Fink W2 cosine");
         EnsureDenominator(sTheta2Phi, "Quad Fink W2/top-chord intersection");
-        var w2x2 = x19 - halfWeb / sTheta2;
-        var w2y3 = y4 - halfWeb / cTheta2;
-        var w2x5 = x4 + Math.Cos(rawPhi) * halfWeb / sTheta2Phi;
-        var w2y5 = y4 + Math.Sin(rawPhi) * halfWeb / sTheta2Phi;
+        var w2x2 = x16 - halfWeb / sTheta2;
+        var w2y3 = y5 - halfWeb / cTheta2;
+        var w2x5 = x5 + Math.Cos(rawPhi) * halfWeb / sTheta2Phi;
+        var w2y5 = y5 + Math.Sin(rawPhi) * halfWeb / sTheta2Phi;
         var w2y6 = bottomZ + halfWeb / cTheta2;
 
-        var dw3x = x4 - x18;
+        var dw3x = x5 - x17;
         EnsureDenominator(dw3x, "Quad Fink W3 run");
-        var theta3 = Math.Atan((y4 - bottomZ) / dw3x);
+        var theta3 = Math.Atan((y5 - bottomZ) / dw3x);
         var sTheta3 = Math.Sin(theta3);
         var cTheta3 = Math.Cos(theta3);
         var sTheta3Phi = Math.Sin(theta3 - rawPhi);
         EnsureDenominator(sTheta3, "Quad Fink W3 sine");
         EnsureDenominator(cTheta3, "Quad Fink W3 cosine");
         EnsureDenominator(sTheta3Phi, "Quad Fink W3/top-chord intersection");
-        var w3y2 = y4 - halfWeb / cTheta3;
-        var w3x3 = x18 + halfWeb / sTheta3;
-        var w3y3 = bottomZ + halfWeb / cTheta3;
-        var w3x6 = x4 - Math.Cos(rawPhi) * halfWeb / sTheta3Phi;
-        var w3y6 = y4 - Math.Sin(rawPhi) * halfWeb / sTheta3Phi;
+        var w3y2 = y5 - halfWeb / cTheta3;
+        var w3x3 = x17 + halfWeb / sTheta3;
+        var w3y5 = bottomZ + halfWeb / cTheta3;
+        var w3x6 = x5 - Math.Cos(rawPhi) * halfWeb / sTheta3Phi;
+        var w3y6 = y5 - Math.Sin(rawPhi) * halfWeb / sTheta3Phi;
 
-        var dw4x = x18 - x3;
+        var dw4x = x17 - x4;
         EnsureDenominator(dw4x, "Quad Fink W4 run");
-        var theta4 = Math.Atan((y3 - bottomZ) / dw4x);
+        var theta4 = Math.Atan((y4 - bottomZ) / dw4x);
         var sTheta4 = Math.Sin(theta4);
         var cTheta4 = Math.Cos(theta4);
         var sTheta4Phi = Math.Cos(Math.PI / 2.0 - theta4 - rawPhi);
         EnsureDenominator(sTheta4, "Quad Fink W4 sine");
         EnsureDenominator(cTheta4, "Quad Fink W4 cosine");
         EnsureDenominator(sTheta4Phi, "Quad Fink W4/top-chord intersection");
-        var w4x2 = x18 - halfWeb / sTheta4;
-        var w4y3 = y3 - halfWeb / cTheta4;
-        var w4x5 = x3 + Math.Cos(rawPhi) * halfWeb / sTheta4Phi;
-        var w4y5 = y3 + Math.Sin(rawPhi) * halfWeb / sTheta4Phi;
+        var w4x2 = x17 - halfWeb / sTheta4;
+        var w4y3 = y4 - halfWeb / cTheta4;
+        var w4x5 = x4 + Math.Cos(rawPhi) * halfWeb / sTheta4Phi;
+        var w4y5 = y4 + Math.Sin(rawPhi) * halfWeb / sTheta4Phi;
         var w4y6 = bottomZ + halfWeb / cTheta4;
 
-        var dw5x = x3 - x17;
+        var dw5x = x4 - x18;
         EnsureDenominator(dw5x, "Quad Fink W5 run");
-        var theta5 = Math.Atan((y3 - bottomZ) / dw5x);
+        var theta5 = Math.Atan((y4 - bottomZ) / dw5x);
         var sTheta5 = Math.Sin(theta5);
         var cTheta5 = Math.Cos(theta5);
         var sTheta5Phi = Math.Sin(theta5 - rawPhi);
         EnsureDenominator(sTheta5, "Quad Fink W5 sine");
         EnsureDenominator(cTheta5, "Quad Fink W5 cosine");
         EnsureDenominator(sTheta5Phi, "Quad Fink W5/top-chord intersection");
-        var w5y2 = y3 - halfWeb / cTheta5;
-        var w5x3 = x17 + halfWeb / sTheta5;
-        var w5y3 = bottomZ + halfWeb / cTheta5;
-        var w5x6 = x3 - Math.Cos(rawPhi) * halfWeb / sTheta5Phi;
-        var w5y6 = y3 - Math.Sin(rawPhi) * halfWeb / sTheta5Phi;
+        var w5y2 = y4 - halfWeb / cTheta5;
+        var w5x3 = x18 + halfWeb / sTheta5;
+        var w5y5 = bottomZ + halfWeb / cTheta5;
+        var w5x6 = x4 - Math.Cos(rawPhi) * halfWeb / sTheta5Phi;
+        var w5y6 = y4 - Math.Sin(rawPhi) * halfWeb / sTheta5Phi;
 
-        var dw6x = x17 - x2;
+        var dw6x = x18 - x3;
         EnsureDenominator(dw6x, "Quad Fink W6 run");
-        var theta6 = Math.Atan((y2 - bottomZ) / dw6x);
+        var theta6 = Math.Atan((y3 - bottomZ) / dw6x);
         var sTheta6 = Math.Sin(theta6);
         var cTheta6 = Math.Cos(theta6);
         var sTheta6Phi = Math.Cos(Math.PI / 2.0 - theta6 - rawPhi);
         EnsureDenominator(sTheta6, "Quad Fink W6 sine");
         EnsureDenominator(cTheta6, "Quad Fink W6 cosine");
         EnsureDenominator(sTheta6Phi, "Quad Fink W6/top-chord intersection");
-        var w6x2 = x17 - halfWeb / sTheta6;
-        var w6y3 = y2 - halfWeb / cTheta6;
-        var w6x5 = x2 + Math.Cos(rawPhi) * halfWeb / sTheta6Phi;
-        var w6y5 = y2 + Math.Sin(rawPhi) * halfWeb / sTheta6Phi;
+        var w6x2 = x18 - halfWeb / sTheta6;
+        var w6y3 = y3 - halfWeb / cTheta6;
+        var w6x5 = x3 + Math.Cos(rawPhi) * halfWeb / sTheta6Phi;
+        var w6y5 = y3 + Math.Sin(rawPhi) * halfWeb / sTheta6Phi;
         var w6y6 = bottomZ + halfWeb / cTheta6;
 
-        var dw7x = x2 - x16;
+        var dw7x = x3 - x19;
         EnsureDenominator(dw7x, "Quad Fink W7 run");
-        var theta7 = Math.Atan((y2 - bottomZ) / dw7x);
+        var theta7 = Math.Atan((y3 - bottomZ) / dw7x);
         var sTheta7 = Math.Sin(theta7);
         var cTheta7 = Math.Cos(theta7);
         var sTheta7Phi = Math.Sin(theta7 - rawPhi);
         EnsureDenominator(sTheta7, "Quad Fink W7 sine");
         EnsureDenominator(cTheta7, "Quad Fink W7 cosine");
         EnsureDenominator(sTheta7Phi, "Quad Fink W7/top-chord intersection");
-        var w7y2 = y2 - halfWeb / cTheta7;
-        var w7x3 = x16 + halfWeb / sTheta7;
-        var w7y3 = bottomZ + halfWeb / cTheta7;
-        var w7x6 = x2 - Math.Cos(rawPhi) * halfWeb / sTheta7Phi;
-        var w7y6 = y2 - Math.Sin(rawPhi) * halfWeb / sTheta7Phi;
+        var w7y2 = y3 - halfWeb / cTheta7;
+        var w7x3 = x19 + halfWeb / sTheta7;
+        var w7y5 = bottomZ + halfWeb / cTheta7;
+        var w7x6 = x3 - Math.Cos(rawPhi) * halfWeb / sTheta7Phi;
+        var w7y6 = y3 - Math.Sin(rawPhi) * halfWeb / sTheta7Phi;
 
-        // W8 is the outermost web, from x16 back up to x1. Its two chord points w8x3 and w8x4 sit
-        // on either side of x1 along the chord, so its profile has five points instead of six.
-        var dw8x = x16 - x1;
+        // W8 is the outermost web, from x19 back up to x2. Its two chord points w8x3 and w8x4 sit
+        // on either side of x2 along the chord, so its profile has five points instead of six.
+        var dw8x = x19 - x2;
         EnsureDenominator(dw8x, "Quad Fink W8 run");
-        var theta8 = Math.Atan((y1 - bottomZ) / dw8x);
+        var theta8 = Math.Atan((y2 - bottomZ) / dw8x);
         var sTheta8 = Math.Sin(theta8);
         var cTheta8 = Math.Cos(theta8);
-        var cTheta8Phi = Math.Cos(Math.PI / 2.0 - theta8 - rawPhi);
+        var sTheta8Phi = Math.Cos(Math.PI / 2.0 - theta8 - rawPhi);
         EnsureDenominator(sTheta8, "Quad Fink W8 sine");
         EnsureDenominator(cTheta8, "Quad Fink W8 cosine");
-        EnsureDenominator(cTheta8Phi, "Quad Fink W8/top-chord intersection");
-        var w8x2 = x16 - halfWeb / sTheta8;
-        var w8x3 = x1 - Math.Cos(rawPhi) * halfWeb / cTheta8Phi;
-        var w8y3 = y1 - Math.Sin(rawPhi) * halfWeb / cTheta8Phi;
-        var w8x4 = x1 + Math.Cos(rawPhi) * halfWeb / cTheta8Phi;
-        var w8y4 = y1 + Math.Sin(rawPhi) * halfWeb / cTheta8Phi;
+        EnsureDenominator(sTheta8Phi, "Quad Fink W8/top-chord intersection");
+        var w8x2 = x19 - halfWeb / sTheta8;
+        var w8x3 = x2 - Math.Cos(rawPhi) * halfWeb / sTheta8Phi;
+        var w8y3 = y2 - Math.Sin(rawPhi) * halfWeb / sTheta8Phi;
+        var w8x4 = x2 + Math.Cos(rawPhi) * halfWeb / sTheta8Phi;
+        var w8y4 = y2 + Math.Sin(rawPhi) * halfWeb / sTheta8Phi;
         var w8y5 = bottomZ + halfWeb / cTheta8;
 
         return new QuadFinkDatums(
-            x1, y1, x2, y2, x3, y3, x4, y4,
-            xm, x12, x13, x14, x15, x8, x7, x6, x5,
-            x19, x18, x17, x16,
-            theta1, w1y2, w1x3, w1y3, w1x6, w1y6,
+            x2, y2, x3, y3, x4, y4, x5, y5,
+            x6, x7, x8, x9, x10, x12, x13, x14, x15,
+            x16, x17, x18, x19,
+            theta1, w1y2, w1x3, w1y5, w1x6, w1y6,
             theta2, w2x2, w2y3, w2x5, w2y5, w2y6,
-            theta3, w3y2, w3x3, w3y3, w3x6, w3y6,
+            theta3, w3y2, w3x3, w3y5, w3x6, w3y6,
             theta4, w4x2, w4y3, w4x5, w4y5, w4y6,
-            theta5, w5y2, w5x3, w5y3, w5x6, w5y6,
+            theta5, w5y2, w5x3, w5y5, w5x6, w5y6,
             theta6, w6x2, w6y3, w6x5, w6y5, w6y6,
-            theta7, w7y2, w7x3, w7y3, w7x6, w7y6,
+            theta7, w7y2, w7x3, w7y5, w7x6, w7y6,
             theta8, w8x2, w8x3, w8y3, w8x4, w8y4, w8y5);
     }
 

@@ -172,23 +172,23 @@ public static class QuadHoweCalculator
         // The heel strut runs from the outermost panel point on the bottom chord to the inside
         // face of the heel post. If that point lies at or inside the post face, the run is zero or
         // negative and the check below rejects it.
-        var p = d.W8x1;
+        var strutFootX = d.W8x1;
         var s = bottomZ;
-        var run = p - thickFull;
+        var run = strutFootX - thickFull;
         EnsureDenominator(run, "Quad Howe heel-strut run");
         var theta = Atan((pitchZ - s) / run);
         // Struts steeper than 10 degrees get a scarfed six-point outline; flatter ones take the
         // five-point outline below, whose angle is solved against the strut's own thickness.
         if (theta * 180 / PI > 10)
         {
-            var angle = theta;
-            var cos = Cos(angle);
-            var sin = Sin(angle);
-            var sinPhiTheta = Sin(angle + phi);
+            var strutAngle = theta;
+            var cos = Cos(strutAngle);
+            var sin = Sin(strutAngle);
+            var sinPhiTheta = Sin(strutAngle + phi);
             EnsureDenominator(cos, "scarfed Quad Howe strut cosine");
             EnsureDenominator(sin, "scarfed Quad Howe strut sine");
             EnsureDenominator(sinPhiTheta, "scarfed Quad Howe strut top-chord intersection");
-            var k1x = p;
+            var k1x = strutFootX;
             var k1z = s + thickHalf / cos;
             var k2x = thickFull;
             var k2z = pitchZ;
@@ -196,10 +196,10 @@ public static class QuadHoweCalculator
             var k3z = pitchZ - thickHalf / cos;
             var k4x = thickFull + Cos(phi) * thickHalf / sinPhiTheta;
             var k4z = pitchZ + Sin(phi) * thickHalf / sinPhiTheta;
-            var k5x = p - thickHalf / sin;
+            var k5x = strutFootX - thickHalf / sin;
             var k5z = s;
-            members.Add(Profile("STL", -angle, (p, s), (k1x, k1z), (k4x, k4z), (k2x, k2z), (k3x, k3z), (k5x, k5z)));
-            members.Add(Profile("STR", angle, (span - p, s), (span - k1x, k1z), (span - k4x, k4z), (span - k2x, k2z), (span - k3x, k3z), (span - k5x, k5z)));
+            members.Add(Profile("STL", -strutAngle, (strutFootX, s), (k1x, k1z), (k4x, k4z), (k2x, k2z), (k3x, k3z), (k5x, k5z)));
+            members.Add(Profile("STR", strutAngle, (span - strutFootX, s), (span - k1x, k1z), (span - k4x, k4z), (span - k2x, k2z), (span - k3x, k3z), (span - k5x, k5z)));
         }
         else
         {
@@ -216,12 +216,12 @@ public static class QuadHoweCalculator
                 EnsureDenominator(refinedCos, "Quad Howe low-angle refined strut cosine");
                 flatTheta = Atan((pitchZ - s - thickHalf / refinedCos) / run);
             }
-            var angle = flatTheta;
-            var cos = Cos(angle);
-            var sinPhiTheta = Sin(angle + phi);
+            var strutAngle = flatTheta;
+            var cos = Cos(strutAngle);
+            var sinPhiTheta = Sin(strutAngle + phi);
             EnsureDenominator(cos, "Quad Howe low-angle strut cosine");
             EnsureDenominator(sinPhiTheta, "Quad Howe low-angle strut top-chord intersection");
-            var k1x = p;
+            var k1x = strutFootX;
             var k1z = s + webDepth / cos;
             var k2x = thickFull;
             var k2z = pitchZ;
@@ -229,8 +229,8 @@ public static class QuadHoweCalculator
             var k3z = pitchZ + Sin(phi) * thickHalf / sinPhiTheta;
             var k4x = thickFull;
             var k4z = pitchZ - thickHalf / cos;
-            members.Add(Profile("STL", -angle, (p, s), (k1x, k1z), (k3x, k3z), (k2x, k2z), (k4x, k4z)));
-            members.Add(Profile("STR", angle, (span - p, s), (span - k1x, k1z), (span - k3x, k3z), (span - k2x, k2z), (span - k4x, k4z)));
+            members.Add(Profile("STL", -strutAngle, (strutFootX, s), (k1x, k1z), (k3x, k3z), (k2x, k2z), (k4x, k4z)));
+            members.Add(Profile("STR", strutAngle, (span - strutFootX, s), (span - k1x, k1z), (span - k3x, k3z), (span - k2x, k2z), (span - k4x, k4z)));
         }
 
         return members;
@@ -274,65 +274,65 @@ public static class QuadHoweCalculator
         pxs4r = span - pxs4;
 
         // Height of the top chord line at a panel x, measured from the heel origin.
-        var bevelWidthX = tanPhi * pxsbot;
-        var bevelWidthX2 = tanPhi * pxs2;
-        var bevelWidthX3 = tanPhi * pxs3;
-        var bevelWidthX4 = tanPhi * pxs4;
+        var y4_2 = tanPhi * pxsbot;
+        var y2 = tanPhi * pxs2;
+        var y3 = tanPhi * pxs3;
+        var y4 = tanPhi * pxs4;
 
-        var edge1 = peakX + webHalf;
-        var edge2 = peakX - webHalf;
-        var edge3 = peakZ - webHalf * tanPhi;
-        var edgeT1 = pxs4 - webHalf;
-        var edgeT2 = pxs4 + webHalf;
-        var edgeT3 = bevelWidthX4 + webHalf * tanPhi;
-        var edgeT4 = bevelWidthX4 - webHalf * tanPhi;
+        var kpx1 = peakX + webHalf;
+        var kpx4 = peakX - webHalf;
+        var kpy2 = peakZ - webHalf * tanPhi;
+        var w2x1 = pxs4 - webHalf;
+        var w2x2 = pxs4 + webHalf;
+        var w2y3 = y4 + webHalf * tanPhi;
+        var w2y4 = y4 - webHalf * tanPhi;
 
-        var pxs2rr = span - edgeT1;
-        var pxs2rl = span - edgeT2;
+        var w2x1r = span - w2x1;
+        var w2x2r = span - w2x2;
         // Each diagonal's rise runs from the bottom-chord top to the upper edge of its target
         // panel point on the top chord. Its run is the clear gap between adjacent verticals, which
         // is the panel spacing less one full web depth. If the webs are as deep as the panel is
         // wide, the run is zero and the check rejects it.
-        var tixw1 = DiagonalTheta(edgeT3 - bottomZ, peakX - pxs4 - webDepth, "Quad Howe W1");
-        var w1 = Diagonal(edge2, edgeT2, edgeT3, tixw1, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W1");
+        var theta1 = DiagonalTheta(w2y3 - bottomZ, peakX - pxs4 - webDepth, "Quad Howe W1");
+        var w1 = Diagonal(kpx4, w2x2, w2y3, theta1, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W1");
 
-        var pxs2zt1 = pxs3 - webHalf;
-        var pxs2zt2 = pxs3 + webHalf;
-        var pxs2zt32 = bevelWidthX3 + webHalf * tanPhi;
-        var pxs2zt4 = bevelWidthX3 - webHalf * tanPhi;
-        var x2rr = span - pxs2zt1;
-        var x2rl = span - pxs2zt2;
-        var tixw3 = DiagonalTheta(pxs2zt32 - bottomZ, pxs4 - pxs3 - webDepth, "Quad Howe W3");
-        var w3 = Diagonal(edgeT1, pxs2zt2, pxs2zt32, tixw3, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W3");
+        var w4x1 = pxs3 - webHalf;
+        var w4x2 = pxs3 + webHalf;
+        var w4y3 = y3 + webHalf * tanPhi;
+        var w4y4 = y3 - webHalf * tanPhi;
+        var w4x1r = span - w4x1;
+        var w4x2r = span - w4x2;
+        var theta2 = DiagonalTheta(w4y3 - bottomZ, pxs4 - pxs3 - webDepth, "Quad Howe W3");
+        var w3 = Diagonal(w2x1, w4x2, w4y3, theta2, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W3");
 
-        var x3zt1 = pxs2 - webHalf;
-        var x3zt2 = pxs2 + webHalf;
-        var x3zt32 = bevelWidthX2 + webHalf * tanPhi;
-        var x3zt4 = bevelWidthX2 - webHalf * tanPhi;
-        var x3rr = span - x3zt1;
-        var x3rl = span - x3zt2;
-        var tixw5 = DiagonalTheta(x3zt32 - bottomZ, pxs3 - pxs2 - webDepth, "Quad Howe W5");
-        var w5 = Diagonal(pxs2zt1, x3zt2, x3zt32, tixw5, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W5");
+        var w6x1 = pxs2 - webHalf;
+        var w6x2 = pxs2 + webHalf;
+        var w6y3 = y2 + webHalf * tanPhi;
+        var w6y4 = y2 - webHalf * tanPhi;
+        var w6x1r = span - w6x1;
+        var w6x2r = span - w6x2;
+        var theta3 = DiagonalTheta(w6y3 - bottomZ, pxs3 - pxs2 - webDepth, "Quad Howe W5");
+        var w5 = Diagonal(w4x1, w6x2, w6y3, theta3, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W5");
 
-        var x4zt1 = pxsbot - webHalf;
-        var x4zt2 = pxsbot + webHalf;
-        var x4zt32 = bevelWidthX + webHalf * tanPhi;
-        var x4zt4 = bevelWidthX - webHalf * tanPhi;
-        var x4rr = span - x4zt1;
-        var x4rl = span - x4zt2;
-        var tixw7 = DiagonalTheta(x4zt32 - bottomZ, pxs2 - pxsbot - webDepth, "Quad Howe W7");
-        var w7 = Diagonal(x3zt1, x4zt2, x4zt32, tixw7, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W7");
+        var w8x1 = pxsbot - webHalf;
+        var w8x2 = pxsbot + webHalf;
+        var w8y3 = y4_2 + webHalf * tanPhi;
+        var w8y4 = y4_2 - webHalf * tanPhi;
+        var w8x1r = span - w8x1;
+        var w8x2r = span - w8x2;
+        var theta4 = DiagonalTheta(w8y3 - bottomZ, pxs2 - pxsbot - webDepth, "Quad Howe W7");
+        var w7 = Diagonal(w6x1, w8x2, w8y3, theta4, phi, webHalf, bottomZ, cosPhi, sinPhi, "Quad Howe W7");
 
         return new QuadHoweDatums(
-            pxs, bevelWidthX, pxsbot, pxss2, bevelWidthX2, pxss3, bevelWidthX3, pxss4, bevelWidthX4,
+            pxs, y4_2, pxsbot, pxss2, y2, pxss3, y3, pxss4, y4,
             pxep, pxss4r, pxss3r, pxss2r, pxs2r, pxs3r, pxs4r, pxep1, pxs4, pxs3, pxs2,
-            edge1, edge2, edge3, edgeT1, edgeT2, edgeT3, edgeT4, pxs2rr, pxs2rl, tixw1,
+            kpx1, kpx4, kpy2, w2x1, w2x2, w2y3, w2y4, w2x1r, w2x2r, theta1,
             w1.X1, w1.Y2, w1.X3, w1.Y3, w1.X4, w1.Y4, w1.X5, w1.Y5, w1.X6,
-            pxs2zt1, pxs2zt2, pxs2zt32, pxs2zt4, x2rr, x2rl, tixw3,
+            w4x1, w4x2, w4y3, w4y4, w4x1r, w4x2r, theta2,
             w3.X1, w3.Y2, w3.X3, w3.Y3, w3.X4, w3.Y4, w3.X5, w3.Y5, w3.X6,
-            x3zt1, x3zt2, x3zt32, x3zt4, x3rr, x3rl, tixw5,
+            w6x1, w6x2, w6y3, w6y4, w6x1r, w6x2r, theta3,
             w5.X1, w5.Y2, w5.X3, w5.Y3, w5.X4, w5.Y4, w5.X5, w5.Y5, w5.X6,
-            x4zt1, x4zt2, x4zt32, x4zt4, x4rr, x4rl, tixw7,
+            w8x1, w8x2, w8y3, w8y4, w8x1r, w8x2r, theta4,
             w7.X1, w7.Y2, w7.X3, w7.Y3, w7.X4, w7.Y4, w7.X5, w7.Y5, w7.X6);
     }
 

@@ -41,7 +41,7 @@ public static class QuadHoweMetalPlateCalculator
             case "SLIDER_2X6":
                 // Slider plates need the slider depth; a slider heel type without it is rejected
                 // rather than placing plates at undefined points.
-                if (geometry.SliderDepthInches is not { } queenSliderDepth)
+                if (geometry.SliderDepthInches is not { } sliderDepth)
                 {
                     throw new CommonTrussCalculationException("The Quad Howe slider plate geometry is incomplete.");
                 }
@@ -49,32 +49,32 @@ public static class QuadHoweMetalPlateCalculator
                 var sliderPlateHeight = geometry.HeelType == "SLIDER_2X4" ? 6 : 7;
                 // Bearing plate height rises above mid bottom chord by 1.5 times the pitch slope;
                 // at 6/12 that adds 0.75 inch.
-                var queenBearingH = bottomTop * 0.5 + 1.5 * Math.Tan(phi);
-                // Slider plates sit at one tenth of the span from each end; a 240-inch span puts
-                // the centre at 24 inches.
-                var queenPlateCenterX = span / 10.0;
-                var queenSliderStartX = queenPlateCenterX - queenSliderDepth * Math.Sin(phi);
-                var queenSliderStartZ = Math.Tan(phi) * (queenPlateCenterX - scarf) + bottomTop + queenSliderDepth * Math.Cos(phi);
+                var heelPlateCenterZ = bottomTop * 0.5 + 1.5 * Math.Tan(phi);
+                // The slider ends one tenth of the span from each end; a 240-inch span puts that
+                // end at 24 inches.
+                var sliderEndX = span / 10.0;
+                var sliderCornerX = sliderEndX - sliderDepth * Math.Sin(phi);
+                var sliderCornerZ = Math.Tan(phi) * (sliderEndX - scarf) + bottomTop + sliderDepth * Math.Cos(phi);
                 // The slider plate centre is moved 2 inches back along the top chord direction
-                // from the slider start point.
-                var queenSliderPlateCenterX = queenSliderStartX - 2.0 * Math.Cos(phi);
-                var queenSliderPlateCenterZ = queenSliderStartZ - 2.0 * Math.Sin(phi);
-                plates.Add(Plate("PLHL", scarf * 0.5, queenBearingH, sliderPlateHeight, 3, Math.PI / 2));
-                plates.Add(Plate("PLHR", span - scarf * 0.5, queenBearingH, sliderPlateHeight, 3, Math.PI / 2));
+                // from the slider corner.
+                var sliderPlateCenterX = sliderCornerX - 2.0 * Math.Cos(phi);
+                var sliderPlateCenterZ = sliderCornerZ - 2.0 * Math.Sin(phi);
+                plates.Add(Plate("PLHL", scarf * 0.5, heelPlateCenterZ, sliderPlateHeight, 3, Math.PI / 2));
+                plates.Add(Plate("PLHR", span - scarf * 0.5, heelPlateCenterZ, sliderPlateHeight, 3, Math.PI / 2));
                 plates.Add(Plate("PL10", span - datums.X4_16, bottomTop, 4, 2, Math.PI / 2.0));
                 plates.Add(Plate("PL16", datums.X4_16, bottomTop, 4, 2, Math.PI / 2.0));
-                plates.Add(Plate("PLSL", queenSliderPlateCenterX, queenSliderPlateCenterZ, 4, 3, -phi));
+                plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4, 3, -phi));
                 // Right-side plates mirror left-side X about the span and flip the rotation sign.
-                plates.Add(Plate("PLSR", span - queenSliderPlateCenterX, queenSliderPlateCenterZ, 4, 3, phi));
+                plates.Add(Plate("PLSR", span - sliderPlateCenterX, sliderPlateCenterZ, 4, 3, phi));
                 break;
             case "VERTICAL":
                 // Strut plate height is the top chord rise over one web depth: 3.5-inch web at
                 // 6/12 gives 1.75 inches.
-                var kingHeelStrutHeight = Math.Tan(phi) * geometry.WebDepthInches;
+                var heelStrutHeight = Math.Tan(phi) * geometry.WebDepthInches;
                 plates.Add(Plate("PLHL", scarf * 0.5, bottomTop, 4, 2, Math.PI / 2.0));
                 plates.Add(Plate("PLHR", span - scarf * 0.5, bottomTop, 4, 2, Math.PI / 2.0));
-                plates.Add(Plate("PLHLT", scarf, kingHeelStrutHeight, 4, 3, -phi));
-                plates.Add(Plate("PLHRT", span - scarf, kingHeelStrutHeight, 4, 3, phi));
+                plates.Add(Plate("PLHLT", scarf, heelStrutHeight, 4, 3, -phi));
+                plates.Add(Plate("PLHRT", span - scarf, heelStrutHeight, 4, 3, phi));
                 // Vertical heels shift the PL10/PL16 centres half a web depth inward compared with
                 // other heel types.
                 plates.Add(Plate("PL10", span - datums.X4_16 + halfWeb, bottomTop, 5, 3, 0));

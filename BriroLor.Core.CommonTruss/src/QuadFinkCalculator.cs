@@ -258,9 +258,9 @@ public static class QuadFinkCalculator
     /// 24.44, so x2 = 32 and x19 = 34.44. Right-hand points come from span minus the left ones,
     /// which keeps the truss symmetric about peakX.
     /// </summary>
-    internal static QuadFinkDatums CalculateDatums(double span, double scarfTotal, double peakX, double peakZ, double bottomZ, double rawPhi, double webDepth)
+    internal static QuadFinkDatums CalculateDatums(double span, double scarfTotal, double peakX, double peakZ, double bottomZ, double phi, double webDepth)
     {
-        var tanPhi = Math.Tan(rawPhi);
+        var tanPhi = Math.Tan(phi);
         var halfWeb = webDepth * 0.5;
 
         var offset1 = (span - 2.0 * scarfTotal) / 10.0;
@@ -296,7 +296,7 @@ public static class QuadFinkCalculator
         var theta1 = Math.Atan((peakZ - bottomZ) / dw1x);
         var sTheta1 = Math.Sin(theta1);
         var cTheta1 = Math.Cos(theta1);
-        var sTheta1Phi = Math.Sin(theta1 - rawPhi);
+        var sTheta1Phi = Math.Sin(theta1 - phi);
         EnsureDenominator(sTheta1, "Quad Fink W1 sine");
         EnsureDenominator(cTheta1, "Quad Fink W1 cosine");
         EnsureDenominator(sTheta1Phi, "Quad Fink W1/top-chord intersection");
@@ -308,8 +308,8 @@ public static class QuadFinkCalculator
         var w1y5 = bottomZ + halfWeb / cTheta1;
         // This is the point where the web's upper edge meets the top chord. It divides by
         // sin(theta - phi), so a web lying parallel to the chord makes it blow up.
-        var w1x6 = peakX - Math.Cos(rawPhi) * halfWeb / sTheta1Phi;
-        var w1y6 = peakZ - Math.Sin(rawPhi) * halfWeb / sTheta1Phi;
+        var w1x6 = peakX - Math.Cos(phi) * halfWeb / sTheta1Phi;
+        var w1y6 = peakZ - Math.Sin(phi) * halfWeb / sTheta1Phi;
 
         var dw2x = x16 - x5;
         EnsureDenominator(dw2x, "Quad Fink W2 run");
@@ -318,14 +318,14 @@ public static class QuadFinkCalculator
         var cTheta2 = Math.Cos(theta2);
         // Even-numbered webs lean the other way from odd ones. cos(pi/2 - theta - phi) equals
         // sin(theta + phi), the angle between the web and the chord on that side.
-        var sTheta2Phi = Math.Cos(Math.PI / 2.0 - theta2 - rawPhi);
+        var sTheta2Phi = Math.Cos(Math.PI / 2.0 - theta2 - phi);
         EnsureDenominator(sTheta2, "Quad Fink W2 sine");
         EnsureDenominator(cTheta2, "Quad Fink W2 cosine");
         EnsureDenominator(sTheta2Phi, "Quad Fink W2/top-chord intersection");
         var w2x2 = x16 - halfWeb / sTheta2;
         var w2y3 = y5 - halfWeb / cTheta2;
-        var w2x5 = x5 + Math.Cos(rawPhi) * halfWeb / sTheta2Phi;
-        var w2y5 = y5 + Math.Sin(rawPhi) * halfWeb / sTheta2Phi;
+        var w2x5 = x5 + Math.Cos(phi) * halfWeb / sTheta2Phi;
+        var w2y5 = y5 + Math.Sin(phi) * halfWeb / sTheta2Phi;
         var w2y6 = bottomZ + halfWeb / cTheta2;
 
         var dw3x = x5 - x17;
@@ -333,29 +333,29 @@ public static class QuadFinkCalculator
         var theta3 = Math.Atan((y5 - bottomZ) / dw3x);
         var sTheta3 = Math.Sin(theta3);
         var cTheta3 = Math.Cos(theta3);
-        var sTheta3Phi = Math.Sin(theta3 - rawPhi);
+        var sTheta3Phi = Math.Sin(theta3 - phi);
         EnsureDenominator(sTheta3, "Quad Fink W3 sine");
         EnsureDenominator(cTheta3, "Quad Fink W3 cosine");
         EnsureDenominator(sTheta3Phi, "Quad Fink W3/top-chord intersection");
         var w3y2 = y5 - halfWeb / cTheta3;
         var w3x3 = x17 + halfWeb / sTheta3;
         var w3y5 = bottomZ + halfWeb / cTheta3;
-        var w3x6 = x5 - Math.Cos(rawPhi) * halfWeb / sTheta3Phi;
-        var w3y6 = y5 - Math.Sin(rawPhi) * halfWeb / sTheta3Phi;
+        var w3x6 = x5 - Math.Cos(phi) * halfWeb / sTheta3Phi;
+        var w3y6 = y5 - Math.Sin(phi) * halfWeb / sTheta3Phi;
 
         var dw4x = x17 - x4;
         EnsureDenominator(dw4x, "Quad Fink W4 run");
         var theta4 = Math.Atan((y4 - bottomZ) / dw4x);
         var sTheta4 = Math.Sin(theta4);
         var cTheta4 = Math.Cos(theta4);
-        var sTheta4Phi = Math.Cos(Math.PI / 2.0 - theta4 - rawPhi);
+        var sTheta4Phi = Math.Cos(Math.PI / 2.0 - theta4 - phi);
         EnsureDenominator(sTheta4, "Quad Fink W4 sine");
         EnsureDenominator(cTheta4, "Quad Fink W4 cosine");
         EnsureDenominator(sTheta4Phi, "Quad Fink W4/top-chord intersection");
         var w4x2 = x17 - halfWeb / sTheta4;
         var w4y3 = y4 - halfWeb / cTheta4;
-        var w4x5 = x4 + Math.Cos(rawPhi) * halfWeb / sTheta4Phi;
-        var w4y5 = y4 + Math.Sin(rawPhi) * halfWeb / sTheta4Phi;
+        var w4x5 = x4 + Math.Cos(phi) * halfWeb / sTheta4Phi;
+        var w4y5 = y4 + Math.Sin(phi) * halfWeb / sTheta4Phi;
         var w4y6 = bottomZ + halfWeb / cTheta4;
 
         var dw5x = x4 - x18;
@@ -363,29 +363,29 @@ public static class QuadFinkCalculator
         var theta5 = Math.Atan((y4 - bottomZ) / dw5x);
         var sTheta5 = Math.Sin(theta5);
         var cTheta5 = Math.Cos(theta5);
-        var sTheta5Phi = Math.Sin(theta5 - rawPhi);
+        var sTheta5Phi = Math.Sin(theta5 - phi);
         EnsureDenominator(sTheta5, "Quad Fink W5 sine");
         EnsureDenominator(cTheta5, "Quad Fink W5 cosine");
         EnsureDenominator(sTheta5Phi, "Quad Fink W5/top-chord intersection");
         var w5y2 = y4 - halfWeb / cTheta5;
         var w5x3 = x18 + halfWeb / sTheta5;
         var w5y5 = bottomZ + halfWeb / cTheta5;
-        var w5x6 = x4 - Math.Cos(rawPhi) * halfWeb / sTheta5Phi;
-        var w5y6 = y4 - Math.Sin(rawPhi) * halfWeb / sTheta5Phi;
+        var w5x6 = x4 - Math.Cos(phi) * halfWeb / sTheta5Phi;
+        var w5y6 = y4 - Math.Sin(phi) * halfWeb / sTheta5Phi;
 
         var dw6x = x18 - x3;
         EnsureDenominator(dw6x, "Quad Fink W6 run");
         var theta6 = Math.Atan((y3 - bottomZ) / dw6x);
         var sTheta6 = Math.Sin(theta6);
         var cTheta6 = Math.Cos(theta6);
-        var sTheta6Phi = Math.Cos(Math.PI / 2.0 - theta6 - rawPhi);
+        var sTheta6Phi = Math.Cos(Math.PI / 2.0 - theta6 - phi);
         EnsureDenominator(sTheta6, "Quad Fink W6 sine");
         EnsureDenominator(cTheta6, "Quad Fink W6 cosine");
         EnsureDenominator(sTheta6Phi, "Quad Fink W6/top-chord intersection");
         var w6x2 = x18 - halfWeb / sTheta6;
         var w6y3 = y3 - halfWeb / cTheta6;
-        var w6x5 = x3 + Math.Cos(rawPhi) * halfWeb / sTheta6Phi;
-        var w6y5 = y3 + Math.Sin(rawPhi) * halfWeb / sTheta6Phi;
+        var w6x5 = x3 + Math.Cos(phi) * halfWeb / sTheta6Phi;
+        var w6y5 = y3 + Math.Sin(phi) * halfWeb / sTheta6Phi;
         var w6y6 = bottomZ + halfWeb / cTheta6;
 
         var dw7x = x3 - x19;
@@ -393,15 +393,15 @@ public static class QuadFinkCalculator
         var theta7 = Math.Atan((y3 - bottomZ) / dw7x);
         var sTheta7 = Math.Sin(theta7);
         var cTheta7 = Math.Cos(theta7);
-        var sTheta7Phi = Math.Sin(theta7 - rawPhi);
+        var sTheta7Phi = Math.Sin(theta7 - phi);
         EnsureDenominator(sTheta7, "Quad Fink W7 sine");
         EnsureDenominator(cTheta7, "Quad Fink W7 cosine");
         EnsureDenominator(sTheta7Phi, "Quad Fink W7/top-chord intersection");
         var w7y2 = y3 - halfWeb / cTheta7;
         var w7x3 = x19 + halfWeb / sTheta7;
         var w7y5 = bottomZ + halfWeb / cTheta7;
-        var w7x6 = x3 - Math.Cos(rawPhi) * halfWeb / sTheta7Phi;
-        var w7y6 = y3 - Math.Sin(rawPhi) * halfWeb / sTheta7Phi;
+        var w7x6 = x3 - Math.Cos(phi) * halfWeb / sTheta7Phi;
+        var w7y6 = y3 - Math.Sin(phi) * halfWeb / sTheta7Phi;
 
         // W8 is the outermost web, from x19 back up to x2. Its two chord points w8x3 and w8x4 sit
         // on either side of x2 along the chord, so its profile has five points instead of six.
@@ -410,15 +410,15 @@ public static class QuadFinkCalculator
         var theta8 = Math.Atan((y2 - bottomZ) / dw8x);
         var sTheta8 = Math.Sin(theta8);
         var cTheta8 = Math.Cos(theta8);
-        var sTheta8Phi = Math.Cos(Math.PI / 2.0 - theta8 - rawPhi);
+        var sTheta8Phi = Math.Cos(Math.PI / 2.0 - theta8 - phi);
         EnsureDenominator(sTheta8, "Quad Fink W8 sine");
         EnsureDenominator(cTheta8, "Quad Fink W8 cosine");
         EnsureDenominator(sTheta8Phi, "Quad Fink W8/top-chord intersection");
         var w8x2 = x19 - halfWeb / sTheta8;
-        var w8x3 = x2 - Math.Cos(rawPhi) * halfWeb / sTheta8Phi;
-        var w8y3 = y2 - Math.Sin(rawPhi) * halfWeb / sTheta8Phi;
-        var w8x4 = x2 + Math.Cos(rawPhi) * halfWeb / sTheta8Phi;
-        var w8y4 = y2 + Math.Sin(rawPhi) * halfWeb / sTheta8Phi;
+        var w8x3 = x2 - Math.Cos(phi) * halfWeb / sTheta8Phi;
+        var w8y3 = y2 - Math.Sin(phi) * halfWeb / sTheta8Phi;
+        var w8x4 = x2 + Math.Cos(phi) * halfWeb / sTheta8Phi;
+        var w8y4 = y2 + Math.Sin(phi) * halfWeb / sTheta8Phi;
         var w8y5 = bottomZ + halfWeb / cTheta8;
 
         return new QuadFinkDatums(

@@ -219,9 +219,8 @@ public static class PentaHoweCalculator
 
         // The heel strut runs from the outermost upright's inner face back to the heel upright.
         var strutRun = d.W10x1 - heelWidth;
-        var z2 = heelTopZ;
         EnsureDenominator(strutRun, "Penta Howe heel-strut run");
-        var theta = Math.Atan((z2 - bottomZ) / strutRun);
+        var theta = Math.Atan((heelTopZ - bottomZ) / strutRun);
         // Struts steeper than 10 degrees get a scarfed six-point profile; flatter ones take the
         // five-point profile in the else branch.
         if (theta * 180.0 / Math.PI > 10.0)

@@ -173,10 +173,9 @@ public static class QuadHoweCalculator
         // face of the heel post. If that point lies at or inside the post face, the run is zero or
         // negative and the check below rejects it.
         var strutFootX = d.W8x1;
-        var s = bottomZ;
         var run = strutFootX - thickFull;
         EnsureDenominator(run, "Quad Howe heel-strut run");
-        var theta = Atan((pitchZ - s) / run);
+        var theta = Atan((pitchZ - bottomZ) / run);
         // Struts steeper than 10 degrees get a scarfed six-point outline; flatter ones take the
         // five-point outline below, whose angle is solved against the strut's own thickness.
         if (theta * 180 / PI > 10)
@@ -189,7 +188,7 @@ public static class QuadHoweCalculator
             EnsureDenominator(sin, "scarfed Quad Howe strut sine");
             EnsureDenominator(sinPhiTheta, "scarfed Quad Howe strut top-chord intersection");
             var k1x = strutFootX;
-            var k1z = s + thickHalf / cos;
+            var k1z = bottomZ + thickHalf / cos;
             var k2x = thickFull;
             var k2z = pitchZ;
             var k3x = thickFull;
@@ -197,9 +196,9 @@ public static class QuadHoweCalculator
             var k4x = thickFull + Cos(phi) * thickHalf / sinPhiTheta;
             var k4z = pitchZ + Sin(phi) * thickHalf / sinPhiTheta;
             var k5x = strutFootX - thickHalf / sin;
-            var k5z = s;
-            members.Add(Profile("STL", -strutAngle, (strutFootX, s), (k1x, k1z), (k4x, k4z), (k2x, k2z), (k3x, k3z), (k5x, k5z)));
-            members.Add(Profile("STR", strutAngle, (span - strutFootX, s), (span - k1x, k1z), (span - k4x, k4z), (span - k2x, k2z), (span - k3x, k3z), (span - k5x, k5z)));
+            var k5z = bottomZ;
+            members.Add(Profile("STL", -strutAngle, (strutFootX, bottomZ), (k1x, k1z), (k4x, k4z), (k2x, k2z), (k3x, k3z), (k5x, k5z)));
+            members.Add(Profile("STR", strutAngle, (span - strutFootX, bottomZ), (span - k1x, k1z), (span - k4x, k4z), (span - k2x, k2z), (span - k3x, k3z), (span - k5x, k5z)));
         }
         else
         {
@@ -209,12 +208,12 @@ public static class QuadHoweCalculator
             // found by fixed-point iteration: one estimate from the raw angle, then two
             // refinements. Raising the count changes the output only slightly while the iteration
             // converges.
-            var flatTheta = Atan((pitchZ - s - thickHalf / thetaCos) / run);
+            var flatTheta = Atan((pitchZ - bottomZ - thickHalf / thetaCos) / run);
             for (var i = 0; i < 2; i++)
             {
                 var refinedCos = Cos(flatTheta);
                 EnsureDenominator(refinedCos, "Quad Howe low-angle refined strut cosine");
-                flatTheta = Atan((pitchZ - s - thickHalf / refinedCos) / run);
+                flatTheta = Atan((pitchZ - bottomZ - thickHalf / refinedCos) / run);
             }
             var strutAngle = flatTheta;
             var cos = Cos(strutAngle);
@@ -222,15 +221,15 @@ public static class QuadHoweCalculator
             EnsureDenominator(cos, "Quad Howe low-angle strut cosine");
             EnsureDenominator(sinPhiTheta, "Quad Howe low-angle strut top-chord intersection");
             var k1x = strutFootX;
-            var k1z = s + webDepth / cos;
+            var k1z = bottomZ + webDepth / cos;
             var k2x = thickFull;
             var k2z = pitchZ;
             var k3x = thickFull + Cos(phi) * thickHalf / sinPhiTheta;
             var k3z = pitchZ + Sin(phi) * thickHalf / sinPhiTheta;
             var k4x = thickFull;
             var k4z = pitchZ - thickHalf / cos;
-            members.Add(Profile("STL", -strutAngle, (strutFootX, s), (k1x, k1z), (k3x, k3z), (k2x, k2z), (k4x, k4z)));
-            members.Add(Profile("STR", strutAngle, (span - strutFootX, s), (span - k1x, k1z), (span - k3x, k3z), (span - k2x, k2z), (span - k4x, k4z)));
+            members.Add(Profile("STL", -strutAngle, (strutFootX, bottomZ), (k1x, k1z), (k3x, k3z), (k2x, k2z), (k4x, k4z)));
+            members.Add(Profile("STR", strutAngle, (span - strutFootX, bottomZ), (span - k1x, k1z), (span - k3x, k3z), (span - k2x, k2z), (span - k4x, k4z)));
         }
 
         return members;

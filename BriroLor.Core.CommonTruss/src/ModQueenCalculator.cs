@@ -33,15 +33,15 @@ public static class ModQueenCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var x = shared.SpanInches / 2.0;
-        var z = Math.Tan(shared.PhiRadians) * x;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         var members = CoreMembers(
-            shared.Members, shared.SpanInches, shared.ScarfTotalInches, x, z,
+            shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ,
             shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
         return Result(
             heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians,
             shared.ButtCutInches, shared.HeelHeightInches,
-            shared.ScarfTotalInches, shared.BottomChordTopInches, x, z, parameters,
+            shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters,
             members,
             sharedOuter: shared);
     }
@@ -51,10 +51,10 @@ public static class ModQueenCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var x = shared.SpanInches / 2.0;
-        var peakZ = Math.Tan(shared.PhiRadians) * x;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         var members = CoreMembers(
-                shared.Members, shared.SpanInches, shared.ScarfTotalInches, x, peakZ,
+                shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ,
                 shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches)
             .ToList();
         var bottomZ = shared.BottomChordTopInches;
@@ -73,7 +73,7 @@ public static class ModQueenCalculator
         return Result(
             heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians,
             shared.ButtCutInches, shared.HeelHeightInches,
-            shared.ScarfTotalInches, shared.BottomChordTopInches, x, peakZ, parameters,
+            shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters,
             members, wedgeDepth: shared.WedgeDepthInches,
             sharedOuter: shared);
     }
@@ -83,34 +83,33 @@ public static class ModQueenCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var x = shared.SpanInches / 2.0;
-        var z = Math.Tan(shared.PhiRadians) * x;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         var members = CoreMembers(
-                shared.Members, shared.SpanInches, shared.ScarfTotalInches, x, z,
+                shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ,
                 shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches)
             .ToList();
         var phi = shared.PhiRadians;
         var span = shared.SpanInches;
-        var tc = shared.BottomChordTopInches;
+        var bottomZ = shared.BottomChordTopInches;
         var depth = shared.SliderDepthInches;
         // The slider's inner end is fixed at one-eighth of the span from each end.
         var innerX = span / 8.0;
-        // innerZ is used as an x coordinate: the inner end cut is pulled back along the chord by
-        // the slider depth.
-        var innerZ = innerX - depth * Math.Sin(phi);
-        var innerTop = Math.Tan(phi) * (innerX - shared.ScarfTotalInches) + tc;
+        // The inner end cut is pulled back along the chord by the slider depth.
+        var cutX = innerX - depth * Math.Sin(phi);
+        var innerTop = Math.Tan(phi) * (innerX - shared.ScarfTotalInches) + bottomZ;
         var outerTop = innerTop + depth * Math.Cos(phi);
         members.Add(Profile("SLDRL", phi,
-            (0, 0), (0, tc), (shared.ScarfTotalInches, tc),
-            (innerX, innerTop), (innerZ, outerTop)));
+            (0, 0), (0, bottomZ), (shared.ScarfTotalInches, bottomZ),
+            (innerX, innerTop), (cutX, outerTop)));
         members.Add(Profile("SLDRR", -phi,
-            (span, 0), (span, tc), (span - shared.ScarfTotalInches, tc),
-            (span - innerX, innerTop), (span - innerZ, outerTop)));
+            (span, 0), (span, bottomZ), (span - shared.ScarfTotalInches, bottomZ),
+            (span - innerX, innerTop), (span - cutX, outerTop)));
         ValidateProfiles(members);
         return Result(
             heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians,
             shared.ButtCutInches, shared.HeelHeightInches,
-            shared.ScarfTotalInches, shared.BottomChordTopInches, x, z, parameters,
+            shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters,
             members, sliderDepth: depth,
             sharedOuter: shared);
     }
@@ -120,14 +119,14 @@ public static class ModQueenCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var x = shared.SpanInches / 2.0;
-        var z = Math.Tan(shared.PhiRadians) * x;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         var members = CoreMembers(
-                shared.Members, shared.SpanInches, shared.ScarfTotalInches, x, z,
+                shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ,
                 shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches)
             .ToList();
         var d = CalculateDatums(
-            shared.SpanInches, shared.ScarfTotalInches, x, z,
+            shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ,
             shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
         members.AddRange(VerticalMembers(
             shared.SpanInches, shared.BottomChordTopInches, shared.PhiRadians,
@@ -136,7 +135,7 @@ public static class ModQueenCalculator
         return Result(
             heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians,
             shared.ButtCutInches, shared.HeelHeightInches,
-            shared.ScarfTotalInches, shared.BottomChordTopInches, x, z, parameters,
+            shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters,
             members,
             sharedOuter: shared);
     }
@@ -185,28 +184,27 @@ public static class ModQueenCalculator
         double span, double bottomZ, double phi, double webDepth, ModQueenDatums d)
     {
         const double vertical = Math.PI / 2.0;
-        var t = webDepth / 2.0;
-        // topZ is set to the web depth and used as an x coordinate: the inner face of each heel
-        // post lies one web depth in from the truss end.
-        var topZ = webDepth;
+        var halfDepth = webDepth / 2.0;
+        // The inner face of each heel post lies one web depth in from the truss end.
+        var heelInnerX = webDepth;
         // Top of each heel post where it meets the top chord: rise of the chord over one web depth
         // of run.
-        var fsSlope = Math.Tan(phi) * webDepth;
-        var rightX = span - topZ;
+        var heelTopZ = Math.Tan(phi) * webDepth;
+        var rightX = span - heelInnerX;
         var result = new List<CommonTrussMemberProfile>(4)
         {
             Profile("HWL", vertical,
-                (0, 0), (0, bottomZ), (topZ, bottomZ), (topZ, fsSlope)),
+                (0, 0), (0, bottomZ), (heelInnerX, bottomZ), (heelInnerX, heelTopZ)),
             Profile("HWR", vertical,
-                (span, 0), (span, bottomZ), (rightX, bottomZ), (rightX, fsSlope))
+                (span, 0), (span, bottomZ), (rightX, bottomZ), (rightX, heelTopZ))
         };
         // The struts end at the W4 datum corner (W4x3, W4y3) and start at the heel post's inner
-        // face (topZ), so their run is the distance between them.
+        // face (heelInnerX), so their run is the distance between them.
         var x = d.W4x3;
         var z = d.W4y3;
-        var denominator = x - topZ;
-        EnsureDenominator(denominator, "Mod Queen heel-strut run");
-        var theta = Math.Atan((z - bottomZ) / denominator);
+        var strutRun = x - heelInnerX;
+        EnsureDenominator(strutRun, "Mod Queen heel-strut run");
+        var theta = Math.Atan((z - bottomZ) / strutRun);
         var scarfAngle = theta - phi;
         CommonTrussMemberProfile stl;
         CommonTrussMemberProfile str;
@@ -217,68 +215,67 @@ public static class ModQueenCalculator
             var theta6 = theta;
             var cosine = Math.Cos(theta6);
             var sine = Math.Sin(theta6);
-            // Sine of the strut-to-chord angle; dividing t by it slides the strut edge along the
-            // top chord to where it meets the chord line.
-            var parallel = Math.Sin(scarfAngle);
-            // Angle between the strut and the W4 normal; its cosine scales t into the offset along
-            // W4 to the strut edge.
+            // Sine of the strut-to-chord angle; dividing halfDepth by it slides the strut edge
+            // along the top chord to where it meets the chord line.
+            var sinScarfAngle = Math.Sin(scarfAngle);
+            // Angle between the strut and the W4 normal; its cosine scales halfDepth into the
+            // offset along W4 to the strut edge.
             var w4Angle = Math.PI / 2.0 - d.Theta4 - theta6;
             var w4Normal = Math.Cos(w4Angle);
             EnsureDenominator(cosine, "scarfed Mod Queen strut cosine");
             EnsureDenominator(sine, "scarfed Mod Queen strut sine");
-            EnsureDenominator(parallel, "scarfed Mod Queen strut top-chord intersection");
+            EnsureDenominator(sinScarfAngle, "scarfed Mod Queen strut top-chord intersection");
             EnsureDenominator(w4Normal, "scarfed Mod Queen W4 intersection");
-            var s2x2 = topZ;
-            var s2y2 = bottomZ + t / cosine;
-            var s2x3 = topZ + t / sine;
+            var s2x2 = heelInnerX;
+            var s2y2 = bottomZ + halfDepth / cosine;
+            var s2x3 = heelInnerX + halfDepth / sine;
             var s2y3 = bottomZ;
-            var s3x1 = x - Math.Cos(phi) * t / parallel;
-            var s3y1 = z - Math.Sin(phi) * t / parallel;
-            var s3x4 = x + Math.Cos(d.Theta4) * t / w4Normal;
-            var s3y4 = z - Math.Sin(d.Theta4) * t / w4Normal;
+            var s3x1 = x - Math.Cos(phi) * halfDepth / sinScarfAngle;
+            var s3y1 = z - Math.Sin(phi) * halfDepth / sinScarfAngle;
+            var s3x4 = x + Math.Cos(d.Theta4) * halfDepth / w4Normal;
+            var s3y4 = z - Math.Sin(d.Theta4) * halfDepth / w4Normal;
             stl = Profile("STL", theta6,
-                (topZ, bottomZ), (s2x2, s2y2), (s3x1, s3y1), (x, z),
+                (heelInnerX, bottomZ), (s2x2, s2y2), (s3x1, s3y1), (x, z),
                 (s3x4, s3y4), (s2x3, s2y3));
             str = Profile("STR", -theta6,
-                (span - topZ, bottomZ), (span - s2x2, s2y2), (span - s3x1, s3y1),
+                (span - heelInnerX, bottomZ), (span - s2x2, s2y2), (span - s3x1, s3y1),
                 (span - x, z), (span - s3x4, s3y4), (span - s2x3, s2y3));
         }
         else
         {
-            // Holds Cos(theta), not a sine; it widens the half web depth t into a vertical offset
-            // at the heel end.
-            var sine = Math.Cos(theta);
-            EnsureDenominator(sine, "Mod Queen low-angle strut cosine");
+            // Dividing halfDepth by cos(theta) widens it into a vertical offset at the heel end.
+            var cosTheta = Math.Cos(theta);
+            EnsureDenominator(cosTheta, "Mod Queen low-angle strut cosine");
             // Low-angle strut: the slope is re-solved so the strut's lower edge, not its centre
             // line, meets the W4 corner; the result feeds back into its own cosine.
-            var theta5 = Math.Atan((z - bottomZ - t / sine) / denominator);
+            var theta5 = Math.Atan((z - bottomZ - halfDepth / cosTheta) / strutRun);
             // Two fixed refinement passes on theta5 rather than a tolerance loop; each pass
-            // re-reads the vertical offset t / cos(theta5) at the newest angle.
+            // re-reads the vertical offset halfDepth / cos(theta5) at the newest angle.
             for (var pass = 0; pass < 2; pass++)
             {
-                var refinedSine = Math.Cos(theta5);
-                EnsureDenominator(refinedSine, "Mod Queen low-angle refined strut cosine");
-                theta5 = Math.Atan((z - bottomZ - t / refinedSine) / denominator);
+                var refinedCos = Math.Cos(theta5);
+                EnsureDenominator(refinedCos, "Mod Queen low-angle refined strut cosine");
+                theta5 = Math.Atan((z - bottomZ - halfDepth / refinedCos) / strutRun);
             }
             var cosine = Math.Cos(theta5);
-            var sine2 = Math.Sin(theta5);
+            var sine = Math.Sin(theta5);
             var w4Angle = Math.PI / 2.0 - d.Theta4 - theta5;
             var w4Normal = Math.Cos(w4Angle);
             EnsureDenominator(cosine, "Mod Queen low-angle strut cosine");
-            EnsureDenominator(sine2, "Mod Queen low-angle strut sine");
+            EnsureDenominator(sine, "Mod Queen low-angle strut sine");
             EnsureDenominator(w4Normal, "Mod Queen low-angle W4 intersection");
-            var s2x2 = topZ;
-            var s2y2 = bottomZ + t / cosine;
-            var s2x3 = topZ + t / sine2;
+            var s2x2 = heelInnerX;
+            var s2y2 = bottomZ + halfDepth / cosine;
+            var s2x3 = heelInnerX + halfDepth / sine;
             var s2y3 = bottomZ;
-            // In the low-angle branch the offset along W4 uses the full web depth, not the half
-            // depth t, since the strut's far edge is the one that bears on W4.
+            // In the low-angle branch the offset along W4 uses the full web depth, not halfDepth,
+            // since the strut's far edge is the one that bears on W4.
             var s3x1 = x + Math.Cos(d.Theta4) * webDepth / w4Normal;
             var s3y1 = z - Math.Sin(d.Theta4) * webDepth / w4Normal;
             stl = Profile("STL", theta5,
-                (topZ, bottomZ), (s2x2, s2y2), (x, z), (s3x1, s3y1), (s2x3, s2y3));
+                (heelInnerX, bottomZ), (s2x2, s2y2), (x, z), (s3x1, s3y1), (s2x3, s2y3));
             str = Profile("STR", -theta5,
-                (span - topZ, bottomZ), (span - s2x2, s2y2), (span - x, z),
+                (span - heelInnerX, bottomZ), (span - s2x2, s2y2), (span - x, z),
                 (span - s3x1, s3y1), (span - s2x3, s2y3));
         }
         result.Add(stl);
@@ -295,95 +292,93 @@ public static class ModQueenCalculator
     internal static ModQueenDatums CalculateDatums(
         double span, double scarfTotal, double peakX, double peakZ, double bottomZ, double phi, double webDepth)
     {
-        var t = Math.Tan(phi);
-        var w = webDepth / 2.0;
+        var tanPhi = Math.Tan(phi);
+        var halfDepth = webDepth / 2.0;
         // The web panel points split the span between the two scarf ends, so the scarf total is
         // taken off both sides before dividing into sixths and quarters.
         var span6 = (span - 2.0 * scarfTotal) / 6.0;
         var span4 = (span - 2.0 * scarfTotal) / 4.0;
-        // x3 and x5 are the one-sixth and two-sixths panel points on the left; x4 is the
-        // one-quarter point. For example a span of 360 with scarfTotal 12 gives span6 = 56, x3 =
-        // 68, x5 = 124 and x4 = 96.
-        var x3 = scarfTotal + span6;
-        var x5 = scarfTotal + 2.0 * span6;
-        var x4 = scarfTotal + span4;
-        var apexX = peakX;
+        // x2 and x3 are the one-sixth and two-sixths panel points on the left; x10 is the
+        // one-quarter point. For example a span of 360 with scarfTotal 12 gives span6 = 56, x2 =
+        // 68, x3 = 124 and x10 = 96.
+        var x2 = scarfTotal + span6;
+        var x3 = scarfTotal + 2.0 * span6;
+        var x10 = scarfTotal + span4;
+        var x9 = peakX;
         // The right-side points mirror the left ones about the span, so the right members are
         // built from span minus each left x.
-        var x8 = span - x5;
-        var z8 = span - x3;
-        var z7 = span - x4;
-        // Top-chord heights over x3 and x5, measured from z = 0 at the truss end along tan(phi).
-        var wz2 = t * x3;
-        var wz5 = t * x5;
-        var wx2 = peakX + w;
-        var wz3 = peakZ - w * t;
-        var wz4 = peakX - w;
-        // W2 runs from the peak web's left face at apexX - w down to the x5 panel point; a zero
-        // run means the peak web and the panel point coincide.
-        var tx = apexX - x5 - w;
-        EnsureDenominator(tx, "Mod Queen W2 run");
-        var w2Slope = Math.Atan((wz5 - bottomZ) / tx);
-        var sin2 = Math.Sin(w2Slope);
-        var cos2 = Math.Cos(w2Slope);
+        var x5 = span - x3;
+        var x6 = span - x2;
+        var x8 = span - x10;
+        // Top-chord heights over x2 and x3, measured from z = 0 at the truss end along tan(phi).
+        var y2 = tanPhi * x2;
+        var y3 = tanPhi * x3;
+        var w1x1 = peakX + halfDepth;
+        var w1y2 = peakZ - halfDepth * tanPhi;
+        var w1x4 = peakX - halfDepth;
+        // W2 runs from the peak web's left face at x9 - halfDepth down to the x3 panel point; a
+        // zero run means the peak web and the panel point coincide.
+        var w2Run = x9 - x3 - halfDepth;
+        EnsureDenominator(w2Run, "Mod Queen W2 run");
+        var theta2 = Math.Atan((y3 - bottomZ) / w2Run);
+        var sin2 = Math.Sin(theta2);
+        var cos2 = Math.Cos(theta2);
         // Cosine of (90 degrees - slope - phi), which is sin(slope + phi); dividing half the web
         // depth by it gives the offset along the top chord where W2's faces cross it.
-        var para2 = Math.Cos(Math.PI / 2.0 - w2Slope - phi);
+        var w2ChordSine = Math.Cos(Math.PI / 2.0 - theta2 - phi);
         EnsureDenominator(sin2, "Mod Queen W2 sine");
         EnsureDenominator(cos2, "Mod Queen W2 cosine");
-        EnsureDenominator(para2, "Mod Queen W2/top-chord intersection");
-        var wx3 = apexX - w;
-        // The bottom corner of W2 is pushed out by w / sin(slope) so the member's half depth is
-        // kept at its slanted cut.
-        var wx1 = wx3 - w / sin2;
-        var wx4 = x5;
-        var wz1 = wz5 - w / cos2;
-        // wz6 holds an x value (x5) even though its name suggests a height; it is used as an x
-        // coordinate in W2.
-        var wz6 = x5;
-        var wz7 = wz5;
-        var wx6 = x5 + Math.Cos(phi) * w / para2;
-        var wz9 = wz5 + Math.Sin(phi) * w / para2;
-        var wx5 = wx3;
-        var wz8 = bottomZ + w / cos2;
-        var tx3 = x5 - x4;
-        EnsureDenominator(tx3, "Mod Queen W3 run");
-        var cc = Math.Atan((wz5 - bottomZ) / tx3);
-        var cs = Math.Sin(cc);
-        var cd = Math.Cos(cc);
-        // For W3 the top-chord crossing uses sin(cc - phi), the angle between W3 and the chord; W3
-        // slopes the other way from W2, so the signs differ.
-        var cp = Math.Sin(cc - phi);
-        EnsureDenominator(cs, "Mod Queen W3 sine");
-        EnsureDenominator(cd, "Mod Queen W3 cosine");
-        EnsureDenominator(cp, "Mod Queen W3/top-chord intersection");
-        var cx1 = wz5 - w / cd;
-        var cx2 = x4 + w / cs;
-        var cx5 = bottomZ + w / cd;
-        var cx3 = x5 - Math.Cos(phi) * w / cp;
-        var cx4 = wz5 - Math.Sin(phi) * w / cp;
-        var ns = x4 - x3;
-        EnsureDenominator(ns, "Mod Queen W4 run");
-        var ns2 = Math.Atan((wz2 - bottomZ) / ns);
-        var ns1 = Math.Sin(ns2);
-        var ns4 = Math.Cos(ns2);
+        EnsureDenominator(w2ChordSine, "Mod Queen W2/top-chord intersection");
+        var w2x1 = x9 - halfDepth;
+        // The bottom corner of W2 is pushed out by halfDepth / sin(slope) so the member's half
+        // depth is kept at its slanted cut.
+        var w2x2 = w2x1 - halfDepth / sin2;
+        var w2x3 = x3;
+        var w2y3 = y3 - halfDepth / cos2;
+        var w2x4 = x3;
+        var w2y4 = y3;
+        var w2x5 = x3 + Math.Cos(phi) * halfDepth / w2ChordSine;
+        var w2y5 = y3 + Math.Sin(phi) * halfDepth / w2ChordSine;
+        var w2x6 = w2x1;
+        var w2y6 = bottomZ + halfDepth / cos2;
+        var w3Run = x3 - x10;
+        EnsureDenominator(w3Run, "Mod Queen W3 run");
+        var theta3 = Math.Atan((y3 - bottomZ) / w3Run);
+        var sinTheta3 = Math.Sin(theta3);
+        var cosTheta3 = Math.Cos(theta3);
+        // For W3 the top-chord crossing uses sin(theta3 - phi), the angle between W3 and the
+        // chord; W3 slopes the other way from W2, so the signs differ.
+        var w3ChordSine = Math.Sin(theta3 - phi);
+        EnsureDenominator(sinTheta3, "Mod Queen W3 sine");
+        EnsureDenominator(cosTheta3, "Mod Queen W3 cosine");
+        EnsureDenominator(w3ChordSine, "Mod Queen W3/top-chord intersection");
+        var w3y2 = y3 - halfDepth / cosTheta3;
+        var w3x3 = x10 + halfDepth / sinTheta3;
+        var w3y5 = bottomZ + halfDepth / cosTheta3;
+        var w3x6 = x3 - Math.Cos(phi) * halfDepth / w3ChordSine;
+        var w3y6 = y3 - Math.Sin(phi) * halfDepth / w3ChordSine;
+        var w4Run = x10 - x2;
+        EnsureDenominator(w4Run, "Mod Queen W4 run");
+        var theta4 = Math.Atan((y2 - bottomZ) / w4Run);
+        var sinTheta4 = Math.Sin(theta4);
+        var cosTheta4 = Math.Cos(theta4);
         // Same W4 crossing rule as for W2: cos(90 degrees - slope - phi) equals sin(slope + phi).
-        var ns5 = Math.Cos(Math.PI / 2.0 - ns2 - phi);
-        EnsureDenominator(ns1, "Mod Queen W4 sine");
-        EnsureDenominator(ns4, "Mod Queen W4 cosine");
-        EnsureDenominator(ns5, "Mod Queen W4/top-chord intersection");
-        // W4 toe on the bottom chord, set back from x4 by w / sin(slope) so the slanted cut keeps
-        // half the web depth.
-        var ns3 = x4 - w / ns1;
-        var ns8 = x3 - Math.Cos(phi) * w / ns5;
-        var ns7 = wz2 - Math.Sin(phi) * w / ns5;
-        var ns9 = x3 + Math.Cos(phi) * w / ns5;
-        var ns6 = wz2 + Math.Sin(phi) * w / ns5;
-        var ns10 = bottomZ + w / ns4;
+        var w4ChordSine = Math.Cos(Math.PI / 2.0 - theta4 - phi);
+        EnsureDenominator(sinTheta4, "Mod Queen W4 sine");
+        EnsureDenominator(cosTheta4, "Mod Queen W4 cosine");
+        EnsureDenominator(w4ChordSine, "Mod Queen W4/top-chord intersection");
+        // W4 toe on the bottom chord, set back from x10 by halfDepth / sin(slope) so the slanted
+        // cut keeps half the web depth.
+        var w4x2 = x10 - halfDepth / sinTheta4;
+        var w4x3 = x2 - Math.Cos(phi) * halfDepth / w4ChordSine;
+        var w4y3 = y2 - Math.Sin(phi) * halfDepth / w4ChordSine;
+        var w4x4 = x2 + Math.Cos(phi) * halfDepth / w4ChordSine;
+        var w4y4 = y2 + Math.Sin(phi) * halfDepth / w4ChordSine;
+        var w4y5 = bottomZ + halfDepth / cosTheta4;
         return new ModQueenDatums(
-            x3, wz2, x5, wz5, x8, z8, z7, apexX, x4, wx2, wz3, wz4,
-            w2Slope, wx3, wx1, wx4, wz1, wz6, wz7, wx6, wz9, wx5, wz8,
-            cc, cx1, cx2, cx5, cx3, cx4, ns2, ns3, ns8, ns7, ns9, ns6, ns10);
+            x2, y2, x3, y3, x5, x6, x8, x9, x10, w1x1, w1y2, w1x4,
+            theta2, w2x1, w2x2, w2x3, w2y3, w2x4, w2y4, w2x5, w2y5, w2x6, w2y6,
+            theta3, w3y2, w3x3, w3y5, w3x6, w3y6, theta4, w4x2, w4x3, w4y3, w4x4, w4y4, w4y5);
     }
 
     /// <summary>

@@ -262,47 +262,45 @@ public static class QueenPostCalculator
         QueenPostDatums d)
     {
         var half = webDepth * 0.5;
-        var lowerX = webDepth;
+        var heelInnerX = webDepth;
         // The heel vertical top lies on the top chord line one web depth in from the end.
-        var lowerZ = Math.Tan(phi) * webDepth;
-        var vertX = lowerX;
+        var heelTopZ = Math.Tan(phi) * webDepth;
+        var vertX = heelInnerX;
         var vertZ = bottomZ;
         var cwx4 = d.Cwx4;
         var cwy4 = d.Cwy4;
 
-        var run = cwx4 - lowerX;
+        var run = cwx4 - heelInnerX;
         EnsureDenominator(run, "Queen heel-strut run");
         // Alpha is the angle from the heel vertical's bottom corner up to the diagonal web corner;
         // the scarf angle is how far that exceeds the pitch.
         var alpha = Math.Atan((cwy4 - bottomZ) / run);
         var scarfAngle = alpha - phi;
 
-        double strutInnerX;
-        (double X, double Z)[] vertPoints;
+        double strutAngle;
+        (double X, double Z)[] strutPoints;
         // Above 10 degrees the strut takes alpha and gets a six-point outline with a scarf against
         // the top chord; otherwise it gets five points.
         if (scarfAngle * 180.0 / Math.PI > 10.0)
         {
-            // This variable holds the strut angle in radians, not an X coordinate, and becomes the
-            // grain angle of STL.
-            strutInnerX = alpha;
-            var cosAlpha = Math.Cos(strutInnerX);
-            var sinAlpha = Math.Sin(strutInnerX);
-            var sinPhi = Math.Sin(scarfAngle);
-            var cosCw = Math.Cos(-Math.PI / 2.0 + d.Theta1 + strutInnerX);
+            strutAngle = alpha;
+            var cosAlpha = Math.Cos(strutAngle);
+            var sinAlpha = Math.Sin(strutAngle);
+            var sinScarfAngle = Math.Sin(scarfAngle);
+            var cosCw = Math.Cos(-Math.PI / 2.0 + d.Theta1 + strutAngle);
             EnsureDenominator(cosAlpha, "scarfed Queen strut cosine");
             EnsureDenominator(sinAlpha, "scarfed Queen strut sine");
-            EnsureDenominator(sinPhi, "scarfed Queen strut top scarf");
+            EnsureDenominator(sinScarfAngle, "scarfed Queen strut top scarf");
             EnsureDenominator(cosCw, "scarfed Queen strut CW corner");
 
-            vertPoints = new[]
+            strutPoints = new[]
             {
                 (vertX, vertZ),
-                (lowerX, bottomZ + half / cosAlpha),
-                (cwx4 - Math.Cos(phi) * half / sinPhi, cwy4 - Math.Sin(phi) * half / sinPhi),
+                (heelInnerX, bottomZ + half / cosAlpha),
+                (cwx4 - Math.Cos(phi) * half / sinScarfAngle, cwy4 - Math.Sin(phi) * half / sinScarfAngle),
                 (cwx4, cwy4),
                 (cwx4 + Math.Cos(d.Theta1) * half / cosCw, cwy4 - Math.Sin(d.Theta1) * half / cosCw),
-                (lowerX + half / sinAlpha, bottomZ),
+                (heelInnerX + half / sinAlpha, bottomZ),
             };
         }
         else
@@ -311,40 +309,40 @@ public static class QueenPostCalculator
             EnsureDenominator(cosAlpha, "Queen strut alpha cosine");
             // The strut angle is refined because its half-depth offset depends on its own cosine;
             // the initial estimate plus two fixed-point passes give the final angle.
-            strutInnerX = Math.Atan((cwy4 - bottomZ - half / cosAlpha) / run);
+            strutAngle = Math.Atan((cwy4 - bottomZ - half / cosAlpha) / run);
             for (var i = 0; i < 2; i++)
             {
-                var refinedCos = Math.Cos(strutInnerX);
+                var refinedCos = Math.Cos(strutAngle);
                 EnsureDenominator(refinedCos, "Queen strut refinement cosine");
-                strutInnerX = Math.Atan((cwy4 - bottomZ - half / refinedCos) / run);
+                strutAngle = Math.Atan((cwy4 - bottomZ - half / refinedCos) / run);
             }
 
-            var cosStrutInner = Math.Cos(strutInnerX);
-            var sinStrutInner = Math.Sin(strutInnerX);
-            var cosCw = Math.Cos(-Math.PI / 2.0 + d.Theta1 + strutInnerX);
-            EnsureDenominator(cosStrutInner, "Queen strut cosine");
-            EnsureDenominator(sinStrutInner, "Queen strut sine");
+            var cosStrut = Math.Cos(strutAngle);
+            var sinStrut = Math.Sin(strutAngle);
+            var cosCw = Math.Cos(-Math.PI / 2.0 + d.Theta1 + strutAngle);
+            EnsureDenominator(cosStrut, "Queen strut cosine");
+            EnsureDenominator(sinStrut, "Queen strut sine");
             EnsureDenominator(cosCw, "Queen strut CW corner");
 
-            vertPoints = new[]
+            strutPoints = new[]
             {
                 (vertX, vertZ),
-                (lowerX, bottomZ + half / cosStrutInner),
+                (heelInnerX, bottomZ + half / cosStrut),
                 (cwx4, cwy4),
                 (cwx4 + Math.Cos(d.Theta1) * webDepth / cosCw, cwy4 - Math.Sin(d.Theta1) * webDepth / cosCw),
-                (lowerX + half / sinStrutInner, bottomZ),
+                (heelInnerX + half / sinStrut, bottomZ),
             };
         }
 
         // The right strut mirrors X about the span and keeps Z; its grain angle is the negated
         // left angle.
-        var rightPoints = vertPoints.Select(point => new CommonTrussPoint2(span - point.X, point.Z)).ToArray();
+        var rightPoints = strutPoints.Select(point => new CommonTrussPoint2(span - point.X, point.Z)).ToArray();
         return new[]
         {
-            Profile("HWL", Math.PI / 2.0, (0.0, 0.0), (0.0, bottomZ), (lowerX, bottomZ), (lowerX, lowerZ)),
-            Profile("HWR", Math.PI / 2.0, (span, 0.0), (span, bottomZ), (span - lowerX, bottomZ), (span - lowerX, lowerZ)),
-            new CommonTrussMemberProfile("STL", strutInnerX, vertPoints.Select(point => new CommonTrussPoint2(point.X, point.Z)).ToArray()),
-            new CommonTrussMemberProfile("STR", -strutInnerX, rightPoints),
+            Profile("HWL", Math.PI / 2.0, (0.0, 0.0), (0.0, bottomZ), (heelInnerX, bottomZ), (heelInnerX, heelTopZ)),
+            Profile("HWR", Math.PI / 2.0, (span, 0.0), (span, bottomZ), (span - heelInnerX, bottomZ), (span - heelInnerX, heelTopZ)),
+            new CommonTrussMemberProfile("STL", strutAngle, strutPoints.Select(point => new CommonTrussPoint2(point.X, point.Z)).ToArray()),
+            new CommonTrussMemberProfile("STR", -strutAngle, rightPoints),
         };
     }
 
@@ -370,23 +368,23 @@ public static class QueenPostCalculator
         double webDepth)
     {
         var half = webDepth * 0.5;
-        // The king post inner edge sits a quarter of the span between scarfs beyond the scarf;
-        // with span 240 and scarf 12 that is 66 inches.
-        var kpx4 = (span - 2.0 * scarfTotal) / 4.0 + scarfTotal;
+        // The quarter point x2 (where PL2 sits) lies a quarter of the span between scarfs beyond
+        // the scarf; with span 240 and scarf 12 that is 66 inches.
+        var x2 = (span - 2.0 * scarfTotal) / 4.0 + scarfTotal;
         // Height is measured along the top chord slope from X = 0.
-        var kpy4 = Math.Tan(phi) * kpx4;
+        var y2 = Math.Tan(phi) * x2;
 
-        var cwx6 = peakX + half;
-        var cwx7 = peakX - half;
-        var cwy7 = peakZ - half * Math.Tan(phi);
-        // Diagonal web run from the king post edge to half a web left of the peak; a zero run is
+        var kpx1 = peakX + half;
+        var kpx4 = peakX - half;
+        var kpy2 = peakZ - half * Math.Tan(phi);
+        // Diagonal web run from the quarter point to half a web left of the peak; a zero run is
         // rejected before dividing.
-        var cwx5 = cwx7 - kpx4;
-        EnsureDenominator(cwx5, "Queen diagonal web run");
+        var cwRun = kpx4 - x2;
+        EnsureDenominator(cwRun, "Queen diagonal web run");
 
         // Theta1 is the diagonal web angle from the bottom chord top up to the top chord point
-        // above the king post edge.
-        var theta1 = Math.Atan((kpy4 - bottomZ) / cwx5);
+        // above the quarter point.
+        var theta1 = Math.Atan((y2 - bottomZ) / cwRun);
         var cosTheta1 = Math.Cos(theta1);
         var sinTheta1 = Math.Sin(theta1);
         var phiPlusTheta1 = Math.Sin(phi + theta1);
@@ -396,16 +394,16 @@ public static class QueenPostCalculator
         // value would make those edges parallel.
         EnsureDenominator(phiPlusTheta1, "Queen top-chord/web intersection");
 
-        var cwy5 = bottomZ + half / cosTheta1;
+        var cwy2 = bottomZ + half / cosTheta1;
         // The web's two edges meet the top chord at half a web depth either side of the centreline
         // point, measured along the chord.
-        var cwx4 = kpx4 + Math.Cos(phi) * half / phiPlusTheta1;
-        var cwy4 = kpy4 + Math.Sin(phi) * half / phiPlusTheta1;
-        var cwx3 = kpx4 - Math.Cos(phi) * half / phiPlusTheta1;
-        var cwy3 = kpy4 - Math.Sin(phi) * half / phiPlusTheta1;
-        var cwy6 = cwx7 - half / sinTheta1;
+        var cwx3 = x2 + Math.Cos(phi) * half / phiPlusTheta1;
+        var cwy3 = y2 + Math.Sin(phi) * half / phiPlusTheta1;
+        var cwx4 = x2 - Math.Cos(phi) * half / phiPlusTheta1;
+        var cwy4 = y2 - Math.Sin(phi) * half / phiPlusTheta1;
+        var cwx5 = kpx4 - half / sinTheta1;
 
-        return new QueenPostDatums(kpx4, kpy4, cwx6, cwx7, cwy7, theta1, cwy5, cwx4, cwy4, cwx3, cwy3, cwy6);
+        return new QueenPostDatums(x2, y2, kpx1, kpx4, kpy2, theta1, cwy2, cwx3, cwy3, cwx4, cwy4, cwx5);
     }
 
     private static QueenPostGeometry Result(

@@ -11,7 +11,7 @@ public static class QueenPostMetalPlateCalculator
         ArgumentNullException.ThrowIfNull(geometry);
         var specs = new List<CommonTrussMetalPlateSpec>();
         var span = geometry.SpanInches;
-        var depth = geometry.ScarfTotalInches;
+        var scarf = geometry.ScarfTotalInches;
         var bottomZ = geometry.BottomChordTopInches;
         var crownX = geometry.PeakXInches;
         var crownZ = geometry.PeakZInches;
@@ -28,8 +28,8 @@ public static class QueenPostMetalPlateCalculator
             case "STANDARD":
                 // Right-hand plates mirror the left ones at span minus x and take the opposite
                 // rotation. For example, a 240-inch span with x = 3 gives 237.
-                specs.Add(Plate("PL1", depth / 2, bottomZ / 2, 5, 3, 0));
-                specs.Add(Plate("PL5", span - depth / 2, bottomZ / 2, 5, 3, 0));
+                specs.Add(Plate("PL1", scarf / 2, bottomZ / 2, 5, 3, 0));
+                specs.Add(Plate("PL5", span - scarf / 2, bottomZ / 2, 5, 3, 0));
                 specs.Add(Plate("PL2", datums.X2, datums.Y2, 2, 4, -queenSlope));
                 specs.Add(Plate("PL4", span - datums.X2, datums.Y2, 2, 4, queenSlope));
                 break;
@@ -37,9 +37,9 @@ public static class QueenPostMetalPlateCalculator
             case "WEDGE":
                 // A heel height of 5 inches or less gets a 4-inch plate height, and anything
                 // taller gets 5.
-                var wedgeLengthZ = geometry.HeelHeightInches <= 5 ? 4.0 : 5.0;
-                specs.Add(Plate("PLHL", depth / 2, bottomZ, 4, wedgeLengthZ, 0));
-                specs.Add(Plate("PLHR", span - depth / 2, bottomZ, 4, wedgeLengthZ, 0));
+                var wedgePlateHeight = geometry.HeelHeightInches <= 5 ? 4.0 : 5.0;
+                specs.Add(Plate("PLHL", scarf / 2, bottomZ, 4, wedgePlateHeight, 0));
+                specs.Add(Plate("PLHR", span - scarf / 2, bottomZ, 4, wedgePlateHeight, 0));
                 specs.Add(Plate("PL2", datums.X2, datums.Y2, 2, 4, -queenSlope));
                 specs.Add(Plate("PL4", span - datums.X2, datums.Y2, 2, 4, queenSlope));
                 break;
@@ -50,31 +50,29 @@ public static class QueenPostMetalPlateCalculator
                 // of giving NaN positions.
                 if (geometry.SliderDepthInches is not { } sliderDepth)
                     throw new CommonTrussCalculationException("Queen Post slider plate geometry is incomplete.");
-                var sideLengthZ = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
-                var rafterIntersectionZ = bottomZ / 2 + 1.5 * Math.Tan(phi);
-                var parallelIntersectionX = span / 8;
-                var parallelSlopeOneX = parallelIntersectionX - sliderDepth * Math.Sin(phi);
-                var parallelSlopeTwoZ = Math.Tan(phi) * (parallelIntersectionX - depth) + bottomZ +
-                                        sliderDepth * Math.Cos(phi);
-                // The Z value of this pair is used as the plate's x centre and the adjusted Z
-                // value as its z centre.
-                var parallelSlopeOneZ = parallelSlopeOneX - 2 * Math.Cos(phi);
-                var parallelSlopeTwoZAdjusted = parallelSlopeTwoZ - 2 * Math.Sin(phi);
-                specs.Add(Plate("PLHL", depth / 2, rafterIntersectionZ, sideLengthZ, 3, Math.PI / 2));
-                specs.Add(Plate("PLHR", span - depth / 2, rafterIntersectionZ, sideLengthZ, 3, Math.PI / 2));
+                var heelPlateWidth = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
+                var heelPlateCenterZ = bottomZ / 2 + 1.5 * Math.Tan(phi);
+                var sliderEndX = span / 8;
+                var sliderCornerX = sliderEndX - sliderDepth * Math.Sin(phi);
+                var sliderCornerZ = Math.Tan(phi) * (sliderEndX - scarf) + bottomZ +
+                                    sliderDepth * Math.Cos(phi);
+                var sliderPlateCenterX = sliderCornerX - 2 * Math.Cos(phi);
+                var sliderPlateCenterZ = sliderCornerZ - 2 * Math.Sin(phi);
+                specs.Add(Plate("PLHL", scarf / 2, heelPlateCenterZ, heelPlateWidth, 3, Math.PI / 2));
+                specs.Add(Plate("PLHR", span - scarf / 2, heelPlateCenterZ, heelPlateWidth, 3, Math.PI / 2));
                 specs.Add(Plate("PL2", datums.X2, datums.Y2, 2, 4, -queenSlope));
                 specs.Add(Plate("PL4", span - datums.X2, datums.Y2, 2, 4, queenSlope));
-                specs.Add(Plate("PLSL", parallelSlopeOneZ, parallelSlopeTwoZAdjusted, 4, 3, -phi));
-                specs.Add(Plate("PLSR", span - parallelSlopeOneZ, parallelSlopeTwoZAdjusted, 4, 3, phi));
+                specs.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4, 3, -phi));
+                specs.Add(Plate("PLSR", span - sliderPlateCenterX, sliderPlateCenterZ, 4, 3, phi));
                 break;
 
             case "VERTICAL":
-                // Vertical heels put their plates at full depth, not half depth, and their queen
-                // plates follow the top-chord pitch phi rather than the queen slope.
-                specs.Add(Plate("PLHL", depth, bottomZ, 5, 4, 0));
-                specs.Add(Plate("PLHR", span - depth, bottomZ, 5, 4, 0));
-                specs.Add(Plate("PLHLT", depth / 2, depth / 2 * Math.Tan(phi), 4, 2, Math.PI / 2));
-                specs.Add(Plate("PLHRT", span - depth / 2, depth / 2 * Math.Tan(phi), 4, 2, Math.PI / 2));
+                // Vertical heels put their plates at the full scarf, not half of it, and their
+                // queen plates follow the top-chord pitch phi rather than the queen slope.
+                specs.Add(Plate("PLHL", scarf, bottomZ, 5, 4, 0));
+                specs.Add(Plate("PLHR", span - scarf, bottomZ, 5, 4, 0));
+                specs.Add(Plate("PLHLT", scarf / 2, scarf / 2 * Math.Tan(phi), 4, 2, Math.PI / 2));
+                specs.Add(Plate("PLHRT", span - scarf / 2, scarf / 2 * Math.Tan(phi), 4, 2, Math.PI / 2));
                 specs.Add(Plate("PL2", datums.Cwx4, datums.Cwy4, 5, 4, -phi));
                 specs.Add(Plate("PL4", span - datums.Cwx4, datums.Cwy4, 5, 4, phi));
                 break;

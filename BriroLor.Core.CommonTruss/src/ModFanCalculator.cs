@@ -257,43 +257,43 @@ public static class ModFanCalculator
         // The clear bottom-chord length between the two scarfs is split into eighths. For example,
         // span 288 with scarf 6 gives dx = 276 / 8 = 34.5, so x2 = 40.5, x3 = 75 and x4 = 109.5.
         var dx = (span - 2.0 * scarfTotal) / 8.0;
-        // Quarter of the clear length, so x15 is the quarter point that W4 lands on. With the
-        // numbers above, lp = 69 and x15 = 75, which equals x3.
+        // Quarter of the clear length, so x12 is the quarter point that W4 lands on. With the
+        // numbers above, lp = 69 and x12 = 75, which equals x3.
         var lp = (span - 2.0 * scarfTotal) / 4.0;
 
         var x2 = scarfTotal + dx;
         var x3 = scarfTotal + 2.0 * dx;
         var x4 = scarfTotal + 3.0 * dx;
         var x5 = peakX;
-        var x7 = span - x4;
-        var x8 = span - x3;
-        var x9 = span - x2;
-        var x11 = span;
-        var x15 = scarfTotal + lp;
-        var x16 = x5;
-        var x18 = span - x15;
+        var x6 = span - x4;
+        var x7 = span - x3;
+        var x8 = span - x2;
+        var x9 = span;
+        var x12 = scarfTotal + lp;
+        var x11 = x5;
+        var x10 = span - x12;
 
         // Top-chord heights are taken as tan(phi) times x from the origin, not from the scarf, so
         // they assume the chord line passes through (0, 0).
         var y2 = tanPhi * x2;
-        var y4 = tanPhi * x3;
-        var y5 = tanPhi * x4;
-        var kpx1 = x5 - h2;
-        var kpx4 = x5 + h2;
+        var y3 = tanPhi * x3;
+        var y4 = tanPhi * x4;
+        var kpx4 = x5 - h2;
+        var kpx1 = x5 + h2;
         // King post shoulder: the top-chord height at half a web depth either side of the peak, so
         // the post meets both chords symmetrically.
         var kpy2 = peakZ - h2 * tanPhi;
 
         var w2x1 = x3 - h2;
         var w2x2 = x3 + h2;
-        var w2y3 = y4 + h2 * tanPhi;
-        var w2y4 = y4 - h2 * tanPhi;
+        var w2y3 = y3 + h2 * tanPhi;
+        var w2y4 = y3 - h2 * tanPhi;
 
         // W1 runs from the king post's left face down to the x4 panel point. Its angle theta1 uses
-        // the chord height y5 at x4 measured above the bottom-chord top.
+        // the chord height y4 at x4 measured above the bottom-chord top.
         var w1x1Run = x5 - x4 - h2;
         EnsureDenominator(w1x1Run, "Mod Fan W1 run");
-        var theta1 = Math.Atan((y5 - bottomZ) / w1x1Run);
+        var theta1 = Math.Atan((y4 - bottomZ) / w1x1Run);
         var sinTheta1 = Math.Sin(theta1);
         var cosTheta1 = Math.Cos(theta1);
         // The sine of the angle between W1 and the top chord. It scales the half-depth offset to
@@ -302,21 +302,21 @@ public static class ModFanCalculator
         EnsureDenominator(sinTheta1, "Mod Fan W1 sine");
         EnsureDenominator(cosTheta1, "Mod Fan W1 cosine");
         EnsureDenominator(w1Th6, "Mod Fan W1/top-chord intersection");
-        var w1x1 = kpx1;
+        var w1x1 = kpx4;
         var w1y2 = bottomZ + h2 / cosTheta1;
         var w1x3 = x4 + cosPhi * h2 / w1Th6;
-        var w1y3 = y5 + sinPhi * h2 / w1Th6;
+        var w1y3 = y4 + sinPhi * h2 / w1Th6;
         var w1x4 = x4;
-        var w1y4 = y5;
+        var w1y4 = y4;
         var w1x5 = x4;
-        var w1y5 = y5 - h2 / cosTheta1;
+        var w1y5 = y4 - h2 / cosTheta1;
         var w1x6 = w1x1 - h2 / sinTheta1;
 
         // W3 leans the other way, from W2's right face up to x4, so its chord cut uses sin(theta2
         // - phi); theta2 must be steeper than the chord.
         var w3Run = x4 - x3 - h2;
         EnsureDenominator(w3Run, "Mod Fan W3 run");
-        var theta2 = Math.Atan((y5 - bottomZ) / w3Run);
+        var theta2 = Math.Atan((y4 - bottomZ) / w3Run);
         var sinTheta2 = Math.Sin(theta2);
         var cosTheta2 = Math.Cos(theta2);
         var w3Th6 = Math.Sin(theta2 - phi);
@@ -326,16 +326,16 @@ public static class ModFanCalculator
         var w3x1 = w2x2;
         var w3y2 = bottomZ + h2 / cosTheta2;
         var w3x3 = x4 - cosPhi * h2 / w3Th6;
-        var w3y3 = y5 - sinPhi * h2 / w3Th6;
+        var w3y3 = y4 - sinPhi * h2 / w3Th6;
         var w3x4 = x4;
-        var w3y4 = y5;
+        var w3y4 = y4;
         var w3x5 = x4;
-        var w3y5 = y5 - h2 / cosTheta2;
+        var w3y5 = y4 - h2 / cosTheta2;
         var w3x6 = w3x1 + h2 / sinTheta2;
 
-        // W4 runs from the quarter point x15 back up to the x2 panel point, so its grain angle is
+        // W4 runs from the quarter point x12 back up to the x2 panel point, so its grain angle is
         // negative on the left side.
-        var w4Run = x15 - x2 - h2;
+        var w4Run = x12 - x2 - h2;
         EnsureDenominator(w4Run, "Mod Fan W4 run");
         var theta3 = Math.Atan((y2 - bottomZ) / w4Run);
         var sinTheta3 = Math.Sin(theta3);
@@ -346,7 +346,7 @@ public static class ModFanCalculator
         EnsureDenominator(sinTheta3, "Mod Fan W4 sine");
         EnsureDenominator(cosTheta3, "Mod Fan W4 cosine");
         EnsureDenominator(w4Th6, "Mod Fan W4/top-chord intersection");
-        var w4x1 = x15 - h2;
+        var w4x1 = x12 - h2;
         var w4x2 = w4x1 - h2 / sinTheta3;
         var w4x3 = x2 - cosPhi * h2 / w4Th6;
         var w4y3 = y2 - sinPhi * h2 / w4Th6;
@@ -356,8 +356,8 @@ public static class ModFanCalculator
         var w4y5 = bottomZ + h2 / cosTheta3;
 
         return new ModFanDatums(
-            x2, y2, x3, y4, x4, y5, x5, x7, x8, x9, x11, x18, x16, x15,
-            kpx4, kpy2, kpx1, w2x1, w2x2, w2y3, w2y4,
+            x2, y2, x3, y3, x4, y4, x5, x6, x7, x8, x9, x10, x11, x12,
+            kpx1, kpy2, kpx4, w2x1, w2x2, w2y3, w2y4,
             theta1, w1x1, w1y2, w1x3, w1y3, w1x4, w1y4, w1x5, w1y5, w1x6,
             theta2, w3x1, w3y2, w3x3, w3y3, w3x4, w3y4, w3x5, w3y5, w3x6,
             theta3, w4x1, w4x2, w4x3, w4y3, w4x4, w4y4, w4x5, w4y5);

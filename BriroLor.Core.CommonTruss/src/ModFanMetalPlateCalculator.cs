@@ -41,13 +41,13 @@ public static class ModFanMetalPlateCalculator
                 // the sloped top edge at the heel.
                 double heelCenterZ = chordTop / 2.0 + 1.5 * Math.Tan(phi);
                 const double heelPlateHeight = 3.0;
-                // The slider begins at one eighth of the span; for a 240 inch span that is 30
+                // The slider ends at one eighth of the span; for a 240 inch span that is 30
                 // inches from the left end.
-                double sliderOriginalX = span / 8.0;
+                double sliderEndX = span / 8.0;
                 // Moves from the top chord line out by the slider depth, perpendicular to the
                 // pitch.
-                double slideOuterEndX = sliderOriginalX - sliderDepth * Math.Sin(phi);
-                double slideOuterEndZ = Math.Tan(phi) * (sliderOriginalX - scarf)
+                double slideOuterEndX = sliderEndX - sliderDepth * Math.Sin(phi);
+                double slideOuterEndZ = Math.Tan(phi) * (sliderEndX - scarf)
                                         + chordTop + sliderDepth * Math.Cos(phi);
                 // Steps 2 inches back along the slope, half of the 4 inch plate width, to reach
                 // the plate centre.

@@ -65,26 +65,26 @@ public static class KingPostMetalPlateCalculator
                 var sliderWidth = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
                 // The heel plate is raised by the top-chord rise over 1.5 in, measured from half
                 // the bottom-chord top.
-                var liveSideBottom = bottomZ / 2.0 + 1.5 * Math.Tan(phi);
-                var quarter = span / 8.0;
+                var heelPlateCenterZ = bottomZ / 2.0 + 1.5 * Math.Tan(phi);
+                var sliderEndX = span / 8.0;
                 // This repeats the slider's inner top corner from KingPostCalculator.FromSlider;
                 // both formulas must change together, or PLSL stops lining up with the slider.
-                var innerX = quarter - sliderDepth * Math.Sin(phi);
-                var innerZ = Math.Tan(phi) * (quarter - scarf) + bottomZ + sliderDepth * Math.Cos(phi);
+                var innerX = sliderEndX - sliderDepth * Math.Sin(phi);
+                var innerZ = Math.Tan(phi) * (sliderEndX - scarf) + bottomZ + sliderDepth * Math.Cos(phi);
                 // Moves the plate centre 2 in back along the top-chord direction from that corner.
-                var innerXOffset = innerX - 2.0 * Math.Cos(phi);
-                var innerZOffset = innerZ - 2.0 * Math.Sin(phi);
+                var sliderPlateCenterX = innerX - 2.0 * Math.Cos(phi);
+                var sliderPlateCenterZ = innerZ - 2.0 * Math.Sin(phi);
                 plates.Add(Plate(
                     "PLHL",
                     scarf / 2.0,
-                    liveSideBottom,
+                    heelPlateCenterZ,
                     sliderWidth,
                     3.0,
                     Math.PI / 2.0));
                 plates.Add(Plate(
                     "PLHR",
                     span - scarf / 2.0,
-                    liveSideBottom,
+                    heelPlateCenterZ,
                     sliderWidth,
                     3.0,
                     Math.PI / 2.0));
@@ -95,11 +95,11 @@ public static class KingPostMetalPlateCalculator
                     4.0,
                     2.0,
                     rotation: Math.PI / 2.0));
-                plates.Add(Plate("PLSL", innerXOffset, innerZOffset, 4.0, 3.0, -phi));
+                plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4.0, 3.0, -phi));
                 plates.Add(Plate(
                     "PLSR",
-                    span - innerXOffset,
-                    innerZOffset,
+                    span - sliderPlateCenterX,
+                    sliderPlateCenterZ,
                     4.0,
                     3.0,
                     phi));

@@ -21,10 +21,10 @@ public static class ModQueenMetalPlateCalculator
 
         double phi = geometry.PhiRadians;
 
-        // Angle of the web from the bottom chord top at X2 up to X10, measured from vertical; it
+        // Angle of the web from X10 on the bottom chord up to X2, measured from vertical; it
         // is zero when X10 equals X2. If Y2 equals baseTop the division yields an infinity, Atan
         // returns plus or minus pi/2, and the value stays finite.
-        double plateX2Angle = Math.Atan(
+        double webAngle = Math.Atan(
             (datums.X10 - datums.X2) /
             (datums.Y2 - baseTop));
 
@@ -53,7 +53,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    -plateX2Angle));
+                    -webAngle));
 
                 plates.Add(Plate(
                     "PL6",
@@ -61,7 +61,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    plateX2Angle));
+                    webAngle));
 
                 break;
 
@@ -95,7 +95,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    -plateX2Angle));
+                    -webAngle));
 
                 plates.Add(Plate(
                     "PL6",
@@ -103,7 +103,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    plateX2Angle));
+                    webAngle));
 
                 break;
 
@@ -174,7 +174,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    -plateX2Angle));
+                    -webAngle));
 
                 plates.Add(Plate(
                     "PL6",
@@ -182,7 +182,7 @@ public static class ModQueenMetalPlateCalculator
                     datums.Y2,
                     2.0,
                     4.0,
-                    plateX2Angle));
+                    webAngle));
 
                 plates.Add(Plate(
                     "PLSL",

@@ -31,19 +31,19 @@ namespace BriroLor.Core.CommonTruss
 
         private static TripleFinkGeometry FromStandard(CommonTrussOuterGeometry shared, CommonTrussParameters parameters, CommonTrussHeelPlan heel)
         {
-            double cx = shared.SpanInches / 2.0;
+            double peakX = shared.SpanInches / 2.0;
             // The peak height is tan(phi) times half the span, measured on the same slope line the
-            // datums use. Example: 6/12 pitch with span 360 gives cz = 90.
-            double cz = Math.Tan(shared.PhiRadians) * cx;
-            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, cx, cz, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
-            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, cx, cz, parameters, members, sharedOuter: shared);
+            // datums use. Example: 6/12 pitch with span 360 gives peakZ = 90.
+            double peakZ = Math.Tan(shared.PhiRadians) * peakX;
+            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
+            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, sharedOuter: shared);
         }
 
         private static TripleFinkGeometry FromWedge(CommonTrussOuterGeometry shared, CommonTrussParameters parameters, CommonTrussHeelPlan heel)
         {
-            double cx = shared.SpanInches / 2.0;
-            double cz = Math.Tan(shared.PhiRadians) * cx;
-            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, cx, cz, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
+            double peakX = shared.SpanInches / 2.0;
+            double peakZ = Math.Tan(shared.PhiRadians) * peakX;
+            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
             // The wedge sits on top of the bottom chord, from the bottom-chord scarf to the full
             // scarf, rising by the wedge depth.
             double ztbc = shared.BottomChordTopInches, ztwdg = ztbc + shared.WedgeDepthInches;
@@ -52,38 +52,36 @@ namespace BriroLor.Core.CommonTruss
             // This runs again because the wedge members are added after CoreMembers has already
             // validated its own list.
             ValidateProfiles(members);
-            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, cx, cz, parameters, members, shared.WedgeDepthInches, null, shared);
+            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, shared.WedgeDepthInches, null, shared);
         }
 
         private static TripleFinkGeometry FromSlider(CommonTrussOuterGeometry shared, CommonTrussParameters parameters, CommonTrussHeelPlan heel)
         {
-            double cx = shared.SpanInches / 2.0, cz = Math.Tan(shared.PhiRadians) * cx;
-            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, cx, cz, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
+            double peakX = shared.SpanInches / 2.0, peakZ = Math.Tan(shared.PhiRadians) * peakX;
+            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
             double phi = shared.PhiRadians, span = shared.SpanInches, ztbc = shared.BottomChordTopInches, slider = shared.SliderDepthInches;
             // The slider ends at span / 8, measured from the heel. Example: span 360 puts it at
             // 45.
-            double halfSlope = span / 8.0;
-            double x0 = halfSlope - slider * Math.Sin(phi);
-            double z0 = Math.Tan(phi) * (halfSlope - shared.ScarfTotalInches) + ztbc;
-            // The second coordinate of the last slider point comes from z0. Profiles read the
-            // tuple as (X, Z), so this value lands in Z.
-            double x1 = z0 + slider * Math.Cos(phi);
+            double sliderEndX = span / 8.0;
+            double x0 = sliderEndX - slider * Math.Sin(phi);
+            double z0 = Math.Tan(phi) * (sliderEndX - shared.ScarfTotalInches) + ztbc;
+            double sliderTopZ = z0 + slider * Math.Cos(phi);
             // Left and right sliders mirror each other about the span. The grain angle follows the
             // top chord, positive on the left and negative on the right.
-            members.Add(Profile("SLDRL", phi, (0,0), (0,ztbc), (shared.ScarfTotalInches,ztbc), (halfSlope,z0), (x0,x1)));
-            members.Add(Profile("SLDRR", -phi, (span,0), (span,ztbc), (span-shared.ScarfTotalInches,ztbc), (span-halfSlope,z0), (span-x0,x1)));
+            members.Add(Profile("SLDRL", phi, (0,0), (0,ztbc), (shared.ScarfTotalInches,ztbc), (sliderEndX,z0), (x0,sliderTopZ)));
+            members.Add(Profile("SLDRR", -phi, (span,0), (span,ztbc), (span-shared.ScarfTotalInches,ztbc), (span-sliderEndX,z0), (span-x0,sliderTopZ)));
             ValidateProfiles(members);
-            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, cx, cz, parameters, members, null, slider, shared);
+            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, null, slider, shared);
         }
 
         private static TripleFinkGeometry FromVertical(CommonTrussOuterGeometry shared, CommonTrussParameters parameters, CommonTrussHeelPlan heel)
         {
-            double cx = shared.SpanInches / 2.0, cz = Math.Tan(shared.PhiRadians) * cx;
-            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, cx, cz, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
-            var d = CalculateDatums(shared.SpanInches, shared.ScarfTotalInches, cx, cz, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
+            double peakX = shared.SpanInches / 2.0, peakZ = Math.Tan(shared.PhiRadians) * peakX;
+            var members = CoreMembers(shared.Members, shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches).ToList();
+            var d = CalculateDatums(shared.SpanInches, shared.ScarfTotalInches, peakX, peakZ, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches);
             members.AddRange(VerticalMembers(shared.SpanInches, shared.BottomChordTopInches, shared.PhiRadians, parameters.WebDepthInches, d));
             ValidateProfiles(members);
-            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, cx, cz, parameters, members, sharedOuter: shared);
+            return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians, shared.ButtCutInches, shared.HeelHeightInches, shared.ScarfTotalInches, shared.BottomChordTopInches, peakX, peakZ, parameters, members, sharedOuter: shared);
         }
 
         /// <summary>
@@ -117,7 +115,7 @@ namespace BriroLor.Core.CommonTruss
         private static IReadOnlyList<CommonTrussMemberProfile> VerticalMembers(double span, double bottomZ, double phi, double webDepth, TripleFinkDatums d)
         {
             // Half the web depth is the offset from a member centreline to either face.
-            double web2 = webDepth * 0.5;
+            double halfWeb = webDepth * 0.5;
             var m = new List<CommonTrussMemberProfile>(4);
             // Heel webs are vertical, so their grain angle is pi/2 on both sides. The top edge is
             // cut at the roof slope, z = tan(phi) × webDepth.
@@ -128,19 +126,19 @@ namespace BriroLor.Core.CommonTruss
             double zw3 = d.W6y3, xw3 = d.W6x3, run = xw3 - webDepth;
             EnsureDenominator(run, "Triple Fink heel-strut run");
             double thetaSS = Math.Atan((zw3 - bottomZ) / run);
-            double phiS = thetaSS - phi;
+            double angleDelta = thetaSS - phi;
             // Above 10 degrees between strut and top chord, the strut gets a scarfed six-point
             // profile that meets both the chord and W6. Below that, it gets a five-point profile
             // that ends at the W6 corner.
-            if (phiS * 180.0 / Math.PI > 10.0)
+            if (angleDelta * 180.0 / Math.PI > 10.0)
             {
                 double c = thetaSS; double cs = Math.Cos(c), sn = Math.Sin(c);
-                double sinPs = Math.Sin(phiS), cosA = Math.Cos(-Math.PI / 2.0 + d.Theta6 + c);
+                double sinPs = Math.Sin(angleDelta), cosA = Math.Cos(-Math.PI / 2.0 + d.Theta6 + c);
                 EnsureDenominator(cs, "scarfed Triple Fink strut cosine"); EnsureDenominator(sn, "scarfed Triple Fink strut sine");
                 EnsureDenominator(sinPs, "scarfed Triple Fink strut/top-chord intersection"); EnsureDenominator(cosA, "scarfed Triple Fink strut/W6 intersection");
-                double s2x=webDepth,s2z=bottomZ+web2/cs,s3x=webDepth+web2/sn,s3z=bottomZ;
-                double s4x=xw3-Math.Cos(phi)*web2/sinPs,s4z=zw3-Math.Sin(phi)*web2/sinPs;
-                double s5x=xw3+Math.Cos(d.Theta6)*web2/cosA,s5z=zw3-Math.Sin(d.Theta6)*web2/cosA;
+                double s2x=webDepth,s2z=bottomZ+halfWeb/cs,s3x=webDepth+halfWeb/sn,s3z=bottomZ;
+                double s4x=xw3-Math.Cos(phi)*halfWeb/sinPs,s4z=zw3-Math.Sin(phi)*halfWeb/sinPs;
+                double s5x=xw3+Math.Cos(d.Theta6)*halfWeb/cosA,s5z=zw3-Math.Sin(d.Theta6)*halfWeb/cosA;
                 var sl=Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s4x,s4z),(xw3,zw3),(s5x,s5z),(s3x,s3z));
                 var sr=Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s4x,s4z),(span-xw3,zw3),(span-s5x,s5z),(span-s3x,s3z));
                 m.Add(sl);m.Add(sr);
@@ -150,12 +148,12 @@ namespace BriroLor.Core.CommonTruss
                 double cs2=Math.Cos(thetaSS); EnsureDenominator(cs2,"Triple Fink low-angle strut cosine");
                 // Offsetting by half the web over cos(c) changes c itself. Two fixed-point passes
                 // refine the angle, and each pass re-checks its cosine.
-                double c=Math.Atan((zw3-bottomZ-web2/cs2)/run);
-                for(int it=0;it<2;it++){double cc=Math.Cos(c);EnsureDenominator(cc,"Triple Fink low-angle refined strut cosine");c=Math.Atan((zw3-bottomZ-web2/cc)/run);}
+                double c=Math.Atan((zw3-bottomZ-halfWeb/cs2)/run);
+                for(int it=0;it<2;it++){double cc=Math.Cos(c);EnsureDenominator(cc,"Triple Fink low-angle refined strut cosine");c=Math.Atan((zw3-bottomZ-halfWeb/cc)/run);}
                 double cs=Math.Cos(c),sn=Math.Sin(c),cosA=Math.Cos(-Math.PI / 2.0+d.Theta6+c);
                 EnsureDenominator(cs,"Triple Fink low-angle strut cosine");EnsureDenominator(sn,"Triple Fink low-angle strut sine");EnsureDenominator(cosA,"Triple Fink low-angle W6 intersection");
-                double s2x=webDepth,s2z=bottomZ+web2/cs,s3x=xw3,s3z=zw3;
-                double s4x=xw3+Math.Cos(d.Theta6)*webDepth/cosA,s4z=zw3-Math.Sin(d.Theta6)*webDepth/cosA,s5x=webDepth+web2/sn,s5z=bottomZ;
+                double s2x=webDepth,s2z=bottomZ+halfWeb/cs,s3x=xw3,s3z=zw3;
+                double s4x=xw3+Math.Cos(d.Theta6)*webDepth/cosA,s4z=zw3-Math.Sin(d.Theta6)*webDepth/cosA,s5x=webDepth+halfWeb/sn,s5z=bottomZ;
                 var sl=Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s3x,s3z),(s4x,s4z),(s5x,s5z));
                 var sr=Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s3x,s3z),(span-s4x,s4z),(span-s5x,s5z));
                 m.Add(sl);m.Add(sr);
@@ -167,55 +165,52 @@ namespace BriroLor.Core.CommonTruss
 
         internal static TripleFinkDatums CalculateDatums(double span, double scarfTotal, double peakX, double peakZ, double bottomZ, double phi, double webDepth)
         {
-            double m=Math.Tan(phi), web2=webDepth*0.5;
+            double tanPhi=Math.Tan(phi), halfWeb=webDepth*0.5;
             // Panel points divide the run between the scarfs: eighths for the top-chord side,
             // sevenths for the bottom-chord side. Example: span 360, scarfTotal 4 gives p1 = 352/8
             // = 44 and p2 = 352/7 ≈ 50.29.
             double p1=(span-2*scarfTotal)/8,p2=(span-2*scarfTotal)/7;
-            // Left top-chord panel points lie at one, two and three eighths past the scarf. x12,
-            // x11 and x14 below mirror them about the span.
-            double x2=scarfTotal+p1,x3=scarfTotal+2*p1,x13=scarfTotal+3*p1,cx=peakX;
-            double x12=span-x13,x11=span-x3,x14=span-x2;
-            double a4=scarfTotal+p2,a3=scarfTotal+2*p2,a14=scarfTotal+3*p2,a11=span-a14,a7=span-a3,a6=span-a4;
+            // Left top-chord panel points lie at one, two and three eighths past the scarf. x6,
+            // x7 and x8 below mirror them about the span.
+            double x2=scarfTotal+p1,x3=scarfTotal+2*p1,x4=scarfTotal+3*p1,x5=peakX;
+            double x6=span-x4,x7=span-x3,x8=span-x2;
+            double x15=scarfTotal+p2,x14=scarfTotal+2*p2,x13=scarfTotal+3*p2,x12=span-x13,x11=span-x14,x10=span-x15;
             // Top-chord heights use tan(phi) times x, so the slope line passes through z = 0 at x
-            // = 0. With 6/12 pitch, m = 0.5 and x2 = 48 gives y2 = 24.
-            double y2=m*x2,y4=m*x3,y14=m*x13;
+            // = 0. With 6/12 pitch, tanPhi = 0.5 and x2 = 48 gives y2 = 24.
+            double y2=tanPhi*x2,y3=tanPhi*x3,y4=tanPhi*x4;
             // Every run, sine, cosine and intersection term below is used as a divisor. A zero or
             // near-zero value means the chosen span, scarf or web depth has collapsed a web, so it
             // throws instead of producing infinite points.
-            double xw3=cx-a14; EnsureDenominator(xw3,"Triple Fink W1 run");
+            double xw3=x5-x13; EnsureDenominator(xw3,"Triple Fink W1 run");
             double theta1=Math.Atan((peakZ-bottomZ)/xw3),s=Math.Sin(theta1),c=Math.Cos(theta1),d=Math.Sin(theta1-phi);
             EnsureDenominator(s,"Triple Fink W1 sine");EnsureDenominator(c,"Triple Fink W1 cosine");EnsureDenominator(d,"Triple Fink W1/top-chord intersection");
             // Half the web depth divided by sin, cos or the angle to the top chord offsets a web
             // centreline to its faces. The offset grows without bound as a web nears parallel with
             // the chord it meets.
-            double zp3=peakZ-web2/c,xb3=a14+web2/s,zb3=bottomZ+web2/c,xt3=cx-Math.Cos(phi)*web2/d,zt3=peakZ-Math.Sin(phi)*web2/d;
-            double xw5=a14-x13; EnsureDenominator(xw5,"Triple Fink W2 run");
-            double theta2=Math.Atan((y14-bottomZ)/xw5),s2=Math.Sin(theta2),c2=Math.Cos(theta2),d2=Math.Cos(Math.PI/2.0-theta2-phi);
+            double zp3=peakZ-halfWeb/c,xb3=x13+halfWeb/s,zb3=bottomZ+halfWeb/c,xt3=x5-Math.Cos(phi)*halfWeb/d,zt3=peakZ-Math.Sin(phi)*halfWeb/d;
+            double xw5=x13-x4; EnsureDenominator(xw5,"Triple Fink W2 run");
+            double theta2=Math.Atan((y4-bottomZ)/xw5),s2=Math.Sin(theta2),c2=Math.Cos(theta2),d2=Math.Cos(Math.PI/2.0-theta2-phi);
             EnsureDenominator(s2,"Triple Fink W2 sine");EnsureDenominator(c2,"Triple Fink W2 cosine");EnsureDenominator(d2,"Triple Fink W2/top-chord intersection");
-            double xb5=a14-web2/s2,zb5=y14-web2/c2,xt5=x13+Math.Cos(phi)*web2/d2,zt5=y14+Math.Sin(phi)*web2/d2,zb6=bottomZ+web2/c2;
-            double xw7=x13-a3; EnsureDenominator(xw7,"Triple Fink W3 run");
-            double theta3=Math.Atan((y14-bottomZ)/xw7),s3=Math.Sin(theta3),c3=Math.Cos(theta3),d3=Math.Sin(theta3-phi);
+            double xb5=x13-halfWeb/s2,zb5=y4-halfWeb/c2,xt5=x4+Math.Cos(phi)*halfWeb/d2,zt5=y4+Math.Sin(phi)*halfWeb/d2,zb6=bottomZ+halfWeb/c2;
+            double xw7=x4-x14; EnsureDenominator(xw7,"Triple Fink W3 run");
+            double theta3=Math.Atan((y4-bottomZ)/xw7),s3=Math.Sin(theta3),c3=Math.Cos(theta3),d3=Math.Sin(theta3-phi);
             EnsureDenominator(s3,"Triple Fink W3 sine");EnsureDenominator(c3,"Triple Fink W3 cosine");EnsureDenominator(d3,"Triple Fink W3/top-chord intersection");
-            // This line and the W5 line store a height in an x-named slot and an x value in a
-            // z-named slot. Profile builders read these datums by field name, so keep the order
-            // passed to TripleFinkDatums as it is.
-            double xb7=y14-web2/c3,zb7=a3+web2/s3,zb8=bottomZ+web2/c3,xt7=x13-Math.Cos(phi)*web2/d3,zt7=y14-Math.Sin(phi)*web2/d3;
-            double xw9=a3-x3; EnsureDenominator(xw9,"Triple Fink W4 run");
-            double theta4=Math.Atan((y4-bottomZ)/xw9),s4=Math.Sin(theta4),c4=Math.Cos(theta4),d4=Math.Cos(Math.PI/2.0-theta4-phi);
+            double w3y2=y4-halfWeb/c3,w3x3=x14+halfWeb/s3,zb8=bottomZ+halfWeb/c3,xt7=x4-Math.Cos(phi)*halfWeb/d3,zt7=y4-Math.Sin(phi)*halfWeb/d3;
+            double xw9=x14-x3; EnsureDenominator(xw9,"Triple Fink W4 run");
+            double theta4=Math.Atan((y3-bottomZ)/xw9),s4=Math.Sin(theta4),c4=Math.Cos(theta4),d4=Math.Cos(Math.PI/2.0-theta4-phi);
             EnsureDenominator(s4,"Triple Fink W4 sine");EnsureDenominator(c4,"Triple Fink W4 cosine");EnsureDenominator(d4,"Triple Fink W4/top-chord intersection");
-            double xb9=a3-web2/s4,zb9=y4-web2/c4,xt9=x3+Math.Cos(phi)*web2/d4,zt9=y4+Math.Sin(phi)*web2/d4,zb10=bottomZ+web2/c4;
-            double xw11=x3-a4; EnsureDenominator(xw11,"Triple Fink W5 run");
-            double theta5=Math.Atan((y4-bottomZ)/xw11),s5=Math.Sin(theta5),c5=Math.Cos(theta5),d5=Math.Sin(theta5-phi);
+            double xb9=x14-halfWeb/s4,zb9=y3-halfWeb/c4,xt9=x3+Math.Cos(phi)*halfWeb/d4,zt9=y3+Math.Sin(phi)*halfWeb/d4,zb10=bottomZ+halfWeb/c4;
+            double xw11=x3-x15; EnsureDenominator(xw11,"Triple Fink W5 run");
+            double theta5=Math.Atan((y3-bottomZ)/xw11),s5=Math.Sin(theta5),c5=Math.Cos(theta5),d5=Math.Sin(theta5-phi);
             EnsureDenominator(s5,"Triple Fink W5 sine");EnsureDenominator(c5,"Triple Fink W5 cosine");EnsureDenominator(d5,"Triple Fink W5/top-chord intersection");
-            double xb11=y4-web2/c5,zb11=a4+web2/s5,zb12=bottomZ+web2/c5,xt11=x3-Math.Cos(phi)*web2/d5,zt11=y4-Math.Sin(phi)*web2/d5;
-            double xw13=a4-x2; EnsureDenominator(xw13,"Triple Fink W6 run");
+            double w5y2=y3-halfWeb/c5,w5x3=x15+halfWeb/s5,zb12=bottomZ+halfWeb/c5,xt11=x3-Math.Cos(phi)*halfWeb/d5,zt11=y3-Math.Sin(phi)*halfWeb/d5;
+            double xw13=x15-x2; EnsureDenominator(xw13,"Triple Fink W6 run");
             double theta6=Math.Atan((y2-bottomZ)/xw13),s6=Math.Sin(theta6),c6=Math.Cos(theta6),d6=Math.Cos(Math.PI/2.0-theta6-phi);
             EnsureDenominator(s6,"Triple Fink W6 sine");EnsureDenominator(c6,"Triple Fink W6 cosine");EnsureDenominator(d6,"Triple Fink W6/top-chord intersection");
-            double xb13=a4-web2/s6,zmb3=x2-Math.Cos(phi)*web2/d6,zm3=y2-Math.Sin(phi)*web2/d6,zmt3=x2+Math.Cos(phi)*web2/d6,zmt4=y2+Math.Sin(phi)*web2/d6,zb14=bottomZ+web2/c6;
+            double xb13=x15-halfWeb/s6,w6x3=x2-Math.Cos(phi)*halfWeb/d6,zm3=y2-Math.Sin(phi)*halfWeb/d6,w6x4=x2+Math.Cos(phi)*halfWeb/d6,zmt4=y2+Math.Sin(phi)*halfWeb/d6,zb14=bottomZ+halfWeb/c6;
             // The argument order must match the TripleFinkDatums constructor exactly. All values
             // are doubles, so a swap still compiles but silently misplaces points.
-            return new TripleFinkDatums(x2,y2,x3,y4,x13,y14,cx,x12,x11,x14,a6,a7,a11,a14,a3,a4,theta1,zp3,xb3,zb3,xt3,zt3,theta2,xb5,zb5,xt5,zt5,zb6,theta3,xb7,zb7,zb8,xt7,zt7,theta4,xb9,zb9,xt9,zt9,zb10,theta5,xb11,zb11,zb12,xt11,zt11,theta6,xb13,zmb3,zm3,zmt3,zmt4,zb14);
+            return new TripleFinkDatums(x2,y2,x3,y3,x4,y4,x5,x6,x7,x8,x10,x11,x12,x13,x14,x15,theta1,zp3,xb3,zb3,xt3,zt3,theta2,xb5,zb5,xt5,zt5,zb6,theta3,w3y2,w3x3,zb8,xt7,zt7,theta4,xb9,zb9,xt9,zt9,zb10,theta5,w5y2,w5x3,zb12,xt11,zt11,theta6,xb13,w6x3,zm3,w6x4,zmt4,zb14);
         }
 
         /// <summary>

@@ -15,9 +15,9 @@ public static class TripleFinkMetalPlateCalculator
         double scarf = geometry.ScarfTotalInches;
         double bottomTop = geometry.BottomChordTopInches;
         double phi = geometry.PhiRadians;
-        // Tilt of the web from datum 2 down to X15 on the bottom chord top; this becomes NaN or
-        // infinite when Y2 equals the bottom chord top.
-        double phiE1 = Math.Atan((datums.X15 - datums.X2) / (datums.Y2 - bottomTop));
+        // Tilt of the web from datum 2 down to X15 on the bottom chord top. If Y2 equals the
+        // bottom chord top, Atan returns plus or minus pi/2; it is NaN only if X15 also equals X2.
+        double webAngle = Math.Atan((datums.X15 - datums.X2) / (datums.Y2 - bottomTop));
 
         // Only the exact uppercase strings below are accepted; any other spelling falls to the
         // default and throws.
@@ -26,42 +26,42 @@ public static class TripleFinkMetalPlateCalculator
             case "STANDARD":
                 plates.Add(Plate("PL1", scarf / 2.0, bottomTop / 2.0, 5.0, 3.0, 0.0));
                 plates.Add(Plate("PL9", span - scarf / 2.0, bottomTop / 2.0, 5.0, 3.0, 0.0));
-                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -phiE1));
-                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, phiE1));
+                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -webAngle));
+                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, webAngle));
                 break;
             case "WEDGE":
                 // Heels up to 5 inches use a 4-inch plate and taller heels a 5-inch plate, so a
                 // 5.0 heel still gets 4.
-                double heelHeight = geometry.HeelHeightInches <= 5.0 ? 4.0 : 5.0;
-                plates.Add(Plate("PLHL", scarf / 2.0, bottomTop, 4.0, heelHeight, 0.0));
-                plates.Add(Plate("PLHR", span - scarf / 2.0, bottomTop, 4.0, heelHeight, 0.0));
-                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -phiE1));
-                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, phiE1));
+                double wedgePlateHeight = geometry.HeelHeightInches <= 5.0 ? 4.0 : 5.0;
+                plates.Add(Plate("PLHL", scarf / 2.0, bottomTop, 4.0, wedgePlateHeight, 0.0));
+                plates.Add(Plate("PLHR", span - scarf / 2.0, bottomTop, 4.0, wedgePlateHeight, 0.0));
+                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -webAngle));
+                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, webAngle));
                 break;
             case "SLIDER_2X4":
             case "SLIDER_2X6":
                 // Slider heels need a slider depth, and a missing one throws here before any plate
                 // is added.
                 if (geometry.SliderDepthInches is not double sliderDepth) throw new CommonTrussCalculationException("The Triple Fink slider plate geometry is incomplete.");
-                double h1 = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
-                double y9 = bottomTop / 2.0 + 1.5 * Math.Tan(phi);
-                double x9 = span / 8.0;
-                double eps1 = x9 - sliderDepth * Math.Sin(phi);
+                double heelPlateWidth = geometry.HeelType == "SLIDER_2X4" ? 6.0 : 7.0;
+                double heelPlateCenterZ = bottomTop / 2.0 + 1.5 * Math.Tan(phi);
+                double sliderEndX = span / 8.0;
+                double sliderCornerX = sliderEndX - sliderDepth * Math.Sin(phi);
                 // The slider's far corner lies along the top chord rise from the scarf, plus the
                 // slider depth measured perpendicular to the chord.
-                double eps2 = Math.Tan(phi) * (x9 - scarf) + bottomTop + sliderDepth * Math.Cos(phi);
+                double sliderCornerZ = Math.Tan(phi) * (sliderEndX - scarf) + bottomTop + sliderDepth * Math.Cos(phi);
                 // Steps 2 inches back along the chord direction from that corner to find the
                 // slider plate centre.
-                double sliderX = eps1 - 2.0 * Math.Cos(phi);
-                double sliderY = eps2 - 2.0 * Math.Sin(phi);
-                plates.Add(Plate("PLHL", scarf / 2.0, y9, h1, 3.0, Math.PI / 2.0));
-                plates.Add(Plate("PLHR", span - scarf / 2.0, y9, h1, 3.0, Math.PI / 2.0));
-                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -phiE1));
-                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, phiE1));
-                plates.Add(Plate("PLSL", sliderX, sliderY, 4.0, 3.0, -phi));
+                double sliderX = sliderCornerX - 2.0 * Math.Cos(phi);
+                double sliderZ = sliderCornerZ - 2.0 * Math.Sin(phi);
+                plates.Add(Plate("PLHL", scarf / 2.0, heelPlateCenterZ, heelPlateWidth, 3.0, Math.PI / 2.0));
+                plates.Add(Plate("PLHR", span - scarf / 2.0, heelPlateCenterZ, heelPlateWidth, 3.0, Math.PI / 2.0));
+                plates.Add(Plate("PL2", datums.X2, datums.Y2, 2.0, 4.0, -webAngle));
+                plates.Add(Plate("PL8", datums.X8, datums.Y2, 2.0, 4.0, webAngle));
+                plates.Add(Plate("PLSL", sliderX, sliderZ, 4.0, 3.0, -phi));
                 // The right-hand plates mirror the left ones about the span, so X becomes span
                 // minus X and the rotation sign flips.
-                plates.Add(Plate("PLSR", span - sliderX, sliderY, 4.0, 3.0, phi));
+                plates.Add(Plate("PLSR", span - sliderX, sliderZ, 4.0, 3.0, phi));
                 break;
             case "VERTICAL":
                 plates.Add(Plate("PLHL", scarf, bottomTop, 5.0, 4.0, 0.0));

@@ -14,7 +14,7 @@ public static class ModFanCalculator
         var shared = CommonTrussOuterGeometryCalculator.Calculate(parameters);
         // The heel type strings must match the resolver's values exactly. Both slider sizes share
         // one layout and differ only by the slider depth from the outer geometry.
-        var geometry = heel.HeelType switch
+        return heel.HeelType switch
         {
             "STANDARD" => FromStandard(shared, parameters, heel),
             "WEDGE" => FromWedge(shared, parameters, heel),
@@ -22,7 +22,6 @@ public static class ModFanCalculator
             "VERTICAL" => FromVertical(shared, parameters, heel),
             _ => throw new CommonTrussCalculationException($"Unsupported Mod Fan heel configuration: {heel.HeelType}.")
         };
-        return geometry;
     }
 
     private static ModFanGeometry FromStandard(CommonTrussOuterGeometry shared, CommonTrussParameters parameters, CommonTrussHeelPlan heel)

@@ -139,9 +139,8 @@ namespace BriroLor.Core.CommonTruss
                 double s2x=webDepth,s2z=bottomZ+halfWeb/cs,s3x=webDepth+halfWeb/sn,s3z=bottomZ;
                 double s4x=xw3-Math.Cos(phi)*halfWeb/sinPs,s4z=zw3-Math.Sin(phi)*halfWeb/sinPs;
                 double s5x=xw3+Math.Cos(d.Theta6)*halfWeb/cosA,s5z=zw3-Math.Sin(d.Theta6)*halfWeb/cosA;
-                var sl=Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s4x,s4z),(xw3,zw3),(s5x,s5z),(s3x,s3z));
-                var sr=Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s4x,s4z),(span-xw3,zw3),(span-s5x,s5z),(span-s3x,s3z));
-                m.Add(sl);m.Add(sr);
+                m.Add(Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s4x,s4z),(xw3,zw3),(s5x,s5z),(s3x,s3z)));
+                m.Add(Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s4x,s4z),(span-xw3,zw3),(span-s5x,s5z),(span-s3x,s3z)));
             }
             else
             {
@@ -154,9 +153,8 @@ namespace BriroLor.Core.CommonTruss
                 EnsureDenominator(cs,"Triple Fink low-angle strut cosine");EnsureDenominator(sn,"Triple Fink low-angle strut sine");EnsureDenominator(cosA,"Triple Fink low-angle W6 intersection");
                 double s2x=webDepth,s2z=bottomZ+halfWeb/cs,s3x=xw3,s3z=zw3;
                 double s4x=xw3+Math.Cos(d.Theta6)*webDepth/cosA,s4z=zw3-Math.Sin(d.Theta6)*webDepth/cosA,s5x=webDepth+halfWeb/sn,s5z=bottomZ;
-                var sl=Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s3x,s3z),(s4x,s4z),(s5x,s5z));
-                var sr=Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s3x,s3z),(span-s4x,s4z),(span-s5x,s5z));
-                m.Add(sl);m.Add(sr);
+                m.Add(Profile("STL",c,(webDepth,bottomZ),(s2x,s2z),(s3x,s3z),(s4x,s4z),(s5x,s5z)));
+                m.Add(Profile("STR",-c,(span-webDepth,bottomZ),(span-s2x,s2z),(span-s3x,s3z),(span-s4x,s4z),(span-s5x,s5z)));
             }
             return m;
         }

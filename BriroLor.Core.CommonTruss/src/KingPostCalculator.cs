@@ -131,15 +131,15 @@ public static class KingPostCalculator
         var span = shared.SpanInches;
         var bottomZ = shared.BottomChordTopInches;
         var depth = shared.SliderDepthInches;
-        // Despite its name, this is an eighth of the span; the slider's inner end sits there.
+        // An eighth of the span; the slider's inner end sits there.
         // Example: 288 in span gives 36 in.
-        var quarter = span / 8.0;
+        var sliderEndX = span / 8.0;
         // Pulls the inner top corner back along the chord normal, so the slider's inboard edge is
         // square to the top chord.
-        var innerBottomX = quarter - depth * Math.Sin(phi);
-        // Height of the sloped top-chord underside at x = quarter, rising from the scarf point at
+        var innerTopX = sliderEndX - depth * Math.Sin(phi);
+        // Height of the sloped top-chord underside at x = sliderEndX, rising from the scarf point at
         // tan(phi) per inch.
-        var innerBottomZ = Math.Tan(phi) * (quarter - shared.ScarfTotalInches) + bottomZ;
+        var innerBottomZ = Math.Tan(phi) * (sliderEndX - shared.ScarfTotalInches) + bottomZ;
         var innerTopZ = innerBottomZ + depth * Math.Cos(phi);
 
         // Grain angle phi follows the left top chord's slope; the right slider mirrors it with
@@ -150,16 +150,16 @@ public static class KingPostCalculator
             (0.0, 0.0),
             (0.0, bottomZ),
             (shared.ScarfTotalInches, bottomZ),
-            (quarter, innerBottomZ),
-            (innerBottomX, innerTopZ)));
+            (sliderEndX, innerBottomZ),
+            (innerTopX, innerTopZ)));
         members.Add(Profile(
             "SLDRR",
             -phi,
             (span, 0.0),
             (span, bottomZ),
             (span - shared.ScarfTotalInches, bottomZ),
-            (span - quarter, innerBottomZ),
-            (span - innerBottomX, innerTopZ)));
+            (span - sliderEndX, innerBottomZ),
+            (span - innerTopX, innerTopZ)));
         ValidateProfiles(members);
         return Result(
             heel,
@@ -223,7 +223,7 @@ public static class KingPostCalculator
         var halfDepth = parameters.WebDepthInches * 0.5;
         // The sides stop where a pitch line through the peak meets them, so the top is a point
         // shaped to both chords. Example: 3.5 in web at 6/12 drops 1.75 * 0.5 = 0.875 in.
-        var sideBottomZ = peakZ - halfDepth * (parameters.PitchX12 / 12.0);
+        var sideTopZ = peakZ - halfDepth * (parameters.PitchX12 / 12.0);
         // Existing throws InvalidOperationException, not the calculation exception, if the shared
         // geometry lacks BC, TCL or TCR.
         var members = new List<CommonTrussMemberProfile>(4)
@@ -235,9 +235,9 @@ public static class KingPostCalculator
                 "KP",
                 Math.PI / 2.0,
                 (peakX + halfDepth, bottomChordTop),
-                (peakX + halfDepth, sideBottomZ),
+                (peakX + halfDepth, sideTopZ),
                 (peakX, peakZ),
-                (peakX - halfDepth, sideBottomZ),
+                (peakX - halfDepth, sideTopZ),
                 (peakX - halfDepth, bottomChordTop))
         };
         ValidateProfiles(members);
@@ -252,18 +252,18 @@ public static class KingPostCalculator
         double webDepth)
     {
         var halfDepth = webDepth * 0.5;
-        var outerDepth = webDepth;
+        var heelWebWidth = webDepth;
         // Rise of the top chord across one web depth, where the heel web meets the top chord.
-        var closure = Math.Tan(phi) * webDepth;
+        var heelWebTopZ = Math.Tan(phi) * webDepth;
         var baseX = peakX - halfDepth;
         var baseZ = bottomZ;
         // Horizontal room for the strut between the heel web's inner face and the king post's left
         // face; zero or near zero throws before it is used as a divisor.
-        var inboardNormalRun = baseX - outerDepth;
+        var inboardNormalRun = baseX - heelWebWidth;
         EnsureDenominator(inboardNormalRun, "King heel-strut run");
         // alpha is the strut's slope, from the bottom-chord end at the king post up to the heel
         // web top. A strut running downward gives a negative alpha.
-        var alpha = Math.Atan((closure - baseZ) / inboardNormalRun);
+        var alpha = Math.Atan((heelWebTopZ - baseZ) / inboardNormalRun);
         double cosine;
         double topDenominator;
         CommonTrussPoint2[] strutLeft;
@@ -279,12 +279,12 @@ public static class KingPostCalculator
             EnsureDenominator(topAxisSine, "scarfed King strut top intersection");
             var inboardX = baseX;
             var inboardZ = baseZ + halfDepth / cosine;
-            var inboardTopX = outerDepth;
-            var inboardTopZ = closure;
-            var outerTopX = outerDepth;
-            var outerTopZ = closure - halfDepth / cosine;
-            var steepTopX = outerDepth + Math.Cos(phi) * halfDepth / topAxisSine;
-            var steepTopZ = closure + Math.Sin(phi) * halfDepth / topAxisSine;
+            var inboardTopX = heelWebWidth;
+            var inboardTopZ = heelWebTopZ;
+            var outerTopX = heelWebWidth;
+            var outerTopZ = heelWebTopZ - halfDepth / cosine;
+            var steepTopX = heelWebWidth + Math.Cos(phi) * halfDepth / topAxisSine;
+            var steepTopZ = heelWebTopZ + Math.Sin(phi) * halfDepth / topAxisSine;
             var outerX = baseX - halfDepth / perpendicularSine;
             var outerZ = baseZ;
 
@@ -304,12 +304,12 @@ public static class KingPostCalculator
             EnsureDenominator(cosAlpha, "King strut alpha cosine");
             // Fixed-point refinement: the rise is reduced by the strut's vertical half-thickness,
             // which depends on alpha itself. Three passes in total, with no convergence check.
-            alpha = Math.Atan((closure - baseZ - halfDepth / cosAlpha) / inboardNormalRun);
+            alpha = Math.Atan((heelWebTopZ - baseZ - halfDepth / cosAlpha) / inboardNormalRun);
             for (var i = 0; i < 2; i++)
             {
                 var refinedCosine = Math.Cos(alpha);
                 EnsureDenominator(refinedCosine, "King strut refinement cosine");
-                alpha = Math.Atan((closure - baseZ - halfDepth / refinedCosine) / inboardNormalRun);
+                alpha = Math.Atan((heelWebTopZ - baseZ - halfDepth / refinedCosine) / inboardNormalRun);
             }
 
             cosine = Math.Cos(alpha);
@@ -318,12 +318,12 @@ public static class KingPostCalculator
             EnsureDenominator(topDenominator, "King strut top intersection");
             var inboardX = baseX;
             var inboardZ = baseZ + webDepth / cosine;
-            var steepTopX = outerDepth + Math.Cos(phi) * halfDepth / topDenominator;
-            var steepTopZ = closure + Math.Sin(phi) * halfDepth / topDenominator;
-            var outerTopX = outerDepth;
-            var outerTopZ = closure;
-            var outerX = outerDepth;
-            var outerZ = closure - halfDepth / cosine;
+            var steepTopX = heelWebWidth + Math.Cos(phi) * halfDepth / topDenominator;
+            var steepTopZ = heelWebTopZ + Math.Sin(phi) * halfDepth / topDenominator;
+            var outerTopX = heelWebWidth;
+            var outerTopZ = heelWebTopZ;
+            var outerX = heelWebWidth;
+            var outerZ = heelWebTopZ - halfDepth / cosine;
 
             strutLeft = new[]
             {
@@ -346,15 +346,15 @@ public static class KingPostCalculator
                 Math.PI / 2.0,
                 (0.0, 0.0),
                 (0.0, bottomZ),
-                (outerDepth, bottomZ),
-                (outerDepth, closure)),
+                (heelWebWidth, bottomZ),
+                (heelWebWidth, heelWebTopZ)),
             Profile(
                 "HWR",
                 Math.PI / 2.0,
                 (span, 0.0),
                 (span, bottomZ),
-                (span - outerDepth, bottomZ),
-                (span - outerDepth, closure)),
+                (span - heelWebWidth, bottomZ),
+                (span - heelWebWidth, heelWebTopZ)),
             new CommonTrussMemberProfile("STL", -alpha, strutLeft),
             new CommonTrussMemberProfile("STR", alpha, strutRight)
         };

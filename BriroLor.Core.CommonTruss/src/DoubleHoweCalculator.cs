@@ -91,7 +91,7 @@ public static class DoubleHoweCalculator
         // line offset by the scarf, and its upper point is moved by the slider depth perpendicular
         // to the chord.
         double sliderX = span / 8d;
-        double lowerX = sliderX - depth * Math.Sin(phi);
+        double upperX = sliderX - depth * Math.Sin(phi);
         double lowerZ = Math.Tan(phi) * (sliderX - shared.ScarfTotalInches) + baseZ;
         double upperZ = lowerZ + depth * Math.Cos(phi);
         // The heel scarf is horizontal (required square-butt contact with the
@@ -102,10 +102,10 @@ public static class DoubleHoweCalculator
 
         members.Add(Profile("SLDRL", phi,
             (0d, 0d), (0d, baseZ), (shared.ScarfTotalInches, baseZ),
-            (sliderX, lowerZ), (lowerX, upperZ)));
+            (sliderX, lowerZ), (upperX, upperZ)));
         members.Add(Profile("SLDRR", -phi,
             (span, 0d), (span, baseZ), (span - shared.ScarfTotalInches, baseZ),
-            (span - sliderX, lowerZ), (span - lowerX, upperZ)));
+            (span - sliderX, lowerZ), (span - upperX, upperZ)));
         ValidateProfiles(members);
 
         return Result(heel, shared.SpanInches, shared.PitchX12, shared.PhiRadians,
@@ -179,7 +179,7 @@ public static class DoubleHoweCalculator
     private static IReadOnlyList<CommonTrussMemberProfile> VerticalMembers(
         double span, double bottomZ, double phi, double webDepth, DoubleHoweDatums d)
     {
-        double bottomHalf = webDepth * 0.5d;
+        double halfWeb = webDepth * 0.5d;
         double heelWidth = webDepth;
         // The heel top lies on the pitch line at x equal to webDepth, which assumes the top-chord
         // line passes through the origin.
@@ -212,14 +212,14 @@ public static class DoubleHoweCalculator
             EnsureDenominator(intersectionSin,
                 "scarfed Double Howe strut top-chord intersection");
             double outerTopX = insideX;
-            double outerTopZ = insideZ + bottomHalf / cos;
+            double outerTopZ = insideZ + halfWeb / cos;
             double outerBottomX = heelWidth;
             double outerBottomZ = heelTopZ;
             double innerBottomX = heelWidth;
-            double innerBottomZ = heelTopZ - bottomHalf / cos;
-            double innerTopX = heelWidth + Math.Cos(phi) * bottomHalf / intersectionSin;
-            double innerTopZ = heelTopZ + Math.Sin(phi) * bottomHalf / intersectionSin;
-            double endCutCenterX = insideX - bottomHalf / sin;
+            double innerBottomZ = heelTopZ - halfWeb / cos;
+            double innerTopX = heelWidth + Math.Cos(phi) * halfWeb / intersectionSin;
+            double innerTopZ = heelTopZ + Math.Sin(phi) * halfWeb / intersectionSin;
+            double endCutCenterX = insideX - halfWeb / sin;
             double endCutCenterZ = insideZ;
             members.Add(Profile("STL", -theta,
                 (insideX, insideZ), (outerTopX, outerTopZ),
@@ -237,13 +237,13 @@ public static class DoubleHoweCalculator
             // At low angles the strut's own slope sets its vertical thickness, so theta is found
             // by fixed-point iteration: one starting guess from the straight angle, then two
             // refinements.
-            double theta = Math.Atan((heelTopZ - insideZ - bottomHalf / perpendicularCos) / insideRun);
+            double theta = Math.Atan((heelTopZ - insideZ - halfWeb / perpendicularCos) / insideRun);
             for (int iteration = 0; iteration < 2; iteration++)
             {
                 double refinedCos = Math.Cos(theta);
                 EnsureDenominator(refinedCos,
                     "Double Howe low-angle refined strut cosine");
-                theta = Math.Atan((heelTopZ - insideZ - bottomHalf / refinedCos) / insideRun);
+                theta = Math.Atan((heelTopZ - insideZ - halfWeb / refinedCos) / insideRun);
             }
             double cos = Math.Cos(theta);
             double intersectionSin = Math.Sin(theta + phi);
@@ -254,12 +254,12 @@ public static class DoubleHoweCalculator
             // Unlike the steep branch, the top offset here uses heelWidth rather than the half
             // depth.
             double topZ = insideZ + heelWidth / cos;
-            double chordX = Math.Cos(phi) * bottomHalf / intersectionSin + heelWidth;
-            double chordZ = Math.Sin(phi) * bottomHalf / intersectionSin + heelTopZ;
+            double chordX = Math.Cos(phi) * halfWeb / intersectionSin + heelWidth;
+            double chordZ = Math.Sin(phi) * halfWeb / intersectionSin + heelTopZ;
             double outerBottomX = heelWidth;
             double outerBottomZ = heelTopZ;
             double innerBottomX = heelWidth;
-            double innerBottomZ = heelTopZ - bottomHalf / cos;
+            double innerBottomZ = heelTopZ - halfWeb / cos;
             members.Add(Profile("STL", -theta,
                 (insideX, insideZ), (topX, topZ), (chordX, chordZ),
                 (outerBottomX, outerBottomZ), (innerBottomX, innerBottomZ)));
@@ -283,9 +283,9 @@ public static class DoubleHoweCalculator
         // The span between the scarfs is split into sixths. W1 inner and outer sit one and two
         // sixths in from the left scarf, for example span 240 and scarf 6 give a sixth of 38, so x
         // = 44 and 82.
-        double third = (span - 2d * scarfTotal) / 6d;
-        double w1InnerX = scarfTotal + third;
-        double w1OuterX = scarfTotal + 2d * third;
+        double sixth = (span - 2d * scarfTotal) / 6d;
+        double w1InnerX = scarfTotal + sixth;
+        double w1OuterX = scarfTotal + 2d * sixth;
         double kingpostX = peakX;
         double w3OuterX = span - w1OuterX;
         double w3InnerX = span - w1InnerX;
@@ -295,67 +295,67 @@ public static class DoubleHoweCalculator
         double kingpostInnerX = peakX + centerHalf;
         double kingpostOuterX = peakX - centerHalf;
         double kingpostHighZ = peakZ - centerHalf * tan;
-        double w3HeelInnerX = w1OuterX - centerHalf;
-        double w3HeelOuterX = w1OuterX + centerHalf;
-        double w3HeelOuterZ = w1OuterZ + centerHalf * tan;
-        double w3HeelInnerZ = w1OuterZ - centerHalf * tan;
-        double w3HeelOuterRightX = span - w3HeelInnerX;
-        double w3HeelInnerRightX = span - w3HeelOuterX;
-        // W1 runs from the W3 heel datum to the kingpost, minus one web depth. If the webs crowd
+        double w2InnerFaceX = w1OuterX - centerHalf;
+        double w2OuterFaceX = w1OuterX + centerHalf;
+        double w2OuterFaceZ = w1OuterZ + centerHalf * tan;
+        double w2InnerFaceZ = w1OuterZ - centerHalf * tan;
+        double w2OuterFaceRightX = span - w2InnerFaceX;
+        double w2InnerFaceRightX = span - w2OuterFaceX;
+        // W1 runs from the W2 outer face to the kingpost, minus one web depth. If the webs crowd
         // the peak, this run reaches zero and the dimensions are rejected.
         double w1Run = peakX - w1OuterX - webDepth;
         EnsureDenominator(w1Run, "Double Howe W1 run");
-        double theta1 = Math.Atan((w3HeelOuterZ - bottomZ) / w1Run);
+        double theta1 = Math.Atan((w2OuterFaceZ - bottomZ) / w1Run);
         double sinTheta1 = Math.Sin(theta1), cosTheta1 = Math.Cos(theta1), sinSum1 = Math.Sin(phi + theta1);
         EnsureDenominator(sinTheta1, "Double Howe W1 sine");
         EnsureDenominator(cosTheta1, "Double Howe W1 cosine");
         EnsureDenominator(sinSum1, "Double Howe W1/top-chord intersection");
         double w1OuterBottomX = kingpostOuterX;
         double w1OuterBottomZ = bottomZ + centerHalf / cosTheta1;
-        double w1OuterTopX = w3HeelOuterX + cos * centerHalf / sinSum1;
-        double w1OuterTopZ = w3HeelOuterZ + sin * centerHalf / sinSum1;
-        double w1InnerTopX = w3HeelOuterX;
-        double w1InnerTopZ = w3HeelOuterZ;
-        double w1InnerBottomX = w3HeelOuterX;
-        double w1InnerBottomZ = w3HeelOuterZ - centerHalf / cosTheta1;
+        double w1OuterTopX = w2OuterFaceX + cos * centerHalf / sinSum1;
+        double w1OuterTopZ = w2OuterFaceZ + sin * centerHalf / sinSum1;
+        double w1InnerTopX = w2OuterFaceX;
+        double w1InnerTopZ = w2OuterFaceZ;
+        double w1InnerBottomX = w2OuterFaceX;
+        double w1InnerBottomZ = w2OuterFaceZ - centerHalf / cosTheta1;
         double w1UpperCutX = w1OuterBottomX - centerHalf / sinTheta1;
 
-        double w1HeelInnerX = w1InnerX - centerHalf;
-        double w1HeelOuterX = w1InnerX + centerHalf;
-        double w1HeelOuterZ = w1InnerZ + centerHalf * tan;
-        double w1HeelInnerZ = w1InnerZ - centerHalf * tan;
-        double w1HeelOuterRightX = span - w1HeelInnerX;
-        double w1HeelInnerRightX = span - w1HeelOuterX;
+        double w4InnerFaceX = w1InnerX - centerHalf;
+        double w4OuterFaceX = w1InnerX + centerHalf;
+        double w4OuterFaceZ = w1InnerZ + centerHalf * tan;
+        double w4InnerFaceZ = w1InnerZ - centerHalf * tan;
+        double w4OuterFaceRightX = span - w4InnerFaceX;
+        double w4InnerFaceRightX = span - w4OuterFaceX;
         // W3 runs between the two W1 datums, minus one web depth. Short spans or thick webs make
         // it zero or negative.
         double w3Run = w1OuterX - w1InnerX - webDepth;
         EnsureDenominator(w3Run, "Double Howe W3 run");
-        double theta2 = Math.Atan((w1HeelOuterZ - bottomZ) / w3Run);
+        double theta2 = Math.Atan((w4OuterFaceZ - bottomZ) / w3Run);
         double sinTheta2 = Math.Sin(theta2), cosTheta2 = Math.Cos(theta2), sinSum2 = Math.Sin(phi + theta2);
         EnsureDenominator(sinTheta2, "Double Howe W3 sine");
         EnsureDenominator(cosTheta2, "Double Howe W3 cosine");
         EnsureDenominator(sinSum2, "Double Howe W3/top-chord intersection");
-        double w3OuterBottomX = w3HeelInnerX;
+        double w3OuterBottomX = w2InnerFaceX;
         double w3OuterBottomZ = bottomZ + centerHalf / cosTheta2;
-        double w3OuterTopX = w1HeelOuterX + cos * centerHalf / sinSum2;
-        double w3OuterTopZ = w1HeelOuterZ + sin * centerHalf / sinSum2;
-        double w3InnerTopX = w1HeelOuterX;
-        double w3InnerTopZ = w1HeelOuterZ;
-        double w3InnerBottomX = w1HeelOuterX;
-        double w3InnerBottomZ = w1HeelOuterZ - centerHalf / cosTheta2;
+        double w3OuterTopX = w4OuterFaceX + cos * centerHalf / sinSum2;
+        double w3OuterTopZ = w4OuterFaceZ + sin * centerHalf / sinSum2;
+        double w3InnerTopX = w4OuterFaceX;
+        double w3InnerTopZ = w4OuterFaceZ;
+        double w3InnerBottomX = w4OuterFaceX;
+        double w3InnerBottomZ = w4OuterFaceZ - centerHalf / cosTheta2;
         double w3UpperCutX = w3OuterBottomX - centerHalf / sinTheta2;
 
         // The constructor arguments are positional, so their order must match the DoubleHoweDatums
         // declaration exactly.
         return new DoubleHoweDatums(w1InnerX, w1InnerZ, w1OuterX, w1OuterZ, kingpostX,
-            w3OuterX, w3InnerX, span - (scarfTotal + third), span - (scarfTotal + 2d * third),
-            peakX, scarfTotal + 2d * third, scarfTotal + third,
-            kingpostInnerX, kingpostOuterX, kingpostHighZ, w3HeelInnerX, w3HeelOuterX,
-            w3HeelOuterZ, w3HeelInnerZ, w3HeelOuterRightX, w3HeelInnerRightX, theta1,
+            w3OuterX, w3InnerX, span - (scarfTotal + sixth), span - (scarfTotal + 2d * sixth),
+            peakX, scarfTotal + 2d * sixth, scarfTotal + sixth,
+            kingpostInnerX, kingpostOuterX, kingpostHighZ, w2InnerFaceX, w2OuterFaceX,
+            w2OuterFaceZ, w2InnerFaceZ, w2OuterFaceRightX, w2InnerFaceRightX, theta1,
             w1OuterBottomX, w1OuterBottomZ, w1OuterTopX, w1OuterTopZ,
             w1InnerTopX, w1InnerTopZ, w1InnerBottomX, w1InnerBottomZ, w1UpperCutX,
-            w1HeelInnerX, w1HeelOuterX, w1HeelOuterZ, w1HeelInnerZ,
-            w1HeelOuterRightX, w1HeelInnerRightX, theta2, w3OuterBottomX,
+            w4InnerFaceX, w4OuterFaceX, w4OuterFaceZ, w4InnerFaceZ,
+            w4OuterFaceRightX, w4InnerFaceRightX, theta2, w3OuterBottomX,
             w3OuterBottomZ, w3OuterTopX, w3OuterTopZ, w3InnerTopX, w3InnerTopZ,
             w3InnerBottomX, w3InnerBottomZ, w3UpperCutX);
     }

@@ -49,7 +49,7 @@ public static class DoubleHoweMetalPlateCalculator
         // zero. Left-side plates use -phi and their mirrored right-side partners use +phi.
         double phi = geometry.PhiRadians;
         // Half the web depth shifts a plate from a web centreline to the web edge. PL9/PL11 and
-        // the VERTICAL PL8/PL12 move inward by this amount, so they sit toward the span centre.
+        // the VERTICAL PL8/PL12 move outward by this amount, toward the heels.
         double half = geometry.WebDepthInches * 0.5;
         var datums = DoubleHoweCalculator.CalculateDatums(geometry);
 
@@ -86,9 +86,9 @@ public static class DoubleHoweMetalPlateCalculator
                 double lapHeight = bottom / 2.0 + 1.5 * Math.Tan(phi);
                 // The lap end is measured from one eighth of the span. A 240-inch span puts it at
                 // x = 30.
-                double peakX = span / 8.0;
-                double lapEndX = peakX - sliderDepth * Math.Sin(phi);
-                double lapEndZ = Math.Tan(phi) * (peakX - scarf) + bottom + sliderDepth * Math.Cos(phi);
+                double sliderReachX = span / 8.0;
+                double lapEndX = sliderReachX - sliderDepth * Math.Sin(phi);
+                double lapEndZ = Math.Tan(phi) * (sliderReachX - scarf) + bottom + sliderDepth * Math.Cos(phi);
                 // The splice plate sits 2 inches back along the top-chord slope from the lap end.
                 double joinX = lapEndX - 2.0 * Math.Cos(phi);
                 double joinZ = lapEndZ - 2.0 * Math.Sin(phi);

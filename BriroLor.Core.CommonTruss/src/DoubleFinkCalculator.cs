@@ -54,9 +54,9 @@ public static class DoubleFinkCalculator
         CommonTrussHeelPlan heel)
     {
         // The peak sits at mid-span, and its height is rise over half the span. For example, span
-        // 240 at phi = atan(6/12) gives b = 0.5 * 120 = 60.
-        var a = shared.SpanInches / 2.0;
-        var b = Math.Tan(shared.PhiRadians) * a;
+        // 240 at phi = atan(6/12) gives peakZ = 0.5 * 120 = 60.
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
 
         // Standard Double Fink draws the shared top chord, bottom chord
         // and the core W1/W2/W3/W4 vectors only.
@@ -65,8 +65,8 @@ public static class DoubleFinkCalculator
                 shared.Members,
                 shared.SpanInches,
                 shared.ScarfTotalInches,
-                a,
-                b,
+                peakX,
+                peakZ,
                 shared.BottomChordTopInches,
                 shared.PhiRadians,
                 parameters.WebDepthInches);
@@ -80,8 +80,8 @@ public static class DoubleFinkCalculator
             shared.HeelHeightInches,
             shared.ScarfTotalInches,
             shared.BottomChordTopInches,
-            a,
-            b,
+            peakX,
+            peakZ,
             parameters,
             members,
             sharedOuter: shared);
@@ -92,8 +92,8 @@ public static class DoubleFinkCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var a = shared.SpanInches / 2.0;
-        var b = Math.Tan(shared.PhiRadians) * a;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
 
         // Wedge keeps the core members, then adds the WDGL/WDGR
         // wedge blocks on the bottom chord at each heel.
@@ -101,8 +101,8 @@ public static class DoubleFinkCalculator
                 shared.Members,
                 shared.SpanInches,
                 shared.ScarfTotalInches,
-                a,
-                b,
+                peakX,
+                peakZ,
                 shared.BottomChordTopInches,
                 shared.PhiRadians,
                 parameters.WebDepthInches)
@@ -110,23 +110,23 @@ public static class DoubleFinkCalculator
 
         // The wedge sits on top of the bottom chord between the bottom-chord scarf and the full
         // scarf. Its vertical side rises by the wedge depth at ScarfTotalInches.
-        var d = shared.BottomChordTopInches;
-        var top = d + shared.WedgeDepthInches;
+        var bottomZ = shared.BottomChordTopInches;
+        var wedgeTopZ = bottomZ + shared.WedgeDepthInches;
 
         members.Add(Profile(
             "WDGL",
             0.0,
-            (shared.ScarfBottomChordInches, d),
-            (shared.ScarfTotalInches, d),
-            (shared.ScarfTotalInches, top)));
+            (shared.ScarfBottomChordInches, bottomZ),
+            (shared.ScarfTotalInches, bottomZ),
+            (shared.ScarfTotalInches, wedgeTopZ)));
         // The right wedge mirrors the left one as span minus x. The point order therefore reverses
         // the profile's winding.
         members.Add(Profile(
             "WDGR",
             0.0,
-            (shared.SpanInches - shared.ScarfBottomChordInches, d),
-            (shared.SpanInches - shared.ScarfTotalInches, d),
-            (shared.SpanInches - shared.ScarfTotalInches, top)));
+            (shared.SpanInches - shared.ScarfBottomChordInches, bottomZ),
+            (shared.SpanInches - shared.ScarfTotalInches, bottomZ),
+            (shared.SpanInches - shared.ScarfTotalInches, wedgeTopZ)));
 
         ValidateProfiles(members);
 
@@ -139,8 +139,8 @@ public static class DoubleFinkCalculator
             shared.HeelHeightInches,
             shared.ScarfTotalInches,
             shared.BottomChordTopInches,
-            a,
-            b,
+            peakX,
+            peakZ,
             parameters,
             members,
             wedgeDepth: shared.WedgeDepthInches,
@@ -152,16 +152,16 @@ public static class DoubleFinkCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var a = shared.SpanInches / 2.0;
-        var b = Math.Tan(shared.PhiRadians) * a;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
 
         // SLDRL and SLDRR are the long independent slider single profiles.
         var members = CoreMembers(
                 shared.Members,
                 shared.SpanInches,
                 shared.ScarfTotalInches,
-                a,
-                b,
+                peakX,
+                peakZ,
                 shared.BottomChordTopInches,
                 shared.PhiRadians,
                 parameters.WebDepthInches)
@@ -174,12 +174,12 @@ public static class DoubleFinkCalculator
         // The slider reaches one eighth of the span from each heel. For example, span 240 gives
         // 30. Its upper end is cut square to the top chord, using the depth components sin(phi)
         // and cos(phi).
-        var spanForge = span / 8.0;
-        var leftBottomX = spanForge - (depth * Math.Sin(phi));
-        // This is the top-chord height above the bottom chord at spanForge, measured from the
-        // scarf. It assumes spanForge is past ScarfTotalInches, otherwise the elevation drops
+        var sliderReachX = span / 8.0;
+        var leftTopX = sliderReachX - (depth * Math.Sin(phi));
+        // This is the top-chord height above the bottom chord at sliderReachX, measured from the
+        // scarf. It assumes sliderReachX is past ScarfTotalInches, otherwise the elevation drops
         // below the bottom chord.
-        var leftBottomZ = Math.Tan(phi) * (spanForge - shared.ScarfTotalInches) + bottom;
+        var leftBottomZ = Math.Tan(phi) * (sliderReachX - shared.ScarfTotalInches) + bottom;
         var leftTopZ = leftBottomZ + (depth * Math.Cos(phi));
 
         // The grain angle is positive on the left and negative on the right, following the top
@@ -190,8 +190,8 @@ public static class DoubleFinkCalculator
             (0.0, 0.0),
             (0.0, bottom),
             (shared.ScarfTotalInches, bottom),
-            (spanForge, leftBottomZ),
-            (leftBottomX, leftTopZ)));
+            (sliderReachX, leftBottomZ),
+            (leftTopX, leftTopZ)));
 
         // The right slider reuses the left Z values and mirrors only X, because the truss is
         // symmetric about the peak.
@@ -203,8 +203,8 @@ public static class DoubleFinkCalculator
             (span, 0.0),
             (span, bottom),
             (rightBottomX, bottom),
-            (span - spanForge, leftBottomZ),
-            (span - leftBottomX, leftTopZ)));
+            (span - sliderReachX, leftBottomZ),
+            (span - leftTopX, leftTopZ)));
 
         ValidateProfiles(members);
 
@@ -217,8 +217,8 @@ public static class DoubleFinkCalculator
             shared.HeelHeightInches,
             shared.ScarfTotalInches,
             shared.BottomChordTopInches,
-            a,
-            b,
+            peakX,
+            peakZ,
             parameters,
             members,
             sliderDepth: depth,
@@ -230,36 +230,36 @@ public static class DoubleFinkCalculator
         CommonTrussParameters parameters,
         CommonTrussHeelPlan heel)
     {
-        var a = shared.SpanInches / 2.0;
-        var b = Math.Tan(shared.PhiRadians) * a;
+        var peakX = shared.SpanInches / 2.0;
+        var peakZ = Math.Tan(shared.PhiRadians) * peakX;
         // The datums are computed a second time here because CoreMembers keeps its datums private.
         // Both calls take identical inputs, so the strut lines up with W4.
-        var down = new List<CommonTrussMemberProfile>(
+        var members = new List<CommonTrussMemberProfile>(
             CoreMembers(
                 shared.Members,
                 shared.SpanInches,
                 shared.ScarfTotalInches,
-                a,
-                b,
+                peakX,
+                peakZ,
                 shared.BottomChordTopInches,
                 shared.PhiRadians,
                 parameters.WebDepthInches));
         var d = CalculateDatums(
             shared.SpanInches,
             shared.ScarfTotalInches,
-            a,
-            b,
+            peakX,
+            peakZ,
             shared.BottomChordTopInches,
             shared.PhiRadians,
             parameters.WebDepthInches);
 
-        down.AddRange(VerticalMembers(
+        members.AddRange(VerticalMembers(
             shared.SpanInches,
             shared.BottomChordTopInches,
             shared.PhiRadians,
             parameters.WebDepthInches,
             d));
-        ValidateProfiles(down);
+        ValidateProfiles(members);
 
         return Result(
             heel,
@@ -270,10 +270,10 @@ public static class DoubleFinkCalculator
             shared.HeelHeightInches,
             shared.ScarfTotalInches,
             shared.BottomChordTopInches,
-            a,
-            b,
+            peakX,
+            peakZ,
             parameters,
-            down,
+            members,
             sharedOuter: shared);
     }
 
@@ -388,16 +388,16 @@ public static class DoubleFinkCalculator
         var hw = webDepth;
         // The heel webs are one web depth wide. Their inner top corner sits at the top-chord
         // height tan(phi) * webDepth, measured from the heel at x = 0.
-        var legBottom = Math.Tan(phi) * webDepth;
+        var heelWebTopZ = Math.Tan(phi) * webDepth;
         var rightX = span - hw;
 
         var members = new List<CommonTrussMemberProfile>(4)
         {
             Profile("HWL", Math.PI / 2.0,
-                (0.0, 0.0), (0.0, bottomZ), (hw, bottomZ), (hw, legBottom)),
+                (0.0, 0.0), (0.0, bottomZ), (hw, bottomZ), (hw, heelWebTopZ)),
 
             Profile("HWR", Math.PI / 2.0,
-                (span, 0.0), (span, bottomZ), (rightX, bottomZ), (rightX, legBottom)),
+                (span, 0.0), (span, bottomZ), (rightX, bottomZ), (rightX, heelWebTopZ)),
         };
 
         // The heel strut runs from the heel web to the W4 top-chord point.
@@ -428,8 +428,8 @@ public static class DoubleFinkCalculator
 
             var splitX = hw;
 
-            var stBottomOuterX = bottomZ + (half / cosTheta);
-            var stBottomOuterZ = hw + half / sinTheta;
+            var heelFaceZ = bottomZ + (half / cosTheta);
+            var bottomFaceX = hw + half / sinTheta;
             var stBottomZ = bottomZ;
 
             var outerX = runX - Math.Cos(phi) * half / sinDelta;
@@ -441,20 +441,20 @@ public static class DoubleFinkCalculator
                 "STL",
                 stTheta,
                 (hw, bottomZ),
-                (splitX, stBottomOuterX),
+                (splitX, heelFaceZ),
                 (outerX, outerZ),
                 (runX, runZ),
                 (innerX, innerZ),
-                (stBottomOuterZ, stBottomZ)));
+                (bottomFaceX, stBottomZ)));
             members.Add(Profile(
                 "STR",
                 -stTheta,
                 (span - hw, bottomZ),
-                (span - splitX, stBottomOuterX),
+                (span - splitX, heelFaceZ),
                 (span - outerX, outerZ),
                 (span - runX, runZ),
                 (span - innerX, innerZ),
-                (span - stBottomOuterZ, stBottomZ)));
+                (span - bottomFaceX, stBottomZ)));
         }
         else
         {
@@ -464,51 +464,51 @@ public static class DoubleFinkCalculator
             // For a flat strut, the centreline must drop by half its vertical thickness, half /
             // cos. That thickness depends on the slope itself, so the slope is solved by
             // fixed-point passes.
-            var runActual = (runZ - bottomZ - half / cosTheta) / runDx;
-            var refinedTheta = Math.Atan(runActual);
+            var refinedSlope = (runZ - bottomZ - half / cosTheta) / runDx;
+            var refinedTheta = Math.Atan(refinedSlope);
 
             // Two further passes refine the low-angle strut slope.
             for (var i = 0; i < 2; i++)
             {
                 var refinedCos = Math.Cos(refinedTheta);
                 EnsureDenominator(refinedCos, "Double Fink low-angle refined strut cosine");
-                runActual = (runZ - bottomZ - half / refinedCos) / runDx;
-                refinedTheta = Math.Atan(runActual);
+                refinedSlope = (runZ - bottomZ - half / refinedCos) / runDx;
+                refinedTheta = Math.Atan(refinedSlope);
             }
 
-            var x1 = Math.Cos(refinedTheta);
-            var y1 = Math.Sin(refinedTheta);
+            var cosRefined = Math.Cos(refinedTheta);
+            var sinRefined = Math.Sin(refinedTheta);
             var stOffset = -(Math.PI / 2.0) + d.Theta4 + refinedTheta;
-            var x2 = Math.Cos(stOffset);
+            var cosW4Cross = Math.Cos(stOffset);
 
-            EnsureDenominator(x1, "Double Fink low-angle strut cosine");
-            EnsureDenominator(y1, "Double Fink low-angle strut sine");
-            EnsureDenominator(x2, "Double Fink low-angle W4 intersection");
+            EnsureDenominator(cosRefined, "Double Fink low-angle strut cosine");
+            EnsureDenominator(sinRefined, "Double Fink low-angle strut sine");
+            EnsureDenominator(cosW4Cross, "Double Fink low-angle W4 intersection");
 
-            var outerX = bottomZ + (half / x1);
-            var outerZ = hw + half / y1;
+            var heelFaceZ = bottomZ + (half / cosRefined);
+            var bottomFaceX = hw + half / sinRefined;
             var innerZ = bottomZ;
             // This branch offsets by the full web depth, while the steep branch offsets by half.
-            // Both scale by the W4 intersection cosine x2.
-            var innerX = runX + Math.Cos(d.Theta4) * webDepth / x2;
-            var innerY = runZ - Math.Sin(d.Theta4) * webDepth / x2;
+            // Both scale by the W4 intersection cosine cosW4Cross.
+            var innerX = runX + Math.Cos(d.Theta4) * webDepth / cosW4Cross;
+            var innerY = runZ - Math.Sin(d.Theta4) * webDepth / cosW4Cross;
 
             members.Add(Profile(
                 "STL",
                 refinedTheta,
                 (hw, bottomZ),
-                (hw, outerX),
+                (hw, heelFaceZ),
                 (runX, runZ),
                 (innerX, innerY),
-                (outerZ, innerZ)));
+                (bottomFaceX, innerZ)));
             members.Add(Profile(
                 "STR",
                 -refinedTheta,
                 (span - hw, bottomZ),
-                (span - hw, outerX),
+                (span - hw, heelFaceZ),
                 (span - runX, runZ),
                 (span - innerX, innerY),
-                (span - outerZ, innerZ)));
+                (span - bottomFaceX, innerZ)));
         }
 
         return members;
@@ -539,28 +539,28 @@ public static class DoubleFinkCalculator
         var half = webDepth / 2.0;
         // The span between the two scarfs is divided by six for the top-chord panel points and by
         // five for the bottom-chord datums, so the two sets never coincide. For example, span 240
-        // with scarfTotal 6 leaves 228, giving first = 38 and voidLength = 45.6.
-        var first = (span - (2.0 * scarfTotal)) / 6.0;
-        var voidLength = (span - (2.0 * scarfTotal)) / 5.0;
+        // with scarfTotal 6 leaves 228, giving topPanel = 38 and bottomPanel = 45.6.
+        var topPanel = (span - (2.0 * scarfTotal)) / 6.0;
+        var bottomPanel = (span - (2.0 * scarfTotal)) / 5.0;
 
         // X datum stages along the span.
-        var x1 = scarfTotal + first;
-        var x2 = scarfTotal + (2.0 * first);
-        var x3 = peakX;
-        var x4 = span - x2;
-        var x5 = span - x1;
-        var x6 = scarfTotal + voidLength;
-        var x7 = span - x6;
-        var x8 = scarfTotal + (2.0 * voidLength);
-        var x9 = span - x8;
+        var x2 = scarfTotal + topPanel;
+        var x3 = scarfTotal + (2.0 * topPanel);
+        var x4 = peakX;
+        var x5 = span - x3;
+        var x6 = span - x2;
+        var x11 = scarfTotal + bottomPanel;
+        var x8 = span - x11;
+        var x10 = scarfTotal + (2.0 * bottomPanel);
+        var x9 = span - x10;
 
         // Top-chord elevations at the first two panel points.
-        var y1 = tanPhi * x1;
         var y2 = tanPhi * x2;
+        var y3 = tanPhi * x3;
 
         // W1 runs from the peak down to the inner bottom-chord datum.
-        var w1Run = x3 - x8;
-        // W1 runs from the peak to x8. A zero run, meaning x8 reaches the peak, would make the
+        var w1Run = x4 - x10;
+        // W1 runs from the peak to x10. A zero run, meaning x10 reaches the peak, would make the
         // slope division blow up, so it is rejected here.
         EnsureDenominator(w1Run, "Double Fink W1 run");
         var theta1 = Math.Atan((peakZ - bottomZ) / w1Run);
@@ -577,17 +577,17 @@ public static class DoubleFinkCalculator
         // centreline to its two faces at the chord it meets. With a 3.5 web depth at 45 degrees,
         // the vertical offset is 1.75 / 0.707, about 2.47.
         var w1y2 = peakZ - (half / cos1);
-        var w1x3 = x8 + (half / sin1);
+        var w1x3 = x10 + (half / sin1);
         var w1y5 = bottomZ + (half / cos1);
-        var w1x6 = x3 - (Math.Cos(phi) * half) / cut1;
+        var w1x6 = x4 - (Math.Cos(phi) * half) / cut1;
         var w1y6 = peakZ - (Math.Sin(phi) * half) / cut1;
 
         // W2 rises from the inner bottom-chord datum to the second panel point.
-        var w2Run = x8 - x2;
+        var w2Run = x10 - x3;
         EnsureDenominator(w2Run, "Double Fink W2 run");
-        // W2 climbs from the inner bottom datum x8 back outward to panel point x2. Its run x8 - x2
+        // W2 climbs from the inner bottom datum x10 back outward to panel point x3. Its run x10 - x3
         // must therefore stay positive for theta2 to point the right way.
-        var theta2 = Math.Atan((y2 - bottomZ) / w2Run);
+        var theta2 = Math.Atan((y3 - bottomZ) / w2Run);
         var sin2 = Math.Sin(theta2);
         var cos2 = Math.Cos(theta2);
         // cos(pi/2 - theta2 - phi) equals sin(theta2 + phi). This is used because W2 leans the
@@ -597,55 +597,53 @@ public static class DoubleFinkCalculator
         EnsureDenominator(sin2, "Double Fink W2 sine");
         EnsureDenominator(cos2, "Double Fink W2 cosine");
         EnsureDenominator(cut2, "Double Fink W2/top-chord intersection");
-        var w2x2 = x8 - (half / sin2);
-        var w2y3 = y2 - (half / cos2);
-        var w2x5 = x2 + (Math.Cos(phi) * half) / cut2;
-        var w2y5 = y2 + (Math.Sin(phi) * half) / cut2;
+        var w2x2 = x10 - (half / sin2);
+        var w2y3 = y3 - (half / cos2);
+        var w2x5 = x3 + (Math.Cos(phi) * half) / cut2;
+        var w2y5 = y3 + (Math.Sin(phi) * half) / cut2;
         var w2y6 = bottomZ + (half / cos2);
 
         // W3 falls from the second panel point to the outer bottom-chord datum.
-        var w3Run = x2 - x6;
+        var w3Run = x3 - x11;
         EnsureDenominator(w3Run, "Double Fink W3 run");
-        // W3 runs from panel point x2 down to the outer bottom datum x6. With the example numbers
+        // W3 runs from panel point x3 down to the outer bottom datum x11. With the example numbers
         // the run is 82 - 51.6 = 30.4.
-        var theta3 = Math.Atan((y2 - bottomZ) / w3Run);
+        var theta3 = Math.Atan((y3 - bottomZ) / w3Run);
         var sin3 = Math.Sin(theta3);
         var cos3 = Math.Cos(theta3);
         var cut3 = Math.Sin(theta3 - phi);
         EnsureDenominator(sin3, "Double Fink W3 sine");
         EnsureDenominator(cos3, "Double Fink W3 cosine");
         EnsureDenominator(cut3, "Double Fink W3/top-chord intersection");
-        var w3y2 = y2 - (half / cos3);
-        var w3x3 = x6 + (half / sin3);
+        var w3y2 = y3 - (half / cos3);
+        var w3x3 = x11 + (half / sin3);
         var w3y5 = bottomZ + (half / cos3);
-        var w3x6 = x2 - (Math.Cos(phi) * half) / cut3;
-        var w3y6 = y2 - (Math.Sin(phi) * half) / cut3;
+        var w3x6 = x3 - (Math.Cos(phi) * half) / cut3;
+        var w3y6 = y3 - (Math.Sin(phi) * half) / cut3;
 
         // W4 rises from the outer bottom-chord datum to the first panel point.
-        var w4Run = x6 - x1;
+        var w4Run = x11 - x2;
         EnsureDenominator(w4Run, "Double Fink W4 run");
-        // W4 runs from x6 back up to panel point x1. With the example numbers the run is only 51.6
+        // W4 runs from x11 back up to panel point x2. With the example numbers the run is only 51.6
         // - 44 = 7.6, so short spans or large scarfs reach the zero-run check here first.
-        var theta4 = Math.Atan((y1 - bottomZ) / w4Run);
+        var theta4 = Math.Atan((y2 - bottomZ) / w4Run);
         var sin4 = Math.Sin(theta4);
         var cos4 = Math.Cos(theta4);
         var cut4 = Math.Cos((Math.PI / 2.0) - theta4 - phi);
         EnsureDenominator(sin4, "Double Fink W4 sine");
         EnsureDenominator(cos4, "Double Fink W4 cosine");
         EnsureDenominator(cut4, "Double Fink W4/top-chord intersection");
-        var w4x2 = x6 - (half / sin4);
+        var w4x2 = x11 - (half / sin4);
         // W4x3/W4y3 and W4x4/W4y4 are the two faces of W4 along the top chord, one on each side of
-        // x1. The vertical heel strut uses the outer face as its target point.
-        var w4x3 = x1 - (Math.Cos(phi) * half) / cut4;
-        var w4y3 = y1 - (Math.Sin(phi) * half) / cut4;
-        var w4x4 = x1 + (Math.Cos(phi) * half) / cut4;
-        var w4y4 = y1 + (Math.Sin(phi) * half) / cut4;
+        // x2. The vertical heel strut uses the outer face as its target point.
+        var w4x3 = x2 - (Math.Cos(phi) * half) / cut4;
+        var w4y3 = y2 - (Math.Sin(phi) * half) / cut4;
+        var w4x4 = x2 + (Math.Cos(phi) * half) / cut4;
+        var w4y4 = y2 + (Math.Sin(phi) * half) / cut4;
         var w4y5 = bottomZ + (half / cos4);
 
-        // The constructor argument order is x7, x9, x8, x6, not x6, x7, x8, x9. Any change to
-        // DoubleFinkDatums must keep this positional order in step.
         return new DoubleFinkDatums(
-            x1, y1, x2, y2, x3, x4, x5, x7, x9, x8, x6,
+            x2, y2, x3, y3, x4, x5, x6, x8, x9, x10, x11,
             theta1, w1y2, w1x3, w1y5, w1x6, w1y6,
             theta2, w2x2, w2y3, w2x5, w2y5, w2y6,
             theta3, w3y2, w3x3, w3y5, w3x6, w3y6,

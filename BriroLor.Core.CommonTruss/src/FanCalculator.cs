@@ -88,18 +88,18 @@ public static class FanCalculator
         double sliderDepth = shared.SliderDepthInches;
         // The slider lap ends at one eighth of the span, the same station the Double Howe slider
         // plates use.
-        double peakX = span / 8.0;
-        double lapEndX = peakX - sliderDepth * Math.Sin(phi);
-        double lapEndTopZ = Math.Tan(phi) * (peakX - shared.ScarfTotalInches) + bottom;
+        double lapStationX = span / 8.0;
+        double lapEndX = lapStationX - sliderDepth * Math.Sin(phi);
+        double lapEndTopZ = Math.Tan(phi) * (lapStationX - shared.ScarfTotalInches) + bottom;
         // The lap end is offset perpendicular to the top chord by the slider depth. That is why X
         // steps back by depth·sin(phi) and Z rises by depth·cos(phi).
         double lapEndNeutralZ = lapEndTopZ + sliderDepth * Math.Cos(phi);
         members.Add(Profile("SLDRL", phi,
             (0, 0), (0, bottom), (shared.ScarfTotalInches, bottom),
-            (peakX, lapEndTopZ), (lapEndX, lapEndNeutralZ)));
+            (lapStationX, lapEndTopZ), (lapEndX, lapEndNeutralZ)));
         members.Add(Profile("SLDRR", -phi,
             (span, 0), (span, bottom), (span - shared.ScarfTotalInches, bottom),
-            (span - peakX, lapEndTopZ), (span - lapEndX, lapEndNeutralZ)));
+            (span - lapStationX, lapEndTopZ), (span - lapEndX, lapEndNeutralZ)));
         // Validation runs again because the heel members are added after CoreMembers has already
         // checked the core set.
         ValidateProfiles(members);
@@ -166,7 +166,7 @@ public static class FanCalculator
     private static IReadOnlyList<CommonTrussMemberProfile> VerticalMembers(double span,
         double bottomZ, double phi, double webDepth, FanDatums d)
     {
-        double neutral = webDepth / 2.0;
+        double halfWeb = webDepth / 2.0;
         // The vertical heel stub is as wide as one web depth. Its top follows the top-chord slope,
         // so it is webDepth·tan(phi) high.
         double stubLength = webDepth;
@@ -194,29 +194,29 @@ public static class FanCalculator
         // otherwise it uses the low-angle outline.
         if (excess * 180.0 / Math.PI > 10.0)
         {
-            double theta1 = solvedAngle;
-            double solvedCos = Math.Cos(theta1);
-            double solvedSin = Math.Sin(theta1);
+            double strutTheta = solvedAngle;
+            double solvedCos = Math.Cos(strutTheta);
+            double solvedSin = Math.Sin(strutTheta);
             double topSin = Math.Sin(excess);
-            double w3Cos = Math.Cos(-Math.PI / 2.0 + d.Theta2 + theta1);
+            double w3Cos = Math.Cos(-Math.PI / 2.0 + d.Theta2 + strutTheta);
             EnsureDenominator(solvedCos, "Fan scarfed-strut cosine");
             EnsureDenominator(solvedSin, "Fan scarfed-strut sine");
             EnsureDenominator(topSin, "Fan scarfed-strut top-chord intersection");
             EnsureDenominator(w3Cos, "Fan scarfed-strut W3 intersection");
 
             double lowerHeelX = stubLength;
-            double lowerHeelZ = bottomZ + neutral / solvedCos;
-            double lowerSeamX = stubLength + neutral / solvedSin;
+            double lowerHeelZ = bottomZ + halfWeb / solvedCos;
+            double lowerSeamX = stubLength + halfWeb / solvedSin;
             double lowerSeamZ = bottomZ;
-            double upperSeamX = intersectX - Math.Cos(phi) * neutral / topSin;
-            double upperSeamZ = intersectZ - Math.Sin(phi) * neutral / topSin;
-            double upperW3SeamX = intersectX + Math.Cos(d.Theta2) * neutral / w3Cos;
-            double upperW3SeamZ = intersectZ - Math.Sin(d.Theta2) * neutral / w3Cos;
+            double upperSeamX = intersectX - Math.Cos(phi) * halfWeb / topSin;
+            double upperSeamZ = intersectZ - Math.Sin(phi) * halfWeb / topSin;
+            double upperW3SeamX = intersectX + Math.Cos(d.Theta2) * halfWeb / w3Cos;
+            double upperW3SeamZ = intersectZ - Math.Sin(d.Theta2) * halfWeb / w3Cos;
 
-            members.Add(Profile("STL", theta1,
+            members.Add(Profile("STL", strutTheta,
                 (stubLength, bottomZ), (lowerHeelX, lowerHeelZ), (upperSeamX, upperSeamZ),
                 (intersectX, intersectZ), (upperW3SeamX, upperW3SeamZ), (lowerSeamX, lowerSeamZ)));
-            members.Add(Profile("STR", -theta1,
+            members.Add(Profile("STR", -strutTheta,
                 (stubStart, bottomZ), (span - lowerHeelX, lowerHeelZ), (span - upperSeamX, upperSeamZ),
                 (span - intersectX, intersectZ), (span - upperW3SeamX, upperW3SeamZ), (span - lowerSeamX, lowerSeamZ)));
         }
@@ -224,36 +224,36 @@ public static class FanCalculator
         {
             double cos = Math.Cos(solvedAngle);
             EnsureDenominator(cos, "Fan low-angle strut cosine");
-            // Lifting the strut's lower edge by neutral/cos(theta1) changes theta1 itself. The
-            // loop therefore re-solves the angle with fixed-point passes, which should converge
+            // Lifting the strut's lower edge by halfWeb/cos(strutTheta) changes strutTheta itself.
+            // The loop therefore re-solves the angle with fixed-point passes, which should converge
             // quickly for small angles.
-            double theta1 = Math.Atan((intersectZ - bottomZ - neutral / cos) / intersectRun);
+            double strutTheta = Math.Atan((intersectZ - bottomZ - halfWeb / cos) / intersectRun);
             for (int pass = 0; pass < 2; pass++)
             {
-                double passCos = Math.Cos(theta1);
+                double passCos = Math.Cos(strutTheta);
                 EnsureDenominator(passCos, "Fan low-angle refined strut cosine");
-                theta1 = Math.Atan((intersectZ - bottomZ - neutral / passCos) / intersectRun);
+                strutTheta = Math.Atan((intersectZ - bottomZ - halfWeb / passCos) / intersectRun);
             }
-            double solvedCos = Math.Cos(theta1);
-            double solvedSin = Math.Sin(theta1);
-            double solvedW3Cos = Math.Cos(-Math.PI / 2.0 + d.Theta2 + theta1);
+            double solvedCos = Math.Cos(strutTheta);
+            double solvedSin = Math.Sin(strutTheta);
+            double solvedW3Cos = Math.Cos(-Math.PI / 2.0 + d.Theta2 + strutTheta);
             EnsureDenominator(solvedCos, "Fan low-angle strut cosine");
             EnsureDenominator(solvedSin, "Fan low-angle strut sine");
             EnsureDenominator(solvedW3Cos, "Fan low-angle W3 intersection");
 
             double lowerHeelX = stubLength;
-            double lowerHeelZ = bottomZ + neutral / solvedCos;
-            double bottomSeamX = stubLength + neutral / solvedSin;
+            double lowerHeelZ = bottomZ + halfWeb / solvedCos;
+            double bottomSeamX = stubLength + halfWeb / solvedSin;
             double bottomSeamZ = bottomZ;
             // The low-angle W3 seam is offset by the full web depth, while the scarfed branch uses
             // half the depth.
             double upperW3SeamX = intersectX + Math.Cos(d.Theta2) * webDepth / solvedW3Cos;
             double upperW3SeamZ = intersectZ - Math.Sin(d.Theta2) * webDepth / solvedW3Cos;
 
-            members.Add(Profile("STL", theta1,
+            members.Add(Profile("STL", strutTheta,
                 (stubLength, bottomZ), (lowerHeelX, lowerHeelZ), (intersectX, intersectZ),
                 (upperW3SeamX, upperW3SeamZ), (bottomSeamX, bottomSeamZ)));
-            members.Add(Profile("STR", -theta1,
+            members.Add(Profile("STR", -strutTheta,
                 (stubStart, bottomZ), (span - lowerHeelX, lowerHeelZ), (span - intersectX, intersectZ),
                 (span - upperW3SeamX, upperW3SeamZ), (span - bottomSeamX, bottomSeamZ)));
         }
@@ -300,18 +300,18 @@ public static class FanCalculator
         // sin(theta1 - phi) is the factor used to project the half web depth onto the top chord
         // where W1 meets it. When W1 is parallel to the chord this factor is zero and the datums
         // are rejected.
-        double w1PerpCos = Math.Sin(theta1 - phi);
+        double w1ChordSin = Math.Sin(theta1 - phi);
         EnsureDenominator(theta1Cos, "Fan W1 cosine");
         EnsureDenominator(theta1Sin, "Fan W1 sine");
-        EnsureDenominator(w1PerpCos, "Fan W1/top-chord intersection");
+        EnsureDenominator(w1ChordSin, "Fan W1/top-chord intersection");
 
         double w1y2 = peakZ - half / theta1Cos;
         double w1x3 = x1 + half + half / theta1Sin;
         double w1x4 = x1 + half;
         double w1x5 = w1x4;
         double w1y5 = bottomZ + half / theta1Cos;
-        double w1x6 = peakX - Math.Cos(phi) * half / w1PerpCos;
-        double w1y6 = peakZ - Math.Sin(phi) * half / w1PerpCos;
+        double w1x6 = peakX - Math.Cos(phi) * half / w1ChordSin;
+        double w1y6 = peakZ - Math.Sin(phi) * half / w1ChordSin;
 
         double w2x1 = x4 - half;
         double w2x2 = x4 + half;
@@ -323,9 +323,9 @@ public static class FanCalculator
         double theta2 = Math.Atan((y3 - bottomZ) / w3Run);
         double theta2Cos = Math.Cos(theta2);
         double theta2Sin = Math.Sin(theta2);
-        // The constant is π/2. This cosine equals sin(theta2 + phi), which is zero only when W3
+        // This cosine equals sin(theta2 + phi), which is zero only when W3
         // and the top chord meet edge to edge.
-        double w3PerpCos = Math.Cos(1.5707963267948966 - theta2 - phi);
+        double w3PerpCos = Math.Cos(Math.PI / 2.0 - theta2 - phi);
         EnsureDenominator(theta2Cos, "Fan W3 cosine");
         EnsureDenominator(theta2Sin, "Fan W3 sine");
         EnsureDenominator(w3PerpCos, "Fan W3/top-chord intersection");

@@ -88,7 +88,7 @@ public static class FanMetalPlateCalculator
                 {
                     // A 2x6 slider gets a 7-wide heel plate, a 2x4 slider a 6-wide one.
                     double sliderPlateWidth = geometry.HeelType == "SLIDER_2X4" ? 6d : 7d;
-                    double fakePlateCenterZ = (baseZ / 2d) + 1.5d * Math.Tan(phi);
+                    double heelPlateCenterZ = (baseZ / 2d) + 1.5d * Math.Tan(phi);
                     // The slider bearing is fixed at one eighth of the span, e.g. 24 inches on a
                     // 192-inch span.
                     double bearingX = span / 8d;
@@ -100,8 +100,8 @@ public static class FanMetalPlateCalculator
                     // direction.
                     double sliderPlateCenterX = sliderTopX - (2d * Math.Cos(phi));
                     double sliderPlateCenterZ = sliderTopZ - (2d * Math.Sin(phi));
-                    plates.Add(Plate("PLHL", scarf / 2d, fakePlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
-                    plates.Add(Plate("PLHR", span - (scarf / 2d), fakePlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
+                    plates.Add(Plate("PLHL", scarf / 2d, heelPlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
+                    plates.Add(Plate("PLHR", span - (scarf / 2d), heelPlateCenterZ, sliderPlateWidth, 3d, Math.PI / 2d));
                     plates.Add(Plate("PL2", datums.X2, datums.Y2, 2d, 4d, -plateAngle));
                     plates.Add(Plate("PL6", datums.X6, datums.Y2, 2d, 4d, plateAngle));
                     plates.Add(Plate("PLSL", sliderPlateCenterX, sliderPlateCenterZ, 4d, 3d, -phi));

@@ -295,7 +295,7 @@ public static class HoweCalculator
         HoweDatums d)
     {
         double half = webDepth * 0.5;
-        double capBottom = webDepth;
+        double capWidth = webDepth;
         // Top of the vertical heel cap: the top chord line from the origin at slope tan(phi),
         // evaluated one web depth in. Example: 6/12 pitch (tan phi = 0.5) and webDepth 3.5 give
         // capTop 1.75.
@@ -304,12 +304,12 @@ public static class HoweCalculator
         double heelUpperZ = bottomZ;
         // Horizontal run from the cap face to the side web; zero or negative when the side web
         // sits inside the cap, which EnsureDenominator rejects.
-        double toeX = heelX - capBottom;
+        double strutRun = heelX - capWidth;
         // Every divisor passed through EnsureDenominator raises a calculation error when it is
         // zero, near zero (within Epsilon) or non-finite, rather than returning NaN or infinite
         // points.
-        EnsureDenominator(toeX, "Howe heel-strut run");
-        double alpha = Math.Atan((capTop - heelUpperZ) / toeX);
+        EnsureDenominator(strutRun, "Howe heel-strut run");
+        double alpha = Math.Atan((capTop - heelUpperZ) / strutRun);
 
         double gamma;
         IReadOnlyList<CommonTrussPoint2> left;
@@ -320,24 +320,24 @@ public static class HoweCalculator
         {
             gamma = alpha;
             double cosGamma = Math.Cos(gamma);
-            double sinAlpha = Math.Sin(gamma);
+            double sinGamma = Math.Sin(gamma);
             double sinTop = Math.Sin(gamma + phi);
             EnsureDenominator(cosGamma, "scarfed Howe strut cosine");
-            EnsureDenominator(sinAlpha, "scarfed Howe strut sine");
+            EnsureDenominator(sinGamma, "scarfed Howe strut sine");
             EnsureDenominator(sinTop, "scarfed Howe strut top intersection");
 
             double n1x = heelX;
             double n1y = heelUpperZ + (half / cosGamma);
-            double n2x = capBottom;
+            double n2x = capWidth;
             double n2y = capTop;
-            double n3x = capBottom;
+            double n3x = capWidth;
             double n3y = capTop - (half / cosGamma);
             // n4 is where the strut's upper edge meets the top chord slope; dividing by sin(gamma
             // + phi) is the intersection of two lines at angles gamma and phi, which is why that
             // sine is checked first.
-            double n4x = capBottom + (Math.Cos(phi) * half / sinTop);
+            double n4x = capWidth + (Math.Cos(phi) * half / sinTop);
             double n4y = capTop + (Math.Sin(phi) * half / sinTop);
-            double n5x = heelX - (half / sinAlpha);
+            double n5x = heelX - (half / sinGamma);
             double n5y = heelUpperZ;
             left =
             [
@@ -356,15 +356,15 @@ public static class HoweCalculator
             // The strut's centreline must rise by half its depth measured vertically (half / cos
             // gamma), which depends on gamma itself; this seeds gamma from the unrefined alpha and
             // the loop below re-solves it.
-            gamma = Math.Atan((capTop - heelUpperZ - (half / cosAlpha)) / toeX);
+            gamma = Math.Atan((capTop - heelUpperZ - (half / cosAlpha)) / strutRun);
             // Two fixed-point passes of gamma = atan((capTop - heelUpperZ - half/cos gamma) /
-            // toeX); the iteration count is fixed, so the result is approximate rather than
+            // strutRun); the iteration count is fixed, so the result is approximate rather than
             // converged to a tolerance.
             for (int iteration = 0; iteration < 2; iteration++)
             {
                 double cosGamma = Math.Cos(gamma);
                 EnsureDenominator(cosGamma, "Howe strut refinement cosine");
-                gamma = Math.Atan((capTop - heelUpperZ - (half / cosGamma)) / toeX);
+                gamma = Math.Atan((capTop - heelUpperZ - (half / cosGamma)) / strutRun);
             }
 
             double cosFinal = Math.Cos(gamma);
@@ -376,11 +376,11 @@ public static class HoweCalculator
             // This branch offsets the heel point by the full web depth over cos gamma, whereas the
             // scarfed branch uses half; the resulting outlines differ in height at the heel.
             double n1y = heelUpperZ + (webDepth / cosFinal);
-            double n2x = capBottom;
+            double n2x = capWidth;
             double n2y = capTop;
-            double n3x = capBottom;
+            double n3x = capWidth;
             double n3y = capTop - (half / cosFinal);
-            double n4x = capBottom + (Math.Cos(phi) * half / sinTop);
+            double n4x = capWidth + (Math.Cos(phi) * half / sinTop);
             double n4y = capTop + (Math.Sin(phi) * half / sinTop);
             left =
             [
@@ -400,8 +400,8 @@ public static class HoweCalculator
 
         return
         [
-            Profile("HWL", Math.PI / 2.0, (0, 0), (0, bottomZ), (capBottom, bottomZ), (capBottom, capTop)),
-            Profile("HWR", Math.PI / 2.0, (span, 0), (span, bottomZ), (span - capBottom, bottomZ), (span - capBottom, capTop)),
+            Profile("HWL", Math.PI / 2.0, (0, 0), (0, bottomZ), (capWidth, bottomZ), (capWidth, capTop)),
+            Profile("HWR", Math.PI / 2.0, (span, 0), (span, bottomZ), (span - capWidth, bottomZ), (span - capWidth, capTop)),
             new CommonTrussMemberProfile("STL", -gamma, left.ToArray()),
             new CommonTrussMemberProfile("STR", gamma, right)
         ];
@@ -432,31 +432,31 @@ public static class HoweCalculator
         double innerX = ((span - (2.0 * scarfTotal)) / 4.0) + scarfTotal;
         // The top chord is taken as passing through the origin, so its height at innerX is
         // tan(phi) * innerX.
-        double outerZ = Math.Tan(phi) * innerX;
+        double innerZ = Math.Tan(phi) * innerX;
 
         // The king post is centred on the peak; kpx1 is its right face and kpx4 its left, so the
         // left centre web starts at kpx4.
         double kpx1 = peakX + half;
         double kpx4 = peakX - half;
-        double kpy4 = peakZ - (half * Math.Tan(phi));
+        double kpy2 = peakZ - (half * Math.Tan(phi));
 
-        double swx2 = innerX - half;
-        double swx1 = innerX + half;
-        // Side-web top corners follow the top chord slope: the outer edge (swx1) is half a web
-        // higher and the inner edge (swx2) half a web lower than at the centreline.
-        double swy4 = outerZ + (half * Math.Tan(phi));
-        double swy3 = outerZ - (half * Math.Tan(phi));
+        double swx1 = innerX - half;
+        double swx2 = innerX + half;
+        // Side-web top corners follow the top chord slope: the outer edge (swx2) is half a web
+        // higher and the inner edge (swx1) half a web lower than at the centreline.
+        double swy3 = innerZ + (half * Math.Tan(phi));
+        double swy4 = innerZ - (half * Math.Tan(phi));
 
-        double swx2r = span - swx2;
         double swx1r = span - swx1;
+        double swx2r = span - swx2;
 
         // Horizontal run of the centre web from the side web's outer face to the king post's left
         // face; it must stay non-zero or theta1 is undefined.
-        double xRef = peakX - innerX - webDepth;
-        EnsureDenominator(xRef, "Howe center-web run");
+        double centreWebRun = peakX - innerX - webDepth;
+        EnsureDenominator(centreWebRun, "Howe center-web run");
         // Centre-web slope from the bottom chord top at the king post up to the side web's top
         // corner.
-        double theta1 = Math.Atan((swy4 - bottomZ) / xRef);
+        double theta1 = Math.Atan((swy3 - bottomZ) / centreWebRun);
         double cosTheta = Math.Cos(theta1);
         double sinTheta = Math.Sin(theta1);
         double sinTopIntersection = Math.Sin(phi + theta1);
@@ -470,25 +470,25 @@ public static class HoweCalculator
         double cwy2 = bottomZ + (half / cosTheta);
         // cwx3/cwy3 is where the centre web's upper edge meets the top chord, found by
         // intersecting lines at angles theta1 and phi.
-        double cwx3 = swx1 + (Math.Cos(phi) * half / sinTopIntersection);
-        double cwy3 = swy4 + (Math.Sin(phi) * half / sinTopIntersection);
-        double cwx4 = swx1;
-        double cwy4 = swy4;
-        double cwx5 = swx1;
-        double cwy5 = swy4 - (half / cosTheta);
+        double cwx3 = swx2 + (Math.Cos(phi) * half / sinTopIntersection);
+        double cwy3 = swy3 + (Math.Sin(phi) * half / sinTopIntersection);
+        double cwx4 = swx2;
+        double cwy4 = swy3;
+        double cwx5 = swx2;
+        double cwy5 = swy3 - (half / cosTheta);
         double cwx6 = cwx1 - (half / sinTheta);
         return new HoweDatums(
             innerX,
-            outerZ,
+            innerZ,
             kpx1,
             kpx4,
-            kpy4,
-            swx2,
+            kpy2,
             swx1,
-            swy4,
+            swx2,
             swy3,
-            swx2r,
+            swy4,
             swx1r,
+            swx2r,
             theta1,
             cwx1,
             cwy2,

@@ -13,10 +13,10 @@ public static class HoweMetalPlateCalculator
         var peakX = geometry.PeakXInches;
         var peakZ = geometry.PeakZInches;
         var phi = geometry.PhiRadians;
-        var halfTopChord = geometry.WebDepthInches / 2;
+        var halfWeb = geometry.WebDepthInches / 2;
         var datums = HoweCalculator.CalculateDatums(geometry);
-        var rightHeelCenterX = span - datums.X2;
-        var leftHeelCenterX = datums.X2;
+        var rightSideWebX = span - datums.X2;
+        var leftSideWebX = datums.X2;
 
         // Rejects unknown heel types before any plate is built, and for wedges picks a 4 inch
         // plate height when the heel is at most 5 inches high, 5 inches otherwise.
@@ -35,8 +35,8 @@ public static class HoweMetalPlateCalculator
         {
             plates.Add(Plate("PL1", scarf / 2, bottomTop / 2, 5.0, 3.0, 0));
             plates.Add(Plate("PL5", span - scarf / 2, bottomTop / 2, 5.0, 3.0, 0));
-            plates.Add(Plate("PL6", rightHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
-            plates.Add(Plate("PL8", leftHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL6", rightSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL8", leftSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
         }
         else if (geometry.HeelType is "WEDGE")
         {
@@ -44,8 +44,8 @@ public static class HoweMetalPlateCalculator
             var height = heelHeight!.Value;
             plates.Add(Plate("PLHL", scarf / 2, bottomTop, 4.0, height, 0));
             plates.Add(Plate("PLHR", span - scarf / 2, bottomTop, 4.0, height, 0));
-            plates.Add(Plate("PL6", rightHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
-            plates.Add(Plate("PL8", leftHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL6", rightSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL8", leftSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
         }
         else if (geometry.HeelType is "SLIDER_2X4" or "SLIDER_2X6")
         {
@@ -69,8 +69,8 @@ public static class HoweMetalPlateCalculator
 
             plates.Add(Plate("PLHL", scarf / 2, slopedBottomY, width, 3.0, Math.PI / 2));
             plates.Add(Plate("PLHR", span - scarf / 2, slopedBottomY, width, 3.0, Math.PI / 2));
-            plates.Add(Plate("PL6", rightHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
-            plates.Add(Plate("PL8", leftHeelCenterX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL6", rightSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
+            plates.Add(Plate("PL8", leftSideWebX, bottomTop, 4.0, 2.0, Math.PI / 2));
             plates.Add(Plate("PLSL", sliderLeftX, sliderLeftZ, 4.0, 3.0, -phi));
             // The right slider plate mirrors the left about the span and turns by the opposite
             // angle.
@@ -84,10 +84,10 @@ public static class HoweMetalPlateCalculator
             plates.Add(Plate("PLHR", span - scarf / 2, bottomTop, 4.0, 2.0, Math.PI / 2));
             plates.Add(Plate("PLHLT", scarf, topPlateZ, 4.0, 3.0, -phi));
             plates.Add(Plate("PLHRT", span - scarf, topPlateZ, 4.0, 3.0, phi));
-            // Offsets the bottom-chord plates by half the web depth, outward on each side, so they
-            // clear the vertical heel web.
-            plates.Add(Plate("PL6", rightHeelCenterX + halfTopChord, bottomTop, 5.0, 3.0, 0));
-            plates.Add(Plate("PL8", leftHeelCenterX - halfTopChord, bottomTop, 5.0, 3.0, 0));
+            // Offsets the bottom-chord plates by half the web depth, outward on each side, to the
+            // heel-side face of each side web.
+            plates.Add(Plate("PL6", rightSideWebX + halfWeb, bottomTop, 5.0, 3.0, 0));
+            plates.Add(Plate("PL8", leftSideWebX - halfWeb, bottomTop, 5.0, 3.0, 0));
         }
 
         // These four plates are the same for every heel type; PL2 and PL4 mirror each other with

@@ -135,9 +135,9 @@ public static class FinkMetalPlateCalculator
             geometry.Y2Inches,
             geometry.X7Inches,
             geometry.Y7Inches);
-        // Only the two slider heel types have plate heights. Any other value is rejected here
-        // rather than producing a plate of zero height.
-        var heelPlateHeight = geometry.HeelType switch
+        // Only the two slider heel types have plate widths. Any other value is rejected here
+        // rather than producing a plate of zero width.
+        var heelPlateWidth = geometry.HeelType switch
         {
             "SLIDER_2X4" => 6.0,
             "SLIDER_2X6" => 7.0,
@@ -162,14 +162,14 @@ public static class FinkMetalPlateCalculator
                 "PLHL",
                 geometry.ScarfTotalInches / 2.0,
                 heelCenterZ,
-                heelPlateHeight,
+                heelPlateWidth,
                 3.0,
                 Math.PI / 2.0),
             Plate(
                 "PLHR",
                 geometry.X5Inches - geometry.ScarfTotalInches / 2.0,
                 heelCenterZ,
-                heelPlateHeight,
+                heelPlateWidth,
                 3.0,
                 Math.PI / 2.0),
             Plate(

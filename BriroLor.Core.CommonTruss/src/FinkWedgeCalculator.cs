@@ -55,32 +55,32 @@ namespace BriroLor.Core.CommonTruss
                     $"The WEDGE Fink solver supports the WEDGE raised-heel configuration only; the entered heel height selects {heel.HeelType}.");
             }
 
-            if (heel.WedgeDepthInches is not double d1)
+            if (heel.WedgeDepthInches is not double wedgeDepth)
                 throw new CommonTrussCalculationException("The WEDGE member depth could not be resolved.");
 
-            double d = parameters.SpanInches;
-            double p = parameters.PitchX12;
-            double ol = parameters.OverhangLeftInches;
-            double or = parameters.OverhangRightInches;
-            double tcd = parameters.TopChordDepthInches;
-            double bcd = parameters.BottomChordDepthInches;
-            double wd = parameters.WebDepthInches;
+            double span = parameters.SpanInches;
+            double pitchX12 = parameters.PitchX12;
+            double overhangLeft = parameters.OverhangLeftInches;
+            double overhangRight = parameters.OverhangRightInches;
+            double topDepth = parameters.TopChordDepthInches;
+            double bottomDepth = parameters.BottomChordDepthInches;
+            double webDepth = parameters.WebDepthInches;
             double buttInches = heel.ButtCutInches;
             double bearing = StandardBearingInches;
 
             // Angles are measured from horizontal. X runs along the span from the left bearing
             // corner and Z runs upward from the bottom-chord seat line.
-            double phi = Math.Atan(p / 12.0);
-            double slope = p / 12.0;
+            double phi = Math.Atan(pitchX12 / 12.0);
+            double slope = pitchX12 / 12.0;
             double cosPhi = Math.Cos(phi);
             double sinPhi = Math.Sin(phi);
 
             // Horizontal run over which the roof slope climbs the wedge depth, e.g. wedge 3.5 at
             // pitch 6 gives 7.
-            double wedgeMove = d1 / slope;
+            double wedgeMove = wedgeDepth / slope;
             // Run over which the slope climbs from the butt cut to the full bottom-chord depth. A
             // small negative value from rounding is clamped to zero; a larger one is rejected.
-            double scarfBc = (bcd - buttInches) / slope;
+            double scarfBc = (bottomDepth - buttInches) / slope;
             if (scarfBc < -Epsilon)
                 throw new CommonTrussCalculationException("The wedge butt cut cannot exceed the bottom-chord depth.");
             scarfBc = Math.Max(0.0, scarfBc);
@@ -89,37 +89,37 @@ namespace BriroLor.Core.CommonTruss
             double scarfAdjusted = scarfTotal - bearing;
             // Both scarfs must leave room for the panels. An equal or longer total would give zero
             // or negative panel lengths.
-            if (2.0 * scarfTotal >= d)
+            if (2.0 * scarfTotal >= span)
                 throw new CommonTrussCalculationException("The span is too short for the selected WEDGE heel geometry.");
 
             // The span minus both scarfs is split into four equal top panels and three equal
             // bottom panels. E.g. span 240 with scarf 10 gives 55 and about 73.33.
-            double topChordPanel = (d - 2.0 * scarfTotal) / 4.0;
-            double bottomChordPanel = (d - 2.0 * scarfTotal) / 3.0;
+            double topChordPanel = (span - 2.0 * scarfTotal) / 4.0;
+            double bottomChordPanel = (span - 2.0 * scarfTotal) / 3.0;
             double l12 = topChordPanel + scarfTotal;
             double l17 = bottomChordPanel + scarfTotal;
             double x2 = l12;
             double y2 = slope * x2;
-            double x3 = d / 2.0;
+            double x3 = span / 2.0;
             double y3 = slope * x3;
             double x7 = l17;
-            double y7 = bcd - buttInches;
-            double x5 = d;
+            double y7 = bottomDepth - buttInches;
+            double x5 = span;
             // Right-hand points mirror the left about mid-span: x' = span − x.
             double x4 = x5 - x2;
             double y4 = y2;
             double x6 = x5 - x7;
-            double halfWeb = wd / 2.0;
-            double hypotenuse = Math.Sqrt(p * p + 144.0);
+            double halfWeb = webDepth / 2.0;
+            double hypotenuse = Math.Sqrt(pitchX12 * pitchX12 + 144.0);
 
-            double leftTailZ = -ol * slope;
+            double leftTailZ = -overhangLeft * slope;
             // Chord depth measured square to the slope becomes a vertical rise of depth × hyp/12,
             // e.g. 3.5 at pitch 6 gives about 3.913.
-            double peakTopZ = y3 + tcd * hypotenuse / 12.0;
-            double leftTailTopZ = leftTailZ + tcd * hypotenuse / 12.0;
-            double rightTailX = or + x5;
-            double rightTailZ = -or * slope;
-            double rightTailTopZ = rightTailZ + tcd * hypotenuse / 12.0;
+            double peakTopZ = y3 + topDepth * hypotenuse / 12.0;
+            double leftTailTopZ = leftTailZ + topDepth * hypotenuse / 12.0;
+            double rightTailX = overhangRight + x5;
+            double rightTailZ = -overhangRight * slope;
+            double rightTailTopZ = rightTailZ + topDepth * hypotenuse / 12.0;
 
             // Slope of the central web, from the bottom-chord panel point (x7, y7) up to the peak
             // (x3, y3).
@@ -150,21 +150,21 @@ namespace BriroLor.Core.CommonTruss
             double sin2 = Math.Sin(theta2);
             double cos2 = Math.Cos(theta2);
             // This equals sin(θ2 + φ), the angle between the side web and the top chord.
-            double cos2MinusPhi = Math.Cos(Math.PI / 2.0 - theta2 - phi);
+            double sideWebChordSin = Math.Cos(Math.PI / 2.0 - theta2 - phi);
             EnsureDenominator(sin2, "side-web theta sine");
             EnsureDenominator(cos2, "side-web theta cosine");
-            EnsureDenominator(cos2MinusPhi, "side-web top intersection");
+            EnsureDenominator(sideWebChordSin, "side-web top intersection");
             double sideBottomX = x7 - halfWeb / sin2;
-            double sideTopLowX = x2 - cosPhi * halfWeb / cos2MinusPhi;
-            double sideTopLowZ = y2 - sinPhi * halfWeb / cos2MinusPhi;
-            double sideTopHighX = x2 + cosPhi * halfWeb / cos2MinusPhi;
-            double sideTopHighZ = y2 + sinPhi * halfWeb / cos2MinusPhi;
+            double sideTopLowX = x2 - cosPhi * halfWeb / sideWebChordSin;
+            double sideTopLowZ = y2 - sinPhi * halfWeb / sideWebChordSin;
+            double sideTopHighX = x2 + cosPhi * halfWeb / sideWebChordSin;
+            double sideTopHighZ = y2 + sinPhi * halfWeb / sideWebChordSin;
             double sideHeelZ = y7 + halfWeb / cos2;
             double sideBottomXRight = x5 - sideBottomX;
             double sideTopLowXRight = x5 - sideTopLowX;
             double sideTopHighXRight = x5 - sideTopHighX;
 
-            double wedgeTopZ = y7 + d1;
+            double wedgeTopZ = y7 + wedgeDepth;
 
             // Each outline is given point by point; the grain angle gives the member's lengthwise
             // direction. Right-hand members use negated angles as mirrors of the left.
@@ -173,7 +173,7 @@ namespace BriroLor.Core.CommonTruss
                 Profile("BC", 0.0,
                     (0.0, 0.0), (0.0, -buttInches), (x5, -buttInches), (x5, 0.0), (x5 - scarfBc, y7), (scarfBc, y7)),
                 Profile("TCL", phi,
-                    (-ol, leftTailZ), (x3, y3), (x3, peakTopZ), (-ol, leftTailTopZ)),
+                    (-overhangLeft, leftTailZ), (x3, y3), (x3, peakTopZ), (-overhangLeft, leftTailTopZ)),
                 Profile("TCR", -phi,
                     (rightTailX, rightTailZ), (x3, y3), (x3, peakTopZ), (rightTailX, rightTailTopZ)),
                 Profile("CWL", theta1,
@@ -192,15 +192,15 @@ namespace BriroLor.Core.CommonTruss
 
             return new FinkWedgeGeometry
             {
-                SpanInches = d,
-                PitchX12 = p,
+                SpanInches = span,
+                PitchX12 = pitchX12,
                 PhiRadians = phi,
                 BearingInches = bearing,
                 TopChordPanelCount = TopChordPanelCount,
                 BottomChordPanelCount = BottomChordPanelCount,
                 ButtCutInches = buttInches,
                 HeelHeightInches = heel.HeelHeightInches,
-                WedgeDepthInches = d1,
+                WedgeDepthInches = wedgeDepth,
                 ScarfBottomChordInches = scarfBc,
                 ScarfWedgeInches = wedgeMove,
                 ScarfTotalInches = scarfTotal,

@@ -146,34 +146,34 @@ public static class FinkSliderCalculator
         var topRightUpperZ = topRightZ + topDepth * hypotenuse12 / 12.0;
 
         // theta1 is the central-web angle from joint 7 to the peak. theta2 is the side-web angle
-        // from joint 7 to joint 2, measured from vertical.
+        // from joint 7 to joint 2, measured from horizontal.
         var theta1 = Math.Atan((y3 - y7) / (x3 - x7));
         var theta2 = Math.Atan((y2 - y7) / (x7 - x2));
 
         var sinTheta1 = Math.Sin(theta1);
         var cosTheta1 = Math.Cos(theta1);
-        var sinTheta1Minus2 = Math.Sin(theta1 - phi);
+        var sinTheta1MinusPhi = Math.Sin(theta1 - phi);
 
         var sinTheta2 = Math.Sin(theta2);
         var cosTheta2 = Math.Cos(theta2);
-        var cosHalfPi1 = Math.Cos(Math.PI / 2.0 - theta2 - phi);
+        var sideWebChordSin = Math.Cos(Math.PI / 2.0 - theta2 - phi);
 
         // Every value used as a divisor below is checked first, so steep or degenerate webs fail
         // with a message instead of producing infinities.
         EnsureDenominator(sinTheta1, "central-web theta sine");
         EnsureDenominator(cosTheta1, "central-web theta cosine");
-        EnsureDenominator(sinTheta1Minus2, "central-web top intersection");
+        EnsureDenominator(sinTheta1MinusPhi, "central-web top intersection");
         EnsureDenominator(sinTheta2, "side-web theta sine");
         EnsureDenominator(cosTheta2, "side-web theta cosine");
-        EnsureDenominator(cosHalfPi1, "side-web top intersection");
+        EnsureDenominator(sideWebChordSin, "side-web top intersection");
 
         // Half the web depth is projected onto the chord lines and onto the vertical centreline to
         // find where each web edge meets them.
         var y9 = y3 - webDepth / 2.0 / cosTheta1;
         var x9 = x7 + webDepth / 2.0 / sinTheta1;
         var y8 = y7 + webDepth / 2.0 / cosTheta1;
-        var x10 = x3 - cosPhi * webDepth / 2.0 / sinTheta1Minus2;
-        var y10 = y3 - sinPhi * webDepth / 2.0 / sinTheta1Minus2;
+        var x10 = x3 - cosPhi * webDepth / 2.0 / sinTheta1MinusPhi;
+        var y10 = y3 - sinPhi * webDepth / 2.0 / sinTheta1MinusPhi;
 
         // Right-side web points are mirrored through the span as X5 minus the left X. They share
         // the left Z values.
@@ -181,10 +181,10 @@ public static class FinkSliderCalculator
         var x14 = x5 - x10;
 
         var x13 = x7 - webDepth / 2.0 / sinTheta2;
-        var x12 = x2 - cosPhi * webDepth / 2.0 / cosHalfPi1;
-        var y12 = y2 - sinPhi * webDepth / 2.0 / cosHalfPi1;
-        var x11 = x2 + cosPhi * webDepth / 2.0 / cosHalfPi1;
-        var y11 = y2 + sinPhi * webDepth / 2.0 / cosHalfPi1;
+        var x12 = x2 - cosPhi * webDepth / 2.0 / sideWebChordSin;
+        var y12 = y2 - sinPhi * webDepth / 2.0 / sideWebChordSin;
+        var x11 = x2 + cosPhi * webDepth / 2.0 / sideWebChordSin;
+        var y11 = y2 + sinPhi * webDepth / 2.0 / sideWebChordSin;
         var y15 = y7 + webDepth / 2.0 / cosTheta2;
 
         var x13Right = x5 - x13;

@@ -145,15 +145,15 @@ public static class FinkStandardCalculator
         double halfWeb = webDepth / 2.0;
 
         // Reused top-chord angle and perpendicular section offsets.
-        double d12 = Math.Sqrt(pitchX12 * pitchX12 + 144.0);
+        double hypotenuse12 = Math.Sqrt(pitchX12 * pitchX12 + 144.0);
         double tclY4 = -overhangLeft * tanPhi;
-        // topDepth * d12 / 12 equals topDepth / cos(phi), the vertical thickness of a chord of
+        // topDepth * hypotenuse12 / 12 equals topDepth / cos(phi), the vertical thickness of a chord of
         // that perpendicular depth.
-        double tclY5 = y3 + topDepth * d12 / 12.0;
-        double tclY6 = tclY4 + topDepth * d12 / 12.0;
+        double tclY5 = y3 + topDepth * hypotenuse12 / 12.0;
+        double tclY6 = tclY4 + topDepth * hypotenuse12 / 12.0;
         double rightTopX4 = overhangRight + span;
         double rightTopY4 = -overhangRight * tanPhi;
-        double rightTopY6 = rightTopY4 + topDepth * d12 / 12.0;
+        double rightTopY6 = rightTopY4 + topDepth * hypotenuse12 / 12.0;
 
         // Central webs run from the ridge down to the inner bottom-chord joints.
         double theta1 = Math.Atan((y3 - y7) / (halfSpan - x7));
@@ -298,7 +298,7 @@ public static class FinkStandardCalculator
             Y7Inches = y7,
             Theta1Radians = theta1,
             Theta2Radians = theta2,
-            Hypotenuse12 = d12,
+            Hypotenuse12 = hypotenuse12,
             NormalMembers =
             [
                 bottom,

@@ -130,13 +130,13 @@ public static class FinkVerticalCalculator
         double x6 = x5 - x7;
         double halfWeb = webDepth / 2.0;
 
-        double d12 = Math.Sqrt(pitchX12 * pitchX12 + 144.0);
+        double hypotenuse12 = Math.Sqrt(pitchX12 * pitchX12 + 144.0);
         double tclY4 = -overhangLeft * tanPhi;
-        double tclY5 = y3 + topDepth * d12 / 12.0;
-        double tclY6 = tclY4 + topDepth * d12 / 12.0;
+        double tclY5 = y3 + topDepth * hypotenuse12 / 12.0;
+        double tclY6 = tclY4 + topDepth * hypotenuse12 / 12.0;
         double rightTopX4 = overhangRight + span;
         double rightTopY4 = -overhangRight * tanPhi;
-        double rightTopY6 = rightTopY4 + topDepth * d12 / 12.0;
+        double rightTopY6 = rightTopY4 + topDepth * hypotenuse12 / 12.0;
 
         double theta1 = Math.Atan((y3 - y7) / (halfSpan - x7));
         double sinT1 = Math.Sin(theta1);
@@ -212,11 +212,11 @@ public static class FinkVerticalCalculator
             double sinT3 = Math.Sin(theta3);
             double cosT3 = Math.Cos(theta3);
             double sinOmega = Math.Sin(omega);
-            double crossSwWidth = Math.Cos(-Math.PI / 2.0 + theta2 + theta3);
+            double sideWebCrossCos = Math.Cos(-Math.PI / 2.0 + theta2 + theta3);
             EnsureDenominator(sinT3, "scarfed heel-strut theta sine");
             EnsureDenominator(cosT3, "scarfed heel-strut theta cosine");
             EnsureDenominator(sinOmega, "scarfed heel-strut omega sine");
-            EnsureDenominator(crossSwWidth, "scarfed heel-strut side-web intersection");
+            EnsureDenominator(sideWebCrossCos, "scarfed heel-strut side-web intersection");
 
             strutX2 = strutX1;
             strutY2 = y7 + halfWeb / cosT3;
@@ -228,8 +228,8 @@ public static class FinkVerticalCalculator
             strutY3Scarf = strutY3 - sinPhi * halfWeb / sinOmega;
             // In this branch the side-web crossing is offset by half the web depth, whereas the
             // unscarfed branch uses the full depth.
-            strutX4 = strutX3 + Math.Cos(theta2) * halfWeb / crossSwWidth;
-            strutY4 = strutY3 - Math.Sin(theta2) * halfWeb / crossSwWidth;
+            strutX4 = strutX3 + Math.Cos(theta2) * halfWeb / sideWebCrossCos;
+            strutY4 = strutY3 - Math.Sin(theta2) * halfWeb / sideWebCrossCos;
         }
         else
         {
@@ -240,7 +240,7 @@ public static class FinkVerticalCalculator
             // approximated.
             theta3 = Math.Atan((strutY3 - y7 - halfWeb / cosAlpha) / strutRun);
 
-            // Two fixed refinement passes rather than a fixed-point iteration.
+            // Two fixed-point passes, with no convergence test.
             for (int i = 0; i < 2; i++)
             {
                 double refinedCos = Math.Cos(theta3);
@@ -250,17 +250,17 @@ public static class FinkVerticalCalculator
 
             double sinT3 = Math.Sin(theta3);
             double cosT3 = Math.Cos(theta3);
-            double crossSwWidth = Math.Cos(-Math.PI / 2.0 + theta2 + theta3);
+            double sideWebCrossCos = Math.Cos(-Math.PI / 2.0 + theta2 + theta3);
             EnsureDenominator(sinT3, "heel-strut theta sine");
             EnsureDenominator(cosT3, "heel-strut theta cosine");
-            EnsureDenominator(crossSwWidth, "heel-strut side-web intersection");
+            EnsureDenominator(sideWebCrossCos, "heel-strut side-web intersection");
 
             strutX2 = strutX1;
             strutY2 = y7 + halfWeb / cosT3;
             strutX5 = heelWebX + halfWeb / sinT3;
             strutY5 = y7;
-            strutX4 = strutX3 + Math.Cos(theta2) * webDepth / crossSwWidth;
-            strutY4 = strutY3 - Math.Sin(theta2) * webDepth / crossSwWidth;
+            strutX4 = strutX3 + Math.Cos(theta2) * webDepth / sideWebCrossCos;
+            strutY4 = strutY3 - Math.Sin(theta2) * webDepth / sideWebCrossCos;
             strutX3Scarf = null;
             strutY3Scarf = null;
         }
@@ -458,7 +458,7 @@ public static class FinkVerticalCalculator
             OmegaRadians = omega,
             OmegaDegrees = omegaDegrees,
             ScarfedStrut = scarfedStrut,
-            Hypotenuse12 = d12,
+            Hypotenuse12 = hypotenuse12,
             HeelWebXInches = heelWebX,
             HeelWebXRightInches = heelWebXRight,
             HeelWebTopInches = heelWebTop,

@@ -67,13 +67,13 @@ public static class CommonTrussStructuralOutlookerGableModifier
         var leftNominalX = leftSlider;
         // The outer top corner of the base chord sits one vertical chord depth above the pitch
         // line at the slider position.
-        var leftClassicZ = leftNominalX * tanPhi + topChordDepth / cosPhi;
+        var leftOuterTopZ = leftNominalX * tanPhi + topChordDepth / cosPhi;
         // The inner corner is the outer one moved perpendicular to the slope by the chord depth,
         // so it lies on the pitch line itself.
         var leftInteriorX = leftNominalX + topChordDepth * sinPhi;
         var leftInteriorZ = leftInteriorX * tanPhi;
         var rightNominalX = rightSlider;
-        var rightClassicZ = (span - rightNominalX) * tanPhi + topChordDepth / cosPhi;
+        var rightOuterTopZ = (span - rightNominalX) * tanPhi + topChordDepth / cosPhi;
         var rightInteriorX = rightNominalX - topChordDepth * sinPhi;
         var rightInteriorZ = (span - rightInteriorX) * tanPhi;
 
@@ -84,14 +84,14 @@ public static class CommonTrussStructuralOutlookerGableModifier
             phi,
             baseLeftTop.Points[0],
             new CommonTrussPoint2(leftInteriorX, leftInteriorZ),
-            new CommonTrussPoint2(leftNominalX, leftClassicZ),
+            new CommonTrussPoint2(leftNominalX, leftOuterTopZ),
             baseLeftTop.Points[3]);
         var topRightBase = Profile(
             "TCR1",
             -phi,
             baseRightTop.Points[0],
             new CommonTrussPoint2(rightInteriorX, rightInteriorZ),
-            new CommonTrussPoint2(rightNominalX, rightClassicZ),
+            new CommonTrussPoint2(rightNominalX, rightOuterTopZ),
             baseRightTop.Points[3]);
 
         CommonTrussMemberProfile topLeftOutlooker;
@@ -115,14 +115,14 @@ public static class CommonTrussStructuralOutlookerGableModifier
                 new CommonTrussPoint2(leftInteriorX + outlookerDepth * sinPhi, leftInteriorZ - outlookerDepth * cosPhi),
                 new CommonTrussPoint2(peakX, peakZ - outlookerOffset),
                 new CommonTrussPoint2(peakX, verticalPeakZ - outlookerOffset),
-                new CommonTrussPoint2(leftNominalX + outlookerDepth * sinPhi, leftClassicZ - outlookerDepth * cosPhi));
+                new CommonTrussPoint2(leftNominalX + outlookerDepth * sinPhi, leftOuterTopZ - outlookerDepth * cosPhi));
             topRightOutlooker = Profile(
                 "TCR2",
                 -phi,
                 new CommonTrussPoint2(rightInteriorX - outlookerDepth * sinPhi, rightInteriorZ - outlookerDepth * cosPhi),
                 new CommonTrussPoint2(peakX, peakZ - outlookerOffset),
                 new CommonTrussPoint2(peakX, verticalPeakZ - outlookerOffset),
-                new CommonTrussPoint2(rightNominalX - outlookerDepth * sinPhi, rightClassicZ - outlookerDepth * cosPhi));
+                new CommonTrussPoint2(rightNominalX - outlookerDepth * sinPhi, rightOuterTopZ - outlookerDepth * cosPhi));
             if (heelPlan.HeelType is "SLIDER_2X4" or "SLIDER_2X6")
             {
                 // A missing slider depth counts as zero, so no slider drop is applied.
@@ -229,14 +229,14 @@ public static class CommonTrussStructuralOutlookerGableModifier
 
         // The post top is lowered by the offset and by half a web times the slope, so its
         // shoulders sit under both sloped outlookers.
-        var kickerTop = peakZ - webHalfDepth * tanPhi - outlookerOffset;
-        var kicker = Profile(
+        var kingPostShoulderZ = peakZ - webHalfDepth * tanPhi - outlookerOffset;
+        var kingPost = Profile(
             "KP",
             Math.PI / 2,
             new CommonTrussPoint2(peakX + webHalfDepth, bottomTop),
-            new CommonTrussPoint2(peakX + webHalfDepth, kickerTop),
+            new CommonTrussPoint2(peakX + webHalfDepth, kingPostShoulderZ),
             new CommonTrussPoint2(peakX, peakZ - outlookerOffset),
-            new CommonTrussPoint2(peakX - webHalfDepth, kickerTop),
+            new CommonTrussPoint2(peakX - webHalfDepth, kingPostShoulderZ),
             new CommonTrussPoint2(peakX - webHalfDepth, bottomTop));
 
         var members = new List<CommonTrussMemberProfile>();
@@ -287,14 +287,14 @@ public static class CommonTrussStructuralOutlookerGableModifier
             // Top corners follow the chord slope: the inner corner sits half a web higher and the
             // outer half a web lower, so the stud top is cut to pitch. With tan(phi) = 0.5 and a
             // 1.75 inch web, the corners differ by 0.875 inch.
-            var classicTopZ = nextStudX * tanPhi;
+            var pitchLineZ = nextStudX * tanPhi;
             studs.Add(Profile(
                 $"ST{studIndex}",
                 Math.PI / 2,
                 new CommonTrussPoint2(nextStudX - webHalfDepth, bottomTop),
                 new CommonTrussPoint2(nextStudX + webHalfDepth, bottomTop),
-                new CommonTrussPoint2(nextStudX + webHalfDepth, classicTopZ + webHalfDepth * tanPhi - bearingDrop - sliderDrop),
-                new CommonTrussPoint2(nextStudX - webHalfDepth, classicTopZ - webHalfDepth * tanPhi - bearingDrop - sliderDrop)));
+                new CommonTrussPoint2(nextStudX + webHalfDepth, pitchLineZ + webHalfDepth * tanPhi - bearingDrop - sliderDrop),
+                new CommonTrussPoint2(nextStudX - webHalfDepth, pitchLineZ - webHalfDepth * tanPhi - bearingDrop - sliderDrop)));
             remainingSpanX -= studSpacing;
             nextStudX -= studSpacing;
             studIndex++;
@@ -310,14 +310,14 @@ public static class CommonTrussStructuralOutlookerGableModifier
             var sliderDrop = sliderEndX.HasValue && nextStudX > sliderEndX.Value ? sliderDepthZ : 0;
             // Heights on the right are measured from the span end, so the corner offsets swap sign
             // compared with the left loop.
-            var classicTopZ = (span - nextStudX) * tanPhi;
+            var pitchLineZ = (span - nextStudX) * tanPhi;
             studs.Add(Profile(
                 $"ST{studIndex}",
                 Math.PI / 2,
                 new CommonTrussPoint2(nextStudX - webHalfDepth, bottomTop),
                 new CommonTrussPoint2(nextStudX + webHalfDepth, bottomTop),
-                new CommonTrussPoint2(nextStudX + webHalfDepth, classicTopZ - webHalfDepth * tanPhi - bearingDrop - sliderDrop),
-                new CommonTrussPoint2(nextStudX - webHalfDepth, classicTopZ + webHalfDepth * tanPhi - bearingDrop - sliderDrop)));
+                new CommonTrussPoint2(nextStudX + webHalfDepth, pitchLineZ - webHalfDepth * tanPhi - bearingDrop - sliderDrop),
+                new CommonTrussPoint2(nextStudX - webHalfDepth, pitchLineZ + webHalfDepth * tanPhi - bearingDrop - sliderDrop)));
             remainingSpanX -= studSpacing;
             nextStudX += studSpacing;
             studIndex++;
@@ -332,7 +332,7 @@ public static class CommonTrussStructuralOutlookerGableModifier
             topLeftOutlooker,
             topRightBase,
             topRightOutlooker,
-            kicker,
+            kingPost,
         };
         all.AddRange(members);
         all.AddRange(studs);

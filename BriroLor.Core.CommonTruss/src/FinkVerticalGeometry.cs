@@ -6,8 +6,7 @@ namespace BriroLor.Core.CommonTruss
 {
     /// <summary>
     /// Immutable result of a Fink vertical-geometry solve; all lengths are inches and all angles
-    /// radians except OmegaDegrees. The solver that fills it is not shown here, so fields are
-    /// described only by their types.
+    /// radians except OmegaDegrees.
     /// </summary>
     public sealed class FinkVerticalGeometry
     {

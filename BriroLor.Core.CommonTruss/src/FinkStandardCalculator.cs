@@ -121,8 +121,8 @@ public static class FinkStandardCalculator
         // The span inside the two scarfs is split into 4 top-chord panels and 3 bottom-chord
         // panels. A 240in span with a 6.5in scarf gives topPanel 56.75 and bottomPanel about
         // 75.67.
-        double topPanel = (span - 2.0 * scarfTotal) / 4.0;
-        double bottomPanel = (span - 2.0 * scarfTotal) / 3.0;
+        double topPanel = (span - 2.0 * scarfTotal) / TopChordPanelCount;
+        double bottomPanel = (span - 2.0 * scarfTotal) / BottomChordPanelCount;
         // Joint positions are measured from the heel at x=0, so each adds the scarf back onto its
         // first panel.
         double l12 = topPanel + scarfTotal;

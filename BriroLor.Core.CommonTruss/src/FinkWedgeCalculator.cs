@@ -94,8 +94,8 @@ namespace BriroLor.Core.CommonTruss
 
             // The span minus both scarfs is split into four equal top panels and three equal
             // bottom panels. E.g. span 240 with scarf 10 gives 55 and about 73.33.
-            double topChordPanel = (span - 2.0 * scarfTotal) / 4.0;
-            double bottomChordPanel = (span - 2.0 * scarfTotal) / 3.0;
+            double topChordPanel = (span - 2.0 * scarfTotal) / TopChordPanelCount;
+            double bottomChordPanel = (span - 2.0 * scarfTotal) / BottomChordPanelCount;
             double l12 = topChordPanel + scarfTotal;
             double l17 = bottomChordPanel + scarfTotal;
             double x2 = l12;

@@ -426,11 +426,8 @@ public static class DoubleFinkCalculator
             EnsureDenominator(sinDelta, "scarfed Double Fink strut top-chord intersection");
             EnsureDenominator(cosOuterAngle, "scarfed Double Fink W4 intersection");
 
-            var splitX = hw;
-
             var heelFaceZ = bottomZ + (half / cosTheta);
             var bottomFaceX = hw + half / sinTheta;
-            var stBottomZ = bottomZ;
 
             var outerX = runX - Math.Cos(phi) * half / sinDelta;
             var outerZ = runZ - Math.Sin(phi) * half / sinDelta;
@@ -441,20 +438,20 @@ public static class DoubleFinkCalculator
                 "STL",
                 stTheta,
                 (hw, bottomZ),
-                (splitX, heelFaceZ),
+                (hw, heelFaceZ),
                 (outerX, outerZ),
                 (runX, runZ),
                 (innerX, innerZ),
-                (bottomFaceX, stBottomZ)));
+                (bottomFaceX, bottomZ)));
             members.Add(Profile(
                 "STR",
                 -stTheta,
                 (span - hw, bottomZ),
-                (span - splitX, heelFaceZ),
+                (span - hw, heelFaceZ),
                 (span - outerX, outerZ),
                 (span - runX, runZ),
                 (span - innerX, innerZ),
-                (span - bottomFaceX, stBottomZ)));
+                (span - bottomFaceX, bottomZ)));
         }
         else
         {
@@ -487,11 +484,10 @@ public static class DoubleFinkCalculator
 
             var heelFaceZ = bottomZ + (half / cosRefined);
             var bottomFaceX = hw + half / sinRefined;
-            var innerZ = bottomZ;
             // This branch offsets by the full web depth, while the steep branch offsets by half.
             // Both scale by the W4 intersection cosine cosW4Cross.
             var innerX = runX + Math.Cos(d.Theta4) * webDepth / cosW4Cross;
-            var innerY = runZ - Math.Sin(d.Theta4) * webDepth / cosW4Cross;
+            var innerZ = runZ - Math.Sin(d.Theta4) * webDepth / cosW4Cross;
 
             members.Add(Profile(
                 "STL",
@@ -499,16 +495,16 @@ public static class DoubleFinkCalculator
                 (hw, bottomZ),
                 (hw, heelFaceZ),
                 (runX, runZ),
-                (innerX, innerY),
-                (bottomFaceX, innerZ)));
+                (innerX, innerZ),
+                (bottomFaceX, bottomZ)));
             members.Add(Profile(
                 "STR",
                 -refinedTheta,
                 (span - hw, bottomZ),
                 (span - hw, heelFaceZ),
                 (span - runX, runZ),
-                (span - innerX, innerY),
-                (span - bottomFaceX, innerZ)));
+                (span - innerX, innerZ),
+                (span - bottomFaceX, bottomZ)));
         }
 
         return members;

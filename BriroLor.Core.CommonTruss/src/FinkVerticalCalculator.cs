@@ -364,8 +364,6 @@ public static class FinkVerticalCalculator
 
         if (scarfedStrut)
         {
-            double normalX3;
-            double normalY3;
             // Both scarf values are always set when scarfedStrut is true. This check only unwraps
             // the nullable values into locals.
             if (strutX3Scarf is not { } x3Scarf || strutY3Scarf is not { } y3Scarf)
@@ -374,16 +372,13 @@ public static class FinkVerticalCalculator
                     "The scarfed heel-strut datum was not resolved.");
             }
 
-            normalX3 = x3Scarf;
-            normalY3 = y3Scarf;
-
             // The right strut mirrors every left point about the span and negates the grain angle.
             var left = Profile(
                 "STL",
                 theta3,
                 (strutX1, strutY1),
                 (strutX2, strutY2),
-                (normalX3, normalY3),
+                (x3Scarf, y3Scarf),
                 (strutX3, strutY3),
                 (strutX4, strutY4),
                 (strutX5, strutY5));
@@ -393,7 +388,7 @@ public static class FinkVerticalCalculator
                 -theta3,
                 (span - strutX1, strutY1),
                 (span - strutX2, strutY2),
-                (span - normalX3, normalY3),
+                (span - x3Scarf, y3Scarf),
                 (span - strutX3, strutY3),
                 (span - strutX4, strutY4),
                 (span - strutX5, strutY5));

@@ -25,7 +25,7 @@ public static class KingPostCalculator
         var shared = CommonTrussOuterGeometryCalculator.Calculate(parameters);
         // Heel type strings are matched exactly and case-sensitively; an unlisted value throws
         // rather than falling back to the standard heel.
-        var geometry = heel.HeelType switch
+        return heel.HeelType switch
         {
             "STANDARD" => FromStandard(shared, parameters, heel),
             "WEDGE" => FromWedge(shared, parameters, heel),
@@ -34,8 +34,6 @@ public static class KingPostCalculator
             _ => throw new CommonTrussCalculationException(
                 "Unsupported King Post heel configuration: " + heel.HeelType + "."),
         };
-
-        return geometry;
     }
 
     /// <summary>

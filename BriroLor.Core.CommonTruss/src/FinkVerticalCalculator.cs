@@ -112,8 +112,8 @@ public static class FinkVerticalCalculator
                 "The span is too short for the selected VERTICAL heel geometry.");
         }
 
-        double topPanel = (span - 2.0 * scarfTotal) / 4.0;
-        double bottomPanel = (span - 2.0 * scarfTotal) / 3.0;
+        double topPanel = (span - 2.0 * scarfTotal) / TopChordPanelCount;
+        double bottomPanel = (span - 2.0 * scarfTotal) / BottomChordPanelCount;
         double l12 = topPanel + scarfTotal;
         double l17 = bottomPanel + scarfTotal;
         double x2 = l12;

@@ -83,10 +83,10 @@ public static class CommonTrussGableMetalPlateCalculator
             // Each stud plate is centred on the mean X of the four corners. Z averages points 0–1
             // and 2–3 separately.
             var x = (a.X + b.X + c.X + d.X) / 4;
-            var topZ = (a.Z + b.Z) / 2;
-            var bottomZ = (c.Z + d.Z) / 2;
-            plates.Add(Plate($"STT{id}", x, bottomZ, 1.5, 4, 0));
-            plates.Add(Plate($"STB{id}", x, topZ, 1.5, 4, 0));
+            var bottomZ = (a.Z + b.Z) / 2;
+            var topZ = (c.Z + d.Z) / 2;
+            plates.Add(Plate($"STT{id}", x, topZ, 1.5, 4, 0));
+            plates.Add(Plate($"STB{id}", x, bottomZ, 1.5, 4, 0));
         }
 
         return plates;

@@ -190,10 +190,10 @@ public static class CommonTrussGableCalculator
 
         // The ridge height at each post face is peakZ lowered by half web depth times the slope.
         // The five points form a pentagon whose apex is the peak.
-        var ridgeY = peakZ - (half * tan);
+        var ridgeZ = peakZ - (half * tan);
         members.Add(Profile("KP", Math.PI / 2,
-            (peakX + half, bottomChordTop), (peakX + half, ridgeY),
-            (peakX, peakZ), (peakX - half, ridgeY), (peakX - half, bottomChordTop)));
+            (peakX + half, bottomChordTop), (peakX + half, ridgeZ),
+            (peakX, peakZ), (peakX - half, ridgeZ), (peakX - half, bottomChordTop)));
 
         foreach (var heelName in heelMemberNames)
         {
@@ -202,47 +202,47 @@ public static class CommonTrussGableCalculator
 
         var spacing = parameters.GableStudSpacingInches;
         var minLengthX = peakX - scarfTotal;
-        var stlx = peakX - spacing;
+        var studX = peakX - spacing;
         var minPointX = spacing + half;
         var index = 1;
         // Both loops run the same number of times: each step lowers minLengthX by one spacing
         // until it is no longer above spacing + half web depth. The stud count per side therefore
-        // depends only on peakX - scarfTotal, not on stlx.
+        // depends only on peakX - scarfTotal, not on studX.
         while (minLengthX > minPointX)
         {
-            var centerY = stlx * tan;
+            var centerZ = studX * tan;
             // A stud outside the slider limits is dropped by the slider depth measured vertically
             // (depth / cos phi). Non-slider callers pass -infinity/+infinity and an offset of 0,
             // so no stud is ever dropped for them.
-            var offset = stlx < sliderLeftLimit ? sliderVerticalOffset : 0;
+            var offset = studX < sliderLeftLimit ? sliderVerticalOffset : 0;
             members.Add(Profile($"ST{index}", Math.PI / 2,
-                (stlx - half, bottomChordTop),
-                (stlx + half, bottomChordTop),
-                (stlx + half, centerY + (half * tan) - offset),
-                (stlx - half, centerY - (half * tan) - offset)));
+                (studX - half, bottomChordTop),
+                (studX + half, bottomChordTop),
+                (studX + half, centerZ + (half * tan) - offset),
+                (studX - half, centerZ - (half * tan) - offset)));
             minLengthX -= spacing;
-            stlx -= spacing;
+            studX -= spacing;
             index++;
         }
 
         // Reset so the right side gets the same number of studs as the left. The ST index carries
         // on from the left loop, so names stay unique across both sides.
         minLengthX = peakX - scarfTotal;
-        stlx = peakX + spacing;
+        studX = peakX + spacing;
         while (minLengthX > minPointX)
         {
-            // Right-side heights are measured from the far end, (span - stlx) * tan. With a 12 in
+            // Right-side heights are measured from the far end, (span - studX) * tan. With a 12 in
             // spacing, the first right stud sits at peakX + 12 and its centre height is (span -
             // peakX - 12) * tan.
-            var centerY = (span - stlx) * tan;
-            var offset = stlx > sliderRightLimit ? sliderVerticalOffset : 0;
+            var centerZ = (span - studX) * tan;
+            var offset = studX > sliderRightLimit ? sliderVerticalOffset : 0;
             members.Add(Profile($"ST{index}", Math.PI / 2,
-                (stlx - half, bottomChordTop),
-                (stlx + half, bottomChordTop),
-                (stlx + half, centerY - (half * tan) - offset),
-                (stlx - half, centerY + (half * tan) - offset)));
+                (studX - half, bottomChordTop),
+                (studX + half, bottomChordTop),
+                (studX + half, centerZ - (half * tan) - offset),
+                (studX - half, centerZ + (half * tan) - offset)));
             minLengthX -= spacing;
-            stlx += spacing;
+            studX += spacing;
             index++;
         }
 

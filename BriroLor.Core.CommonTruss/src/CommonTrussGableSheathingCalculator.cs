@@ -111,21 +111,20 @@ public static class CommonTrussGableSheathingCalculator
         ValidateFinite(heel.ButtCutInches, nameof(heel.ButtCutInches));
         // This is the vertical height of the top chord measured on a plumb cut. A 3.5 in chord at
         // pitch 6 gives 3.5 / 0.894, about 3.91 in.
-        var topChordWidth = parameters.TopChordDepthInches / cosPhi;
+        var topChordPlumbHeight = parameters.TopChordDepthInches / cosPhi;
         // Z is zero at the heel mount. The sheathing runs down past the butt cut by the bottom
         // offset.
         var bottomZ = -heel.ButtCutInches - options.BottomOffsetInches;
-        var heelMountTopZ = -heel.ButtCutInches;
-        var shoulderZ = topChordWidth + options.TopOffsetInches;
+        var buttCutZ = -heel.ButtCutInches;
+        var shoulderZ = topChordPlumbHeight + options.TopOffsetInches;
         var halfSpan = parameters.SpanInches / 2;
-        // Despite the name, this value is the peak height. At span 240 and pitch 6 it is 120 * 0.5
-        // + 3.91 + TopOffset, about 63.9 in plus the offset. It is passed to BuildGableProfile as
-        // peakZ, and halfSpan becomes the peak's X.
-        var peakX = halfSpan * tanPhi + topChordWidth + options.TopOffsetInches;
+        // The peak height. At span 240 and pitch 6 it is 120 * 0.5 + 3.91 + TopOffset, about
+        // 63.9 in plus the offset. halfSpan becomes the peak's X in BuildGableProfile.
+        var peakZ = halfSpan * tanPhi + topChordPlumbHeight + options.TopOffsetInches;
         var gableProfile = BuildGableProfile(
             parameters.SpanInches,
             halfSpan,
-            peakX,
+            peakZ,
             bottomZ,
             shoulderZ,
             tanPhi);
@@ -133,16 +132,16 @@ public static class CommonTrussGableSheathingCalculator
             heel.HeelType,
             "STANDARD",
             StringComparison.Ordinal);
-        // The heel panel spans the full array length along X, which is the profile's first
-        // coordinate here. It runs in Z from the butt cut up to the heel mount at zero. It starts
-        // at -PlyInches to match the front face depth.
+        // The heel panel runs the full array length along Y, the profile's first coordinate here,
+        // and is extruded along X. It runs in Z from the butt cut up to the heel mount at zero. It
+        // starts at -PlyInches to match the front face depth.
         var heelProfile = raisedHeel
             ? OrderedProfile(
                 [
-                    new CommonTrussPoint2(-arrayPlan.PlyInches, heelMountTopZ),
+                    new CommonTrussPoint2(-arrayPlan.PlyInches, buttCutZ),
                     new CommonTrussPoint2(
                         arrayPlan.ArrayLengthInches - arrayPlan.PlyInches,
-                        heelMountTopZ),
+                        buttCutZ),
                     new CommonTrussPoint2(
                         arrayPlan.ArrayLengthInches - arrayPlan.PlyInches,
                         0),

@@ -181,13 +181,15 @@ public static class CommonTrussHeelBlockCalculator
         int count = plan.TrussCount;
         int regularCount;
         int backIndex;
-        bool gableBackPresent = string.Equals(plan.GableMode, "ON", StringComparison.Ordinal)
+        bool endTrussesOutsideCount = string.Equals(plan.GableMode, "ON", StringComparison.Ordinal)
             || string.Equals(plan.GableMode, "FRONT", StringComparison.Ordinal);
 
-        if (gableBackPresent)
+        if (endTrussesOutsideCount)
         {
-            // With a gable at the back, only one slot is taken out of the regular run. Otherwise
-            // three are. Both branches keep at least one regular bay, even for tiny truss counts.
+            // For ON and FRONT, TrussCount leaves out the two end trusses (the gable ends, or
+            // FRONT's gable and its terminal truss), so only one slot is taken out of the regular
+            // run. Otherwise three are. Both branches keep at least one regular bay, even for tiny
+            // truss counts.
             regularCount = Math.Max(1, count - 1);
             backIndex = count;
         }
@@ -240,10 +242,10 @@ public static class CommonTrussHeelBlockCalculator
         string orientation,
         string side)
     {
-        double webAngle = Math.Atan(p.PitchX12 / 12.0);
-        double sine = Math.Sin(webAngle);
-        double cosine = Math.Cos(webAngle);
-        double tangent = Math.Tan(webAngle);
+        double pitchAngle = Math.Atan(p.PitchX12 / 12.0);
+        double sine = Math.Sin(pitchAngle);
+        double cosine = Math.Cos(pitchAngle);
+        double tangent = Math.Tan(pitchAngle);
         if (orientation == "VERTICAL")
         {
             // A vertical block reaches down past the plate line by the butt cut and up to the top
@@ -459,11 +461,10 @@ public static class CommonTrussHeelBlockCalculator
                 new CommonTrussPoint2(yOuter, bottomInset),
             };
 
-            double yMid = (yOuter + yInnerBottom) * 0.5;
-            double zMid = (yInnerTop + yOuterTop) * 0.5;
+            double bottomMidY = (yOuter + yInnerBottom) * 0.5;
+            double topMidY = (yInnerTop + yOuterTop) * 0.5;
             // The grain follows the line from the bottom-edge midpoint to the top-edge midpoint.
-            // Despite its name, zMid holds a Y coordinate.
-            double grainAngle = Math.Atan2(top - bottom, zMid - yMid);
+            double grainAngle = Math.Atan2(top - bottom, topMidY - bottomMidY);
             return new DiagonalBuild(
                 outline,
                 grainAngle,
@@ -476,8 +477,8 @@ public static class CommonTrussHeelBlockCalculator
         double current = angle;
         for (int pass = 0; pass < 3; pass++)
         {
-            double sinus = Math.Sin(current);
-            double innerHorizontal = horizontal - web / sinus;
+            double sine = Math.Sin(current);
+            double innerHorizontal = horizontal - web / sine;
             if (innerHorizontal <= Epsilon)
                 throw new CommonTrussCalculationException(
                     "The selected truss spacing is too small for a manufactured heel panel.");
@@ -488,7 +489,7 @@ public static class CommonTrussHeelBlockCalculator
         double yB = yA - web / Math.Sin(current);
         double yD = yMin + web;
         double yC = yD + web / Math.Sin(current);
-        var line = new[]
+        var steepOutline = new[]
         {
             new CommonTrussPoint2(yA, zBottom),
             new CommonTrussPoint2(yB, zBottom),
@@ -497,10 +498,10 @@ public static class CommonTrussHeelBlockCalculator
         };
         double midYBottom = (yA + yB) * 0.5;
         double midYTop = (yC + yD) * 0.5;
-        double angle2 = Math.Atan2(zTop - zBottom, midYTop - midYBottom);
+        double steepGrainAngle = Math.Atan2(zTop - zBottom, midYTop - midYBottom);
         return new DiagonalBuild(
-            line,
-            angle2,
+            steepOutline,
+            steepGrainAngle,
             (yA, yD, zBottom, zTop));
     }
 
@@ -526,7 +527,7 @@ public static class CommonTrussHeelBlockCalculator
         };
 
         var plates = new List<CommonTrussHeelPanelPlateSpec>(8);
-        foreach ((string longitudeName, double y, double z, double length, double height) in specs)
+        foreach ((string plateName, double y, double z, double length, double height) in specs)
         {
             IReadOnlyList<CommonTrussPoint2> profile = Rect(
                 y - length * 0.5,
@@ -535,8 +536,8 @@ public static class CommonTrussHeelBlockCalculator
                 z + height * 0.5);
             // Each plate is doubled. F sits just outside xMin and B just outside xMax, so the
             // panel's ply lies between them.
-            plates.Add(Plate(panelName, longitudeName, "F", side, bay, profile, xMin - plateThickness, xMin));
-            plates.Add(Plate(panelName, longitudeName, "B", side, bay, profile, xMax, xMax + plateThickness));
+            plates.Add(Plate(panelName, plateName, "F", side, bay, profile, xMin - plateThickness, xMin));
+            plates.Add(Plate(panelName, plateName, "B", side, bay, profile, xMax, xMax + plateThickness));
         }
 
         return plates;

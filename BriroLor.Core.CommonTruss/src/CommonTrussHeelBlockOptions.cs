@@ -35,8 +35,8 @@ public sealed record CommonTrussHeelBlockOptions(
         // A missing or null Advanced[17] reads as NO, so a short Advanced section turns heel
         // blocks off. Any text other than YES or NO throws.
         string optionYesNo = NormalizeYesNo(ValueAt(advanced, HeelBlockOptionIndex, "NO"), "Advanced[17] heel-block option");
-        bool advancedEnabled = optionYesNo == "YES";
-        if (!advancedEnabled)
+        bool heelBlocksEnabled = optionYesNo == "YES";
+        if (!heelBlocksEnabled)
         {
             // AdvancedEnabled stays true here, unlike Disabled, to record that advanced options
             // were on but heel blocks were not.

@@ -45,23 +45,23 @@ namespace BriroLor.Core.CommonTruss
             var heel = CommonTrussHeelResolver.Resolve(parameters);
             // A positive inset pulls each tie 0.05 in further inward; with inset 1.5 and span 360,
             // left is 1.55 and right is 358.45.
-            var chamfer = inset > 0d ? 0.05d : 0d;
-            var left = inset + chamfer;
-            var right = parameters.SpanInches - inset - chamfer;
-            var extension = -heel.ButtCutInches;
+            var extraInset = inset > 0d ? 0.05d : 0d;
+            var left = inset + extraInset;
+            var right = parameters.SpanInches - inset - extraInset;
+            var z = -heel.ButtCutInches;
             // Only H2.5A changes its name for a raised heel, and RaisedHeel is compared
             // case-insensitively here.
             var typeName = type is "H1" or "H10A" ? type : (string.Equals(parameters.RaisedHeel, "YES", StringComparison.OrdinalIgnoreCase) ? "H2.5A_R" : "H2.5A");
-            // H1 and H10A sit at mid-ply depth; for 1.5 in ply, z is -0.75, while H2.5A uses the
-            // full -1.5.
-            var z = type is "H1" or "H10A" ? -parameters.PlyThicknessInches / 2d : -parameters.PlyThicknessInches;
-            // The right H2.5A clip keeps z at 0 rather than -ply, and the two clips face opposite
-            // ways at +/- pi/2.
-            var clip = new CommonTrussHurricaneTieSpec[]
+            // H1 and H10A sit at mid-ply depth; for 1.5 in ply, plyOffsetY is -0.75, while H2.5A
+            // uses the full -1.5.
+            var plyOffsetY = type is "H1" or "H10A" ? -parameters.PlyThicknessInches / 2d : -parameters.PlyThicknessInches;
+            // The right H2.5A clip keeps plyOffsetY at 0 rather than -ply, and the two clips face
+            // opposite ways at +/- pi/2.
+            var clips = new CommonTrussHurricaneTieSpec[]
             {
-                new("Left Hurricane Clip", typeName, "LEFT", left, z, extension, Math.PI / 2d), new("Right Hurricane Clip", typeName, "RIGHT", right, typeName is "H1" or "H10A" ? z : 0d, extension, -Math.PI / 2d)
+                new("Left Hurricane Clip", typeName, "LEFT", left, plyOffsetY, z, Math.PI / 2d), new("Right Hurricane Clip", typeName, "RIGHT", right, typeName is "H1" or "H10A" ? plyOffsetY : 0d, z, -Math.PI / 2d)
             };
-            return new CommonTrussHurricaneTiePlan(true, type, inset, clip, NoTies);
+            return new CommonTrussHurricaneTiePlan(true, type, inset, clips, NoTies);
         }
 
         private static bool IsOn(string value) => string.Equals(value, "ON", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "YES", StringComparison.OrdinalIgnoreCase);

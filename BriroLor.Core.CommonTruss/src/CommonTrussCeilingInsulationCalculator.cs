@@ -70,10 +70,10 @@ public static class CommonTrussCeilingInsulationCalculator
         // Bays run between truss faces: the first interior bay starts at spacing less half a ply
         // and is spacing less one full ply long. Example: spacing 24, ply 1.5 gives 23.25 to
         // 45.75.
-        var interiorBayWidth = spacing - (ply * 0.5);
+        var firstInteriorBayStart = spacing - (ply * 0.5);
         var interiorBayLength = spacing - ply;
 
-        result.Add(Solid("INSUL1", options, "INTERIOR", profile, interiorBayWidth, interiorBayWidth + interiorBayLength));
+        result.Add(Solid("INSUL1", options, "INTERIOR", profile, firstInteriorBayStart, firstInteriorBayStart + interiorBayLength));
 
         if (arrayPlan.TrussCount > 1)
         {
@@ -84,7 +84,7 @@ public static class CommonTrussCeilingInsulationCalculator
                 : arrayPlan.TrussCount - 4;
             for (var index = 1; index <= Math.Max(interiorBayCount, 0); index++)
             {
-                var yMin = interiorBayWidth + (index * spacing);
+                var yMin = firstInteriorBayStart + (index * spacing);
                 result.Add(Solid($"INSUL{index + 1}", options, "INTERIOR", profile, yMin, yMin + interiorBayLength));
             }
         }

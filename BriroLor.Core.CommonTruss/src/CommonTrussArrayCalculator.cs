@@ -102,30 +102,30 @@ public static class CommonTrussArrayCalculator
                 "Building length is too short for the selected truss spacing.");
         }
 
-        int truss = (int)Math.Floor(length / spacing);
+        int trussCount = (int)Math.Floor(length / spacing);
         // Drop the last truss when the leftover after it is under one and a half plies. Example:
         // length 240, spacing 24, ply 1.5 gives 10 trusses and leftover 0, under 2.25, so 9
         // remain.
-        if (length - (truss * spacing) < ply * 1.5)
+        if (length - (trussCount * spacing) < ply * 1.5)
         {
-            truss -= 1;
+            trussCount -= 1;
         }
 
-        if (truss < 1)
+        if (trussCount < 1)
         {
             throw new CommonTrussCalculationException(
                 "The selected building length does not allow a valid truss array.");
         }
 
         string gableMode = NormalizeGableMode(parameters.GableEndTrusses);
-        IReadOnlyList<int> removedSet = NormalizeRemoved(removedTrussNumbers);
-        var removed = new HashSet<int>(removedSet);
+        IReadOnlyList<int> removedNumbers = NormalizeRemoved(removedTrussNumbers);
+        var removedSet = new HashSet<int>(removedNumbers);
         var stations = new List<CommonTrussStation>();
 
         int arraySize;
         if (gableMode == "ON")
         {
-            arraySize = truss;
+            arraySize = trussCount;
             stations.Add(new CommonTrussStation(
                 "TRUSS_GABLE_END_1", 0, "GABLE", null));
             stations.Add(new CommonTrussStation(
@@ -136,7 +136,7 @@ public static class CommonTrussArrayCalculator
             double first = spacing - ply / 2;
             for (int i = 1; i <= arraySize; i++)
             {
-                if (!removed.Contains(i))
+                if (!removedSet.Contains(i))
                 {
                     double value = first + (i - 1) * spacing;
                     stations.Add(new CommonTrussStation(
@@ -146,13 +146,13 @@ public static class CommonTrussArrayCalculator
         }
         else if (gableMode == "FRONT")
         {
-            arraySize = truss;
+            arraySize = trussCount;
             stations.Add(new CommonTrussStation(
                 "TRUSS_GABLE_END_1", 0, "GABLE", null));
             double first = spacing - ply / 2;
             for (int i = 1; i <= arraySize; i++)
             {
-                if (!removed.Contains(i))
+                if (!removedSet.Contains(i))
                 {
                     double value = first + (i - 1) * spacing;
                     stations.Add(new CommonTrussStation(
@@ -171,10 +171,10 @@ public static class CommonTrussArrayCalculator
         {
             // Without gable ends the two end stations are numbered trusses too, so the array holds
             // two more and either end can be removed by number.
-            arraySize = truss + 2;
+            arraySize = trussCount + 2;
             for (int i = 1; i <= arraySize; i++)
             {
-                if (!removed.Contains(i))
+                if (!removedSet.Contains(i))
                 {
                     double value;
                     if (i == 1) value = 0;
@@ -202,8 +202,8 @@ public static class CommonTrussArrayCalculator
             ply,
             gableMode,
             arraySize,
-            removedSet.Count > 0,
-            removedSet,
+            removedNumbers.Count > 0,
+            removedNumbers,
             stations);
     }
 

@@ -227,9 +227,9 @@ public static class CommonTrussEaveGableFramingCalculator
         ValidatePositive(width, nameof(options.SubFasciaWidthInches));
         ValidatePositive(depth, nameof(options.SubFasciaDepthInches));
         var lx = envelope.LeftStructuralUpperTail.X;
-        var ly = envelope.LeftStructuralUpperTail.Z;
+        var lz = envelope.LeftStructuralUpperTail.Z;
         var rx = envelope.RightStructuralUpperTail.X;
-        var ry = envelope.RightStructuralUpperTail.Z;
+        var rz = envelope.RightStructuralUpperTail.Z;
         var sinPhi = envelope.SinPhi;
         var cosPhi = envelope.CosPhi;
         var tanPhi = envelope.TanPhi;
@@ -243,69 +243,69 @@ public static class CommonTrussEaveGableFramingCalculator
             case "DROP":
                 leftProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(lx, ly - width * tanPhi),
-                    new CommonTrussPoint2(lx - width, ly - width * tanPhi),
-                    new CommonTrussPoint2(lx - width, ly - width * tanPhi - depth),
-                    new CommonTrussPoint2(lx, ly - width * tanPhi - depth)
+                    new CommonTrussPoint2(lx, lz - width * tanPhi),
+                    new CommonTrussPoint2(lx - width, lz - width * tanPhi),
+                    new CommonTrussPoint2(lx - width, lz - width * tanPhi - depth),
+                    new CommonTrussPoint2(lx, lz - width * tanPhi - depth)
                 }, "SUBFASCIA_LEFT");
                 rightProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(rx, ry - width * tanPhi),
-                    new CommonTrussPoint2(rx + width, ry - width * tanPhi),
-                    new CommonTrussPoint2(rx + width, ry - width * tanPhi - depth),
-                    new CommonTrussPoint2(rx, ry - width * tanPhi - depth)
+                    new CommonTrussPoint2(rx, rz - width * tanPhi),
+                    new CommonTrussPoint2(rx + width, rz - width * tanPhi),
+                    new CommonTrussPoint2(rx + width, rz - width * tanPhi - depth),
+                    new CommonTrussPoint2(rx, rz - width * tanPhi - depth)
                 }, "SUBFASCIA_RIGHT");
                 break;
             case "BEVEL":
                 leftProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(lx, ly),
-                    new CommonTrussPoint2(lx - width, ly - width * tanPhi),
-                    new CommonTrussPoint2(lx - width, ly - depth),
-                    new CommonTrussPoint2(lx, ly - depth)
+                    new CommonTrussPoint2(lx, lz),
+                    new CommonTrussPoint2(lx - width, lz - width * tanPhi),
+                    new CommonTrussPoint2(lx - width, lz - depth),
+                    new CommonTrussPoint2(lx, lz - depth)
                 }, "SUBFASCIA_LEFT");
                 rightProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(rx, ry),
-                    new CommonTrussPoint2(rx + width, ry - width * tanPhi),
-                    new CommonTrussPoint2(rx + width, ry - depth),
-                    new CommonTrussPoint2(rx, ry - depth)
+                    new CommonTrussPoint2(rx, rz),
+                    new CommonTrussPoint2(rx + width, rz - width * tanPhi),
+                    new CommonTrussPoint2(rx + width, rz - depth),
+                    new CommonTrussPoint2(rx, rz - depth)
                 }, "SUBFASCIA_RIGHT");
                 break;
             case "FLUSH":
                 leftProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(lx, ly),
-                    new CommonTrussPoint2(lx - width, ly),
-                    new CommonTrussPoint2(lx - width, ly - depth),
-                    new CommonTrussPoint2(lx, ly - depth)
+                    new CommonTrussPoint2(lx, lz),
+                    new CommonTrussPoint2(lx - width, lz),
+                    new CommonTrussPoint2(lx - width, lz - depth),
+                    new CommonTrussPoint2(lx, lz - depth)
                 }, "SUBFASCIA_LEFT");
                 rightProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(rx, ry),
-                    new CommonTrussPoint2(rx + width, ry),
-                    new CommonTrussPoint2(rx + width, ry - depth),
-                    new CommonTrussPoint2(rx, ry - depth)
+                    new CommonTrussPoint2(rx, rz),
+                    new CommonTrussPoint2(rx + width, rz),
+                    new CommonTrussPoint2(rx + width, rz - depth),
+                    new CommonTrussPoint2(rx, rz - depth)
                 }, "SUBFASCIA_RIGHT");
                 break;
             case "SQUARE":
                 leftProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(lx, ly),
-                    new CommonTrussPoint2(lx - width * cosPhi, ly - width * sinPhi),
+                    new CommonTrussPoint2(lx, lz),
+                    new CommonTrussPoint2(lx - width * cosPhi, lz - width * sinPhi),
                     new CommonTrussPoint2(
                         lx - width * cosPhi + depth * sinPhi,
-                        ly - width * sinPhi - depth * cosPhi),
-                    new CommonTrussPoint2(lx + depth * sinPhi, ly - depth * cosPhi)
+                        lz - width * sinPhi - depth * cosPhi),
+                    new CommonTrussPoint2(lx + depth * sinPhi, lz - depth * cosPhi)
                 }, "SUBFASCIA_LEFT");
                 rightProfile = OrderedProfile(new[]
                 {
-                    new CommonTrussPoint2(rx, ry),
-                    new CommonTrussPoint2(rx + width * cosPhi, ry - width * sinPhi),
+                    new CommonTrussPoint2(rx, rz),
+                    new CommonTrussPoint2(rx + width * cosPhi, rz - width * sinPhi),
                     new CommonTrussPoint2(
                         rx + width * cosPhi - depth * sinPhi,
-                        ry - width * sinPhi - depth * cosPhi),
-                    new CommonTrussPoint2(rx - depth * sinPhi, ry - depth * cosPhi)
+                        rz - width * sinPhi - depth * cosPhi),
+                    new CommonTrussPoint2(rx - depth * sinPhi, rz - depth * cosPhi)
                 }, "SUBFASCIA_RIGHT");
                 break;
             default:
@@ -514,15 +514,15 @@ public static class CommonTrussEaveGableFramingCalculator
             var inwardX = options.RetainedFasciaType == "SQUARE"
                 ? depth * sinPhi
                 : 0.0;
-            var inwardY = options.RetainedFasciaType == "SQUARE"
+            var inwardZ = options.RetainedFasciaType == "SQUARE"
                 ? depth * cosPhi
                 : depth / cosPhi;
             var leftOuterAtRidge = new CommonTrussPoint2(
                 ridge.X + inwardX,
-                ridge.Z - inwardY);
+                ridge.Z - inwardZ);
             var rightOuterAtRidge = new CommonTrussPoint2(
                 ridge.X - inwardX,
-                ridge.Z - inwardY);
+                ridge.Z - inwardZ);
             // Without a roof return, the front and back profiles of a side are identical and share
             // one list instance.
             leftFrontProfile = leftBackProfile = OrderedProfile(new[]
@@ -530,14 +530,14 @@ public static class CommonTrussEaveGableFramingCalculator
                 left,
                 ridge,
                 leftOuterAtRidge,
-                new CommonTrussPoint2(left.X + inwardX, left.Z - inwardY)
+                new CommonTrussPoint2(left.X + inwardX, left.Z - inwardZ)
             }, "RAKEBOARD_LEFT");
             rightFrontProfile = rightBackProfile = OrderedProfile(new[]
             {
                 right,
                 ridge,
                 rightOuterAtRidge,
-                new CommonTrussPoint2(right.X - inwardX, right.Z - inwardY)
+                new CommonTrussPoint2(right.X - inwardX, right.Z - inwardZ)
             }, "RAKEBOARD_RIGHT");
         }
         // The front rake board sits just outside the front gable overhang, offset by one ply. Its
@@ -860,7 +860,7 @@ public static class CommonTrussEaveGableFramingCalculator
     {
         // These are actual dressed dimensions, 1.5 by 3.5 or 5.5 inches. HORIZONTAL lays the wide
         // face flat, so width is the larger value.
-        var nominal = options.OutlookerSize switch
+        var section = options.OutlookerSize switch
         {
             "2X4" => (Name: "2X4", Depth: 1.5, Width: 3.5),
             "2X6" => (Name: "2X6", Depth: 1.5, Width: 5.5),
@@ -869,8 +869,8 @@ public static class CommonTrussEaveGableFramingCalculator
         };
         return options.OutlookerOrientation switch
         {
-            "HORIZONTAL" => (nominal.Width, nominal.Depth),
-            "VERTICAL" => (nominal.Depth, nominal.Width),
+            "HORIZONTAL" => (section.Width, section.Depth),
+            "VERTICAL" => (section.Depth, section.Width),
             _ => throw new CommonTrussCalculationException(
                 "Outlooker orientation must be HORIZONTAL or VERTICAL.")
         };

@@ -116,12 +116,12 @@ namespace BriroLor.Core.CommonTruss
             // The chord depth is measured square to the slope, so its vertical height is depth /
             // cos. Example: pitch 12 puts phi at 45 degrees, so a 3.5 inch chord stands about 4.95
             // inches tall.
-            var membraneOffset = parameters.TopChordDepthInches / cosPhi;
+            var topChordPlumbHeight = parameters.TopChordDepthInches / cosPhi;
             var bottomZ = -heel.ButtCutInches - options.BottomOffsetInches;
-            var shoulderZ = membraneOffset + options.TopOffsetInches;
+            var shoulderZ = topChordPlumbHeight + options.TopOffsetInches;
             var span = parameters.SpanInches;
             var peakX = span / 2.0;
-            var peakZ = (span / 2.0) * tanPhi + membraneOffset + options.TopOffsetInches;
+            var peakZ = (span / 2.0) * tanPhi + topChordPlumbHeight + options.TopOffsetInches;
             var profile = BuildGableProfile(span, peakX, peakZ, bottomZ, shoulderZ, tanPhi);
 
             // Capacity covers the most panels possible: front, back and two heels.
@@ -143,7 +143,7 @@ namespace BriroLor.Core.CommonTruss
             {
                 // The heel band runs the full array length along Y, from the butt cut down to
                 // zero, and is extruded along X at both span ends.
-                var plyProfile = OrderedProfile(
+                var heelBandProfile = OrderedProfile(
                     [
                         new CommonTrussPoint2(-arrayPlan.PlyInches, -heel.ButtCutInches),
                         new CommonTrussPoint2(arrayPlan.ArrayLengthInches - arrayPlan.PlyInches, -heel.ButtCutInches),
@@ -154,8 +154,8 @@ namespace BriroLor.Core.CommonTruss
                 var outerAllowance = options.WallLayerOffsetInches + options.GapInches;
                 // The R panel sits outside X = 0 and the L panel outside X = span, so their names
                 // follow the ruby side labels rather than the sign of X.
-                panels.Add(Panel("HEEL_CLADDING_R", "HEEL_RIGHT_RUBY", "X", plyProfile, -outerAllowance - options.ThicknessInches, -outerAllowance, "MIN", options));
-                panels.Add(Panel("HEEL_CLADDING_L", "HEEL_LEFT_RUBY", "X", plyProfile, parameters.SpanInches + outerAllowance, parameters.SpanInches + outerAllowance + options.ThicknessInches, "MAX", options));
+                panels.Add(Panel("HEEL_CLADDING_R", "HEEL_RIGHT_RUBY", "X", heelBandProfile, -outerAllowance - options.ThicknessInches, -outerAllowance, "MIN", options));
+                panels.Add(Panel("HEEL_CLADDING_L", "HEEL_LEFT_RUBY", "X", heelBandProfile, parameters.SpanInches + outerAllowance, parameters.SpanInches + outerAllowance + options.ThicknessInches, "MAX", options));
             }
 
             return new CommonTrussGableCladdingPlan

@@ -545,23 +545,23 @@ public static class CommonTrussGutterCalculator
         var angle = angleDegrees * Math.PI / 180.0;
 
         // Reference anchor shifted outward for finish fascia.
-        var (ex, ez0) = DownspoutReferenceAnchor(side, eave, options.VerticalOffsetInches, soffit);
+        var (anchorX, anchorZ) = DownspoutReferenceAnchor(side, eave, options.VerticalOffsetInches, soffit);
 
         double outerX;
         double outerZ;
         if (side == "LEFT")
         {
-            outerX = ex - gutterWidth * 0.5;
-            outerZ = ez0 - gutterDepth + adjust;
+            outerX = anchorX - gutterWidth * 0.5;
+            outerZ = anchorZ - gutterDepth + adjust;
         }
         else
         {
-            outerX = ex + gutterWidth * 0.5;
-            outerZ = ez0 - gutterDepth + adjust;
+            outerX = anchorX + gutterWidth * 0.5;
+            outerZ = anchorZ - gutterDepth + adjust;
         }
 
         var lip3X = outerX;
-        var lip3Z = ez0 - gutterDepth - 3.0;
+        var lip3Z = anchorZ - gutterDepth - 3.0;
         // Each elbow has a 3-inch radius and turns through 90° − angle, starting from vertical. At
         // 45° the first elbow ends 0.879 inboard and 2.121 below lip3.
         var elbowEnd1Z = lip3Z - Math.Cos(angle) * 3.0;

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace BriroLor.Core.Settings;
 
-/// <summary>Resolved per-user data directory roots (§9).</summary>
+/// <summary>Resolved per-user data directory roots.</summary>
 public sealed record TalbelixDataPaths(
     string UserDataDirectory,
     string AnchorFilePath)
@@ -11,11 +11,11 @@ public sealed record TalbelixDataPaths(
     public string LicenseMirrorFilePath => Path.Combine(UserDataDirectory, "license.json");
 
     /// <summary>
-    /// Rhino 8 for Mac vs Windows roots per spec §9. On Windows this uses
+    /// Rhino 8 for Mac vs Windows roots. On Windows this uses
     /// <see cref="Environment.SpecialFolder.ApplicationData"/> +
     /// <see cref="Environment.SpecialFolder.LocalApplicationData"/>; on macOS
     /// it uses <c>~/Library/Application Support</c> and
-    /// <c>~/Library/Preferences</c> paths verbatim per the spec.
+    /// <c>~/Library/Preferences</c> paths.
     /// </summary>
     public static TalbelixDataPaths ForCurrentUser()
     {

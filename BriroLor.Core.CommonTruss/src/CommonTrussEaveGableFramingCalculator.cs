@@ -179,11 +179,8 @@ public static class CommonTrussEaveGableFramingCalculator
             }
             else
             {
-                var outlookerDimensions =
-                    (structuralLayout.OutlookerWidthInches,
-                     structuralLayout.OutlookerDepthInches);
-                outlookerDepth = outlookerDimensions.OutlookerDepthInches;
-                outlookerWidth = outlookerDimensions.OutlookerWidthInches;
+                outlookerWidth = structuralLayout.OutlookerWidthInches;
+                outlookerDepth = structuralLayout.OutlookerDepthInches;
             }
             AppendOutlookers(
                 solids,
@@ -401,37 +398,37 @@ public static class CommonTrussEaveGableFramingCalculator
             var extension = roofReturnPlan.ExtensionInches;
             var tanPhi3 = Math.Tan(roofReturnPlan.Phi3Radians);
             var tanZeta = Math.Tan(roofReturnPlan.ZetaRadians);
-            var ret2mod = roofReturnPlan.ReturnExt2ModInches;
-            var fascW = roofReturnPlan.FasciaWidthInches;
-            var rakexl = -parameters.OverhangLeftInches;
-            var rakexr = parameters.SpanInches + parameters.OverhangRightInches;
-            var rakeylt = left.Z;
-            var rakeyrt = right.Z;
+            var returnExt2Mod = roofReturnPlan.ReturnExt2ModInches;
+            var fasciaWidth = roofReturnPlan.FasciaWidthInches;
+            var rakeLeftX = -parameters.OverhangLeftInches;
+            var rakeRightX = parameters.SpanInches + parameters.OverhangRightInches;
+            var leftTailZ = left.Z;
+            var rightTailZ = right.Z;
             (CommonTrussPoint2 Outer, CommonTrussPoint2 Inner) GateL(double gableOverhang)
             {
                 // dL is how far the return extension exceeds the gable overhang. It drives both
                 // the horizontal shift (tanZeta) and the height rise (tanPhi3) of the rake tail.
                 var dL = extension - gableOverhang;
-                var hcomp = rakeylt + (dL * tanPhi3) + roofReturnPlan.Tcy4ModInches;
+                var gateZ = leftTailZ + (dL * tanPhi3) + roofReturnPlan.Tcy4ModInches;
                 return (
                     new CommonTrussPoint2(
-                        rakexl + (dL * tanZeta) + ret2mod,
-                        hcomp),
+                        rakeLeftX + (dL * tanZeta) + returnExt2Mod,
+                        gateZ),
                     new CommonTrussPoint2(
-                        rakexl + (dL * tanZeta) + (depth / sinPhi) + ret2mod,
-                        hcomp));
+                        rakeLeftX + (dL * tanZeta) + (depth / sinPhi) + returnExt2Mod,
+                        gateZ));
             }
             (CommonTrussPoint2 Outer, CommonTrussPoint2 Inner) GateR(double gableOverhang)
             {
                 var dR = extension - gableOverhang;
-                var hcomp = rakeyrt + (dR * tanPhi3) + roofReturnPlan.Tcy4RModInches;
+                var gateZ = rightTailZ + (dR * tanPhi3) + roofReturnPlan.Tcy4RModInches;
                 return (
                     new CommonTrussPoint2(
-                        rakexr - (dR * tanZeta) - ret2mod,
-                        hcomp),
+                        rakeRightX - (dR * tanZeta) - returnExt2Mod,
+                        gateZ),
                     new CommonTrussPoint2(
-                        rakexr - (dR * tanZeta) - (depth / sinPhi) - ret2mod,
-                        hcomp));
+                        rakeRightX - (dR * tanZeta) - (depth / sinPhi) - returnExt2Mod,
+                        gateZ));
             }
             CommonTrussPoint2 fullFrontOuterLeft;
             CommonTrussPoint2 fullFrontInnerLeft;
@@ -448,19 +445,19 @@ public static class CommonTrussEaveGableFramingCalculator
                 options.BackGableOverhangInches >= extension)
             {
                 fullFrontOuterLeft = new CommonTrussPoint2(
-                    rakexl - fascW,
+                    rakeLeftX - fasciaWidth,
                     roofReturnPlan.Fy2LeftInches);
                 fullBackOuterLeft = fullFrontOuterLeft;
                 fullFrontInnerLeft = new CommonTrussPoint2(
-                    rakexl - fascW + (depth / sinPhi),
+                    rakeLeftX - fasciaWidth + (depth / sinPhi),
                     roofReturnPlan.Fy2LeftInches);
                 fullBackInnerLeft = fullFrontInnerLeft;
                 fullFrontOuterRight = new CommonTrussPoint2(
-                    rakexr + fascW,
+                    rakeRightX + fasciaWidth,
                     roofReturnPlan.Fy2RightInches);
                 fullBackOuterRight = fullFrontOuterRight;
                 fullFrontInnerRight = new CommonTrussPoint2(
-                    rakexr + fascW - (depth / sinPhi),
+                    rakeRightX + fasciaWidth - (depth / sinPhi),
                     roofReturnPlan.Fy2RightInches);
                 fullBackInnerRight = fullFrontInnerRight;
             }
@@ -610,8 +607,8 @@ public static class CommonTrussEaveGableFramingCalculator
         CommonTrussRoofEnvelopeResult envelope,
         CommonTrussEaveGableFramingOptions options,
         CommonTrussStructuralOutlookerLayout structuralLayout,
-        double outw,
-        double outd,
+        double outlookerWidth,
+        double outlookerDepth,
         CommonTrussRoofReturnPlan? roofReturnPlan)
     {
         ValidateNonNegative(
@@ -635,10 +632,10 @@ public static class CommonTrussEaveGableFramingCalculator
         var ridgeZ = envelope.UpperRoofRidge.Z;
         var ridgeX = envelope.UpperRoofRidge.X;
         // Z-intercept of the outlooker line: the roof line through the ridge with slope tanPhi,
-        // evaluated at x = 0, then lowered by the outlooker depth measured vertically (outd /
-        // cosPhi). For example, ridge (120, 40), tanPhi 0.5, outd 1.5, cosPhi 0.894 gives 40 - 60
-        // - 1.68 = -21.68.
-        var lowestPanelRoofLineOffset = ridgeZ - (ridgeX * tanPhi) - (outd / cosPhi);
+        // evaluated at x = 0, then lowered by the outlooker depth measured vertically
+        // (outlookerDepth / cosPhi). For example, ridge (120, 40), tanPhi 0.5, outlookerDepth 1.5,
+        // cosPhi 0.894 gives 40 - 60 - 1.68 = -21.68.
+        var lowestPanelRoofLineOffset = ridgeZ - (ridgeX * tanPhi) - (outlookerDepth / cosPhi);
         var frontOutlookStart = -options.FrontGableOverhangInches - arrayPlan.PlyInches;
         var backOutlookEnd = arrayPlan.ArrayLengthInches
                              + options.BackGableOverhangInches
@@ -646,7 +643,7 @@ public static class CommonTrussEaveGableFramingCalculator
         // Loop cut-off for the panel walk: panels stop once the remaining horizontal run is no
         // more than 1.1 times one spacing-plus-width step, projected by cosPhi. With spacing 24,
         // width 3.5 and cosPhi 0.894 this is about 27.0.
-        var enough = 1.1 * (spacing + outw) * cosPhi;
+        var minimumRemainingRun = 1.1 * (spacing + outlookerWidth) * cosPhi;
         var structuralOutlookers = structuralLayout.Active;
         var interiorFrontWidth = options.FrontGableOverhangInches
                                  + arrayPlan.SpacingInches
@@ -675,11 +672,11 @@ public static class CommonTrussEaveGableFramingCalculator
             // and shrinks by one projected spacing per panel.
             var panelRoofLine = ridgeX + side.Overhang;
             // The first outlooker sits one projected spacing inside the effective roof edge,
-            // shifted by the depth component outd * sinPhi. Left moves toward +X and right toward
-            // -X, so step carries the matching sign.
+            // shifted by the depth component outlookerDepth * sinPhi. Left moves toward +X and
+            // right toward -X, so step carries the matching sign.
             var lastX = side.Name == "LEFT"
-                ? side.ExteriorX + outd * sinPhi + spacing * cosPhi
-                : side.ExteriorX - outd * sinPhi - spacing * cosPhi;
+                ? side.ExteriorX + outlookerDepth * sinPhi + spacing * cosPhi
+                : side.ExteriorX - outlookerDepth * sinPhi - spacing * cosPhi;
             var step = side.Name == "LEFT"
                 ? spacing * cosPhi
                 : -spacing * cosPhi;
@@ -687,9 +684,9 @@ public static class CommonTrussEaveGableFramingCalculator
             var profiles =
                 new List<(int Index, IReadOnlyList<CommonTrussPoint2> Profile, bool IsPeak)>();
             // Each pass emits at most one outlooker, so the number of panels is roughly (ridgeX +
-            // overhang - enough) / (spacing * cosPhi). A non-positive run yields no panel
-            // outlookers, and the peak outlooker may still be added.
-            while (panelRoofLine > enough)
+            // overhang - minimumRemainingRun) / (spacing * cosPhi). A non-positive run yields no
+            // panel outlookers, and the peak outlooker may still be added.
+            while (panelRoofLine > minimumRemainingRun)
             {
                 var acceptableOutlook = true;
                 // With an active roof return, positions that fall inside the return extension
@@ -698,10 +695,10 @@ public static class CommonTrussEaveGableFramingCalculator
                 if (roofReturnPlan is not null && roofReturnPlan.Enabled)
                 {
                     acceptableOutlook = side.Name == "LEFT"
-                        ? lastX >= roofReturnPlan.ReturnExt2Inches + (outw * 0.5)
+                        ? lastX >= roofReturnPlan.ReturnExt2Inches + (outlookerWidth * 0.5)
                             + (arrayPlan.PlyInches * 0.5) - parameters.OverhangLeftInches
                         : lastX <= parameters.SpanInches + parameters.OverhangRightInches
-                            - roofReturnPlan.ReturnExt2Inches - (outw * 0.5)
+                            - roofReturnPlan.ReturnExt2Inches - (outlookerWidth * 0.5)
                             - (arrayPlan.PlyInches * 0.5);
                 }
                 if (acceptableOutlook)
@@ -713,8 +710,8 @@ public static class CommonTrussEaveGableFramingCalculator
                             lastX,
                             parameters.SpanInches,
                             envelope,
-                            outw,
-                            outd,
+                            outlookerWidth,
+                            outlookerDepth,
                             lowestPanelRoofLineOffset),
                         false));
                 }
@@ -731,8 +728,8 @@ public static class CommonTrussEaveGableFramingCalculator
             if (options.OutlookerAtPeak)
             {
                 var peakX = side.Name == "LEFT"
-                    ? ridgeX - 0.5 * outw * cosPhi
-                    : ridgeX + 0.5 * outw * cosPhi;
+                    ? ridgeX - 0.5 * outlookerWidth * cosPhi
+                    : ridgeX + 0.5 * outlookerWidth * cosPhi;
                 profiles.Add((
                     panelIndex,
                     BuildOutlookerProfile(
@@ -740,8 +737,8 @@ public static class CommonTrussEaveGableFramingCalculator
                         peakX,
                         parameters.SpanInches,
                         envelope,
-                        outw,
-                        outd,
+                        outlookerWidth,
+                        outlookerDepth,
                         lowestPanelRoofLineOffset),
                     true));
             }
@@ -799,9 +796,9 @@ public static class CommonTrussEaveGableFramingCalculator
         double lastX,
         double span,
         CommonTrussRoofEnvelopeResult envelope,
-        double outw,
-        double outd,
-        double outlookYOffset)
+        double outlookerWidth,
+        double outlookerDepth,
+        double roofLineZIntercept)
     {
         var sinPhi = envelope.SinPhi;
         var cosPhi = envelope.CosPhi;
@@ -812,40 +809,40 @@ public static class CommonTrussEaveGableFramingCalculator
         var inner = side == "LEFT"
             ? new
             {
-                XLeft = lastX * tanPhi + outlookYOffset,
+                Z = lastX * tanPhi + roofLineZIntercept,
                 T1 = new CommonTrussPoint2(
-                    lastX + 0.5 * outw * cosPhi,
-                    (lastX * tanPhi + outlookYOffset) + 0.5 * outw * sinPhi),
+                    lastX + 0.5 * outlookerWidth * cosPhi,
+                    (lastX * tanPhi + roofLineZIntercept) + 0.5 * outlookerWidth * sinPhi),
                 T2 = new CommonTrussPoint2(
-                    lastX - 0.5 * outw * cosPhi,
-                    (lastX * tanPhi + outlookYOffset) - 0.5 * outw * sinPhi)
+                    lastX - 0.5 * outlookerWidth * cosPhi,
+                    (lastX * tanPhi + roofLineZIntercept) - 0.5 * outlookerWidth * sinPhi)
             }
             : new
             {
-                XLeft = (span - lastX) * tanPhi + outlookYOffset,
+                Z = (span - lastX) * tanPhi + roofLineZIntercept,
                 T1 = new CommonTrussPoint2(
-                    lastX - 0.5 * outw * cosPhi,
-                    ((span - lastX) * tanPhi + outlookYOffset) + 0.5 * outw * sinPhi),
+                    lastX - 0.5 * outlookerWidth * cosPhi,
+                    ((span - lastX) * tanPhi + roofLineZIntercept) + 0.5 * outlookerWidth * sinPhi),
                 T2 = new CommonTrussPoint2(
-                    lastX + 0.5 * outw * cosPhi,
-                    ((span - lastX) * tanPhi + outlookYOffset) - 0.5 * outw * sinPhi)
+                    lastX + 0.5 * outlookerWidth * cosPhi,
+                    ((span - lastX) * tanPhi + roofLineZIntercept) - 0.5 * outlookerWidth * sinPhi)
             };
         // The outer corners are the slope-edge points pushed by the outlooker depth along the roof
         // normal, which turns outward for each side.
         var outer = side == "LEFT"
             ? new CommonTrussPoint2(
-                inner.T2.X - outd * sinPhi,
-                inner.T2.Z + outd * cosPhi)
+                inner.T2.X - outlookerDepth * sinPhi,
+                inner.T2.Z + outlookerDepth * cosPhi)
             : new CommonTrussPoint2(
-                inner.T2.X + outd * sinPhi,
-                inner.T2.Z + outd * cosPhi);
+                inner.T2.X + outlookerDepth * sinPhi,
+                inner.T2.Z + outlookerDepth * cosPhi);
         var outerBottom = side == "LEFT"
             ? new CommonTrussPoint2(
-                inner.T1.X - outd * sinPhi,
-                inner.T1.Z + outd * cosPhi)
+                inner.T1.X - outlookerDepth * sinPhi,
+                inner.T1.Z + outlookerDepth * cosPhi)
             : new CommonTrussPoint2(
-                inner.T1.X + outd * sinPhi,
-                inner.T1.Z + outd * cosPhi);
+                inner.T1.X + outlookerDepth * sinPhi,
+                inner.T1.Z + outlookerDepth * cosPhi);
         return OrderedProfile(new[]
         {
             inner.T1,

@@ -271,7 +271,7 @@ public static class CommonTrussGableCalculator
     private static CommonTrussMemberProfile Profile(
         string name,
         double grainAngleRadians,
-        params (double X, double Y)[] points) =>
+        params (double X, double Z)[] points) =>
         new(name, grainAngleRadians,
-            points.Select(point => new CommonTrussPoint2(point.X, point.Y)).ToArray());
+            points.Select(point => new CommonTrussPoint2(point.X, point.Z)).ToArray());
 }

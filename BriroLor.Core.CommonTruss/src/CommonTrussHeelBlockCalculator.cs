@@ -226,23 +226,22 @@ public static class CommonTrussHeelBlockCalculator
     {
         // The hole count grows with spacing: one hole below 12 in, two hole thirds below 16 in,
         // and quarters at 16 in or more. The fractions apply to bay length, not spacing.
-        IReadOnlyList<double> fractions = spacing switch
+        return spacing switch
         {
             < 12.0 => new[] { 0.5 },
             < 16.0 => new[] { 1.0 / 3.0, 2.0 / 3.0 },
             _ => new[] { 0.25, 0.50, 0.75 },
         };
-        return fractions;
     }
 
     private static IReadOnlyList<CommonTrussPoint2> BuildBlockProfile(
-        CommonTrussParameters p,
+        CommonTrussParameters parameters,
         CommonTrussHeelPlan heel,
         double ply,
         string orientation,
         string side)
     {
-        double pitchAngle = Math.Atan(p.PitchX12 / 12.0);
+        double pitchAngle = Math.Atan(parameters.PitchX12 / 12.0);
         double sine = Math.Sin(pitchAngle);
         double cosine = Math.Cos(pitchAngle);
         double tangent = Math.Tan(pitchAngle);
@@ -251,7 +250,7 @@ public static class CommonTrussHeelBlockCalculator
             // A vertical block reaches down past the plate line by the butt cut and up to the top
             // chord's vertical depth. The inner face rises by ply*tan to follow the roof slope.
             double z1 = -heel.ButtCutInches;
-            double z2 = p.TopChordDepthInches / cosine;
+            double z2 = parameters.TopChordDepthInches / cosine;
             double z3 = z2 + ply * tangent;
             return side == "LEFT"
                 ? new[]
@@ -263,10 +262,10 @@ public static class CommonTrussHeelBlockCalculator
                 }
                 : new[]
                 {
-                    new CommonTrussPoint2(p.SpanInches, z1),
-                    new CommonTrussPoint2(p.SpanInches, z2),
-                    new CommonTrussPoint2(p.SpanInches - ply, z3),
-                    new CommonTrussPoint2(p.SpanInches - ply, z1),
+                    new CommonTrussPoint2(parameters.SpanInches, z1),
+                    new CommonTrussPoint2(parameters.SpanInches, z2),
+                    new CommonTrussPoint2(parameters.SpanInches - ply, z3),
+                    new CommonTrussPoint2(parameters.SpanInches - ply, z1),
                 };
         }
 
@@ -277,8 +276,8 @@ public static class CommonTrussHeelBlockCalculator
         {
             CommonTrussPoint2 p1 = new(0.0, 0.0);
             CommonTrussPoint2 p2 = new(
-                -p.TopChordDepthInches * sine,
-                p.TopChordDepthInches * cosine);
+                -parameters.TopChordDepthInches * sine,
+                parameters.TopChordDepthInches * cosine);
             CommonTrussPoint2 p3 = new(
                 p2.X - ply * cosine,
                 p2.Z - ply * sine);
@@ -289,22 +288,22 @@ public static class CommonTrussHeelBlockCalculator
         }
         else
         {
-            CommonTrussPoint2 p1 = new(p.SpanInches, 0.0);
+            CommonTrussPoint2 p1 = new(parameters.SpanInches, 0.0);
             CommonTrussPoint2 p2 = new(
-                p.SpanInches + p.TopChordDepthInches * sine,
-                p.TopChordDepthInches * cosine);
+                parameters.SpanInches + parameters.TopChordDepthInches * sine,
+                parameters.TopChordDepthInches * cosine);
             CommonTrussPoint2 p3 = new(
                 p2.X + ply * cosine,
                 p2.Z - ply * sine);
             CommonTrussPoint2 p4 = new(
-                p.SpanInches + ply * cosine,
+                parameters.SpanInches + ply * cosine,
                 -ply * sine);
             return new[] { p1, p2, p3, p4 };
         }
     }
 
     private static IReadOnlyList<CommonTrussHeelBlockHoleSpec> BuildBlockHoles(
-        CommonTrussParameters p,
+        CommonTrussParameters parameters,
         double ply,
         string orientation,
         string side,
@@ -321,7 +320,7 @@ public static class CommonTrussHeelBlockCalculator
         {
             centerX = side == "LEFT"
                 ? ply * 0.5
-                : p.SpanInches - ply * 0.5;
+                : parameters.SpanInches - ply * 0.5;
             // On vertical blocks, holes are centred at the mid-height of the outer face and bored
             // across the ply thickness.
             centerZ = (profile[0].Z + profile[1].Z) * 0.5;
@@ -334,7 +333,7 @@ public static class CommonTrussHeelBlockCalculator
             // The X axis direction flips on the right side.
             centerX = (profile[0].X + profile[2].X) * 0.5;
             centerZ = (profile[0].Z + profile[2].Z) * 0.5;
-            double angle = Math.Atan(p.PitchX12 / 12.0);
+            double angle = Math.Atan(parameters.PitchX12 / 12.0);
             axisX = side == "LEFT"
                 ? Math.Cos(angle)
                 : -Math.Cos(angle);
@@ -356,19 +355,19 @@ public static class CommonTrussHeelBlockCalculator
     }
 
     private static PanelBuild BuildPanelMembers(
-        CommonTrussParameters p,
+        CommonTrussParameters parameters,
         CommonTrussHeelPlan heel,
         double ply,
         string side,
         BaySpec bay)
     {
         string panelName = PanelName(side, bay.Location, bay.Index);
-        double web = p.WebDepthInches;
+        double web = parameters.WebDepthInches;
         double zBottom = -heel.ButtCutInches;
         double zTop = zBottom + web;
         // This is the vertical depth of the sloped top chord at the wall line. Depth /
         // cos(atan(pitch/12)) gives about 5.45 in for 4.875 in at 6/12.
-        double topEdge = p.TopChordDepthInches / Math.Cos(Math.Atan(p.PitchX12 / 12.0));
+        double topEdge = parameters.TopChordDepthInches / Math.Cos(Math.Atan(parameters.PitchX12 / 12.0));
         double outerLine = topEdge - web;
         // The top chord must sit above the bottom chord. The space between them, outerLine - zTop,
         // is the height of the posts and diagonal, so zero or less means the heel is too short for
@@ -377,8 +376,8 @@ public static class CommonTrussHeelBlockCalculator
             throw new CommonTrussCalculationException(
                 "The resolved heel height is too small for a manufactured heel panel.");
 
-        double xMin = side == "LEFT" ? 0.0 : p.SpanInches - ply;
-        double xMax = side == "LEFT" ? ply : p.SpanInches;
+        double xMin = side == "LEFT" ? 0.0 : parameters.SpanInches - ply;
+        double xMax = side == "LEFT" ? ply : parameters.SpanInches;
 
         var members = new List<CommonTrussHeelPanelMemberSpec>(5)
         {

@@ -23,7 +23,7 @@ public static class CommonTrussGutterCalculator
         CommonTrussGutterOptions options,
         CommonTrussSoffitOptions soffitOptions,
         GutterSettings settings) =>
-        Calculate(parameters, arrayPlan, envelope, heel, options, soffitOptions, CommonTrussRoofReturnOptions.Disabled, (CommonTrussRoofReturnPlan?)null, settings);
+        Calculate(parameters, arrayPlan, envelope, heel, options, soffitOptions, CommonTrussRoofReturnOptions.Disabled, null, settings);
 
     public static CommonTrussGutterPlan Calculate(
         CommonTrussParameters parameters,

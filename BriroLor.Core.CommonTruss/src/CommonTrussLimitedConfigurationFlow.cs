@@ -71,15 +71,15 @@ namespace BriroLor.Core.CommonTruss
  /// Positional string arrays: each slot's meaning comes from its index, so inserting or reordering
  /// entries shifts every later field.
  /// </summary>
- public static CommonTrussLegacySections CreateDefaults(GlobalSettings s)=>new()
+ public static CommonTrussLegacySections CreateDefaults(GlobalSettings settings)=>new()
  {
- Advanced=new[]{YesNo(s.Sheathing.RoofSheathing),N(s.Sheathing.RoofSheathingThicknessInches),YesNo(s.Sheathing.WallSheathing),"YES","DROP","1.5","5.5","YES","16","1.5","5.5","YES","24","2x4","NO","HORIZONTAL","YES","NO","VERTICAL",YesNo(s.Sheathing.RoofCladding),"0",YesNo(s.Sheathing.RidgeCap),YesNo(s.Sheathing.WallCladding),"NO","NO","NO",YesNo(s.Sheathing.Gypsum),YesNo(s.Gutters.Gutter),s.Sheathing.WallSheathingMaterial,s.Sheathing.WallCladdingMaterial,s.Sheathing.RoofSheathingMaterial,s.Sheathing.RoofCladdingMaterial,N(s.Sheathing.WallSheathingThicknessInches),N(s.Sheathing.WallCladdingThicknessInches),"0","0","0","0","0","0","0",N(s.Sheathing.RoofCladdingThicknessInches),"0","NO","NO","empty","16","NO",s.Sheathing.WallSheathingMaterial,N(s.Sheathing.WallSheathingThicknessInches)},
+ Advanced=new[]{YesNo(settings.Sheathing.RoofSheathing),FormatNumber(settings.Sheathing.RoofSheathingThicknessInches),YesNo(settings.Sheathing.WallSheathing),"YES","DROP","1.5","5.5","YES","16","1.5","5.5","YES","24","2x4","NO","HORIZONTAL","YES","NO","VERTICAL",YesNo(settings.Sheathing.RoofCladding),"0",YesNo(settings.Sheathing.RidgeCap),YesNo(settings.Sheathing.WallCladding),"NO","NO","NO",YesNo(settings.Sheathing.Gypsum),YesNo(settings.Gutters.Gutter),settings.Sheathing.WallSheathingMaterial,settings.Sheathing.WallCladdingMaterial,settings.Sheathing.RoofSheathingMaterial,settings.Sheathing.RoofCladdingMaterial,FormatNumber(settings.Sheathing.WallSheathingThicknessInches),FormatNumber(settings.Sheathing.WallCladdingThicknessInches),"0","0","0","0","0","0","0",FormatNumber(settings.Sheathing.RoofCladdingThicknessInches),"0","NO","NO","empty","16","NO",settings.Sheathing.WallSheathingMaterial,FormatNumber(settings.Sheathing.WallSheathingThicknessInches)},
  HeelBlock=new[]{"YES","2"},
  RoofReturn=new[]{"Hip","4","12","24"},
  RoofBatten=new[]{"Type A","1.5","1.5","12","0","YES","0","NO","NO","0.75","1.5"},
- Gypsum=new[]{N(s.Sheathing.GypsumThicknessInches),"5.5","NO","1.5","1.5","24"},
- Soffit=new[]{YesNo(s.Soffit.Fascia),N(s.Soffit.FasciaThicknessInches),N(s.Soffit.FasciaDepthInches),s.Soffit.FasciaMaterial,YesNo(s.Soffit.Soffit),s.Soffit.SoffitType,N(s.Soffit.SoffitThicknessInches),N(s.Soffit.SoffitWallOffsetInches),N(s.Soffit.SoffitBoxExtensionInches),s.Soffit.SoffitMaterial},
- Gutter=new[]{s.Gutters.GutterStyle,N(s.Gutters.GutterVerticalOffsetInches),N(s.Gutters.GutterExtensionInches),YesNo(s.Gutters.Downspout),N(s.Gutters.DownspoutLengthInches),s.Gutters.DownspoutType,"NO"},
+ Gypsum=new[]{FormatNumber(settings.Sheathing.GypsumThicknessInches),"5.5","NO","1.5","1.5","24"},
+ Soffit=new[]{YesNo(settings.Soffit.Fascia),FormatNumber(settings.Soffit.FasciaThicknessInches),FormatNumber(settings.Soffit.FasciaDepthInches),settings.Soffit.FasciaMaterial,YesNo(settings.Soffit.Soffit),settings.Soffit.SoffitType,FormatNumber(settings.Soffit.SoffitThicknessInches),FormatNumber(settings.Soffit.SoffitWallOffsetInches),FormatNumber(settings.Soffit.SoffitBoxExtensionInches),settings.Soffit.SoffitMaterial},
+ Gutter=new[]{settings.Gutters.GutterStyle,FormatNumber(settings.Gutters.GutterVerticalOffsetInches),FormatNumber(settings.Gutters.GutterExtensionInches),YesNo(settings.Gutters.Downspout),FormatNumber(settings.Gutters.DownspoutLengthInches),settings.Gutters.DownspoutType,"NO"},
  Insulation=new[]{"BATT","PFG","12"}
  };
  private static string YesNo(string value)=>string.Equals(value,"YES",StringComparison.OrdinalIgnoreCase)?"YES":"NO";
@@ -87,7 +87,7 @@ namespace BriroLor.Core.CommonTruss
  /// Invariant culture with up to six decimals and no trailing zeros, so 1.50 becomes "1.5" and
  /// 0.4375 stays "0.4375".
  /// </summary>
- private static string N(double value)=>value.ToString("0.######",CultureInfo.InvariantCulture);
+ private static string FormatNumber(double value)=>value.ToString("0.######",CultureInfo.InvariantCulture);
  }
 
  public sealed class CommonTrussAssemblyPayload{public int PayloadVersion{get;set;}=1;public CommonTrussParameters Parameters{get;set;}=new();public CommonTrussLegacySections LegacySections{get;set;}=new();public CommonTrussPlacementData Placement{get;set;}=new();public string GeometryState{get;set;}="PHASE1_SCAFFOLD_ONLY";}
@@ -98,35 +98,35 @@ namespace BriroLor.Core.CommonTruss
  /// Collects every failure rather than stopping at the first; an empty list means the parameters
  /// passed.
  /// </summary>
- public static IReadOnlyList<string> Validate(CommonTrussParameters p,bool requirePlacementDimensions)
+ public static IReadOnlyList<string> Validate(CommonTrussParameters parameters,bool requirePlacementDimensions)
  {
- var e=new List<string>();
+ var errors=new List<string>();
  // Truss type matching ignores case, unlike the YES/NO checks below, which need exact upper-case
  // values.
- if(!CommonTrussConstants.TrussTypes.Contains(p.TrussType,StringComparer.OrdinalIgnoreCase))e.Add("Select a valid Common truss type.");
- if(requirePlacementDimensions&&p.SpanInches<=0)e.Add("Span must be greater than zero.");
- if(p.PitchX12<=0)e.Add("Pitch must be greater than zero.");
- if(p.OverhangLeftInches<0||p.OverhangRightInches<0)e.Add("Overhangs cannot be negative.");
- if(p.TopChordDepthInches<=0||p.BottomChordDepthInches<=0||p.WebDepthInches<=0)e.Add("Top chord, bottom chord, and web depths must be greater than zero.");
- if(p.PlyThicknessInches<=0)e.Add("Ply thickness must be greater than zero.");
+ if(!CommonTrussConstants.TrussTypes.Contains(parameters.TrussType,StringComparer.OrdinalIgnoreCase))errors.Add("Select a valid Common truss type.");
+ if(requirePlacementDimensions&&parameters.SpanInches<=0)errors.Add("Span must be greater than zero.");
+ if(parameters.PitchX12<=0)errors.Add("Pitch must be greater than zero.");
+ if(parameters.OverhangLeftInches<0||parameters.OverhangRightInches<0)errors.Add("Overhangs cannot be negative.");
+ if(parameters.TopChordDepthInches<=0||parameters.BottomChordDepthInches<=0||parameters.WebDepthInches<=0)errors.Add("Top chord, bottom chord, and web depths must be greater than zero.");
+ if(parameters.PlyThicknessInches<=0)errors.Add("Ply thickness must be greater than zero.");
  // Checks are case-sensitive, so "yes" is rejected even though
  // CommonTrussParameters.CreateDefaults would normalize it.
- if(p.RaisedHeel is not("YES"or"NO"))e.Add("Raised heel must be YES or NO.");
- if(p.RaisedHeel=="YES"&&p.HeelHeightInches<=0)e.Add("Heel height must be greater than zero when Raised Heel is YES.");
- if(requirePlacementDimensions&&p.BuildingLengthInches<=0)e.Add("Building length must be greater than zero.");
- if(p.TrussSpacingInches<=0)e.Add("Truss spacing must be greater than zero.");
- if(requirePlacementDimensions&&p.BuildingLengthInches>0)
+ if(parameters.RaisedHeel is not("YES"or"NO"))errors.Add("Raised heel must be YES or NO.");
+ if(parameters.RaisedHeel=="YES"&&parameters.HeelHeightInches<=0)errors.Add("Heel height must be greater than zero when Raised Heel is YES.");
+ if(requirePlacementDimensions&&parameters.BuildingLengthInches<=0)errors.Add("Building length must be greater than zero.");
+ if(parameters.TrussSpacingInches<=0)errors.Add("Truss spacing must be greater than zero.");
+ if(requirePlacementDimensions&&parameters.BuildingLengthInches>0)
  {
  // Subtracts 1.5 ply thicknesses from the length; with 480 in and 1.5 in ply, 477.75 in is
  // available.
- var availableBuildingDimension=p.BuildingLengthInches-p.PlyThicknessInches*1.5;
+ var availableBuildingDimension=parameters.BuildingLengthInches-parameters.PlyThicknessInches*1.5;
  // A spacing check only applies when the reduced length stays positive.
- if(availableBuildingDimension>0&&p.TrussSpacingInches>availableBuildingDimension)e.Add("Truss spacing is greater than the available building length.");
+ if(availableBuildingDimension>0&&parameters.TrussSpacingInches>availableBuildingDimension)errors.Add("Truss spacing is greater than the available building length.");
  }
- if(p.GableEndTrusses is not("YES"or"NO"or"FRONT"))e.Add("Gable end trusses must be YES, NO, or FRONT.");
- if(p.GableStudSpacingInches<=0)e.Add("Gable stud spacing must be greater than zero.");
- if(p.AdvancedRoofOptions is not("YES"or"NO"))e.Add("Advanced roof options must be YES or NO.");
- return e;
+ if(parameters.GableEndTrusses is not("YES"or"NO"or"FRONT"))errors.Add("Gable end trusses must be YES, NO, or FRONT.");
+ if(parameters.GableStudSpacingInches<=0)errors.Add("Gable stud spacing must be greater than zero.");
+ if(parameters.AdvancedRoofOptions is not("YES"or"NO"))errors.Add("Advanced roof options must be YES or NO.");
+ return errors;
  }
  }
 

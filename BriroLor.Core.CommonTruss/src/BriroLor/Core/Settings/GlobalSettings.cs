@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BriroLor.Core.Product;
 
 namespace BriroLor.Core.Settings;
 
@@ -13,7 +14,7 @@ public sealed class GlobalSettings
     /// Load rejects any value above 1. Save leaves this value as it is and separately puts a
     /// file-level "schemaVersion" into the root when that is missing.
     /// </summary>
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = ProductInfo.GlobalSettingsSchemaVersion;
     public GeneralSettings General { get; init; } = new();
     public LayerSettings Layers { get; init; } = new();
     public MaterialSettings Materials { get; init; } = new();
@@ -227,10 +228,10 @@ public sealed class JsonGlobalSettingsStore
             // The NotSupportedException thrown here is not a JsonException, so it is not caught
             // below and reaches the caller. Settings written by a newer schema are not silently
             // replaced with defaults.
-            if (settings.SchemaVersion > 1)
+            if (settings.SchemaVersion > ProductInfo.GlobalSettingsSchemaVersion)
             {
                 throw new NotSupportedException(
-                    $"Global settings schema {settings.SchemaVersion} is newer than supported schema 1.");
+                    $"Global settings schema {settings.SchemaVersion} is newer than supported schema {ProductInfo.GlobalSettingsSchemaVersion}.");
             }
             return settings;
         }

@@ -8,5 +8,5 @@ namespace BriroLor.Core.Assemblies
         string Id,
         string DisplayName,
         string ImageFile,
-        bool Phase0Implemented = false);
+        bool Implemented = false);
 }

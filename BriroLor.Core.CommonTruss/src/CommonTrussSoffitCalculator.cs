@@ -66,9 +66,9 @@ public static class CommonTrussSoffitCalculator
         if (Math.Abs(sinLambda) <= Epsilon)
             throw new CommonTrussCalculationException("Roof pitch produced an invalid gable fascia angle.");
 
-        double x = parameters.SpanInches;
-        double y = arrayPlan.PlyInches;
-        double z = arrayPlan.ArrayLengthInches;
+        double span = parameters.SpanInches;
+        double ply = arrayPlan.PlyInches;
+        double arrayLength = arrayPlan.ArrayLengthInches;
         double frontGable = options.FrontGableOverhangInches;
         double backGable = options.BackGableOverhangInches;
         double fascia = options.FasciaWidthInches;
@@ -85,7 +85,7 @@ public static class CommonTrussSoffitCalculator
         double leftEaveZ = envelope.LeftStructuralUpperTail.Z;
         double rightEaveX = envelope.RightStructuralUpperTail.X;
         double rightEaveZ = envelope.RightStructuralUpperTail.Z;
-        double ridgeX = x * 0.5;
+        double ridgeX = span * 0.5;
         double ridgeZ = envelope.UpperRoofRidge.Z;
 
         // Measured vertically, a board of depth rake that lies square to a roof of slope φ takes
@@ -136,23 +136,23 @@ public static class CommonTrussSoffitCalculator
                 break;
         }
 
-        // fyFront starts the long fascia boards past the front gable overhang and sub-fascia,
-        // shifted back by the ply thickness y. fyBack is the length to push. It always covers the
+        // fyStart starts the long fascia boards past the front gable overhang and sub-fascia,
+        // shifted back by the ply thickness. fyLength is the length to push. It always covers the
         // array and the front overhang, and only covers the back overhang when the back end is a
         // gable too.
-        double fyFront = -frontGable - fascia - y;
-        double fyBack = z + frontGable + fascia;
+        double fyStart = -frontGable - fascia - ply;
+        double fyLength = arrayLength + frontGable + fascia;
         // When GableMode is "FRONT", there is no back gable overhang, so the eave boards end at
         // the array length.
         if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
-            fyBack += backGable + fascia;
+            fyLength += backGable + fascia;
 
-        double sfyFront = -frontGable - fascia - y;
+        double sfyFront = -frontGable - fascia - ply;
         // This is the push depth of the gable-end pieces: from the outer gable face in to the wall
         // line (overhang + fascia − wall offset). It is given to XProfile with a sign so that it
         // extends back toward the building.
         double sfyFrontInner = frontGable + fascia - offset;
-        double sfyBack = z + backGable + fascia - y;
+        double sfyBack = arrayLength + backGable + fascia - ply;
         double sfyBackInner = backGable + fascia - offset;
 
         var leaves = new List<CommonTrussSoffitLeafSpec>();
@@ -215,7 +215,7 @@ public static class CommonTrussSoffitCalculator
             boxLeftBottomZ = fasciaZ1 + tanPhi * (boxLeftX - fasciaX1) - rake / cosPhi;
             boxLeftInnerBottomZ = boxLeftBottomZ + tanPhi * ffThk;
 
-            boxRightX = x + offset - extension;
+            boxRightX = span + offset - extension;
             boxRightInnerX = boxRightX - ffThk;
             boxRightTopZ = outerRZ2;
             boxRightBottomZ = fasciaRZ1 + tanPhi * (fasciaRX1 - boxRightX) - rake / cosPhi;
@@ -231,34 +231,34 @@ public static class CommonTrussSoffitCalculator
 
             wedgeRightTopZ = outerRZ2;
             wedgeRightBottomZ = fasciaRZ1 + tanPhi * (fasciaRX1 - boxRightX + ffThk) - ffDepth / cosPhi;
-            wedgeRightX = x + offset - extension - ffThk;
+            wedgeRightX = span + offset - extension - ffThk;
             wedgeRightTipX = wedgeRightX + (wedgeRightBottomZ - wedgeRightTopZ) / tanPhi;
         }
 
         if (options.FinishFasciaEnabled)
         {
-            var flpp = new[]
+            var leftEaveFasciaProfile = new[]
             {
                 new ValueTuple<double, double>(plX1, plZ1),
                 new ValueTuple<double, double>(outerX1, outerZ1),
                 new ValueTuple<double, double>(outerX2, outerZ2),
                 new ValueTuple<double, double>(innerX2, innerZ2),
             };
-            // The left eave board is pushed by -fyBack while the right one is pushed by +fyBack.
-            // Mirrored outlines have opposite windings, so XProfile's sign flip makes both extrude
-            // the same way along Y.
+            // The left eave board is pushed by -fyLength while the right one is pushed by
+            // +fyLength. Mirrored outlines have opposite windings, so XProfile's sign flip makes
+            // both extrude the same way along Y.
             leaves.Add(
                 XProfile(
                     "FASCIA_LEFT",
                     "FINISH_FASCIA",
-                    flpp,
-                    fyFront,
-                    -fyBack,
+                    leftEaveFasciaProfile,
+                    fyStart,
+                    -fyLength,
                     options.FinishFasciaMaterialId,
                     "LEFT",
                     ""));
 
-            var flpp2 = new[]
+            var rightEaveFasciaProfile = new[]
             {
                 new ValueTuple<double, double>(plRX1, plRZ1),
                 new ValueTuple<double, double>(outerRX1, outerRZ1),
@@ -269,9 +269,9 @@ public static class CommonTrussSoffitCalculator
                 XProfile(
                     "FASCIA_RIGHT",
                     "FINISH_FASCIA",
-                    flpp2,
-                    fyFront,
-                    fyBack,
+                    rightEaveFasciaProfile,
+                    fyStart,
+                    fyLength,
                     options.FinishFasciaMaterialId,
                     "RIGHT",
                     ""));
@@ -292,13 +292,13 @@ public static class CommonTrussSoffitCalculator
                 : fasciaRZ1 - tanPhi * ffThk;
             double gableInnerRidgeZ = ridgeZ - Math.Sin(lambda + phi) * ffDepth / sinLambda;
 
-            ValueTuple<double, double>[] flppL;
-            ValueTuple<double, double>[] flppR;
+            ValueTuple<double, double>[] leftGableFasciaProfile;
+            ValueTuple<double, double>[] rightGableFasciaProfile;
             // In BOX mode the gable fascia is cut off level at the box top (outerZ2) up to the
             // wedge tip. Otherwise it ends on a line parallel to the slope, ffDepth/cos φ below.
             if (soffitMode is "BOX")
             {
-                flppL = new[]
+                leftGableFasciaProfile = new[]
                 {
                     new ValueTuple<double, double>(gableLeftX, gableLeftZ),
                     new ValueTuple<double, double>(ridgeX, ridgeZ),
@@ -306,7 +306,7 @@ public static class CommonTrussSoffitCalculator
                     new ValueTuple<double, double>(wedgeLeftTipX, outerZ2),
                     new ValueTuple<double, double>(gableLeftX, outerZ2),
                 };
-                flppR = new[]
+                rightGableFasciaProfile = new[]
                 {
                     new ValueTuple<double, double>(gableRightX, gableRightZ),
                     new ValueTuple<double, double>(ridgeX, ridgeZ),
@@ -317,14 +317,14 @@ public static class CommonTrussSoffitCalculator
             }
             else
             {
-                flppL = new[]
+                leftGableFasciaProfile = new[]
                 {
                     new ValueTuple<double, double>(gableLeftX, gableLeftZ),
                     new ValueTuple<double, double>(ridgeX, ridgeZ),
                     new ValueTuple<double, double>(gableInnerRidgeX, gableInnerRidgeZ),
                     new ValueTuple<double, double>(gableLeftX, gableLeftZ - ffDepth / cosPhi),
                 };
-                flppR = new[]
+                rightGableFasciaProfile = new[]
                 {
                     new ValueTuple<double, double>(gableRightX, gableRightZ),
                     new ValueTuple<double, double>(ridgeX, ridgeZ),
@@ -340,7 +340,7 @@ public static class CommonTrussSoffitCalculator
                 XProfile(
                     "FASCIA_LEFT_FRONT",
                     "FINISH_FASCIA",
-                    flppL,
+                    leftGableFasciaProfile,
                     sfyFront,
                     -ffThk,
                     options.FinishFasciaMaterialId,
@@ -350,7 +350,7 @@ public static class CommonTrussSoffitCalculator
                 XProfile(
                     "FASCIA_RIGHT_FRONT",
                     "FINISH_FASCIA",
-                    flppR,
+                    rightGableFasciaProfile,
                     sfyFront,
                     ffThk,
                     options.FinishFasciaMaterialId,
@@ -365,7 +365,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_LEFT_BACK",
                         "FINISH_FASCIA",
-                        flppL,
+                        leftGableFasciaProfile,
                         sfyBack,
                         ffThk,
                         options.FinishFasciaMaterialId,
@@ -375,7 +375,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_RIGHT_BACK",
                         "FINISH_FASCIA",
-                        flppR,
+                        rightGableFasciaProfile,
                         sfyBack,
                         -ffThk,
                         options.FinishFasciaMaterialId,
@@ -387,27 +387,27 @@ public static class CommonTrussSoffitCalculator
             // box and wedge coordinates, which are computed only in BOX mode and stay 0 otherwise.
             if (soffitMode is "BOX")
             {
-                var ffb1 = new[]
+                var leftBoxProfile = new[]
                 {
                     new ValueTuple<double, double>(boxLeftX, boxLeftTopZ),
                     new ValueTuple<double, double>(boxLeftInnerX, boxLeftTopZ),
                     new ValueTuple<double, double>(boxLeftInnerX, boxLeftInnerBottomZ),
                     new ValueTuple<double, double>(boxLeftX, boxLeftBottomZ),
                 };
-                var ffb2 = new[]
+                var rightBoxProfile = new[]
                 {
                     new ValueTuple<double, double>(boxRightX, boxRightTopZ),
                     new ValueTuple<double, double>(boxRightInnerX, boxRightTopZ),
                     new ValueTuple<double, double>(boxRightInnerX, boxRightInnerBottomZ),
                     new ValueTuple<double, double>(boxRightX, boxRightBottomZ),
                 };
-                var ffw1 = new[]
+                var leftWedgeProfile = new[]
                 {
                     new ValueTuple<double, double>(wedgeLeftX, wedgeLeftTopZ),
                     new ValueTuple<double, double>(wedgeLeftX, wedgeLeftBottomZ),
                     new ValueTuple<double, double>(wedgeLeftTipX, wedgeLeftTopZ),
                 };
-                var ffw2 = new[]
+                var rightWedgeProfile = new[]
                 {
                     new ValueTuple<double, double>(wedgeRightX, wedgeRightTopZ),
                     new ValueTuple<double, double>(wedgeRightX, wedgeRightBottomZ),
@@ -418,7 +418,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_BOX_LEFT_FRONT",
                         "FINISH_FASCIA",
-                        ffb1,
+                        leftBoxProfile,
                         sfyFront,
                         -sfyFrontInner,
                         options.FinishFasciaMaterialId,
@@ -428,7 +428,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_BOX_RIGHT_FRONT",
                         "FINISH_FASCIA",
-                        ffb2,
+                        rightBoxProfile,
                         sfyFront,
                         sfyFrontInner,
                         options.FinishFasciaMaterialId,
@@ -438,7 +438,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_WEDGE_LEFT_FRONT",
                         "FINISH_FASCIA",
-                        ffw1,
+                        leftWedgeProfile,
                         sfyFront,
                         ffThk,
                         options.FinishFasciaMaterialId,
@@ -448,7 +448,7 @@ public static class CommonTrussSoffitCalculator
                     XProfile(
                         "FASCIA_WEDGE_RIGHT_FRONT",
                         "FINISH_FASCIA",
-                        ffw2,
+                        rightWedgeProfile,
                         sfyFront,
                         -ffThk,
                         options.FinishFasciaMaterialId,
@@ -461,7 +461,7 @@ public static class CommonTrussSoffitCalculator
                         XProfile(
                             "FASCIA_BOX_LEFT_BACK",
                             "FINISH_FASCIA",
-                            ffb1,
+                            leftBoxProfile,
                             sfyBack,
                             sfyBackInner,
                             options.FinishFasciaMaterialId,
@@ -471,7 +471,7 @@ public static class CommonTrussSoffitCalculator
                         XProfile(
                             "FASCIA_BOX_RIGHT_BACK",
                             "FINISH_FASCIA",
-                            ffb2,
+                            rightBoxProfile,
                             sfyBack,
                             -sfyBackInner,
                             options.FinishFasciaMaterialId,
@@ -481,7 +481,7 @@ public static class CommonTrussSoffitCalculator
                         XProfile(
                             "FASCIA_WEDGE_LEFT_BACK",
                             "FINISH_FASCIA",
-                            ffw1,
+                            leftWedgeProfile,
                             sfyBack,
                             -ffThk,
                             options.FinishFasciaMaterialId,
@@ -491,7 +491,7 @@ public static class CommonTrussSoffitCalculator
                         XProfile(
                             "FASCIA_WEDGE_RIGHT_BACK",
                             "FINISH_FASCIA",
-                            ffw2,
+                            rightWedgeProfile,
                             sfyBack,
                             ffThk,
                             options.FinishFasciaMaterialId,
@@ -547,7 +547,7 @@ public static class CommonTrussSoffitCalculator
                 // wall-offset line.
                 double suWallLZ1 = suLZ1 + tanPhi * (suWallLX - suLX1);
                 double suWallLZ2 = suWallLZ1 - soffitThk / cosPhi;
-                double suWallRX = x + offset;
+                double suWallRX = span + offset;
                 double suWallRZ1 = suRZ1 + tanPhi * (suRX1 - suWallRX);
                 double suWallRZ2 = suWallRZ1 - soffitThk / cosPhi;
 
@@ -622,56 +622,56 @@ public static class CommonTrussSoffitCalculator
                 soffitRight = new[]
                 {
                     new ValueTuple<double, double>(fasciaRX1, fasciaRZ2),
-                    new ValueTuple<double, double>(x + offset, fasciaRZ2),
-                    new ValueTuple<double, double>(x + offset, fasciaRZ2 - soffitThk),
+                    new ValueTuple<double, double>(span + offset, fasciaRZ2),
+                    new ValueTuple<double, double>(span + offset, fasciaRZ2 - soffitThk),
                     new ValueTuple<double, double>(fasciaRX1, fasciaRZ2 - soffitThk),
                 };
 
-                double sugm = leftEaveX - fascia;
-                double sugn = rightEaveX + fascia;
-                double sugk1 = ridgeX - Math.Cos(lambda + phi) * rake / sinLambda;
-                double sugk2 = sugk1 - Math.Cos(lambda + phi) * soffitThk / sinLambda;
-                double sugLeftZ = bevelLeftZ - fascia * tanPhi;
-                double sugRightZ = bevelRightZ - fascia * tanPhi;
-                double sugz1 = ridgeZ - Math.Sin(lambda + phi) * rake / sinLambda;
-                double sugz2 = sugz1 - Math.Sin(lambda + phi) * soffitThk / sinLambda;
+                double gableSoffitLeftX = leftEaveX - fascia;
+                double gableSoffitRightX = rightEaveX + fascia;
+                double rakeX = ridgeX - Math.Cos(lambda + phi) * rake / sinLambda;
+                double rakeInnerX = rakeX - Math.Cos(lambda + phi) * soffitThk / sinLambda;
+                double gableSoffitLeftZ = bevelLeftZ - fascia * tanPhi;
+                double gableSoffitRightZ = bevelRightZ - fascia * tanPhi;
+                double rakeZ = ridgeZ - Math.Sin(lambda + phi) * rake / sinLambda;
+                double rakeInnerZ = rakeZ - Math.Sin(lambda + phi) * soffitThk / sinLambda;
 
                 soffitGableLeft = new[]
                 {
-                    new ValueTuple<double, double>(sugm, sugLeftZ),
-                    new ValueTuple<double, double>(sugk1, sugz1),
-                    new ValueTuple<double, double>(sugk2, sugz2),
-                    new ValueTuple<double, double>(sugm, sugLeftZ - soffitThk / cosPhi),
+                    new ValueTuple<double, double>(gableSoffitLeftX, gableSoffitLeftZ),
+                    new ValueTuple<double, double>(rakeX, rakeZ),
+                    new ValueTuple<double, double>(rakeInnerX, rakeInnerZ),
+                    new ValueTuple<double, double>(gableSoffitLeftX, gableSoffitLeftZ - soffitThk / cosPhi),
                 };
                 soffitGableRight = new[]
                 {
-                    new ValueTuple<double, double>(sugn, sugRightZ),
-                    new ValueTuple<double, double>(sugk1, sugz1),
-                    new ValueTuple<double, double>(sugk2, sugz2),
-                    new ValueTuple<double, double>(sugn, sugRightZ - soffitThk / cosPhi),
+                    new ValueTuple<double, double>(gableSoffitRightX, gableSoffitRightZ),
+                    new ValueTuple<double, double>(rakeX, rakeZ),
+                    new ValueTuple<double, double>(rakeInnerX, rakeInnerZ),
+                    new ValueTuple<double, double>(gableSoffitRightX, gableSoffitRightZ - soffitThk / cosPhi),
                 };
             }
             else
             {
-                double sugk1 = ridgeX - Math.Cos(lambda + phi) * rake / sinLambda;
-                double sugk2 = sugk1 - Math.Cos(lambda + phi) * soffitThk / sinLambda;
-                double sugz1 = ridgeZ - Math.Sin(lambda + phi) * rake / sinLambda;
-                double sugz2 = sugz1 - Math.Sin(lambda + phi) * soffitThk / sinLambda;
+                double rakeX = ridgeX - Math.Cos(lambda + phi) * rake / sinLambda;
+                double rakeInnerX = rakeX - Math.Cos(lambda + phi) * soffitThk / sinLambda;
+                double rakeZ = ridgeZ - Math.Sin(lambda + phi) * rake / sinLambda;
+                double rakeInnerZ = rakeZ - Math.Sin(lambda + phi) * soffitThk / sinLambda;
 
                 // The BOX-mode gable soffit starts at the inner bottom corner of the box fascia.
                 // This makes it sit against the box.
                 soffitGableLeft = new[]
                 {
                     new ValueTuple<double, double>(boxLeftInnerX, boxLeftInnerBottomZ),
-                    new ValueTuple<double, double>(sugk1, sugz1),
-                    new ValueTuple<double, double>(sugk2, sugz2),
+                    new ValueTuple<double, double>(rakeX, rakeZ),
+                    new ValueTuple<double, double>(rakeInnerX, rakeInnerZ),
                     new ValueTuple<double, double>(boxLeftInnerX, boxLeftInnerBottomZ - soffitThk / cosPhi),
                 };
                 soffitGableRight = new[]
                 {
                     new ValueTuple<double, double>(boxRightInnerX, boxRightInnerBottomZ),
-                    new ValueTuple<double, double>(sugk1, sugz1),
-                    new ValueTuple<double, double>(sugk2, sugz2),
+                    new ValueTuple<double, double>(rakeX, rakeZ),
+                    new ValueTuple<double, double>(rakeInnerX, rakeInnerZ),
                     new ValueTuple<double, double>(boxRightInnerX, boxRightInnerBottomZ - soffitThk / cosPhi),
                 };
                 soffitLeft = new[]
@@ -684,8 +684,8 @@ public static class CommonTrussSoffitCalculator
                 soffitRight = new[]
                 {
                     new ValueTuple<double, double>(fasciaRX1, fasciaRZ2),
-                    new ValueTuple<double, double>(x + offset, fasciaRZ2),
-                    new ValueTuple<double, double>(x + offset, fasciaRZ2 - soffitThk),
+                    new ValueTuple<double, double>(span + offset, fasciaRZ2),
+                    new ValueTuple<double, double>(span + offset, fasciaRZ2 - soffitThk),
                     new ValueTuple<double, double>(fasciaRX1, fasciaRZ2 - soffitThk),
                 };
             }
@@ -695,25 +695,25 @@ public static class CommonTrussSoffitCalculator
             // cross-section pushed along Y.
             if (soffitMode is "BOX" && extension > 0)
             {
-                double suBoxFrontY = -frontGable - fascia - y;
-                double suBoxFrontWallY = -offset - y;
-                double suBoxBackWallY = z + offset - y;
-                double suBoxBackY = z + backGable + fascia - y;
-                double suBoxEndY = z - y;
+                double suBoxFrontY = -frontGable - fascia - ply;
+                double suBoxFrontWallY = -offset - ply;
+                double suBoxBackWallY = arrayLength + offset - ply;
+                double suBoxBackY = arrayLength + backGable + fascia - ply;
+                double suBoxEndY = arrayLength - ply;
                 double suBoxLX = fasciaX1;
                 double suBoxLWallX = -offset;
                 double suBoxLEndX = -offset + extension;
                 double suBoxRX = fasciaRX1;
-                double suBoxRWallX = x + offset;
-                double suBoxREndX = x + offset - extension;
+                double suBoxRWallX = span + offset;
+                double suBoxREndX = span + offset - extension;
 
-                ValueTuple<double, double>[] subp1, subp2;
-                // If the back end is not a gable, the plan outline stops at the array end (z − y).
-                // If it is, the notch repeats at the back wall and the outline runs out to the
-                // back overhang.
+                ValueTuple<double, double>[] leftBoxSoffitOutline, rightBoxSoffitOutline;
+                // If the back end is not a gable, the plan outline stops at the array end
+                // (arrayLength − ply). If it is, the notch repeats at the back wall and the outline
+                // runs out to the back overhang.
                 if (string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                 {
-                    subp1 = new[]
+                    leftBoxSoffitOutline = new[]
                     {
                         new ValueTuple<double, double>(suBoxLX, suBoxFrontY),
                         new ValueTuple<double, double>(suBoxLEndX, suBoxFrontY),
@@ -722,7 +722,7 @@ public static class CommonTrussSoffitCalculator
                         new ValueTuple<double, double>(suBoxLWallX, suBoxEndY),
                         new ValueTuple<double, double>(suBoxLX, suBoxEndY),
                     };
-                    subp2 = new[]
+                    rightBoxSoffitOutline = new[]
                     {
                         new ValueTuple<double, double>(suBoxRX, suBoxFrontY),
                         new ValueTuple<double, double>(suBoxREndX, suBoxFrontY),
@@ -734,7 +734,7 @@ public static class CommonTrussSoffitCalculator
                 }
                 else
                 {
-                    subp1 = new[]
+                    leftBoxSoffitOutline = new[]
                     {
                         new ValueTuple<double, double>(suBoxLX, suBoxFrontY),
                         new ValueTuple<double, double>(suBoxLEndX, suBoxFrontY),
@@ -745,7 +745,7 @@ public static class CommonTrussSoffitCalculator
                         new ValueTuple<double, double>(suBoxLEndX, suBoxBackY),
                         new ValueTuple<double, double>(suBoxLX, suBoxBackY),
                     };
-                    subp2 = new[]
+                    rightBoxSoffitOutline = new[]
                     {
                         new ValueTuple<double, double>(suBoxRX, suBoxFrontY),
                         new ValueTuple<double, double>(suBoxREndX, suBoxFrontY),
@@ -762,7 +762,7 @@ public static class CommonTrussSoffitCalculator
                     YProfile(
                         "SOFFIT_LEFT",
                         "SOFFIT",
-                        subp1,
+                        leftBoxSoffitOutline,
                         fasciaZ2,
                         -soffitThk,
                         options.SoffitMaterialId,
@@ -772,7 +772,7 @@ public static class CommonTrussSoffitCalculator
                     YProfile(
                         "SOFFIT_RIGHT",
                         "SOFFIT",
-                        subp2,
+                        rightBoxSoffitOutline,
                         fasciaRZ2,
                         soffitThk,
                         options.SoffitMaterialId,
@@ -786,15 +786,15 @@ public static class CommonTrussSoffitCalculator
                 // only between the wall-offset lines.
                 if (soffitMode is "BOX")
                 {
-                    soffitStartY = -frontGable - fascia - y;
-                    soffitLength = z + frontGable + fascia;
+                    soffitStartY = -frontGable - fascia - ply;
+                    soffitLength = arrayLength + frontGable + fascia;
                     if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                         soffitLength += backGable + fascia;
                 }
                 else
                 {
-                    soffitStartY = -offset - y;
-                    soffitLength = z + offset;
+                    soffitStartY = -offset - ply;
+                    soffitLength = arrayLength + offset;
                     if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                         soffitLength += offset;
                 }
@@ -821,8 +821,8 @@ public static class CommonTrussSoffitCalculator
                         ""));
             }
 
-            double suFrontY1 = -frontGable - fascia - y;
-            double suFrontY2 = frontGable + fascia - offset;
+            double suFrontY = -frontGable - fascia - ply;
+            double suFrontDepth = frontGable + fascia - offset;
 
             // Box mode names the gable soffits front-first and the other modes side-first. Both
             // naming schemes still give unique names.
@@ -831,8 +831,8 @@ public static class CommonTrussSoffitCalculator
                     soffitMode is "BOX" ? "SOFFIT_FRONT_LEFT" : "SOFFIT_LEFT_FRONT",
                     "SOFFIT",
                     soffitGableLeft,
-                    suFrontY1,
-                    suFrontY2,
+                    suFrontY,
+                    suFrontDepth,
                     options.SoffitMaterialId,
                     "LEFT",
                     "FRONT"));
@@ -841,23 +841,23 @@ public static class CommonTrussSoffitCalculator
                     soffitMode is "BOX" ? "SOFFIT_FRONT_RIGHT" : "SOFFIT_RIGHT_FRONT",
                     "SOFFIT",
                     soffitGableRight,
-                    suFrontY1,
-                    -suFrontY2,
+                    suFrontY,
+                    -suFrontDepth,
                     options.SoffitMaterialId,
                     "RIGHT",
                     "FRONT"));
 
             if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
             {
-                double suCx = z + backGable + fascia - y;
-                double suCy = backGable + fascia - offset;
+                double backY = arrayLength + backGable + fascia - ply;
+                double backDepth = backGable + fascia - offset;
                 leaves.Add(
                     XProfile(
                         soffitMode is "BOX" ? "SOFFIT_BACK_LEFT" : "SOFFIT_LEFT_BACK",
                         "SOFFIT",
                         soffitGableLeft,
-                        suCx,
-                        -suCy,
+                        backY,
+                        -backDepth,
                         options.SoffitMaterialId,
                         "LEFT",
                         "BACK"));
@@ -866,8 +866,8 @@ public static class CommonTrussSoffitCalculator
                         soffitMode is "BOX" ? "SOFFIT_BACK_RIGHT" : "SOFFIT_RIGHT_BACK",
                         "SOFFIT",
                         soffitGableRight,
-                        suCx,
-                        suCy,
+                        backY,
+                        backDepth,
                         options.SoffitMaterialId,
                         "RIGHT",
                         "BACK"));
@@ -919,9 +919,9 @@ public static class CommonTrussSoffitCalculator
         double returnExtension = roofReturnPlan.ExtensionInches;
         double returnLength = roofReturnPlan.LengthInches;
 
-        double x = parameters.SpanInches;
-        double y = arrayPlan.PlyInches;
-        double z = arrayPlan.ArrayLengthInches;
+        double span = parameters.SpanInches;
+        double ply = arrayPlan.PlyInches;
+        double arrayLength = arrayPlan.ArrayLengthInches;
         double frontGable = options.FrontGableOverhangInches;
         double backGable = options.BackGableOverhangInches;
         double rake = options.RakeBoardDepthInches;
@@ -941,26 +941,26 @@ public static class CommonTrussSoffitCalculator
 
         // The outer sub-fascia face lies fascia·cos φ out for SQUARE boards and a full fascia
         // width out otherwise.
-        double pLfwx = leftEaveX - (roofReturnPlan.FasciaType is "SQUARE" ? fascia * cosPhi : fascia);
-        double pLfmx = rightEaveX + (roofReturnPlan.FasciaType is "SQUARE" ? fascia * cosPhi : fascia);
-        double pLfw0 = roofReturnPlan.Fy2LeftInches;
-        double pLfw1 = roofReturnPlan.Fy2RightInches;
+        double leftFasciaOuterX = leftEaveX - (roofReturnPlan.FasciaType is "SQUARE" ? fascia * cosPhi : fascia);
+        double rightFasciaOuterX = rightEaveX + (roofReturnPlan.FasciaType is "SQUARE" ? fascia * cosPhi : fascia);
+        double leftFasciaTopZ = roofReturnPlan.Fy2LeftInches;
+        double rightFasciaTopZ = roofReturnPlan.Fy2RightInches;
 
-        double pLfp0, pLfp1;
+        double leftFasciaBottomZ, rightFasciaBottomZ;
         if (roofReturnPlan.FasciaType is "SQUARE")
         {
-            pLfp0 = pLfw0 - fasciaDepth * cosPhi;
-            pLfp1 = pLfw1 - fasciaDepth * cosPhi;
+            leftFasciaBottomZ = leftFasciaTopZ - fasciaDepth * cosPhi;
+            rightFasciaBottomZ = rightFasciaTopZ - fasciaDepth * cosPhi;
         }
         else if (roofReturnPlan.FasciaType is "BEVEL")
         {
-            pLfp0 = leftEaveZ - fasciaDepth;
-            pLfp1 = rightEaveZ - fasciaDepth;
+            leftFasciaBottomZ = leftEaveZ - fasciaDepth;
+            rightFasciaBottomZ = rightEaveZ - fasciaDepth;
         }
         else
         {
-            pLfp0 = pLfw0 - fasciaDepth;
-            pLfp1 = pLfw1 - fasciaDepth;
+            leftFasciaBottomZ = leftFasciaTopZ - fasciaDepth;
+            rightFasciaBottomZ = rightFasciaTopZ - fasciaDepth;
         }
 
         ValueTuple<double, double> LeftFrontTop, LeftBackTop, RightFrontTop, RightBackTop;
@@ -971,10 +971,10 @@ public static class CommonTrussSoffitCalculator
         // extension − overhang using the return plan's angles.
         if (frontGable >= returnExtension && backGable >= returnExtension)
         {
-            LeftFrontTop = LeftBackTop = new ValueTuple<double, double>(leftEaveX - fascia, pLfw0);
-            LeftFrontBottom = LeftBackBottom = new ValueTuple<double, double>(leftEaveX - fascia + rake / sinPhi, pLfw0);
-            RightFrontTop = RightBackTop = new ValueTuple<double, double>(rightEaveX + fascia, pLfw1);
-            RightFrontBottom = RightBackBottom = new ValueTuple<double, double>(rightEaveX + fascia - rake / sinPhi, pLfw1);
+            LeftFrontTop = LeftBackTop = new ValueTuple<double, double>(leftEaveX - fascia, leftFasciaTopZ);
+            LeftFrontBottom = LeftBackBottom = new ValueTuple<double, double>(leftEaveX - fascia + rake / sinPhi, leftFasciaTopZ);
+            RightFrontTop = RightBackTop = new ValueTuple<double, double>(rightEaveX + fascia, rightFasciaTopZ);
+            RightFrontBottom = RightBackBottom = new ValueTuple<double, double>(rightEaveX + fascia - rake / sinPhi, rightFasciaTopZ);
         }
         else
         {
@@ -1001,21 +1001,21 @@ public static class CommonTrussSoffitCalculator
 
         var leaves = new List<CommonTrussSoffitLeafSpec>();
 
-        double ffLeftX = pLfwx;
-        double ffLeftOuterX = pLfwx - ffThk;
-        double ffLeftTopZ = pLfw0;
-        double ffLeftBottomZ = pLfw0 - ffDepth;
-        double ffRightX = pLfmx;
-        double ffRightOuterX = pLfmx + ffThk;
-        double ffRightTopZ = pLfw1;
-        double ffRightBottomZ = pLfw1 - ffDepth;
+        double ffLeftX = leftFasciaOuterX;
+        double ffLeftOuterX = leftFasciaOuterX - ffThk;
+        double ffLeftTopZ = leftFasciaTopZ;
+        double ffLeftBottomZ = leftFasciaTopZ - ffDepth;
+        double ffRightX = rightFasciaOuterX;
+        double ffRightOuterX = rightFasciaOuterX + ffThk;
+        double ffRightTopZ = rightFasciaTopZ;
+        double ffRightBottomZ = rightFasciaTopZ - ffDepth;
 
         if (options.FinishFasciaEnabled)
         {
-            double fyStart = -returnExtension - fascia - y;
-            double fyLength = z + returnExtension + fascia;
+            double fyStart = -returnExtension - fascia - ply;
+            double fyLength = arrayLength + returnExtension + fascia;
             if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
-                fyLength = z + 2 * returnExtension + 2 * fascia;
+                fyLength = arrayLength + 2 * returnExtension + 2 * fascia;
 
             leaves.Add(XProfile("FASCIA_LEFT", "FINISH_FASCIA",
                 new[]
@@ -1036,7 +1036,7 @@ public static class CommonTrussSoffitCalculator
                 },
                 fyStart, fyLength, options.FinishFasciaMaterialId, "RIGHT", ""));
 
-            double gableFrontY = -frontGable - fascia - y;
+            double gableFrontY = -frontGable - fascia - ply;
 
             leaves.Add(XProfile("FASCIA_LEFT_FRONT", "FINISH_FASCIA",
                 FinishFasciaGableProfile("LEFT", "FRONT"),
@@ -1048,7 +1048,7 @@ public static class CommonTrussSoffitCalculator
 
             if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
             {
-                double gableBackY = z + backGable + fascia - y;
+                double gableBackY = arrayLength + backGable + fascia - ply;
 
                 leaves.Add(XProfile("FASCIA_LEFT_BACK", "FINISH_FASCIA",
                     FinishFasciaGableProfile("LEFT", "BACK"),
@@ -1059,16 +1059,16 @@ public static class CommonTrussSoffitCalculator
                     gableBackY, -ffThk, options.FinishFasciaMaterialId, "RIGHT", "BACK"));
             }
 
-            double returnFrontY = -returnExtension - fascia - y;
+            double returnFrontY = -returnExtension - fascia - ply;
             double returnDepth = returnExtension + fascia - offset;
-            double returnBackY = z + returnExtension + fascia - y;
+            double returnBackY = arrayLength + returnExtension + fascia - ply;
 
             if (returnType is "HIP")
             {
                 // The hip box starts one return length in from the left overhang edge. For
                 // example, with overhang 12, fascia 1.5 and length 24: −12 − 1.5 + 24 + 3 = 13.5.
                 double hipLeftX = -parameters.OverhangLeftInches - fascia + returnLength + 2 * fascia;
-                double hipRightX = x + parameters.OverhangRightInches + fascia - returnLength - 2 * fascia;
+                double hipRightX = span + parameters.OverhangRightInches + fascia - returnLength - 2 * fascia;
                 double hipLeftInnerX = hipLeftX + ffThk;
                 double hipRightInnerX = hipRightX - ffThk;
 
@@ -1088,15 +1088,15 @@ public static class CommonTrussSoffitCalculator
                 };
                 var extLeft = new[]
                 {
-                    new ValueTuple<double, double>(pLfwx - ffThk, ffLeftTopZ),
-                    new ValueTuple<double, double>(pLfwx - ffThk, ffLeftBottomZ),
+                    new ValueTuple<double, double>(leftFasciaOuterX - ffThk, ffLeftTopZ),
+                    new ValueTuple<double, double>(leftFasciaOuterX - ffThk, ffLeftBottomZ),
                     new ValueTuple<double, double>(hipLeftX + ffThk, ffLeftBottomZ),
                     new ValueTuple<double, double>(hipLeftX + ffThk, ffLeftTopZ),
                 };
                 var extRight = new[]
                 {
-                    new ValueTuple<double, double>(pLfmx + ffThk, ffRightTopZ),
-                    new ValueTuple<double, double>(pLfmx + ffThk, ffRightBottomZ),
+                    new ValueTuple<double, double>(rightFasciaOuterX + ffThk, ffRightTopZ),
+                    new ValueTuple<double, double>(rightFasciaOuterX + ffThk, ffRightBottomZ),
                     new ValueTuple<double, double>(hipRightX - ffThk, ffRightBottomZ),
                     new ValueTuple<double, double>(hipRightX - ffThk, ffRightTopZ),
                 };
@@ -1142,10 +1142,10 @@ public static class CommonTrussSoffitCalculator
                 // outer face. It uses the left fascia heights for the whole width.
                 var fullReturn = new[]
                 {
-                    new ValueTuple<double, double>(pLfwx - ffThk, ffLeftTopZ),
-                    new ValueTuple<double, double>(pLfwx - ffThk, ffLeftBottomZ),
-                    new ValueTuple<double, double>(pLfmx + ffThk, ffLeftBottomZ),
-                    new ValueTuple<double, double>(pLfmx + ffThk, ffLeftTopZ),
+                    new ValueTuple<double, double>(leftFasciaOuterX - ffThk, ffLeftTopZ),
+                    new ValueTuple<double, double>(leftFasciaOuterX - ffThk, ffLeftBottomZ),
+                    new ValueTuple<double, double>(rightFasciaOuterX + ffThk, ffLeftBottomZ),
+                    new ValueTuple<double, double>(rightFasciaOuterX + ffThk, ffLeftTopZ),
                 };
 
                 leaves.Add(XProfile("FASCIA_FRONT", "FINISH_FASCIA",
@@ -1163,128 +1163,128 @@ public static class CommonTrussSoffitCalculator
 
         if (options.SoffitEnabled)
         {
-            double box = -returnExtension - fascia - y;
-            double boy = z - y;
-            double boz = -frontGable - fascia - y;
-            double boaa = frontGable + fascia - offset;
+            double returnFrontY = -returnExtension - fascia - ply;
+            double arrayEndY = arrayLength - ply;
+            double gableFrontY = -frontGable - fascia - ply;
+            double gableFrontDepth = frontGable + fascia - offset;
 
             double wallLeftX = -offset;
-            double wallRightX = x + offset;
-            double frontWallY = -offset - y;
-            double backWallY = z + offset - y;
-            double returnBackY = z + returnExtension + fascia - y;
+            double wallRightX = span + offset;
+            double frontWallY = -offset - ply;
+            double backWallY = arrayLength + offset - ply;
+            double returnBackY = arrayLength + returnExtension + fascia - ply;
 
             if (returnType is "HIP")
             {
-                double bnb = -parameters.OverhangLeftInches - fascia + returnLength + 2 * fascia;
-                double bnc = x + parameters.OverhangRightInches + fascia - returnLength - 2 * fascia;
+                double hipLeftX = -parameters.OverhangLeftInches - fascia + returnLength + 2 * fascia;
+                double hipRightX = span + parameters.OverhangRightInches + fascia - returnLength - 2 * fascia;
 
-                ValueTuple<double, double>[] archc, arhhc;
+                ValueTuple<double, double>[] leftSoffitOutline, rightSoffitOutline;
                 // As in the eave box above, the hip soffit plan outlines stop at the array end
                 // unless the back end is a gable.
                 if (string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                 {
-                    archc = new[]
+                    leftSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfwx, box),
-                        new ValueTuple<double, double>(bnb, box),
-                        new ValueTuple<double, double>(bnb, frontWallY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(hipLeftX, returnFrontY),
+                        new ValueTuple<double, double>(hipLeftX, frontWallY),
                         new ValueTuple<double, double>(wallLeftX, frontWallY),
-                        new ValueTuple<double, double>(wallLeftX, boy),
-                        new ValueTuple<double, double>(pLfwx, boy),
+                        new ValueTuple<double, double>(wallLeftX, arrayEndY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, arrayEndY),
                     };
-                    arhhc = new[]
+                    rightSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfmx, box),
-                        new ValueTuple<double, double>(bnc, box),
-                        new ValueTuple<double, double>(bnc, frontWallY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(hipRightX, returnFrontY),
+                        new ValueTuple<double, double>(hipRightX, frontWallY),
                         new ValueTuple<double, double>(wallRightX, frontWallY),
-                        new ValueTuple<double, double>(wallRightX, boy),
-                        new ValueTuple<double, double>(pLfmx, boy),
+                        new ValueTuple<double, double>(wallRightX, arrayEndY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, arrayEndY),
                     };
                 }
                 else
                 {
-                    archc = new[]
+                    leftSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfwx, box),
-                        new ValueTuple<double, double>(bnb, box),
-                        new ValueTuple<double, double>(bnb, frontWallY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(hipLeftX, returnFrontY),
+                        new ValueTuple<double, double>(hipLeftX, frontWallY),
                         new ValueTuple<double, double>(wallLeftX, frontWallY),
                         new ValueTuple<double, double>(wallLeftX, backWallY),
-                        new ValueTuple<double, double>(bnb, backWallY),
-                        new ValueTuple<double, double>(bnb, returnBackY),
-                        new ValueTuple<double, double>(pLfwx, returnBackY),
+                        new ValueTuple<double, double>(hipLeftX, backWallY),
+                        new ValueTuple<double, double>(hipLeftX, returnBackY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnBackY),
                     };
-                    arhhc = new[]
+                    rightSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfmx, box),
-                        new ValueTuple<double, double>(bnc, box),
-                        new ValueTuple<double, double>(bnc, frontWallY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(hipRightX, returnFrontY),
+                        new ValueTuple<double, double>(hipRightX, frontWallY),
                         new ValueTuple<double, double>(wallRightX, frontWallY),
                         new ValueTuple<double, double>(wallRightX, backWallY),
-                        new ValueTuple<double, double>(bnc, backWallY),
-                        new ValueTuple<double, double>(bnc, returnBackY),
-                        new ValueTuple<double, double>(pLfmx, returnBackY),
+                        new ValueTuple<double, double>(hipRightX, backWallY),
+                        new ValueTuple<double, double>(hipRightX, returnBackY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnBackY),
                     };
                 }
 
                 leaves.Add(YProfile("SOFFIT_LEFT", "SOFFIT",
-                    archc,
-                    pLfp0, -soffitThk, options.SoffitMaterialId, "LEFT", ""));
+                    leftSoffitOutline,
+                    leftFasciaBottomZ, -soffitThk, options.SoffitMaterialId, "LEFT", ""));
                 leaves.Add(YProfile("SOFFIT_RIGHT", "SOFFIT",
-                    arhhc,
-                    pLfp1, soffitThk, options.SoffitMaterialId, "RIGHT", ""));
+                    rightSoffitOutline,
+                    rightFasciaBottomZ, soffitThk, options.SoffitMaterialId, "RIGHT", ""));
             }
             else
             {
                 var frontSoffit = new[]
                 {
-                    new ValueTuple<double, double>(wallLeftX, box),
-                    new ValueTuple<double, double>(wallRightX, box),
+                    new ValueTuple<double, double>(wallLeftX, returnFrontY),
+                    new ValueTuple<double, double>(wallRightX, returnFrontY),
                     new ValueTuple<double, double>(wallRightX, frontWallY),
                     new ValueTuple<double, double>(wallLeftX, frontWallY),
                 };
-                leaves.Add(YProfile("SOFFIT_FRONT", "SOFFIT", frontSoffit, pLfp0, -soffitThk, options.SoffitMaterialId, "", "FRONT"));
+                leaves.Add(YProfile("SOFFIT_FRONT", "SOFFIT", frontSoffit, leftFasciaBottomZ, -soffitThk, options.SoffitMaterialId, "", "FRONT"));
 
-                ValueTuple<double, double>[] achc, arfhc;
+                ValueTuple<double, double>[] leftSoffitOutline, rightSoffitOutline;
                 if (string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                 {
-                    achc = new[]
+                    leftSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfwx, box),
-                        new ValueTuple<double, double>(wallLeftX, box),
-                        new ValueTuple<double, double>(wallLeftX, boy),
-                        new ValueTuple<double, double>(pLfwx, boy),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(wallLeftX, returnFrontY),
+                        new ValueTuple<double, double>(wallLeftX, arrayEndY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, arrayEndY),
                     };
-                    arfhc = new[]
+                    rightSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfmx, box),
-                        new ValueTuple<double, double>(wallRightX, box),
-                        new ValueTuple<double, double>(wallRightX, boy),
-                        new ValueTuple<double, double>(pLfmx, boy),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(wallRightX, returnFrontY),
+                        new ValueTuple<double, double>(wallRightX, arrayEndY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, arrayEndY),
                     };
                 }
                 else
                 {
-                    achc = new[]
+                    leftSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfwx, box),
-                        new ValueTuple<double, double>(wallLeftX, box),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(wallLeftX, returnFrontY),
                         new ValueTuple<double, double>(wallLeftX, returnBackY),
-                        new ValueTuple<double, double>(pLfwx, returnBackY),
+                        new ValueTuple<double, double>(leftFasciaOuterX, returnBackY),
                     };
-                    arfhc = new[]
+                    rightSoffitOutline = new[]
                     {
-                        new ValueTuple<double, double>(pLfmx, box),
-                        new ValueTuple<double, double>(wallRightX, box),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnFrontY),
+                        new ValueTuple<double, double>(wallRightX, returnFrontY),
                         new ValueTuple<double, double>(wallRightX, returnBackY),
-                        new ValueTuple<double, double>(pLfmx, returnBackY),
+                        new ValueTuple<double, double>(rightFasciaOuterX, returnBackY),
                     };
                 }
 
-                leaves.Add(YProfile("SOFFIT_LEFT", "SOFFIT", achc, pLfp0, -soffitThk, options.SoffitMaterialId, "LEFT", ""));
-                leaves.Add(YProfile("SOFFIT_RIGHT", "SOFFIT", arfhc, pLfp1, soffitThk, options.SoffitMaterialId, "RIGHT", ""));
+                leaves.Add(YProfile("SOFFIT_LEFT", "SOFFIT", leftSoffitOutline, leftFasciaBottomZ, -soffitThk, options.SoffitMaterialId, "LEFT", ""));
+                leaves.Add(YProfile("SOFFIT_RIGHT", "SOFFIT", rightSoffitOutline, rightFasciaBottomZ, soffitThk, options.SoffitMaterialId, "RIGHT", ""));
 
                 if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
                 {
@@ -1295,30 +1295,30 @@ public static class CommonTrussSoffitCalculator
                         new ValueTuple<double, double>(wallRightX, backWallY),
                         new ValueTuple<double, double>(wallLeftX, backWallY),
                     };
-                    leaves.Add(YProfile("SOFFIT_BACK", "SOFFIT", backSoffit, pLfp0, soffitThk, options.SoffitMaterialId, "", "BACK"));
+                    leaves.Add(YProfile("SOFFIT_BACK", "SOFFIT", backSoffit, leftFasciaBottomZ, soffitThk, options.SoffitMaterialId, "", "BACK"));
                 }
             }
 
             leaves.Add(XProfile("SOFFIT_FRONT_LEFT", "SOFFIT",
                 SoffitGableProfile("LEFT", "FRONT"),
-                boz, boaa, options.SoffitMaterialId, "LEFT", "FRONT"));
+                gableFrontY, gableFrontDepth, options.SoffitMaterialId, "LEFT", "FRONT"));
 
             leaves.Add(XProfile("SOFFIT_FRONT_RIGHT", "SOFFIT",
                 SoffitGableProfile("RIGHT", "FRONT"),
-                boz, -boaa, options.SoffitMaterialId, "RIGHT", "FRONT"));
+                gableFrontY, -gableFrontDepth, options.SoffitMaterialId, "RIGHT", "FRONT"));
 
             if (!string.Equals(arrayPlan.GableMode, "FRONT", StringComparison.Ordinal))
             {
-                double backCx = z + backGable + fascia - y;
-                double backCy = backGable + fascia - offset;
+                double backY = arrayLength + backGable + fascia - ply;
+                double backDepth = backGable + fascia - offset;
 
                 leaves.Add(XProfile("SOFFIT_BACK_LEFT", "SOFFIT",
                     SoffitGableProfile("LEFT", "BACK"),
-                    backCx, -backCy, options.SoffitMaterialId, "LEFT", "BACK"));
+                    backY, -backDepth, options.SoffitMaterialId, "LEFT", "BACK"));
 
                 leaves.Add(XProfile("SOFFIT_BACK_RIGHT", "SOFFIT",
                     SoffitGableProfile("RIGHT", "BACK"),
-                    backCx, backCy, options.SoffitMaterialId, "RIGHT", "BACK"));
+                    backY, backDepth, options.SoffitMaterialId, "RIGHT", "BACK"));
             }
         }
 
@@ -1363,7 +1363,7 @@ public static class CommonTrussSoffitCalculator
         {
             bool isLeft = side is "LEFT";
             bool isFront = location is "FRONT";
-            var points = isLeft ? (isFront ? LeftFrontBottom : LeftBackBottom) : (isFront ? RightFrontBottom : RightBackBottom);
+            var bottom = isLeft ? (isFront ? LeftFrontBottom : LeftBackBottom) : (isFront ? RightFrontBottom : RightBackBottom);
 
             double rakeX = ridgeX - Math.Cos(lambda + phi) * rake / sinLambda;
             double intX = rakeX - Math.Cos(lambda + phi) * soffitThk / sinLambda;
@@ -1374,19 +1374,19 @@ public static class CommonTrussSoffitCalculator
             {
                 return new[]
                 {
-                    new ValueTuple<double, double>(points.Item1, points.Item2),
+                    new ValueTuple<double, double>(bottom.Item1, bottom.Item2),
                     new ValueTuple<double, double>(rakeX, rakeZ),
                     new ValueTuple<double, double>(intX, intZ),
-                    new ValueTuple<double, double>(points.Item1 - sinPhi * soffitThk, points.Item2 - cosPhi * soffitThk),
+                    new ValueTuple<double, double>(bottom.Item1 - sinPhi * soffitThk, bottom.Item2 - cosPhi * soffitThk),
                 };
             }
 
             return new[]
             {
-                new ValueTuple<double, double>(points.Item1, points.Item2),
+                new ValueTuple<double, double>(bottom.Item1, bottom.Item2),
                 new ValueTuple<double, double>(rakeX, rakeZ),
                 new ValueTuple<double, double>(intX, intZ),
-                new ValueTuple<double, double>(points.Item1 + sinPhi * soffitThk, points.Item2 - cosPhi * soffitThk),
+                new ValueTuple<double, double>(bottom.Item1 + sinPhi * soffitThk, bottom.Item2 - cosPhi * soffitThk),
             };
         }
     }

@@ -982,21 +982,13 @@ public static class CommonTrussSoffitCalculator
             double tanZeta = Math.Tan(roofReturnPlan.ZetaRadians);
             double ret2mod = roofReturnPlan.ReturnExt2ModInches;
 
-            var (PwFTT, PwFTB) = ComputeRoofReturnFinishFasciaCorner(frontGable, returnExtension, leftEaveX, leftEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4ModInches, rake);
-            LeftFrontTop = PwFTT;
-            LeftFrontBottom = PwFTB;
+            (LeftFrontTop, LeftFrontBottom) = ComputeRoofReturnFinishFasciaCorner(frontGable, returnExtension, leftEaveX, leftEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4ModInches, rake);
 
-            var (PwBTT, PwBTB) = ComputeRoofReturnFinishFasciaCorner(backGable, returnExtension, leftEaveX, leftEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4ModInches, rake);
-            LeftBackTop = PwBTT;
-            LeftBackBottom = PwBTB;
+            (LeftBackTop, LeftBackBottom) = ComputeRoofReturnFinishFasciaCorner(backGable, returnExtension, leftEaveX, leftEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4ModInches, rake);
 
-            var (PzFTT, PzFTB) = ComputeRoofReturnFinishFasciaCornerR(frontGable, returnExtension, rightEaveX, rightEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4RModInches, rake);
-            RightFrontTop = PzFTT;
-            RightFrontBottom = PzFTB;
+            (RightFrontTop, RightFrontBottom) = ComputeRoofReturnFinishFasciaCornerR(frontGable, returnExtension, rightEaveX, rightEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4RModInches, rake);
 
-            var (PzBTT, PzBTB) = ComputeRoofReturnFinishFasciaCornerR(backGable, returnExtension, rightEaveX, rightEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4RModInches, rake);
-            RightBackTop = PzBTT;
-            RightBackBottom = PzBTB;
+            (RightBackTop, RightBackBottom) = ComputeRoofReturnFinishFasciaCornerR(backGable, returnExtension, rightEaveX, rightEaveZ, sinPhi, tanPhi3, tanZeta, ret2mod, roofReturnPlan.Tcy4RModInches, rake);
         }
 
         var leaves = new List<CommonTrussSoffitLeafSpec>();

@@ -1497,7 +1497,7 @@ public static class CommonTrussSoffitCalculator
                     $"{leaf.Name} contains a non-finite coordinate.");
             }
             if ((leaf.Extrusion.X * leaf.Extrusion.X) + (leaf.Extrusion.Y * leaf.Extrusion.Y) +
-                (leaf.Extrusion.Z * leaf.Extrusion.Z) <= 1e-18)
+                (leaf.Extrusion.Z * leaf.Extrusion.Z) <= Epsilon * Epsilon)
             {
                 throw new CommonTrussCalculationException(
                     $"{leaf.Name} has no valid extrusion depth.");

@@ -118,7 +118,7 @@ public static class CommonTrussRoofReturnCalculator
                 throw new CommonTrussCalculationException("Main roof pitch cannot produce a return interface.");
             }
             // Horizontal shift matching that vertical step along the main slope. This division is
-            // why a flat main roof (tan 0) is rejected just below.
+            // why a flat main roof (tan 0) is rejected just above.
             returnExt2Mod = tcy4mod / tanMain;
             double sigma = Math.Atan(Math.Tan(zeta) / Math.Cos(phiHip));
             double a = Math.Atan(Math.Tan(zeta) * Math.Cos(phiHip));
@@ -332,10 +332,10 @@ public static class CommonTrussRoofReturnCalculator
         double hy2c = hy2a + (hx1d - hx1a) * Math.Tan(phiHip);
         double hy2d = hy2b + (hx1c - hx1a) * Math.Tan(phiHip);
 
-        double eBar = 0.0;
-        double lCommonX;
-        double rCommonX;
-        // Common X positions move inward by the interface offsets only when pitches differ.
+        double hipShiftZ = 0.0;
+        double leftHipShiftX;
+        double rightHipShiftX;
+        // The hip shift X values move inward by the interface offsets only when pitches differ.
         // Otherwise they sit at the overhang edges.
         if (Math.Abs(phi3 - envelope.PhiRadians) > Epsilon)
         {
@@ -343,14 +343,14 @@ public static class CommonTrussRoofReturnCalculator
             {
                 throw new CommonTrussCalculationException("Roof-return hip angle is invalid.");
             }
-            eBar = aBar * (tanMain - tanReturn) / tanZeta;
-            lCommonX = -parameters.OverhangLeftInches + returnExt2 + returnExt2Mod - hipOffsetX - aBar;
-            rCommonX = parameters.OverhangRightInches - returnExt2 - returnExt2Mod + hipOffsetX + aBar;
+            hipShiftZ = aBar * (tanMain - tanReturn) / tanZeta;
+            leftHipShiftX = -parameters.OverhangLeftInches + returnExt2 + returnExt2Mod - hipOffsetX - aBar;
+            rightHipShiftX = parameters.OverhangRightInches - returnExt2 - returnExt2Mod + hipOffsetX + aBar;
         }
         else
         {
-            lCommonX = -parameters.OverhangLeftInches;
-            rCommonX = parameters.OverhangRightInches;
+            leftHipShiftX = -parameters.OverhangLeftInches;
+            rightHipShiftX = parameters.OverhangRightInches;
         }
 
         // Front and back hip Y positions pull in by the ply projected through zeta, so the rafter
@@ -358,11 +358,11 @@ public static class CommonTrussRoofReturnCalculator
         double frontHipY = -returnExtension - ply + ply * Math.Cos(zeta);
         double backHipY = returnExtension - ply * Math.Cos(zeta);
         AppendHipRafter1(solids, "LEFT", parameters, arrayPlan, zeta, hx1a, hx1b, hx1c, hx1d, hy1a, hy1b, hy1d, hy1c,
-            new CommonTrussRoofReturnVector3(lCommonX, frontHipY, eBar),
-            new CommonTrussRoofReturnVector3(lCommonX, backHipY, eBar));
+            new CommonTrussRoofReturnVector3(leftHipShiftX, frontHipY, hipShiftZ),
+            new CommonTrussRoofReturnVector3(leftHipShiftX, backHipY, hipShiftZ));
         AppendHipRafter1(solids, "RIGHT", parameters, arrayPlan, zeta, hx1a, hx1b, hx1c, hx1d, hy2a, hy2b, hy2d, hy2c,
-            new CommonTrussRoofReturnVector3(rCommonX, frontHipY, eBar),
-            new CommonTrussRoofReturnVector3(rCommonX, backHipY, eBar));
+            new CommonTrussRoofReturnVector3(rightHipShiftX, frontHipY, hipShiftZ),
+            new CommonTrussRoofReturnVector3(rightHipShiftX, backHipY, hipShiftZ));
 
         if (returnType == "HIP")
         {
@@ -381,9 +381,9 @@ public static class CommonTrussRoofReturnCalculator
         }
 
         const string fasciaRole = "ROOF_FRAME";
-        double fascia2X = options.SubFasciaWidthInches;
-        double fascia2Y = options.SubFasciaDepthInches;
-        double rake = options.RakeBoardWidthInches;
+        double fasciaWidth = options.SubFasciaWidthInches;
+        double fasciaDepth = options.SubFasciaDepthInches;
+        double rakeWidth = options.RakeBoardWidthInches;
         // The front fascia sits one ply outside the return extension. The lower and upper Y values
         // are equal.
         double overhangLowerY = -returnExtension - ply;
@@ -392,52 +392,52 @@ public static class CommonTrussRoofReturnCalculator
         {
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(-parameters.OverhangLeftInches - fascia2X, overhangLowerY, fy1l - fascia2Y),
-                P(-parameters.OverhangLeftInches - fascia2X + returnLength + 2.0 * fascia2X, overhangLowerY, fy1l - fascia2Y),
-                P(-parameters.OverhangLeftInches - fascia2X + returnLength + 2.0 * fascia2X, overhangLowerY, fy2l),
-                P(-parameters.OverhangLeftInches - fascia2X, overhangLowerY, fy2l)
-            }, new CommonTrussRoofReturnVector3(0.0, -rake, 0.0), arrayPlan, "LEFT", fasciaRole);
+                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
+                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
+                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, overhangLowerY, fy2l),
+                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy2l)
+            }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "LEFT", fasciaRole);
             // End block at the far end of the left return fascia. It is one fascia width wide and
             // extruded back along the extension.
-            double f3x1 = -parameters.OverhangLeftInches - fascia2X + returnLength + 2.0 * fascia2X;
+            double leftFasciaEndX = -parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth;
             AppendFrontBackAxisSolid(solids, "FASCIA3", "RETURN_FASCIA3", new[]
             {
-                P(f3x1 - fascia2X, overhangLowerY, fy1l - fascia2Y),
-                P(f3x1, overhangLowerY, fy1l - fascia2Y),
-                P(f3x1, overhangLowerY, fy2l),
-                P(f3x1 - fascia2X, overhangLowerY, fy2l)
+                P(leftFasciaEndX - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
+                P(leftFasciaEndX, overhangLowerY, fy1l - fasciaDepth),
+                P(leftFasciaEndX, overhangLowerY, fy2l),
+                P(leftFasciaEndX - fasciaWidth, overhangLowerY, fy2l)
             }, new CommonTrussRoofReturnVector3(0.0, returnExtension, 0.0), arrayPlan, "LEFT", fasciaRole);
             // The right fascia mirrors the left, measured in from the outer edge of the right
             // overhang.
-            double rightOuter = parameters.SpanInches + parameters.OverhangRightInches + fascia2X;
-            double rightFasciaX = rightOuter - returnLength - 2.0 * fascia2X;
+            double rightOuter = parameters.SpanInches + parameters.OverhangRightInches + fasciaWidth;
+            double rightFasciaX = rightOuter - returnLength - 2.0 * fasciaWidth;
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(rightOuter, overhangUpperY, fy1r - fascia2Y),
-                P(rightFasciaX, overhangUpperY, fy1r - fascia2Y),
+                P(rightOuter, overhangUpperY, fy1r - fasciaDepth),
+                P(rightFasciaX, overhangUpperY, fy1r - fasciaDepth),
                 P(rightFasciaX, overhangUpperY, fy2r),
                 P(rightOuter, overhangUpperY, fy2r)
-            }, new CommonTrussRoofReturnVector3(0.0, -rake, 0.0), arrayPlan, "RIGHT", fasciaRole);
+            }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "RIGHT", fasciaRole);
             AppendFrontBackAxisSolid(solids, "FASCIA3", "RETURN_FASCIA3", new[]
             {
-                P(rightFasciaX + fascia2X, overhangUpperY, fy1r - fascia2Y),
-                P(rightFasciaX, overhangUpperY, fy1r - fascia2Y),
+                P(rightFasciaX + fasciaWidth, overhangUpperY, fy1r - fasciaDepth),
+                P(rightFasciaX, overhangUpperY, fy1r - fasciaDepth),
                 P(rightFasciaX, overhangUpperY, fy2r),
-                P(rightFasciaX + fascia2X, overhangUpperY, fy2r)
+                P(rightFasciaX + fasciaWidth, overhangUpperY, fy2r)
             }, new CommonTrussRoofReturnVector3(0.0, returnExtension, 0.0), arrayPlan, "RIGHT", fasciaRole);
         }
         else
         {
-            double rightOuter = parameters.SpanInches + parameters.OverhangRightInches + fascia2X;
+            double rightOuter = parameters.SpanInches + parameters.OverhangRightInches + fasciaWidth;
             // A full return runs a single fascia across the whole front, from the left overhang to
             // the right overhang.
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(-parameters.OverhangLeftInches - fascia2X, overhangLowerY, fy1l - fascia2Y),
-                P(rightOuter, overhangLowerY, fy1l - fascia2Y),
+                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
+                P(rightOuter, overhangLowerY, fy1l - fasciaDepth),
                 P(rightOuter, overhangLowerY, fy2l),
-                P(-parameters.OverhangLeftInches - fascia2X, overhangLowerY, fy2l)
-            }, new CommonTrussRoofReturnVector3(0.0, -rake, 0.0), arrayPlan, "FULL", fasciaRole);
+                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy2l)
+            }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "FULL", fasciaRole);
         }
 
         leftCommonX = -parameters.OverhangLeftInches + returnExt2 + returnExt2Mod;
@@ -531,18 +531,18 @@ public static class CommonTrussRoofReturnCalculator
             P(sideX, hx4, hy4)
         };
         var extrusion = new CommonTrussRoofReturnVector3(side == "LEFT" ? arrayPlan.PlyInches : -arrayPlan.PlyInches, 0.0, 0.0);
-        double yOffset = side == "LEFT" ? -zeta : zeta;
-        double localRotation = side == "LEFT" ? zeta : -zeta;
-        var front = TransformBase(basePoints, null, yOffset, sideX, 0.0, translationFront);
-        var frontExtrusion = TransformVector(extrusion, false, yOffset);
+        double frontRotation = side == "LEFT" ? -zeta : zeta;
+        double backRotation = side == "LEFT" ? zeta : -zeta;
+        var front = TransformBase(basePoints, null, frontRotation, sideX, 0.0, translationFront);
+        var frontExtrusion = TransformVector(extrusion, false, frontRotation);
         AddSolid(solids, "HIP_RAFTER1_" + side + "_FRONT", "RETURN_HIP_RAFTER1", side, "FRONT", "ROOF_RAFTER", front, frontExtrusion);
         // Back copies are skipped when only the front gable is framed. The back copy is mirrored
         // about the array midline less one ply, and rotated the opposite way.
         if (arrayPlan.GableMode != "FRONT")
         {
             double mirrorY = (arrayPlan.ArrayLengthInches - arrayPlan.PlyInches) * 0.5;
-            var back = TransformBase(basePoints, mirrorY, localRotation, sideX, arrayPlan.ArrayLengthInches - arrayPlan.PlyInches, translationBack);
-            var backExtrusion = TransformVector(extrusion, true, localRotation);
+            var back = TransformBase(basePoints, mirrorY, backRotation, sideX, arrayPlan.ArrayLengthInches - arrayPlan.PlyInches, translationBack);
+            var backExtrusion = TransformVector(extrusion, true, backRotation);
             AddSolid(solids, "HIP_RAFTER1_" + side + "_BACK", "RETURN_HIP_RAFTER1", side, "BACK", "ROOF_RAFTER", back, backExtrusion);
         }
     }
@@ -571,22 +571,22 @@ public static class CommonTrussRoofReturnCalculator
         var extrusion = new CommonTrussRoofReturnVector3(side == "LEFT" ? arrayPlan.PlyInches : -arrayPlan.PlyInches, 0.0, 0.0);
         // Second hips are turned 45 degrees in plan, in opposite directions for the left and right
         // sides.
-        double yOffset = side == "LEFT" ? Math.PI / 4.0 : -Math.PI / 4.0;
-        double localRotation = side == "LEFT" ? -Math.PI / 4.0 : Math.PI / 4.0;
+        double frontRotation = side == "LEFT" ? Math.PI / 4.0 : -Math.PI / 4.0;
+        double backRotation = side == "LEFT" ? -Math.PI / 4.0 : Math.PI / 4.0;
         // Hip X is set back from the return end by half a ply projected on the diagonal.
         double hipSideX = side == "LEFT"
             ? returnLength - parameters.OverhangLeftInches - arrayPlan.PlyInches * 0.5 * Sqrt2
             : -returnLength + parameters.OverhangRightInches + arrayPlan.PlyInches * 0.5 * Sqrt2;
         var translation = new CommonTrussRoofReturnVector3(hipSideX, -returnExtension - arrayPlan.PlyInches, 0.0);
-        var front = TransformBase(basePoints, null, yOffset, sideX, 0.0, translation);
-        var frontExtrusion = TransformVector(extrusion, false, yOffset);
+        var front = TransformBase(basePoints, null, frontRotation, sideX, 0.0, translation);
+        var frontExtrusion = TransformVector(extrusion, false, frontRotation);
         AddSolid(solids, "HIP_RAFTER2_" + side + "_FRONT", "RETURN_HIP_RAFTER2", side, "FRONT", "ROOF_RAFTER", front, frontExtrusion);
         if (arrayPlan.GableMode != "FRONT")
         {
             double mirrorY = (arrayPlan.ArrayLengthInches - arrayPlan.PlyInches) * 0.5;
-            var localTranslation = new CommonTrussRoofReturnVector3(hipSideX, returnExtension, 0.0);
-            var back = TransformBase(basePoints, mirrorY, localRotation, sideX, arrayPlan.ArrayLengthInches - arrayPlan.PlyInches, localTranslation);
-            var backExtrusion = TransformVector(extrusion, true, localRotation);
+            var backTranslation = new CommonTrussRoofReturnVector3(hipSideX, returnExtension, 0.0);
+            var back = TransformBase(basePoints, mirrorY, backRotation, sideX, arrayPlan.ArrayLengthInches - arrayPlan.PlyInches, backTranslation);
+            var backExtrusion = TransformVector(extrusion, true, backRotation);
             AddSolid(solids, "HIP_RAFTER2_" + side + "_BACK", "RETURN_HIP_RAFTER2", side, "BACK", "ROOF_RAFTER", back, backExtrusion);
         }
     }
@@ -702,18 +702,18 @@ public static class CommonTrussRoofReturnCalculator
             var a = basePoints[index];
             var b = basePoints[(index + 1) % basePoints.Count];
             var vector = new CommonTrussRoofReturnVector3(b.X - a.X, b.Y - a.Y, b.Z - a.Z);
-            double edgeLength = LengthSquared(vector);
-            if (edgeLength > best)
+            double edgeLengthSquared = LengthSquared(vector);
+            if (edgeLengthSquared > best)
             {
                 direction = vector;
-                best = edgeLength;
+                best = edgeLengthSquared;
             }
         }
-        double extrusionLength = LengthSquared(extrusion);
-        if (extrusionLength > best)
+        double extrusionLengthSquared = LengthSquared(extrusion);
+        if (extrusionLengthSquared > best)
         {
             direction = extrusion;
-            best = extrusionLength;
+            best = extrusionLengthSquared;
         }
         // A degenerate solid with no edge longer than Epsilon throws rather than returning a zero
         // axis.

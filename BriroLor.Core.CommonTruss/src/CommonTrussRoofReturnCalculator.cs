@@ -384,28 +384,26 @@ public static class CommonTrussRoofReturnCalculator
         double fasciaWidth = options.SubFasciaWidthInches;
         double fasciaDepth = options.SubFasciaDepthInches;
         double rakeWidth = options.RakeBoardWidthInches;
-        // The front fascia sits one ply outside the return extension. The lower and upper Y values
-        // are equal.
-        double overhangLowerY = -returnExtension - ply;
-        double overhangUpperY = -returnExtension - ply;
+        // The front fascia sits one ply outside the return extension.
+        double fasciaFrontY = -returnExtension - ply;
         if (returnType == "HIP")
         {
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
-                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
-                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, overhangLowerY, fy2l),
-                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy2l)
+                P(-parameters.OverhangLeftInches - fasciaWidth, fasciaFrontY, fy1l - fasciaDepth),
+                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, fasciaFrontY, fy1l - fasciaDepth),
+                P(-parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth, fasciaFrontY, fy2l),
+                P(-parameters.OverhangLeftInches - fasciaWidth, fasciaFrontY, fy2l)
             }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "LEFT", fasciaRole);
             // End block at the far end of the left return fascia. It is one fascia width wide and
             // extruded back along the extension.
             double leftFasciaEndX = -parameters.OverhangLeftInches - fasciaWidth + returnLength + 2.0 * fasciaWidth;
             AppendFrontBackAxisSolid(solids, "FASCIA3", "RETURN_FASCIA3", new[]
             {
-                P(leftFasciaEndX - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
-                P(leftFasciaEndX, overhangLowerY, fy1l - fasciaDepth),
-                P(leftFasciaEndX, overhangLowerY, fy2l),
-                P(leftFasciaEndX - fasciaWidth, overhangLowerY, fy2l)
+                P(leftFasciaEndX - fasciaWidth, fasciaFrontY, fy1l - fasciaDepth),
+                P(leftFasciaEndX, fasciaFrontY, fy1l - fasciaDepth),
+                P(leftFasciaEndX, fasciaFrontY, fy2l),
+                P(leftFasciaEndX - fasciaWidth, fasciaFrontY, fy2l)
             }, new CommonTrussRoofReturnVector3(0.0, returnExtension, 0.0), arrayPlan, "LEFT", fasciaRole);
             // The right fascia mirrors the left, measured in from the outer edge of the right
             // overhang.
@@ -413,17 +411,17 @@ public static class CommonTrussRoofReturnCalculator
             double rightFasciaX = rightOuter - returnLength - 2.0 * fasciaWidth;
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(rightOuter, overhangUpperY, fy1r - fasciaDepth),
-                P(rightFasciaX, overhangUpperY, fy1r - fasciaDepth),
-                P(rightFasciaX, overhangUpperY, fy2r),
-                P(rightOuter, overhangUpperY, fy2r)
+                P(rightOuter, fasciaFrontY, fy1r - fasciaDepth),
+                P(rightFasciaX, fasciaFrontY, fy1r - fasciaDepth),
+                P(rightFasciaX, fasciaFrontY, fy2r),
+                P(rightOuter, fasciaFrontY, fy2r)
             }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "RIGHT", fasciaRole);
             AppendFrontBackAxisSolid(solids, "FASCIA3", "RETURN_FASCIA3", new[]
             {
-                P(rightFasciaX + fasciaWidth, overhangUpperY, fy1r - fasciaDepth),
-                P(rightFasciaX, overhangUpperY, fy1r - fasciaDepth),
-                P(rightFasciaX, overhangUpperY, fy2r),
-                P(rightFasciaX + fasciaWidth, overhangUpperY, fy2r)
+                P(rightFasciaX + fasciaWidth, fasciaFrontY, fy1r - fasciaDepth),
+                P(rightFasciaX, fasciaFrontY, fy1r - fasciaDepth),
+                P(rightFasciaX, fasciaFrontY, fy2r),
+                P(rightFasciaX + fasciaWidth, fasciaFrontY, fy2r)
             }, new CommonTrussRoofReturnVector3(0.0, returnExtension, 0.0), arrayPlan, "RIGHT", fasciaRole);
         }
         else
@@ -433,10 +431,10 @@ public static class CommonTrussRoofReturnCalculator
             // the right overhang.
             AppendFrontBackAxisSolid(solids, "FASCIA2", "RETURN_FASCIA2", new[]
             {
-                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy1l - fasciaDepth),
-                P(rightOuter, overhangLowerY, fy1l - fasciaDepth),
-                P(rightOuter, overhangLowerY, fy2l),
-                P(-parameters.OverhangLeftInches - fasciaWidth, overhangLowerY, fy2l)
+                P(-parameters.OverhangLeftInches - fasciaWidth, fasciaFrontY, fy1l - fasciaDepth),
+                P(rightOuter, fasciaFrontY, fy1l - fasciaDepth),
+                P(rightOuter, fasciaFrontY, fy2l),
+                P(-parameters.OverhangLeftInches - fasciaWidth, fasciaFrontY, fy2l)
             }, new CommonTrussRoofReturnVector3(0.0, -rakeWidth, 0.0), arrayPlan, "FULL", fasciaRole);
         }
 
@@ -605,8 +603,8 @@ public static class CommonTrussRoofReturnCalculator
         if (arrayPlan.GableMode == "FRONT") return;
         // Back Y mirrors the first base point's Y across the array length less two plies. The
         // extrusion Y is negated so the back solid grows outward.
-        double explicitBackY = arrayPlan.ArrayLengthInches - frontBase[0].Y - 2.0 * arrayPlan.PlyInches;
-        var back = frontBase.Select(p => P(p.X, explicitBackY, p.Z)).ToArray();
+        double backY = arrayPlan.ArrayLengthInches - frontBase[0].Y - 2.0 * arrayPlan.PlyInches;
+        var back = frontBase.Select(p => P(p.X, backY, p.Z)).ToArray();
         AddSolid(solids, name + "_" + side + "_BACK", kind, side, "BACK", collectionRole, back, new CommonTrussRoofReturnVector3(frontExtrusion.X, -frontExtrusion.Y, frontExtrusion.Z));
     }
 

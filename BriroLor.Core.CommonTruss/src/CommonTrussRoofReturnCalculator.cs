@@ -168,7 +168,7 @@ public static class CommonTrussRoofReturnCalculator
 
         // Framing needs the hip geometry and the fascia heights. The outputs report the
         // common-rafter boundaries and the spacing run back into the plan.
-        var solids = AppendReturnFraming(parameters, arrayPlan, envelope, options, returnType, phi3, phiHip2, extension, length, extensionModifier, returnExt2Mod, hipExtension, phiHip, zeta, tcy4mod, tcy4rmod, aBar, hipOffsetX, fasciaDatums.fy1l, fasciaDatums.fy2l, fasciaDatums.fy1r, fasciaDatums.fy2r, out double leftCommonX, out double rightCommonX, out double fullSpacingSourceLength, out double fullActualBoundarySpan);
+        var solids = BuildReturnFraming(parameters, arrayPlan, envelope, options, returnType, phi3, phiHip2, extension, length, extensionModifier, returnExt2Mod, hipExtension, phiHip, zeta, tcy4mod, tcy4rmod, aBar, hipOffsetX, fasciaDatums.fy1l, fasciaDatums.fy2l, fasciaDatums.fy1r, fasciaDatums.fy2r, out double leftCommonX, out double rightCommonX, out double fullSpacingSourceLength, out double fullActualBoundarySpan);
 
         return new CommonTrussRoofReturnPlan
         {
@@ -278,7 +278,7 @@ public static class CommonTrussRoofReturnCalculator
     /// Builds every return solid in one list. The order is: first hip rafters, second hip rafters
     /// (HIP only), fascia, then common rafters.
     /// </summary>
-    private static IReadOnlyList<CommonTrussRoofReturnSolidSpec> AppendReturnFraming(
+    private static IReadOnlyList<CommonTrussRoofReturnSolidSpec> BuildReturnFraming(
         CommonTrussParameters parameters,
         CommonTrussArrayPlan arrayPlan,
         CommonTrussRoofEnvelopeResult envelope,

@@ -440,16 +440,16 @@ public static class CommonTrussRoofBattenCalculator
             ? arrayPlan.TrussCount
             : Math.Max(0, arrayPlan.TrussCount - 2);
         var centers = new List<CounterCenter>(trussCount + 4);
-        for (int trussTurn = 1; trussTurn <= trussCount; trussTurn++)
+        for (int station = 1; station <= trussCount; station++)
         {
             // Trusses sit at multiples of the spacing; the centre is pulled back by one ply
             // thickness.
-            double x5 = trussTurn * arrayPlan.SpacingInches;
+            double trussY = station * arrayPlan.SpacingInches;
             centers.Add(
                 new CounterCenter(
                     "TRUSS",
-                    trussTurn,
-                    x5 - arrayPlan.PlyInches));
+                    station,
+                    trussY - arrayPlan.PlyInches));
         }
 
         double frontOverhang = options.RawFrontGableOverhangInches;

@@ -146,7 +146,7 @@ public static class CommonTrussRoofEnvelopeCalculator
         var halfSpan = span / 2d;
         // Ridge height is above the bearing line. For example, span 288 at 6/12 gives 144 × 0.5 =
         // 72.
-        var y = halfSpan * tangent;
+        var ridgeRise = halfSpan * tangent;
 
         // The tails slope down below the bearing by overhang × tangent, so they stay on the roof
         // line.
@@ -162,8 +162,8 @@ public static class CommonTrussRoofEnvelopeCalculator
         var rightStructuralUpperTail = new CommonTrussPoint2(
             rightLowerTail.X,
             rightLowerTail.Z + normalChordDepth);
-        var lowerRidge = new CommonTrussPoint2(halfSpan, y);
-        var upperRoofRidge = new CommonTrussPoint2(halfSpan, y + normalChordDepth);
+        var lowerRidge = new CommonTrussPoint2(halfSpan, ridgeRise);
+        var upperRoofRidge = new CommonTrussPoint2(halfSpan, ridgeRise + normalChordDepth);
 
         // DROP and BEVEL reach out by their full width. SQUARE projects its width onto the
         // horizontal with cos, so 5.5 in at 6/12 (cos ≈ 0.894) gives about 4.92 in. FLUSH and NONE

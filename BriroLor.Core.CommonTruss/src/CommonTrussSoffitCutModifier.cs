@@ -207,14 +207,14 @@ public static class CommonTrussSoffitCutModifier
         double cutDirection = left ? 1.0 : -1.0;
         // Run along the sloped bottom edge from p0 up to the cut level. For example, pitch 6/12
         // gives slope 0.5, so a cut 2 inches above p0 lies 4 inches inboard.
-        double cutX = (cutZ - p0.Z) / slope;
+        double cutRun = (cutZ - p0.Z) / slope;
         return new CommonTrussMemberProfile(
             profile.Name,
             profile.GrainAngleRadians,
             new[]
             {
                 new CommonTrussPoint2(p0.X, cutZ),
-                new CommonTrussPoint2(p0.X + (cutDirection * cutX), cutZ),
+                new CommonTrussPoint2(p0.X + (cutDirection * cutRun), cutZ),
                 p1,
                 p2,
                 p3,

@@ -151,7 +151,7 @@ public static class CommonTrussRoofReturnSheathingCalculator
         bool hip = plan.ReturnType == "HIP";
         // The front return's outer edge lies one ply outside the extension; the back one mirrors it
         // about the middle of the array, as the return framing does.
-        var locations = new List<(string Name, double YOuter, double T, double YCover)>
+        var locations = new List<(string Name, double YOuter, double Sign, double YCover)>
         {
             ("FRONT", -ext - ply, 1.0, envelope.RoofCoveringFrontYInches - gableExtension)
         };
@@ -160,29 +160,29 @@ public static class CommonTrussRoofReturnSheathingCalculator
             locations.Add(("BACK", arrayPlan.ArrayLengthInches - ply + ext, -1.0, envelope.RoofCoveringBackYInches + gableExtension));
         }
         // A FULL return is one plane across the gable at the left tail's height.
-        double leftRy1 = envelope.LeftStructuralUpperTail.Z + plan.Tcy4ModInches;
+        double leftReturnBaseZ = envelope.LeftStructuralUpperTail.Z + plan.Tcy4ModInches;
         var sides = new[]
         {
-            new SidePlane("LEFT", 1.0, envelope.LeftStructuralUpperTail, leftRy1),
+            new SidePlane("LEFT", 1.0, envelope.LeftStructuralUpperTail, leftReturnBaseZ),
             new SidePlane("RIGHT", -1.0, envelope.RightStructuralUpperTail,
-                hip ? envelope.RightStructuralUpperTail.Z + plan.Tcy4RModInches : leftRy1)
+                hip ? envelope.RightStructuralUpperTail.Z + plan.Tcy4RModInches : leftReturnBaseZ)
         };
         double liftM = lift / cosM;
         double liftR = lift / cosR;
         double uEave = -envelope.FasciaHorizontalExtensionInches - lift * sinM - eaveExtension * cosM;
         double zM(SidePlane s, double u) => s.Tail.Z + u * tanM + liftM;
-        double zR(SidePlane s, double v) => s.Ry1 + v * tanR + liftR;
+        double zR(SidePlane s, double v) => s.ReturnBaseZ + v * tanR + liftR;
         double hipU(SidePlane s, double v) => (zR(s, v) - s.Tail.Z - liftM) / tanM;
-        double vEave(SidePlane s) => (zM(s, uEave) - s.Ry1 - liftR) / tanR;
-        CommonTrussRoofReturnPoint3 At(SidePlane s, (string Name, double YOuter, double T, double YCover) l, double u, double v, double z)
-            => new(s.Tail.X + s.S * u, l.YOuter + l.T * v, z);
+        double vEave(SidePlane s) => (zM(s, uEave) - s.ReturnBaseZ - liftR) / tanR;
+        CommonTrussRoofReturnPoint3 At(SidePlane s, (string Name, double YOuter, double Sign, double YCover) l, double u, double v, double z)
+            => new(s.Tail.X + s.Sign * u, l.YOuter + l.Sign * v, z);
 
         var returnFaces = new List<Face>();
         foreach (var l in locations)
         {
             var transverse = new CommonTrussRoofReturnVector3(1.0, 0.0, 0.0);
-            var normalR = new CommonTrussRoofReturnVector3(0.0, -l.T * sinR, cosR);
-            var slopeR = new CommonTrussRoofReturnVector3(0.0, l.T * cosR, sinR);
+            var normalR = new CommonTrussRoofReturnVector3(0.0, -l.Sign * sinR, cosR);
+            var slopeR = new CommonTrussRoofReturnVector3(0.0, l.Sign * cosR, sinR);
             if (!hip)
             {
                 SidePlane left = sides[0], right = sides[1];
@@ -212,7 +212,7 @@ public static class CommonTrussRoofReturnSheathingCalculator
                     At(s, l, end - vE, vE, zR(s, vE)),
                     At(s, l, end - vE, ext, zR(s, vE)),
                     At(s, l, end - ext, ext, zR(s, ext))
-                ], new(s.S * sinR, 0.0, cosR), new(-s.S * cosR, 0.0, sinR), new(0.0, 1.0, 0.0))));
+                ], new(s.Sign * sinR, 0.0, cosR), new(-s.Sign * cosR, 0.0, sinR), new(0.0, 1.0, 0.0))));
             }
         }
 
@@ -221,13 +221,13 @@ public static class CommonTrussRoofReturnSheathingCalculator
         {
             foreach (var s in sides)
             {
-                double uRidge = s.S * (envelope.UpperRoofRidge.X - s.Tail.X) - lift * sinM;
+                double uRidge = s.Sign * (envelope.UpperRoofRidge.X - s.Tail.X) - lift * sinM;
                 var outline = new List<CommonTrussRoofReturnPoint3>();
                 foreach (var l in locations)
                 {
                     // Where the main covering stops short of the return's outer edge, the slope is
                     // carried out along the hip to that edge; otherwise its gable edge is straight.
-                    double vCover = l.T * (l.YCover - l.YOuter);
+                    double vCover = l.Sign * (l.YCover - l.YOuter);
                     double vE = vEave(s);
                     var corner = vCover > vE + Epsilon
                         ? new[] { (uEave, vE), (hipU(s, vCover), vCover), (uRidge, vCover) }
@@ -238,11 +238,11 @@ public static class CommonTrussRoofReturnSheathingCalculator
                 if (locations.Count == 1)
                 {
                     double yBack = envelope.RoofCoveringBackYInches;
-                    outline.Add(new(s.Tail.X + s.S * uRidge, yBack, zM(s, uRidge)));
-                    outline.Add(new(s.Tail.X + s.S * uEave, yBack, zM(s, uEave)));
+                    outline.Add(new(s.Tail.X + s.Sign * uRidge, yBack, zM(s, uRidge)));
+                    outline.Add(new(s.Tail.X + s.Sign * uEave, yBack, zM(s, uEave)));
                 }
                 mainFaces.Add(Checked(new Face("MAIN_ROOF_" + s.Name, "MAIN_ROOF", s.Name, "MAIN", outline,
-                    new(-s.S * sinM, 0.0, cosM), new(s.S * cosM, 0.0, sinM), new(0.0, 1.0, 0.0))));
+                    new(-s.Sign * sinM, 0.0, cosM), new(s.Sign * cosM, 0.0, sinM), new(0.0, 1.0, 0.0))));
             }
         }
         return (returnFaces, mainFaces);
@@ -251,7 +251,7 @@ public static class CommonTrussRoofReturnSheathingCalculator
     internal static CommonTrussRoofReturnVector3 Scale(CommonTrussRoofReturnVector3 v, double factor) =>
         new(v.X * factor, v.Y * factor, v.Z * factor);
 
-    private readonly record struct SidePlane(string Name, double S, CommonTrussPoint2 Tail, double Ry1);
+    private readonly record struct SidePlane(string Name, double Sign, CommonTrussPoint2 Tail, double ReturnBaseZ);
 
     /// <summary>
     /// Rejects non-finite points and outlines that enclose no area (twice the area is the length

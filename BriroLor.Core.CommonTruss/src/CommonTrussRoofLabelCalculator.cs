@@ -91,9 +91,9 @@ public static class CommonTrussRoofLabelCalculator
         double rotationDegrees)
     {
         // The left tag sits at a quarter of the span and the right tag at three quarters, each
-        // midway up its slope. SurfaceLiftInches (0.25) doubles here as that quarter fraction.
+        // midway up its slope.
         var x = string.Equals(side, "LEFT", StringComparison.Ordinal)
-            ? envelope.SpanInches * SurfaceLiftInches
+            ? envelope.SpanInches * 0.25
             : envelope.SpanInches * 0.75;
         var z = RoofUpperZ(envelope, x) + SurfaceLiftInches + verticalFinishOffset;
         return new CommonTrussRoofLabelSpec
@@ -127,7 +127,7 @@ public static class CommonTrussRoofLabelCalculator
         bool metric)
     {
         var isLeft = string.Equals(side, "LEFT", StringComparison.Ordinal);
-        var x = envelope.SpanInches * (isLeft ? SurfaceLiftInches : 0.75) +
+        var x = envelope.SpanInches * (isLeft ? 0.25 : 0.75) +
                 (isLeft ? -1.0 : 1.0) * labelOffset * envelope.CosPhi;
         var z = RoofUpperZ(envelope, x) + SurfaceLiftInches + verticalFinishOffset;
         var text = metric

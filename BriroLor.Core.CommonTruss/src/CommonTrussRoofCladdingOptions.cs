@@ -25,7 +25,7 @@ public sealed record CommonTrussRoofCladdingOptions
         "DB", "WW", "DW", "EC", "HS", "AR", "DG", "DR", "CG",
         "FABRAL_5V_AB", "FABRAL_5V_BR", "FABRAL_5V_EG", "WOOD_SHINGLES"
     };
-    /// <summary>Whether the captured advanced document selected TFG Roof Options.</summary>
+    /// <summary>Whether the captured advanced document selected Advanced Roof Options.</summary>
     public bool AdvancedEnabled { get; init; }
     /// <summary>Whether actual roof cladding is selected.</summary>
     public bool Enabled { get; init; }
@@ -39,7 +39,7 @@ public sealed record CommonTrussRoofCladdingOptions
     public double ExtensionInches { get; init; }
     /// <summary>Whether legacy Advanced roof-return geometry is selected.</summary>
     public bool RoofReturnEnabled { get; init; }
-    /// <summary>Roof-return plan height in inches.</summary>
+    /// <summary>Roof-return extension in inches.</summary>
     public double ReturnExtensionInches { get; init; }
     /// <summary>Retained raw front gable overhang from Advanced index 8.</summary>
     public double RawFrontGableOverhangInches { get; init; }
@@ -57,7 +57,7 @@ public sealed record CommonTrussRoofCladdingOptions
         RidgeCapRequested = false,
         MaterialId = "WW"
     };
-    /// <summary>Extracts and validates captured legacy options without changing printer order.</summary>
+    /// <summary>Extracts and validates the captured legacy options.</summary>
     public static CommonTrussRoofCladdingOptions FromLegacy(
         CommonTrussParameters parameters,
         CommonTrussLegacySections legacySections)
@@ -75,22 +75,22 @@ public sealed record CommonTrussRoofCladdingOptions
         // A null Advanced section behaves as empty, so index 19 falls back to NO and the method
         // returns the cladding-off state.
         var values = legacySections.Advanced ?? Array.Empty<string>();
-        var selected = NormalizeYesNo(ValueAt(values, RoofCladdingOptionIndex, "NO"), "Advanced[19] roof-cladding option") == "YES";
-        if (!selected)
+        var claddingSelected = NormalizeYesNo(ValueAt(values, RoofCladdingOptionIndex, "NO"), "Advanced[19] roof-cladding option") == "YES";
+        if (!claddingSelected)
         {
             // With cladding off, the ridge-cap flag is read leniently: anything other than a
             // trimmed, case-insensitive YES counts as not requested, and nothing is thrown.
-            var ridgeOnly = string.Equals(ValueAt(values, RidgeCapOptionIndex, "NO").Trim(), "YES", StringComparison.OrdinalIgnoreCase);
+            var ridgeCapOnly = string.Equals(ValueAt(values, RidgeCapOptionIndex, "NO").Trim(), "YES", StringComparison.OrdinalIgnoreCase);
             return new CommonTrussRoofCladdingOptions
             {
                 AdvancedEnabled = true,
                 Enabled = false,
-                RidgeCapRequested = ridgeOnly,
+                RidgeCapRequested = ridgeCapOnly,
                 MaterialId = "WW"
             };
         }
 
-        var ridge = NormalizeYesNo(ValueAt(values, RidgeCapOptionIndex, "NO"), "Advanced[21] ridge-cap option") == "YES";
+        var ridgeCapRequested = NormalizeYesNo(ValueAt(values, RidgeCapOptionIndex, "NO"), "Advanced[21] ridge-cap option") == "YES";
         var rawMaterial = RequiredString(values, RoofCladdingMaterialIndex, "Advanced[31] roof-cladding material");
         // Names prefixed with mdkmat_ keep their case; other ids are upper-cased so the ordinal
         // set lookup matches, e.g. "ww" becomes "WW".
@@ -109,11 +109,11 @@ public sealed record CommonTrussRoofCladdingOptions
         // checked.
         var extension = ParseFinite(ValueAt(values, RoofCladdingExtensionIndex, "0"), "Advanced[20] roof-cladding extension");
         var returnSelected = NormalizeYesNo(ValueAt(values, RoofReturnOptionIndex, "NO"), "Advanced[24] roof-return option") == "YES";
-        var rake = NormalizeYesNo(ValueAt(values, RakeBoardOptionIndex, "NO"), "Advanced[7] rake-board option") == "YES";
+        var rakeBoardEnabled = NormalizeYesNo(ValueAt(values, RakeBoardOptionIndex, "NO"), "Advanced[7] rake-board option") == "YES";
         // Index 8 is parsed and validated only when a roof return is selected, or a ridge cap is
         // selected without a rake board; otherwise the front overhang is 0 and that entry is
         // ignored.
-        var frontOverhang = returnSelected || (ridge && !rake)
+        var frontOverhang = returnSelected || (ridgeCapRequested && !rakeBoardEnabled)
             ? ParseNonNegative(ValueAt(values, FrontGableOverhangIndex, "0"), "Advanced[8] retained front gable overhang")
             : 0d;
         var backOverhang = 0d;
@@ -133,16 +133,16 @@ public sealed record CommonTrussRoofCladdingOptions
                 "RoofReturn[2] return extension");
         }
 
-        var subFascia = NormalizeYesNo(ValueAt(values, SubFasciaOptionIndex, "NO"), "Advanced[3] sub-fascia option") == "YES";
+        var subFasciaEnabled = NormalizeYesNo(ValueAt(values, SubFasciaOptionIndex, "NO"), "Advanced[3] sub-fascia option") == "YES";
         var soffit = legacySections.Soffit ?? Array.Empty<string>();
-        var finish = false;
+        var finishFasciaRequested = false;
         var finishThickness = 0d;
         // The Soffit section is read only when both sub-fascia and rake board are selected;
         // otherwise finish fascia stays off with thickness 0.
-        if (subFascia && rake)
+        if (subFasciaEnabled && rakeBoardEnabled)
         {
-            finish = NormalizeYesNo(ValueAt(soffit, FinishFasciaOptionIndex, "NO"), "Soffit[0] finish-fascia option") == "YES";
-            if (finish)
+            finishFasciaRequested = NormalizeYesNo(ValueAt(soffit, FinishFasciaOptionIndex, "NO"), "Soffit[0] finish-fascia option") == "YES";
+            if (finishFasciaRequested)
             {
                 finishThickness = RequiredPositive(soffit, FinishFasciaThicknessIndex, "Soffit[1] finish-fascia thickness");
             }
@@ -152,7 +152,7 @@ public sealed record CommonTrussRoofCladdingOptions
         {
             AdvancedEnabled = true,
             Enabled = true,
-            RidgeCapRequested = ridge,
+            RidgeCapRequested = ridgeCapRequested,
             MaterialId = material,
             ThicknessInches = thickness,
             ExtensionInches = extension,
@@ -160,7 +160,7 @@ public sealed record CommonTrussRoofCladdingOptions
             ReturnExtensionInches = returnExtension,
             RawFrontGableOverhangInches = frontOverhang,
             RawBackGableOverhangInches = backOverhang,
-            FinishFasciaRequested = finish,
+            FinishFasciaRequested = finishFasciaRequested,
             FinishFasciaThicknessInches = finishThickness
         };
     }

@@ -50,7 +50,7 @@ public sealed record CommonTrussRoofReturnOptions
         }
 
         var advanced = legacySections.Advanced ?? [];
-        var common = new CommonTrussRoofReturnOptions
+        var returnOff = new CommonTrussRoofReturnOptions
         {
             AdvancedEnabled = true,
             SubFasciaEnabled = envelope.SubFasciaEnabled,
@@ -61,7 +61,7 @@ public sealed record CommonTrussRoofReturnOptions
         // Nothing else is read while the return is off, so its entries may hold anything.
         if (NormalizeYesNo(ValueAt(advanced, RoofReturnOptionIndex, "NO"), "Advanced[24] roof-return option") != "YES")
         {
-            return common;
+            return returnOff;
         }
 
         // The overhangs and rake width are read even without a rake board, since the return's
@@ -70,7 +70,7 @@ public sealed record CommonTrussRoofReturnOptions
         var rawBack = ValueAt(advanced, BackGableOverhangIndex, string.Empty);
         var back = string.IsNullOrWhiteSpace(rawBack) ? front : Parse(advanced, BackGableOverhangIndex, "Advanced[46] back gable overhang");
         var values = legacySections.RoofReturn ?? [];
-        return common with
+        return returnOff with
         {
             Enabled = true,
             // The default section holds "Hip"; the solver matches "HIP"/"FULL" exactly.

@@ -36,7 +36,7 @@ public sealed record CommonTrussRoofCladdingPlan
     public required IReadOnlyList<CommonTrussRoofCladdingSolidSpec> CladdingSolids { get; init; }
 
     /// <summary>
-    /// Required even when RidgeCapEnabled is false, so every plan must carry a ridge cap spec.
+    /// Must be set on every plan; null when no ridge cap is built.
     /// </summary>
     public required CommonTrussRidgeCapSolidSpec RidgeCap { get; init; }
 }

@@ -32,14 +32,14 @@ internal static partial class CommonTrussAssemblyService
 
         // Span and length are stored in inches and converted to the document units. FrontLeft
         // stays fixed and the other three corners are placed from it.
-        var spanScale = parameters.SpanInches * RhinoMath.UnitScale(UnitSystem.Inches, units);
-        var depthScale = parameters.BuildingLengthInches * RhinoMath.UnitScale(UnitSystem.Inches, units);
+        var spanLength = parameters.SpanInches * RhinoMath.UnitScale(UnitSystem.Inches, units);
+        var depthLength = parameters.BuildingLengthInches * RhinoMath.UnitScale(UnitSystem.Inches, units);
 
-        var frontRight = frontLeft + frontDir * spanScale;
-        var rearLeft = frontLeft + rearDir * depthScale;
+        var frontRight = frontLeft + frontDir * spanLength;
+        var rearLeft = frontLeft + rearDir * depthLength;
         // RearRight is offset from the new FrontRight along the same rear direction, so the result
         // is always a parallelogram even if the input corners were not.
-        var rearRight = frontRight + rearDir * depthScale;
+        var rearRight = frontRight + rearDir * depthLength;
         return new CommonTrussPlacementData
         {
             FrontLeft = ToCommon(frontLeft),
@@ -162,7 +162,7 @@ internal static partial class CommonTrussAssemblyService
         // the outlookers still see the caller's settings.
         gableParameters.AdvancedRoofOptions = "NO";
 
-        // Season cut on the normal truss geometry and members.
+        // Soffit cut on the normal truss geometry and members.
         var normalCut = ApplySoffitCutToNormal(kingPost.Geometry, king.NormalMembers, payload.Parameters, soffitOptions, units);
 
         // The order matters here: outlookers are added to the gable first and the soffit cut is
@@ -170,7 +170,7 @@ internal static partial class CommonTrussAssemblyService
         var gable = gableEnds ? king.CalculateSharedGable(gableParameters) : null;
         // Structural outlooker add-on: gable-end truss only.
         gable = ApplyStructuralOutlookers(gable, sharedParameters, king.HeelPlan, structuralOutlookerLayout);
-        // Season cut on the gable-end truss.
+        // Soffit cut on the gable-end truss.
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildKingPostData(
@@ -318,13 +318,13 @@ internal static partial class CommonTrussAssemblyService
 
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
-        // Season cut on the normal truss geometry and members.
+        // Soffit cut on the normal truss geometry and members.
         var normalCut = ApplySoffitCutToNormal(queenPost.Geometry, queen.NormalMembers, payload.Parameters, soffitOptions, units);
 
         // Outlookers are added before the soffit cut, so the cut applies to them as well.
         var gable = gableEnds ? queen.CalculateSharedGable(gableParameters) : null;
         gable = ApplyStructuralOutlookers(gable, sharedParameters, queen.HeelPlan, structuralOutlookerLayout);
-        // Season cut on the gable-end truss.
+        // Soffit cut on the gable-end truss.
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildQueenPostData(
@@ -417,19 +417,19 @@ internal static partial class CommonTrussAssemblyService
         var gableEnds = string.Equals(payload.Parameters.GableEndTrusses, "YES", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
-        var howePost = HoweRhinoGeometry.Build(normalPayload, units, assemblyId);
-        var howe = howePost.Howe;
+        var howeBuild = HoweRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var howe = howeBuild.Howe;
 
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
-        // Season cut on the normal truss geometry and members.
-        var normalCut = ApplySoffitCutToNormal(howePost.Geometry, howe.NormalMembers, payload.Parameters, soffitOptions, units);
+        // Soffit cut on the normal truss geometry and members.
+        var normalCut = ApplySoffitCutToNormal(howeBuild.Geometry, howe.NormalMembers, payload.Parameters, soffitOptions, units);
 
         // The gable is null unless gable ends are "YES" or "FRONT". Outlookers are added before
         // the soffit cut.
         var gable = gableEnds ? howe.CalculateSharedGable(gableParameters) : null;
         gable = ApplyStructuralOutlookers(gable, sharedParameters, howe.HeelPlan, structuralOutlookerLayout);
-        // Season cut on the gable-end truss.
+        // Soffit cut on the gable-end truss.
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildHoweData(
@@ -437,9 +437,9 @@ internal static partial class CommonTrussAssemblyService
             normalCut.Members,
             HoweMetalPlateCalculator.Calculate(howe),
             gable,
-            howePost.InstanceTransform,
-            howePost.DefinitionName,
-            howePost.AssemblyName,
+            howeBuild.InstanceTransform,
+            howeBuild.DefinitionName,
+            howeBuild.AssemblyName,
             howe.HeelType,
             units,
             gableParameters);
@@ -521,18 +521,18 @@ internal static partial class CommonTrussAssemblyService
         var gableEnds = string.Equals(payload.Parameters.GableEndTrusses, "YES", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
-        var fanPost = FanRhinoGeometry.Build(normalPayload, units, assemblyId);
-        var fan = fanPost.Fan;
+        var fanBuild = FanRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var fan = fanBuild.Fan;
 
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
-        // Season cut on the normal truss geometry and members.
-        var normalCut = ApplySoffitCutToNormal(fanPost.Geometry, fan.NormalMembers, payload.Parameters, soffitOptions, units);
+        // Soffit cut on the normal truss geometry and members.
+        var normalCut = ApplySoffitCutToNormal(fanBuild.Geometry, fan.NormalMembers, payload.Parameters, soffitOptions, units);
 
         // Outlookers are added before the soffit cut, so the cut applies to them as well.
         var gable = gableEnds ? fan.CalculateSharedGable(gableParameters) : null;
         gable = ApplyStructuralOutlookers(gable, sharedParameters, fan.HeelPlan, structuralOutlookerLayout);
-        // Season cut on the gable-end truss.
+        // Soffit cut on the gable-end truss.
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildFanData(
@@ -540,9 +540,9 @@ internal static partial class CommonTrussAssemblyService
             normalCut.Members,
             FanMetalPlateCalculator.Calculate(fan),
             gable,
-            fanPost.InstanceTransform,
-            fanPost.DefinitionName,
-            fanPost.AssemblyName,
+            fanBuild.InstanceTransform,
+            fanBuild.DefinitionName,
+            fanBuild.AssemblyName,
             fan.HeelType,
             units,
             gableParameters);

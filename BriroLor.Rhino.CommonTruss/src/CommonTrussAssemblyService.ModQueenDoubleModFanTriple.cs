@@ -28,7 +28,8 @@ internal static partial class CommonTrussAssemblyService
         var gablePrefix = normalPrefix.TrimEnd('_') + "_GABLE_END_";
         // The check is ordinal and case-sensitive, and the prefix chosen comes from the heel type,
         // not from the name. A lowercase name, or a name built for another heel type, throws here
-        // instead of being sliced at the wrong length.
+        // instead of being sliced at the wrong length, except that a STANDARD heel accepts any
+        // longer-prefixed name such as "FAN_TRUSS_WEDGE_24".
         if (!normalDefinitionName.StartsWith(normalPrefix, StringComparison.Ordinal))
         {
             throw new CommonTrussCalculationException("The Fan normal definition name does not match its heel type.");
@@ -66,7 +67,7 @@ internal static partial class CommonTrussAssemblyService
 
         // The soffit cut is driven by payload.Parameters, not by the cloned gable parameters. The
         // cut therefore sees the caller's advanced roof options.
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -85,8 +86,8 @@ internal static partial class CommonTrussAssemblyService
         // Connector plates are calculated from the geometry as built, while the members handed on
         // are the soffit-adjusted ones.
         return BuildModQueenData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             ModQueenMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -129,7 +130,7 @@ internal static partial class CommonTrussAssemblyService
 
         // This value is used for the description label only. Both slider widths read as "SLIDER",
         // STANDARD is lowercased, and unknown values pass through unchanged instead of throwing.
-        var normalHeelType = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -146,7 +147,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE5_MOD_QUEEN",
-            "Talbelix Common/Mod Queen " + normalHeelType + " array framing + metal connector plates + shared hurricane ties");
+            "Talbelix Common/Mod Queen " + heelTypeName + " array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -193,7 +194,7 @@ internal static partial class CommonTrussAssemblyService
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
 
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -209,8 +210,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildDoubleFinkData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             DoubleFinkMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -249,7 +250,7 @@ internal static partial class CommonTrussAssemblyService
 
         // Both slider widths collapse to "SLIDER" in the label. Unknown heel types are kept
         // verbatim.
-        var normalHeelType = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -266,7 +267,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE6_DOUBLE_FINK",
-            "Talbelix Common/Double Fink " + normalHeelType + " array framing + metal connector plates + shared hurricane ties");
+            "Talbelix Common/Double Fink " + heelTypeName + " array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -312,7 +313,7 @@ internal static partial class CommonTrussAssemblyService
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
 
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -328,8 +329,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildDoubleHoweData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             DoubleHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -368,7 +369,7 @@ internal static partial class CommonTrussAssemblyService
         }
 
         // The label mapping never throws, unlike the gable name.
-        var normalHeelType = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -385,7 +386,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE7_DOUBLE_HOWE",
-            "Talbelix Common/Double Howe " + normalHeelType + " array framing + metal connector plates + shared hurricane ties");
+            "Talbelix Common/Double Howe " + heelTypeName + " array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -430,7 +431,7 @@ internal static partial class CommonTrussAssemblyService
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
 
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -446,8 +447,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildModFanData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             ModFanMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -485,7 +486,7 @@ internal static partial class CommonTrussAssemblyService
         }
 
         // Slider widths merge into one label, and unknown heel types pass through.
-        var normalHeelType = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -502,7 +503,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE8_MOD_FAN",
-            "Talbelix Common/Mod Fan " + normalHeelType + " array framing + metal connector plates + shared hurricane ties");
+            "Talbelix Common/Mod Fan " + heelTypeName + " array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -548,7 +549,7 @@ internal static partial class CommonTrussAssemblyService
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
 
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -564,8 +565,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildTripleFinkData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             TripleFinkMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,
@@ -603,7 +604,7 @@ internal static partial class CommonTrussAssemblyService
         }
 
         // Slider widths merge into one label, and unknown heel types pass through.
-        var normalHeelType = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -620,7 +621,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE9_TRIPLE_FINK",
-            "Talbelix Common/Triple Fink " + normalHeelType + " array framing + metal connector plates + shared hurricane ties");
+            "Talbelix Common/Triple Fink " + heelTypeName + " array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -666,7 +667,7 @@ internal static partial class CommonTrussAssemblyService
         var gableParameters = sharedParameters.Clone();
         gableParameters.AdvancedRoofOptions = "NO";
 
-        var normalGeometry = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -682,8 +683,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildTripleHoweData(
-            normalGeometry.Geometry,
-            normalGeometry.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             TripleHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             build.InstanceTransform,

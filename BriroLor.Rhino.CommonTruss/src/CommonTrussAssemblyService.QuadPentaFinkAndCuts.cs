@@ -46,7 +46,7 @@ internal static partial class CommonTrussAssemblyService
         // Label used only in the description text; both slider sizes collapse to one "SLIDER"
         // family, and unknown heel types pass through unchanged rather than throwing, unlike the
         // definition-name method.
-        var family = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -64,7 +64,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE10_TRIPLE_HOWE",
-            $"Talbelix Common/Triple Howe {family} array framing + metal connector plates + shared hurricane ties");
+            $"Talbelix Common/Triple Howe {heelTypeName} array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -120,16 +120,16 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var framePayload = CreateFrozenNormalBuildPayload(payload);
-        var rhfBuild = QuadFinkRhinoGeometry.Build(framePayload, units, assemblyId);
-        var geometry = rhfBuild.QuadFink;
+        var normalPayload = CreateFrozenNormalBuildPayload(payload);
+        var build = QuadFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var geometry = build.QuadFink;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.
         var sharedGableParameters = sharedParameters.Clone();
         sharedGableParameters.AdvancedRoofOptions = "NO";
 
-        var frozenNormal = ApplySoffitCutToNormal(
-            rhfBuild.Geometry,
+        var normalCut = ApplySoffitCutToNormal(
+            build.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
             soffitOptions,
@@ -148,13 +148,13 @@ internal static partial class CommonTrussAssemblyService
         // Metal plates come from the uncut layout geometry, while the member list and Breps come
         // from the soffit-cut result.
         return BuildQuadFinkData(
-            frozenNormal.Geometry,
-            frozenNormal.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             QuadFinkMetalPlateCalculator.Calculate(geometry),
             gable,
-            rhfBuild.InstanceTransform,
-            rhfBuild.DefinitionName,
-            rhfBuild.AssemblyName,
+            build.InstanceTransform,
+            build.DefinitionName,
+            build.AssemblyName,
             geometry.HeelType,
             units,
             sharedGableParameters);
@@ -187,7 +187,7 @@ internal static partial class CommonTrussAssemblyService
                 "Talbelix Common/Quad Fink shared Common gable-end framing + metal connector plates");
         }
 
-        var family = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -205,7 +205,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE11_QUAD_FINK",
-            $"Talbelix Common/Quad Fink {family} array framing + metal connector plates + shared hurricane ties");
+            $"Talbelix Common/Quad Fink {heelTypeName} array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -248,15 +248,15 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var framePayload = CreateFrozenNormalBuildPayload(payload);
-        var qhBuild = QuadHoweRhinoGeometry.Build(framePayload, units, assemblyId);
+        var normalPayload = CreateFrozenNormalBuildPayload(payload);
+        var qhBuild = QuadHoweRhinoGeometry.Build(normalPayload, units, assemblyId);
         var geometry = qhBuild.QuadHowe;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.
         var sharedGableParameters = sharedParameters.Clone();
         sharedGableParameters.AdvancedRoofOptions = "NO";
 
-        var frozenNormal = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             qhBuild.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -270,8 +270,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildQuadHoweData(
-            frozenNormal.Geometry,
-            frozenNormal.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             QuadHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             qhBuild.InstanceTransform,
@@ -309,7 +309,7 @@ internal static partial class CommonTrussAssemblyService
                 "Talbelix Common/Quad Howe shared Common gable-end framing + metal connector plates");
         }
 
-        var family = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -327,7 +327,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE12_QUAD_HOWE",
-            $"Talbelix Common/Quad Howe {family} array framing + metal connector plates + shared hurricane ties");
+            $"Talbelix Common/Quad Howe {heelTypeName} array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -370,15 +370,15 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var framePayload = CreateFrozenNormalBuildPayload(payload);
-        var phBuild = PentaHoweRhinoGeometry.Build(framePayload, units, assemblyId);
+        var normalPayload = CreateFrozenNormalBuildPayload(payload);
+        var phBuild = PentaHoweRhinoGeometry.Build(normalPayload, units, assemblyId);
         var geometry = phBuild.PentaHowe;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.
         var sharedGableParameters = sharedParameters.Clone();
         sharedGableParameters.AdvancedRoofOptions = "NO";
 
-        var frozenNormal = ApplySoffitCutToNormal(
+        var normalCut = ApplySoffitCutToNormal(
             phBuild.Geometry,
             geometry.NormalMembers,
             payload.Parameters,
@@ -392,8 +392,8 @@ internal static partial class CommonTrussAssemblyService
         gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
         return BuildPentaHoweData(
-            frozenNormal.Geometry,
-            frozenNormal.Members,
+            normalCut.Geometry,
+            normalCut.Members,
             PentaHoweMetalPlateCalculator.Calculate(geometry),
             gable,
             phBuild.InstanceTransform,
@@ -431,7 +431,7 @@ internal static partial class CommonTrussAssemblyService
                 "Talbelix Common/Penta Howe shared Common gable-end framing + metal connector plates");
         }
 
-        var family = heelType switch
+        var heelTypeName = heelType switch
         {
             "STANDARD" => "standard",
             "WEDGE" => "WEDGE",
@@ -449,7 +449,7 @@ internal static partial class CommonTrussAssemblyService
             normalDefinitionName,
             assemblyName,
             "DRAFT10_PHASE13_PENTA_HOWE",
-            $"Talbelix Common/Penta Howe {family} array framing + metal connector plates + shared hurricane ties");
+            $"Talbelix Common/Penta Howe {heelTypeName} array framing + metal connector plates + shared hurricane ties");
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ private static CommonTrussRhinoBuildData BuildFinkRhinoGeometry(
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // A selected Common gable end is delegated to CommonTrussGableCalculator.
-        var framePayload = CreateFrozenNormalBuildPayload(payload);
+        var normalPayload = CreateFrozenNormalBuildPayload(payload);
         var sharedGableParameters = payload.Parameters.Clone();
         sharedGableParameters.AdvancedRoofOptions = "NO";
 
@@ -506,8 +506,8 @@ private static CommonTrussRhinoBuildData BuildFinkRhinoGeometry(
             {
                 case "WEDGE":
                 {
-                    var wedge = WedgeFinkRhinoGeometry.Build(framePayload, units, assemblyId);
-                    var frozenNormal = ApplySoffitCutToNormal(
+                    var wedge = WedgeFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+                    var normalCut = ApplySoffitCutToNormal(
                         wedge.Geometry,
                         wedge.Fink.NormalMembers,
                         payload.Parameters,
@@ -520,8 +520,8 @@ gable = ApplyStructuralOutlookers(gable, payload.Parameters, heel, structuralOut
 gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
                     return BuildData(
-                        frozenNormal.Geometry,
-                        frozenNormal.Members,
+                        normalCut.Geometry,
+                        normalCut.Members,
                         FinkMetalPlateCalculator.Calculate(wedge.Fink),
                         gable,
                         wedge.InstanceTransform,
@@ -534,8 +534,8 @@ gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
                 case "SLIDER_2X4":
                 case "SLIDER_2X6":
                 {
-                    var slider = SliderFinkRhinoGeometry.Build(framePayload, units, assemblyId);
-                    var frozenNormal = ApplySoffitCutToNormal(
+                    var slider = SliderFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+                    var normalCut = ApplySoffitCutToNormal(
                         slider.Geometry,
                         slider.Fink.NormalMembers,
                         payload.Parameters,
@@ -548,8 +548,8 @@ gable = ApplyStructuralOutlookers(gable, payload.Parameters, heel, structuralOut
 gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
                     return BuildData(
-                        frozenNormal.Geometry,
-                        frozenNormal.Members,
+                        normalCut.Geometry,
+                        normalCut.Members,
                         FinkMetalPlateCalculator.Calculate(slider.Fink),
                         gable,
                         slider.InstanceTransform,
@@ -561,8 +561,8 @@ gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
                 }
                 case "VERTICAL":
                 {
-                    var vertical = VerticalFinkRhinoGeometry.Build(framePayload, units, assemblyId);
-                    var frozenNormal = ApplySoffitCutToNormal(
+                    var vertical = VerticalFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+                    var normalCut = ApplySoffitCutToNormal(
                         vertical.Geometry,
                         vertical.Fink.NormalMembers,
                         payload.Parameters,
@@ -575,8 +575,8 @@ gable = ApplyStructuralOutlookers(gable, payload.Parameters, heel, structuralOut
 gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
 
                     return BuildData(
-                        frozenNormal.Geometry,
-                        frozenNormal.Members,
+                        normalCut.Geometry,
+                        normalCut.Members,
                         FinkMetalPlateCalculator.Calculate(vertical.Fink),
                         gable,
                         vertical.InstanceTransform,
@@ -593,8 +593,8 @@ gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
             }
         }
 
-        var standard = StandardFinkRhinoGeometry.Build(framePayload, units, assemblyId);
-        var frozenStandardNormal = ApplySoffitCutToNormal(
+        var standard = StandardFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var standardNormalCut = ApplySoffitCutToNormal(
             standard.Geometry,
             standard.Fink.NormalMembers,
             payload.Parameters,
@@ -617,8 +617,8 @@ gable = ApplySoffitCutToGable(gable, payload.Parameters, soffitOptions);
         standardGable = ApplySoffitCutToGable(standardGable, payload.Parameters, soffitOptions);
 
         return BuildData(
-            frozenStandardNormal.Geometry,
-            frozenStandardNormal.Members,
+            standardNormalCut.Geometry,
+            standardNormalCut.Members,
             FinkMetalPlateCalculator.Calculate(standard.Fink),
             standardGable,
             standard.InstanceTransform,

@@ -9,7 +9,7 @@ using RhinoInstanceObject = Rhino.DocObjects.InstanceObject;
 namespace BriroLor.Rhino.CommonTruss;
 
 /// <summary>
-/// Rhino owner of Draft 7 InstanceDefinition/InstanceObject construction. The pure
+/// Rhino owner of InstanceDefinition/InstanceObject construction. The pure
 /// calculators own station and geometry values; this class only materializes Rhino objects.
 /// </summary>
 internal static partial class CommonTrussAssemblyService
@@ -137,7 +137,7 @@ internal static partial class CommonTrussAssemblyService
             : CommonTrussRhinoPresentation.DefaultLayerIndex(doc);
         // Tie specs are in inches. This factor converts them into model units, for example 25.4
         // when the model is in millimetres.
-        var toInch = RhinoMath.UnitScale(UnitSystem.Inches, doc.ModelUnitSystem);
+        var inchesToModel = RhinoMath.UnitScale(UnitSystem.Inches, doc.ModelUnitSystem);
         foreach (var tie in hurricaneTies)
         {
             var definition = RhinoComponentAssetLoader.EnsureEmbeddedDefinition(doc, tie.AssetId);
@@ -146,9 +146,9 @@ internal static partial class CommonTrussAssemblyService
             // the move. Reversing the order would swing the translated tie around the origin and
             // throw it off its station.
             var transform = Transform.Translation(
-                tie.XInches * toInch,
-                tie.YInches * toInch,
-                tie.ZInches * toInch) * rotation;
+                tie.XInches * inchesToModel,
+                tie.YInches * inchesToModel,
+                tie.ZInches * inchesToModel) * rotation;
             definitionGeometry.Add(new InstanceReferenceGeometry(definition.Id, transform));
             var attributes = new ObjectAttributes { Name = tie.Name, LayerIndex = layerIndex };
             attributes.SetUserString("talbelix_object_type", "TRUSS_HARDWARE");
@@ -199,22 +199,22 @@ internal static partial class CommonTrussAssemblyService
         out GeometryBase[] geometry,
         out ObjectAttributes[] attributes)
     {
-        var toInch = RhinoMath.UnitScale(UnitSystem.Inches, units);
+        var inchesToModel = RhinoMath.UnitScale(UnitSystem.Inches, units);
         var list = new List<GeometryBase>(plan.Stations.Count);
         var attrs = new List<ObjectAttributes>(plan.Stations.Count);
-        foreach (var sample in plan.Stations)
+        foreach (var station in plan.Stations)
         {
             // "GABLE" is an exact, case-sensitive match, and any other kind falls back to the
             // normal definition. A gable station with no gable definition fails here instead of
             // quietly placing a normal truss.
-            var definition = sample.GeometryKind == "GABLE"
+            var definition = station.GeometryKind == "GABLE"
                 ? gableDefinition ?? throw new InvalidOperationException("A gable station requires a gable definition.")
                 : normalDefinition;
             // Stations space the truss copies along model Y only. StationInches is scaled into
-            // model units: 24 in becomes 2 in an inch model and 609.6 in a millimetre model.
-            var transform = Transform.Translation(0, sample.StationInches * toInch, 0);
+            // model units: 24 in stays 24 in an inch model and becomes 609.6 in a millimetre model.
+            var transform = Transform.Translation(0, station.StationInches * inchesToModel, 0);
             list.Add(new InstanceReferenceGeometry(definition.Id, transform));
-            attrs.Add(new ObjectAttributes { Name = sample.Name, LayerIndex = layerIndex });
+            attrs.Add(new ObjectAttributes { Name = station.Name, LayerIndex = layerIndex });
         }
 
         geometry = list.ToArray();

@@ -12,9 +12,9 @@ using System;
 namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTrussAssemblyService {
     /// <summary>
     /// Rebuilds the block in place: new nested truss definitions are added first, then the outer
-    /// definition's contents are swapped, then the instance is replaced and its data rewritten. On
-    /// any failure it returns false. Before the outer geometry swap, failure paths delete the
-    /// definitions added so far.
+    /// definition's contents are swapped, then the instance is replaced and its data rewritten. It
+    /// returns false on document failures; a missing gable geometry throws. Before the outer
+    /// geometry swap, failure paths delete the definitions added so far.
     /// </summary>
     public static bool Update(RhinoDoc doc, RhinoObject obj, TalbelixAssemblyData existingData, CommonTrussAssemblyPayload payload, GlobalSettings settings)
     {
@@ -53,13 +53,13 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
             CommonTrussEaveGableFramingCalculator.Calculate(p, arrayPlan, roofEnvelope, gableFramingOptions, outlookerLayout, returnPlan.Enabled ? returnPlan : null), doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
         IReadOnlyList<ObjectAttributes> gableFramingAttributes = CommonTrussEaveGableFramingPresentation.Prepare(doc, settings, gableFramingLeaves);
         CommonTrussHeelBlockOptions heelBlockOptions = CommonTrussHeelBlockOptions.FromLegacy(p, payload.LegacySections);
-        CommonTrussHeelPlan heelPlanForBlocks = CommonTrussHeelResolver.Resolve(p);
+        CommonTrussHeelPlan heelPlan = CommonTrussHeelResolver.Resolve(p);
         // Heel blocks allow for plate thickness only when plates are on and the type is METAL,
         // compared case-insensitively. Any other plate type counts as no metal plates.
         bool heelMetalPlatesEnabled = IsYes(settings.General.PlatesOption)
                                       && string.Equals(settings.General.PlateType, "METAL", StringComparison.OrdinalIgnoreCase);
         CommonTrussHeelBlockPlan heelBlockPlan = CommonTrussHeelBlockCalculator.Calculate(
-            p, heelPlanForBlocks, arrayPlan, heelBlockOptions,
+            p, heelPlan, arrayPlan, heelBlockOptions,
             heelMetalPlatesEnabled,
             settings.General.PlateThicknessInches);
         IReadOnlyList<CommonTrussHeelBlockRhinoLeaf> heelBlockLeaves = CommonTrussHeelBlockRhinoGeometry.Build(heelBlockPlan, doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
@@ -101,17 +101,17 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
         IReadOnlyList<ObjectAttributes> soffitAttributes = CommonTrussSoffitPresentation.Prepare(doc, settings, soffitLeaves, materials);
         CommonTrussGutterOptions gutterOptions = CommonTrussGutterOptions.FromLegacy(p, payload.LegacySections);
         CommonTrussGutterPlan gutterPlan = CommonTrussGutterCalculator.Calculate(
-            p, arrayPlan, roofEnvelope, heelPlanForBlocks, gutterOptions, soffitOptions, returnOptions,
+            p, arrayPlan, roofEnvelope, heelPlan, gutterOptions, soffitOptions, returnOptions,
             returnPlan.Enabled ? returnPlan : null, settings.Gutters);
         IReadOnlyList<CommonTrussGutterRhinoLeaf> gutterLeaves = CommonTrussGutterRhinoGeometry.Build(gutterPlan, doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
         IReadOnlyList<ObjectAttributes> gutterAttributes = CommonTrussGutterPresentation.Prepare(doc, settings, gutterPlan.MaterialHex, gutterLeaves);
         CommonTrussCeilingGypsumOptions gypsumOptions = CommonTrussCeilingGypsumOptions.FromLegacy(p, payload.LegacySections);
         IReadOnlyList<CommonTrussCeilingGypsumRhinoLeaf> gypsumLeaves = CommonTrussCeilingGypsumRhinoGeometry.Build(
-            CommonTrussCeilingGypsumCalculator.Calculate(p, arrayPlan, heelPlanForBlocks, gypsumOptions), doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
+            CommonTrussCeilingGypsumCalculator.Calculate(p, arrayPlan, heelPlan, gypsumOptions), doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
         IReadOnlyList<ObjectAttributes> gypsumAttributes = CommonTrussCeilingGypsumPresentation.Prepare(doc, settings, gypsumLeaves);
         CommonTrussCeilingInsulationOptions insulationOptions = CommonTrussCeilingInsulationOptions.FromLegacy(p, payload.LegacySections);
         IReadOnlyList<CommonTrussCeilingInsulationRhinoLeaf> insulationLeaves = CommonTrussCeilingInsulationRhinoGeometry.Build(
-            CommonTrussCeilingInsulationCalculator.Calculate(p, arrayPlan, heelPlanForBlocks, insulationOptions), doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
+            CommonTrussCeilingInsulationCalculator.Calculate(p, arrayPlan, heelPlan, insulationOptions), doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
         IReadOnlyList<ObjectAttributes> insulationAttributes = CommonTrussCeilingInsulationPresentation.Prepare(doc, settings, insulationLeaves, materials);
         // The existing AssemblyId goes into the structural build as well, so generated names and
         // data stay tied to the same assembly.
@@ -119,7 +119,7 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
         CommonTrussHurricaneTiePlan hurricaneTiePlan = CommonTrussHurricaneTieCalculator.Calculate(p, settings.General);
         // Set before BuildAssemblyData so the stored data records the state for this truss type.
         payload.GeometryState = StructuralGeometryState(payload.Parameters.TrussType);
-        PreparedDefinition definition = PrepareDefinition(
+        PreparedDefinition normalPrepared = PrepareDefinition(
             doc,
             settings,
             p.PlyThicknessInches,
@@ -136,8 +136,8 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
             geometry.NormalDefinitionName,
             geometry.NormalDefinitionDescription,
             Point3d.Origin,
-            definition.Geometry,
-            definition.Attributes);
+            normalPrepared.Geometry,
+            normalPrepared.Attributes);
         // Nothing has been added yet, so there is nothing to clean up.
         if (normalDefinitionIndex < 0) return false;
         newDefinitionIndices.Add(normalDefinitionIndex);
@@ -154,7 +154,7 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
             // The normal definition was already added, so it is deleted before throwing to avoid
             // leaving it orphaned in the document.
             if (geometry.Gable is null) { DeleteDefinitions(doc, newDefinitionIndices); throw new InvalidOperationException("The Common truss array requires gable geometry, but no gable definition was calculated."); }
-            PreparedDefinition gableArrayDefinition = PrepareDefinition(
+            PreparedDefinition gablePrepared = PrepareDefinition(
                 doc,
                 settings,
                 p.PlyThicknessInches,
@@ -162,17 +162,17 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
                 geometry.Gable.Geometry,
                 geometry.Gable.MetalPlates,
                 hurricaneTiePlan.GableTies);
-            int definitionIndex = doc.InstanceDefinitions.Add(
+            int gableDefinitionIndex = doc.InstanceDefinitions.Add(
                 geometry.Gable.DefinitionName,
                 geometry.Gable.DefinitionDescription,
                 Point3d.Origin,
-                gableArrayDefinition.Geometry,
-                gableArrayDefinition.Attributes);
-            if (definitionIndex < 0) { DeleteDefinitions(doc, newDefinitionIndices); return false; }
-            newDefinitionIndices.Add(definitionIndex);
-            gableDefinition = doc.InstanceDefinitions[definitionIndex];
+                gablePrepared.Geometry,
+                gablePrepared.Attributes);
+            if (gableDefinitionIndex < 0) { DeleteDefinitions(doc, newDefinitionIndices); return false; }
+            newDefinitionIndices.Add(gableDefinitionIndex);
+            gableDefinition = doc.InstanceDefinitions[gableDefinitionIndex];
             if (gableDefinition is null) { DeleteDefinitions(doc, newDefinitionIndices); return false; }
-            ApplyInnerDefinitionNativeTextureMappings(doc, definitionIndex);
+            ApplyInnerDefinitionNativeTextureMappings(doc, gableDefinitionIndex);
         }
         // Renaming happens only when the outer definition lacks the TRUSS_ASSEMBLY_ prefix. The
         // object's own name is preferred when it already carries that prefix; otherwise the
@@ -193,7 +193,7 @@ namespace BriroLor.Rhino.CommonTruss { internal static partial class CommonTruss
         // Starts the outer leaf arrays with the truss references. Each Append call below grows
         // both arrays together, so geometry and attributes stay index-aligned. The append order is
         // the order of objects inside the block.
-        BuildArrayReferences(doc.ModelUnitSystem, arrayPlan, normalDefinition, gableDefinition, definition.DefaultLayerIndex, out GeometryBase[] leafGeometry, out ObjectAttributes[] leafAttributes);
+        BuildArrayReferences(doc.ModelUnitSystem, arrayPlan, normalDefinition, gableDefinition, normalPrepared.DefaultLayerIndex, out GeometryBase[] leafGeometry, out ObjectAttributes[] leafAttributes);
         AppendRoofSheathingLeaves(roofSheathingLeaves, roofSheathingAttributes, ref leafGeometry, ref leafAttributes);
         AppendRoofReturnSheathingLeaves(returnSheathingLeaves, returnSheathingAttributes, ref leafGeometry, ref leafAttributes);
         AppendGableSheathingLeaves(gableSheathingLeaves, gableSheathingAttributes, ref leafGeometry, ref leafAttributes);

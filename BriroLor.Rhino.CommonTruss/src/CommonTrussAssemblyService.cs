@@ -192,16 +192,16 @@ internal static partial class CommonTrussAssemblyService
             doc.ModelUnitSystem,
             doc.ModelAbsoluteTolerance);
         var roofBattenAttributes = CommonTrussRoofBattenPresentation.Prepare(doc, settings, roofBattenLeaves);
-        var roofReturnCladdingOptions = CommonTrussRoofCladdingOptions.FromLegacy(effectiveParameters, payload.LegacySections);
+        var roofCladdingOptions = CommonTrussRoofCladdingOptions.FromLegacy(effectiveParameters, payload.LegacySections);
         var roofReturnCladdingPlan = CommonTrussRoofReturnCladdingCalculator.Calculate(effectiveParameters, arrayPlan,
-            roofEnvelope, returnOptions, roofReturnPlan, roofReturnCladdingOptions, roofBattenPlan);
+            roofEnvelope, returnOptions, roofReturnPlan, roofCladdingOptions, roofBattenPlan);
         var roofReturnCladdingLeaves = CommonTrussRoofReturnCladdingRhinoGeometry.Build(roofReturnCladdingPlan, doc.ModelUnitSystem, doc.ModelAbsoluteTolerance);
         var roofReturnCladdingAttributes = CommonTrussRoofReturnCladdingPresentation.Prepare(doc, settings, roofReturnCladdingLeaves, customMaterialLibrary);
         var roofCladdingPlan = CommonTrussRoofCladdingCalculator.Calculate(
             effectiveParameters,
             arrayPlan,
             roofEnvelope,
-            roofReturnCladdingOptions,
+            roofCladdingOptions,
             roofBattenPlan,
             settings.Sheathing.RidgeCapWidthInches,
             settings.Sheathing.RidgeCapThicknessInches);

@@ -45,7 +45,7 @@ internal static class CommonTrussCeilingInsulationPresentation
         var materialsEnabled = IsYes(settings.Materials.MaterialsOption);
         // Each material id is resolved once per call; ids differing only in letter case share an
         // entry.
-        var materialIndexByAssetId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var materialIndexByMaterialId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var attributes = new List<ObjectAttributes>(leaves.Count);
         foreach (var leaf in leaves)
         {
@@ -61,7 +61,7 @@ internal static class CommonTrussCeilingInsulationPresentation
             SetMetadata(leaf.Geometry, attr, spec, materialsEnabled);
             if (materialsEnabled)
             {
-                if (!materialIndexByAssetId.TryGetValue(spec.MaterialId, out var materialIndex))
+                if (!materialIndexByMaterialId.TryGetValue(spec.MaterialId, out var materialIndex))
                 {
                     materialIndex = CommonTrussCustomMaterialPresentation.IsCustomId(spec.MaterialId)
                         ? CommonTrussCustomMaterialPresentation.EnsureMaterial(doc, customMaterials, spec.MaterialId, "talbelix_roof_insul", Color.FromArgb(255, 192, 203), woodGrain: 1)
@@ -70,7 +70,7 @@ internal static class CommonTrussCeilingInsulationPresentation
                             Asset(spec.MaterialId).MaterialName,
                             Asset(spec.MaterialId).FileName,
                             mappingChannel: 1);
-                    materialIndexByAssetId.Add(spec.MaterialId, materialIndex);
+                    materialIndexByMaterialId.Add(spec.MaterialId, materialIndex);
                 }
                 attr.MaterialIndex = materialIndex;
                 attr.MaterialSource = ObjectMaterialSource.MaterialFromObject;

@@ -88,7 +88,7 @@ public sealed class BriroLorPlugIn : PlugIn
         => $"{(result.Success ? "accepted" : "not accepted")}. {result.Message}";
 
     /// <summary>
-    /// The host facts the licence server receives: Rhino's version, the UI culture, the operating
+    /// The host facts the licence server receives: Rhino's version, the current culture, the operating
     /// system, the process bitness, and the first two network adapters' MAC addresses and the host
     /// name.
     /// </summary>

@@ -146,8 +146,8 @@ public sealed class BriroLorSettingsCommand : Command
 }
 
 /// <summary>
-/// Attaches default COMMON assembly metadata to any object with no geometry, for testing data read
-/// and write. It has no licence check or exception handler.
+/// Attaches default COMMON assembly metadata to any picked object, without building geometry, for
+/// testing data read and write. It has no licence check or exception handler.
 /// </summary>
 public sealed class TalbelixPhase0StampAssemblyCommand : Command
 {

@@ -1,5 +1,6 @@
 using BriroLor.Core.Assemblies;
 using BriroLor.Core.CommonTruss;
+using BriroLor.Core.Product;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -297,8 +298,8 @@ internal static partial class CommonTrussAssemblyService
 
         return new TalbelixAssemblyData
         {
-            SchemaVersion = existing?.SchemaVersion ?? 1,
-            GeneratorVersion = "0.9.5",
+            SchemaVersion = existing?.SchemaVersion ?? ProductInfo.AssemblySchemaVersion,
+            GeneratorVersion = ProductInfo.Version,
             AssemblyId = assemblyId,
             AssemblyType = existing?.AssemblyType ?? "TRUSS_ASSEMBLY",
             TrussFamily = "COMMON",

@@ -63,7 +63,7 @@ internal static class CommonTrussCeilingGypsumPresentation
         int battenMaterial = materialsEnabled && anyBatten
             ? woodEnabled
                 ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
-                    doc, "talbelix_lumber_horz", "LUMBERHORZ.jpg", 1)
+                    doc, CommonTrussRhinoPresentation.WoodLumberMaterialName, CommonTrussRhinoPresentation.LumberTextureFileName, CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                 : EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor)
             : -1;
 
@@ -130,7 +130,7 @@ internal static class CommonTrussCeilingGypsumPresentation
             }
 
             TextureMapping mapping = CommonTrussNativeTexturePresentation.CreateLumberMapping(doc, geometry, grainMode, grainAngle, false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
         }
     }
 
@@ -227,7 +227,7 @@ internal static class CommonTrussCeilingGypsumPresentation
     {
         // Like the gypsum material, an existing "talbelix_lumber" is returned as is, and the
         // colour passed in only applies when the material is first created.
-        var material = new Material { Name = "talbelix_lumber", DiffuseColor = System.Drawing.Color.FromArgb(color.R, color.G, color.B) };
+        var material = new Material { Name = CommonTrussRhinoPresentation.SolidLumberMaterialName, DiffuseColor = System.Drawing.Color.FromArgb(color.R, color.G, color.B) };
         int existing = doc.Materials.Find(material.Name, true);
         if (existing >= 0)
         {

@@ -44,7 +44,7 @@ internal static class CommonTrussCeilingGypsumRhinoGeometry
 
         // Negative tolerances are taken by magnitude and tiny ones are raised to a small floor, so
         // zero never reaches the capping step.
-        var tolerance = Math.Max(Math.Abs(absoluteTolerance), 2.3283064365386963e-10);
+        var tolerance = Math.Max(Math.Abs(absoluteTolerance), RhinoMath.ZeroTolerance);
         var leaves = new List<CommonTrussCeilingGypsumRhinoLeaf>(1 + plan.Battens.Count);
 
         var gypsumBrep = BuildSolid(

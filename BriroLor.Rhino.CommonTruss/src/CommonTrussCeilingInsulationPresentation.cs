@@ -69,7 +69,7 @@ internal static class CommonTrussCeilingInsulationPresentation
                             doc,
                             Asset(spec.MaterialId).MaterialName,
                             Asset(spec.MaterialId).FileName,
-                            mappingChannel: 1);
+                            mappingChannel: CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                     materialIndexByMaterialId.Add(spec.MaterialId, materialIndex);
                 }
                 attr.MaterialIndex = materialIndex;
@@ -139,7 +139,7 @@ internal static class CommonTrussCeilingInsulationPresentation
                 uInches: asset.UInches,
                 vInches: asset.VInches,
                 wInches: asset.VInches);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, definitionObject, channel: 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, definitionObject, channel: CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
         }
     }
 

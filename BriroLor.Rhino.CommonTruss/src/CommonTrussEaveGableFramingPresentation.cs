@@ -48,7 +48,7 @@ internal static class CommonTrussEaveGableFramingPresentation
                     doc,
                     CommonTrussRhinoPresentation.WoodLumberMaterialName,
                     CommonTrussRhinoPresentation.LumberTextureFileName,
-                    1)
+                    CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                 : EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor);
 
         var attributes = new List<ObjectAttributes>(leaves.Count);
@@ -113,7 +113,7 @@ internal static class CommonTrussEaveGableFramingPresentation
                 grainMode,
                 grainAngle,
                 false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, item, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, item, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
         }
     }
 

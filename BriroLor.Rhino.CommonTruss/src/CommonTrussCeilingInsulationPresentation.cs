@@ -64,7 +64,7 @@ internal static class CommonTrussCeilingInsulationPresentation
                 if (!materialIndexByMaterialId.TryGetValue(spec.MaterialId, out var materialIndex))
                 {
                     materialIndex = CommonTrussCustomMaterialPresentation.IsCustomId(spec.MaterialId)
-                        ? CommonTrussCustomMaterialPresentation.EnsureMaterial(doc, customMaterials, spec.MaterialId, "talbelix_roof_insul", Color.FromArgb(255, 192, 203), woodGrain: 1)
+                        ? CommonTrussCustomMaterialPresentation.EnsureMaterial(doc, customMaterials, spec.MaterialId, "talbelix_roof_insul", Color.FromArgb(255, 192, 203), mappingChannel: CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                         : CommonTrussNativeTexturePresentation.EnsureImageMaterial(
                             doc,
                             Asset(spec.MaterialId).MaterialName,

@@ -34,7 +34,7 @@ internal static class CommonTrussCustomMaterialPresentation
 
     /// <summary>
     /// Finds or creates the document material for a custom id and returns its index. A texture
-    /// record becomes an image material on mapping channel woodGrain; a colour record, or an id
+    /// record becomes an image material on mappingChannel; a colour record, or an id
     /// the library does not know, becomes a solid material (the fallback name and colour for the
     /// unknown id).
     /// </summary>
@@ -44,7 +44,7 @@ internal static class CommonTrussCustomMaterialPresentation
         string materialId,
         string fallbackName,
         Color fallbackColor,
-        int woodGrain = 1)
+        int mappingChannel = CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
     {
         ArgumentNullException.ThrowIfNull(doc);
         ArgumentNullException.ThrowIfNull(library);
@@ -56,7 +56,7 @@ internal static class CommonTrussCustomMaterialPresentation
                 doc,
                 name,
                 resolved.TexturePath!,
-                woodGrain);
+                mappingChannel);
         }
 
         CustomMaterialRecord? record = library.Find(materialId.Trim());

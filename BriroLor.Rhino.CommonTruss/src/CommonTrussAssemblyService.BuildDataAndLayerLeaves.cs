@@ -242,7 +242,7 @@ internal static partial class CommonTrussAssemblyService
         // order as their attributes.
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -265,7 +265,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -285,7 +285,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -305,7 +305,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -325,7 +325,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -345,7 +345,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -365,7 +365,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -385,7 +385,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -405,7 +405,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);
@@ -425,7 +425,7 @@ internal static partial class CommonTrussAssemblyService
 
         var geometry = new List<GeometryBase>(outerGeometry.Length + leaves.Count);
         geometry.AddRange(outerGeometry);
-        geometry.AddRange(leaves.Select(leaf => (GeometryBase)leaf.Geometry));
+        geometry.AddRange(leaves.Select(leaf => leaf.Geometry));
         var attributes = new List<ObjectAttributes>(outerAttributes.Length + leafAttributes.Count);
         attributes.AddRange(outerAttributes);
         attributes.AddRange(leafAttributes);

@@ -120,8 +120,7 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var normalPayload = CreateFrozenNormalBuildPayload(payload);
-        var build = QuadFinkRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var build = QuadFinkRhinoGeometry.Build(CreateFrozenNormalBuildPayload(payload), units, assemblyId);
         var geometry = build.QuadFink;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.
@@ -248,8 +247,7 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var normalPayload = CreateFrozenNormalBuildPayload(payload);
-        var qhBuild = QuadHoweRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var qhBuild = QuadHoweRhinoGeometry.Build(CreateFrozenNormalBuildPayload(payload), units, assemblyId);
         var geometry = qhBuild.QuadHowe;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.
@@ -370,8 +368,7 @@ internal static partial class CommonTrussAssemblyService
                            || string.Equals(payload.Parameters.GableEndTrusses, "FRONT", StringComparison.OrdinalIgnoreCase);
 
         // Build one normal only.
-        var normalPayload = CreateFrozenNormalBuildPayload(payload);
-        var phBuild = PentaHoweRhinoGeometry.Build(normalPayload, units, assemblyId);
+        var phBuild = PentaHoweRhinoGeometry.Build(CreateFrozenNormalBuildPayload(payload), units, assemblyId);
         var geometry = phBuild.PentaHowe;
 
         // Shared gable is also frozen. It is built from the same resolved parameters next to the normal.

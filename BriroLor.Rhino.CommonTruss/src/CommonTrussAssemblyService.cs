@@ -273,9 +273,8 @@ internal static partial class CommonTrussAssemblyService
                 DeleteDefinitions(doc, createdDefinitionIndices);
                 throw new InvalidOperationException("The Common truss array requires gable geometry, but no gable definition was calculated.");
             }
-            var gableMemberReferences = geometry.Gable.Members;
             var gableDefinition = PrepareDefinition(doc, settings, effectiveParameters.PlyThicknessInches,
-                gableMemberReferences, geometry.Gable.Geometry, geometry.Gable.MetalPlates, hurricaneTiePlan.GableTies);
+                geometry.Gable.Members, geometry.Gable.Geometry, geometry.Gable.MetalPlates, hurricaneTiePlan.GableTies);
             int gableIndex = doc.InstanceDefinitions.Add(geometry.Gable.DefinitionName, geometry.Gable.DefinitionDescription,
                 Point3d.Origin, gableDefinition.Geometry, gableDefinition.Attributes);
             if (gableIndex < 0)

@@ -2,7 +2,6 @@ using System.Globalization;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.DocObjects.Tables;
 using Rhino.Render;
 using BriroLor.Core.Settings;
 
@@ -252,10 +251,9 @@ internal static class CommonTrussCeilingGypsumPresentation
             return index;
         }
 
-        LayerTable table = doc.Layers;
         // A new layer is added at the top level, with no parent.
         var layer = new Layer { Name = layerName };
-        index = table.Add(layer);
+        index = doc.Layers.Add(layer);
         if (index < 0)
         {
             throw new InvalidOperationException($"Rhino could not create configured ceiling layer '{layerName}'.");

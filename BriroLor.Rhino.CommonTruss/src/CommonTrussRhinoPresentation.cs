@@ -113,42 +113,42 @@ internal static class CommonTrussRhinoPresentation
         for (var index = 0; index < profiles.Count; index++)
         {
             var profile = profiles[index];
-            var item = geometry[index];
+            var memberGeometry = geometry[index];
             // The round-trip "R" format with the invariant culture lets the angle parse back to
             // the same double later, whatever the machine locale.
-            var grainAngle = profile.GrainAngleRadians.ToString(
+            var grainAngleText = profile.GrainAngleRadians.ToString(
                 "R",
                 CultureInfo.InvariantCulture);
             // Metadata is written on both the geometry and the attributes; readers check geometry
             // first and fall back to attributes.
-            item.SetUserString(ObjectTypeKey, "TRUSS_LUMBER");
-            item.SetUserString(MemberNameKey, profile.Name);
-            item.SetUserString(GrainAngleKey, grainAngle);
-            item.SetUserString(
+            memberGeometry.SetUserString(ObjectTypeKey, "TRUSS_LUMBER");
+            memberGeometry.SetUserString(MemberNameKey, profile.Name);
+            memberGeometry.SetUserString(GrainAngleKey, grainAngleText);
+            memberGeometry.SetUserString(
                 MaterialModeKey,
                 nativeWoodEnabled ? "WOOD" : materialsEnabled ? "SOLID" : "NONE");
-            var attributes_ = new ObjectAttributes
+            var memberAttributes = new ObjectAttributes
             {
                 Name = profile.Name,
                 LayerIndex = targetLayerIndex,
                 WireDensity = nativeWoodEnabled ? -1 : 1
             };
-            attributes_.SetUserString(ObjectTypeKey, "TRUSS_LUMBER");
-            attributes_.SetUserString(MemberNameKey, profile.Name);
-            attributes_.SetUserString(GrainAngleKey, grainAngle);
-            attributes_.SetUserString(
+            memberAttributes.SetUserString(ObjectTypeKey, "TRUSS_LUMBER");
+            memberAttributes.SetUserString(MemberNameKey, profile.Name);
+            memberAttributes.SetUserString(GrainAngleKey, grainAngleText);
+            memberAttributes.SetUserString(
                 MaterialModeKey,
                 nativeWoodEnabled ? "WOOD" : materialsEnabled ? "SOLID" : "NONE");
             // materialIndex stays -1 when materials are off, leaving layer-driven material and
             // colour untouched.
             if (materialIndex >= 0)
             {
-                attributes_.MaterialIndex = materialIndex;
-                attributes_.MaterialSource = ObjectMaterialSource.MaterialFromObject;
-                attributes_.ColorSource = ObjectColorSource.ColorFromMaterial;
+                memberAttributes.MaterialIndex = materialIndex;
+                memberAttributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+                memberAttributes.ColorSource = ObjectColorSource.ColorFromMaterial;
             }
 
-            attributes.Add(attributes_);
+            attributes.Add(memberAttributes);
         }
 
         return new CommonTrussPresentationPlan(
@@ -183,19 +183,19 @@ internal static class CommonTrussRhinoPresentation
             return;
         }
 
-        foreach (var item in objects)
+        foreach (var rhinoObject in objects)
         {
-            if (item is null || item.Geometry is null)
+            if (rhinoObject is null || rhinoObject.Geometry is null)
             {
                 continue;
             }
 
             var objectType = FirstValue(
-                item.Geometry.GetUserString(ObjectTypeKey),
-                item.Attributes.GetUserString(ObjectTypeKey));
+                rhinoObject.Geometry.GetUserString(ObjectTypeKey),
+                rhinoObject.Attributes.GetUserString(ObjectTypeKey));
             var materialMode = FirstValue(
-                item.Geometry.GetUserString(MaterialModeKey),
-                item.Attributes.GetUserString(MaterialModeKey));
+                rhinoObject.Geometry.GetUserString(MaterialModeKey),
+                rhinoObject.Attributes.GetUserString(MaterialModeKey));
             // Only truss lumber marked WOOD is remapped; other objects in the same definition are
             // skipped. Comparison ignores case.
             if (!string.Equals(objectType, "TRUSS_LUMBER", StringComparison.OrdinalIgnoreCase)
@@ -205,8 +205,8 @@ internal static class CommonTrussRhinoPresentation
             }
 
             var grainAngleText = FirstValue(
-                item.Geometry.GetUserString(GrainAngleKey),
-                item.Attributes.GetUserString(GrainAngleKey));
+                rhinoObject.Geometry.GetUserString(GrainAngleKey),
+                rhinoObject.Attributes.GetUserString(GrainAngleKey));
             // An empty, unparsable or non-finite angle throws, because a WOOD member without a
             // usable grain angle cannot be mapped.
             if (!double.TryParse(
@@ -217,16 +217,16 @@ internal static class CommonTrussRhinoPresentation
                 || !double.IsFinite(grainAngle))
             {
                 throw new InvalidOperationException(
-                    $"Rhino could not resolve native lumber grain metadata for '{item.Attributes.Name}'.");
+                    $"Rhino could not resolve native lumber grain metadata for '{rhinoObject.Attributes.Name}'.");
             }
 
             var mapping = CommonTrussNativeTexturePresentation.CreateLumberMapping(
                 doc,
-                item.Geometry,
+                rhinoObject.Geometry,
                 "XZ",
                 grainAngle,
                 false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, item, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
         }
     }
 

@@ -30,11 +30,11 @@ internal static class CommonTrussRoofLabelPresentation
         // Each label layer is created or looked up only when layers are enabled and some leaf uses
         // that role. Otherwise labels go to the default layer.
         int defaultLayerIndex = CommonTrussRhinoPresentation.DefaultLayerIndex(doc);
-        int wallLayerIndex = !applyLayers ||
+        int dim3LayerIndex = !applyLayers ||
             !leaves.Any(leaf => leaf.Spec.LayerRole == "ROOF_DIM3")
             ? defaultLayerIndex
             : EnsureFlatLayer(doc, settings.Layers.RoofDim3, "roof_dim3");
-        int roofLayerIndex = !applyLayers ||
+        int dim2LayerIndex = !applyLayers ||
             !leaves.Any(leaf => leaf.Spec.LayerRole == "ROOF_DIM2")
             ? defaultLayerIndex
             : EnsureFlatLayer(doc, settings.Layers.RoofDim2, "roof_dim2");
@@ -48,8 +48,8 @@ internal static class CommonTrussRoofLabelPresentation
             {
                 Name = leaf.Spec.Name,
                 LayerIndex = leaf.Spec.LayerRole == "ROOF_DIM2"
-                    ? roofLayerIndex
-                    : wallLayerIndex,
+                    ? dim2LayerIndex
+                    : dim3LayerIndex,
             };
             item.SetUserString(ObjectTypeKey, leaf.Spec.Kind);
             item.SetUserString(SideKey, leaf.Spec.Side);

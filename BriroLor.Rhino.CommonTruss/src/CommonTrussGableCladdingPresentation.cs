@@ -299,7 +299,7 @@ internal static class CommonTrussGableCladdingPresentation {
 
     /// <summary>
     /// The cladding extrusion axis picks the texture plane. For axis "Y" the texture runs along X
-    /// in the XZ plane, and for axis "X" it runs along Y in the YZ plane. The normal is +Z in both
+    /// in the XZ plane, and for axis "X" it runs along Y in the YZ plane. V runs along +Z in both
     /// cases. The horizontal offset moves the origin along the texture direction and the vertical
     /// offset moves it along Z.
     /// </summary>

@@ -242,10 +242,10 @@ internal static class CommonTrussGutterRhinoGeometry
             // cos(turn/2). A 90-degree corner gives about 0.7071, and dividing by it widens the
             // section along the bisector by about 1.414, so both straight runs keep their full
             // profile width through the mitre.
-            var scale = axisSum * outgoingAxis;
-            if (!double.IsFinite(scale) || Math.Abs(scale) <= Epsilon)
+            var cosHalfTurn = axisSum * outgoingAxis;
+            if (!double.IsFinite(cosHalfTurn) || Math.Abs(cosHalfTurn) <= Epsilon)
                 throw new InvalidOperationException($"{name} Roof Return route has an invalid miter at station {index}.");
-            frames[index] = new RoutedGutterFrame(axisSum, 1.0 / scale);
+            frames[index] = new RoutedGutterFrame(axisSum, 1.0 / cosHalfTurn);
         }
 
         return frames;
@@ -341,34 +341,34 @@ internal static class CommonTrussGutterRhinoGeometry
         // The ogee is solved in local LEFT-side coordinates (negative X). Below, arcCE points are
         // mirrored back for the right side.
         var x0 = -p.AInches;
-        var y0 = -p.DInches;
+        var z0 = -p.DInches;
         var x1 = -p.BInches;
-        var y1 = -p.CInches + p.EInches;
+        var z1 = -p.CInches + p.EInches;
         var midX = (x0 + x1) * 0.5;
-        var midY = (y0 + y1) * 0.5;
+        var midZ = (z0 + z1) * 0.5;
         var a1 = -(x0 - midX);
-        var a2 = -(y0 - midY);
-        var app = a1 * a1 + a2 * a2;
+        var a2 = -(z0 - midZ);
+        var qA = a1 * a1 + a2 * a2;
         var qB = -(a1 * a1 * a1 + a1 * a2 * a2);
-        var cTerm = Math.Pow(a2, 4.0) / 4.0 +
-                    Math.Pow(a1, 4.0) / 4.0 +
-                    a1 * a1 * a2 * a2 / 2.0 -
-                    a2 * a2 * p.RadiusInches * p.RadiusInches;
+        var qC = Math.Pow(a2, 4.0) / 4.0 +
+                 Math.Pow(a1, 4.0) / 4.0 +
+                 a1 * a1 * a2 * a2 / 2.0 -
+                 a2 * a2 * p.RadiusInches * p.RadiusInches;
         // A negative discriminant means no pair of arcs with this radius can join c to d
         // tangentially. Tiny negative values from rounding are clamped to zero.
-        var determinant = qB * qB - 4.0 * app * cTerm;
-        if (app <= Epsilon || determinant < -1.0E-10)
+        var discriminant = qB * qB - 4.0 * qA * qC;
+        if (qA <= Epsilon || discriminant < -1.0E-10)
             throw new InvalidOperationException("K5 gutter radius cannot form the authoritative ogee profile.");
-        var dx = (-qB + Math.Sqrt(Math.Max(0.0, determinant))) / (2.0 * app);
-        var dy = Math.Sqrt(Math.Max(0.0, p.RadiusInches * p.RadiusInches - dx * dx));
-        var aTan = -Math.Atan(dy / dx);
-        var bTan = -Math.Atan((dy - a2) / (dx - a1));
+        var dx = (-qB + Math.Sqrt(Math.Max(0.0, discriminant))) / (2.0 * qA);
+        var dz = Math.Sqrt(Math.Max(0.0, p.RadiusInches * p.RadiusInches - dx * dx));
+        var aTan = -Math.Atan(dz / dx);
+        var bTan = -Math.Atan((dz - a2) / (dx - a1));
         var c1 = -dx;
-        var c2 = -dy;
+        var c2 = -dz;
         var c3 = midX - dx;
-        var c4 = midY - dy;
+        var c4 = midZ - dz;
         var e1 = midX - c1;
-        var e2 = midY - c2;
+        var e2 = midZ - c2;
         // The arc pass-through points are taken at the average of the two tangent angles. Each arc
         // then runs from its endpoint to the midpoint between c and d.
         var mid = (aTan + bTan) * 0.5;
@@ -589,7 +589,7 @@ internal static class CommonTrussGutterRhinoGeometry
         {
             // Round ends are closed with triangle fans around two extra centre vertices, added
             // after all ring vertices so that ring indices stay unchanged.
-            var start = mesh.Vertices.Count;
+            var startCenter = mesh.Vertices.Count;
             AddVertex(mesh, spec.Centerline[0].X, spec.YCenterInches, spec.Centerline[0].Z, scale);
             var endCenter = mesh.Vertices.Count;
             AddVertex(mesh,
@@ -601,7 +601,7 @@ internal static class CommonTrussGutterRhinoGeometry
             for (var vertex = 0; vertex < section; vertex++)
             {
                 var next = (vertex + 1) % section;
-                mesh.Faces.AddFace(start, vertex, next);
+                mesh.Faces.AddFace(startCenter, vertex, next);
                 mesh.Faces.AddFace(endCenter, endStart + next, endStart + vertex);
             }
         }

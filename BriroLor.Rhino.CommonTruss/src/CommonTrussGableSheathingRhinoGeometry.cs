@@ -74,11 +74,11 @@ internal static class CommonTrussGableSheathingRhinoGeometry
             : new Vector3d(depthSpan, 0.0, 0.0);
         Surface? surface = Surface.CreateExtrusion(curve, extrusion);
         if (surface is null) throw new InvalidOperationException("Rhino could not extrude the " + spec.Name + " gable-wall sheathing profile.");
-        Brep? solid = surface.ToBrep();
-        if (solid is null || !solid.IsValid) throw new InvalidOperationException("Rhino could not create the " + spec.Name + " gable-wall sheathing Brep.");
+        Brep? extruded = surface.ToBrep();
+        if (extruded is null || !extruded.IsValid) throw new InvalidOperationException("Rhino could not create the " + spec.Name + " gable-wall sheathing Brep.");
         // The extruded surface is open at both ends; capping the planar profile holes is what
         // makes it a closed solid.
-        Brep? capped = solid.CapPlanarHoles(tolerance);
+        Brep? capped = extruded.CapPlanarHoles(tolerance);
         if (capped is null || !capped.IsValid || !capped.IsSolid) throw new InvalidOperationException("Rhino could not cap " + spec.Name + " as a valid closed gable-wall sheathing solid.");
         return capped;
     }

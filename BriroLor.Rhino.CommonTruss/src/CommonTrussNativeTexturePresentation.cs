@@ -177,19 +177,19 @@ internal static class CommonTrussNativeTexturePresentation
     {
         ArgumentNullException.ThrowIfNull(doc);
         ArgumentNullException.ThrowIfNull(renderMaterial);
-        Material presentation = renderMaterial.ToMaterial(RenderTexture.TextureGeneration.Disallow);
-        presentation.Name = documentMaterialName;
+        Material documentMaterial = renderMaterial.ToMaterial(RenderTexture.TextureGeneration.Disallow);
+        documentMaterial.Name = documentMaterialName;
         int existingIndex = doc.Materials.Find(documentMaterialName, true);
         if (existingIndex >= 0)
         {
-            if (!doc.Materials.Modify(presentation, existingIndex, quiet: true))
+            if (!doc.Materials.Modify(documentMaterial, existingIndex, quiet: true))
             {
                 throw new InvalidOperationException("Rhino could not refresh material '" + documentMaterialName + "'.");
             }
             return existingIndex;
         }
 
-        int addedIndex = doc.Materials.Add(presentation);
+        int addedIndex = doc.Materials.Add(documentMaterial);
         if (addedIndex < 0)
         {
             throw new InvalidOperationException("Rhino could not create material '" + documentMaterialName + "'.");

@@ -85,7 +85,7 @@ internal static class CommonTrussPlacement
             return global::Rhino.Commands.Result.Cancel;
         }
 
-        if (!TryProjectRear(p1, p2, gp3.Point(), out Point3d world3, out Point3d world4, out double signedDepth))
+        if (!TryProjectRear(p1, p2, gp3.Point(), out Point3d rearRight, out Point3d rearLeft, out double signedDepth))
         {
             RhinoApp.WriteLine("Common Truss building length must be greater than zero.");
             return global::Rhino.Commands.Result.Cancel;
@@ -96,8 +96,8 @@ internal static class CommonTrussPlacement
         {
             FrontLeft = ToCommon(p1),
             FrontRight = ToCommon(p2),
-            RearRight = ToCommon(world3),
-            RearLeft = ToCommon(world4),
+            RearRight = ToCommon(rearRight),
+            RearLeft = ToCommon(rearLeft),
             OrientationSign = Math.Sign(signedDepth) == 0 ? 1 : Math.Sign(signedDepth)
         };
         session.SetPlacement(data, spanInches, lengthInches);

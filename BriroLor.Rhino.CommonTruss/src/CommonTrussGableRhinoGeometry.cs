@@ -54,11 +54,11 @@ internal static class CommonTrussGableRhinoGeometry
                 point.Z * inchesToModelScale));
         }
 
-        // Closing the list repeats the first point so the rail is a closed outline, which capping
+        // Closing the list repeats the first point so the outline is closed, which capping
         // requires.
         points.Add(points[0]);
 
-        var rail = new PolylineCurve(points);
+        var outline = new PolylineCurve(points);
         // A plane with X along X and Y along -Z has its normal along +Y, so extrusion goes from
         // -ply toward 0.
         var profilePlane = new Plane(
@@ -66,7 +66,7 @@ internal static class CommonTrussGableRhinoGeometry
             Vector3d.XAxis,
             -Vector3d.ZAxis);
 
-        var extrusion = Extrusion.Create(rail, profilePlane, plyModelUnits, cap: true);
+        var extrusion = Extrusion.Create(outline, profilePlane, plyModelUnits, cap: true);
         if (extrusion is null || !extrusion.IsValid)
         {
             throw new CommonTrussCalculationException(

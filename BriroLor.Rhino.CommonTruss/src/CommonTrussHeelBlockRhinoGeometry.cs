@@ -174,7 +174,8 @@ internal static class CommonTrussHeelBlockRhinoGeometry
 
     /// <summary>
     /// Block profiles lie in the XZ plane and extrude along Y from yMin by the given length. A max
-    /// below the min gives a negative length, which the extrusion check rejects as too short.
+    /// below the min gives a negative length, so the solid extrudes toward -Y; the extrusion check
+    /// measures the vector's magnitude, so it does not reject this.
     /// </summary>
     private static RhinoBrep BuildXzExtrudedSolid(
         IReadOnlyList<BriroLor.Core.CommonTruss.CommonTrussPoint2> profile,
@@ -359,7 +360,7 @@ internal static class CommonTrussHeelBlockRhinoGeometry
                     // This projects the hole centre onto the end edge from a toward b, giving its
                     // distance along that edge in inches. Each circle is then drawn in the plane
                     // spanned by Y and that edge, so it lies in the end face.
-                    double radialCoordinate =
+                    double alongEdgeInches =
                         (hole.CenterXInches - a.X) * ux +
                         (normalizedZ - a.Z) * uz;
                     double radius = hole.RadiusInches * scale;
@@ -371,11 +372,11 @@ internal static class CommonTrussHeelBlockRhinoGeometry
                         // the wall faces pair them by index.
                         double theta = -2.0 * Math.PI * i / hole.Segments;
                         double y = hole.CenterYInches * scale + radius * Math.Cos(theta);
-                        double radialOffset = radialCoordinate * scale + radius * Math.Sin(theta);
+                        double alongEdge = alongEdgeInches * scale + radius * Math.Sin(theta);
                         points[i] = new RhinoPoint3d(
-                            ax + ux * radialOffset,
+                            ax + ux * alongEdge,
                             y,
-                            az + uz * radialOffset);
+                            az + uz * alongEdge);
                     }
                     holeEndPoints[end][holeIndex] = points;
                     endCurves.Add(ClosedPolylineCurve(points));

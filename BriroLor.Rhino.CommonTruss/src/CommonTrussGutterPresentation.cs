@@ -5,7 +5,7 @@ using global::Rhino;
 using global::Rhino.DocObjects;
 using global::Rhino.DocObjects.Tables;
 using global::Rhino.Geometry;
-using Med = BriroLor;
+using BriroLor.Core.Settings;
 
 namespace BriroLor.Rhino.CommonTruss;
 
@@ -15,7 +15,7 @@ namespace BriroLor.Rhino.CommonTruss;
 internal static class CommonTrussGutterPresentation
 {
     public static IReadOnlyList<ObjectAttributes> Prepare(RhinoDoc doc,
-        Med.Core.Settings.GlobalSettings settings, string materialHex,
+        GlobalSettings settings, string materialHex,
         IReadOnlyList<CommonTrussGutterRhinoLeaf> leaves)
     {
         ArgumentNullException.ThrowIfNull(doc);

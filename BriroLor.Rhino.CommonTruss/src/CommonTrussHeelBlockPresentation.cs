@@ -36,30 +36,30 @@ internal static class CommonTrussHeelBlockPresentation
 
         var defaultLayer = CommonTrussRhinoPresentation.DefaultLayerIndex(doc);
         // With layers off, every piece lands on the default layer and no layers are created.
-        var visibleLayers = IsYes(settings.Layers.LayersOption);
-        var frameLayer = visibleLayers
+        var layersEnabled = IsYes(settings.Layers.LayersOption);
+        var frameLayer = layersEnabled
             ? EnsureFlatLayer(doc, settings.Layers.RoofFrame, "roof_frame")
             : defaultLayer;
-        var trussLayer = visibleLayers
+        var trussLayer = layersEnabled
             ? EnsureFlatLayer(doc, settings.Layers.RoofTruss, "roof_truss")
             : defaultLayer;
-        var mpcLayer = visibleLayers
+        var mpcLayer = layersEnabled
             ? EnsureFlatLayer(doc, settings.Layers.RoofMpc, "roof_mpc")
             : defaultLayer;
 
-        var materialsVisible = IsYes(settings.Materials.MaterialsOption);
-        // Only when materials are shown can the wood texture replace the solid lumber colour;
+        var materialsEnabled = IsYes(settings.Materials.MaterialsOption);
+        // Only when materials are enabled can the wood texture replace the solid lumber colour;
         // otherwise exactly one lumber material is prepared.
-        var textured = materialsVisible && IsWood(settings.Materials.LumberTexture);
+        var textured = materialsEnabled && IsWood(settings.Materials.LumberTexture);
         var lumberMaterial = textured
             ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
                 doc, "talbelix_lumber_horz", "LUMBERHORZ.jpg", 1)
             : -1;
-        var mpcMaterial = materialsVisible
+        var mpcMaterial = materialsEnabled
             ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
                 doc, "talbelix_mpc", "METAL_MPC.jpg", 1)
             : -1;
-        var solidLumber = materialsVisible && !textured
+        var solidLumber = materialsEnabled && !textured
             ? EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor)
             : -1;
 
@@ -67,8 +67,8 @@ internal static class CommonTrussHeelBlockPresentation
         var attributes = new List<ObjectAttributes>(leaves.Count);
         foreach (var leaf in leaves)
         {
-            // Plates always use the metal material whenever materials are shown, regardless of the
-            // lumber texture setting.
+            // Plates always use the metal material whenever materials are enabled, regardless of
+            // the lumber texture setting.
             var plate = string.Equals(leaf.LeafKind, "PANEL_PLATE", StringComparison.Ordinal);
             var layer = leaf.LeafKind switch
             {
@@ -87,7 +87,7 @@ internal static class CommonTrussHeelBlockPresentation
             };
             // This mode string is the contract with ApplyNativeTextureMappings: only "WOOD" and
             // "METAL" ever receive a mapping there.
-            var materialMode = !materialsVisible
+            var materialMode = !materialsEnabled
                 ? "NONE"
                 : plate
                     ? "METAL"
@@ -96,14 +96,14 @@ internal static class CommonTrussHeelBlockPresentation
                         : "SOLID";
             SetMetadata(leaf.Geometry, attr, leaf, materialMode);
 
-            var material = !materialsVisible
+            var material = !materialsEnabled
                 ? -1
                 : plate
                     ? mpcMaterial
                     : textured
                         ? lumberMaterial
                         : solidLumber;
-            // Material index -1 means materials are hidden, so the layer colour and material stay
+            // Material index -1 means materials are off, so the layer colour and material stay
             // in effect.
             if (material >= 0)
             {
@@ -141,8 +141,8 @@ internal static class CommonTrussHeelBlockPresentation
 
         foreach (var rhinoObject in objects)
         {
-            // Only objects stamped as heel blocking take part; a missing or unparseable grain
-            // angle makes the object be skipped, while a blank angle reads as 0.0.
+            // Only objects stamped as heel blocking take part; an unparseable or non-finite grain
+            // angle makes the object be skipped, while a missing or blank angle reads as 0.0.
             if (rhinoObject?.Geometry is null
                 || !TryReadMetadata(
                     rhinoObject.Geometry,

@@ -100,24 +100,24 @@ internal static class CommonTrussRoofBattenPresentation
             return;
         }
 
-        foreach (var item in objects)
+        foreach (var rhinoObject in objects)
         {
             // Unlike the truss path, a batten with missing or bad grain data is skipped rather
             // than raising an error.
-            if (item is null
-                || item.Geometry is null
-                || !TryReadWoodMetadata(item.Geometry, item.Attributes, out var grainMode, out var grainAngle))
+            if (rhinoObject is null
+                || rhinoObject.Geometry is null
+                || !TryReadWoodMetadata(rhinoObject.Geometry, rhinoObject.Attributes, out var grainMode, out var grainAngle))
             {
                 continue;
             }
 
             var mapping = CommonTrussNativeTexturePresentation.CreateLumberMapping(
                 doc,
-                item.Geometry,
+                rhinoObject.Geometry,
                 grainMode,
                 grainAngle,
                 false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, item, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
         }
     }
 
@@ -129,19 +129,19 @@ internal static class CommonTrussRoofBattenPresentation
         bool woodEnabled)
     {
         var materialMode = !materialsEnabled ? "NONE" : woodEnabled ? "WOOD" : "SOLID";
-        var grainAngle = spec.GrainAngleRadians.ToString("R", CultureInfo.InvariantCulture);
+        var grainAngleText = spec.GrainAngleRadians.ToString("R", CultureInfo.InvariantCulture);
         geometry.SetUserString(ObjectTypeKey, "ROOF_BATTEN");
         geometry.SetUserString(MaterialEnabledKey, materialsEnabled ? "YES" : "NO");
         geometry.SetUserString(MaterialModeKey, materialMode);
         geometry.SetUserString(GrainModeKey, spec.GrainMode);
-        geometry.SetUserString(GrainAngleKey, grainAngle);
+        geometry.SetUserString(GrainAngleKey, grainAngleText);
         attributes.SetUserString(ObjectTypeKey, "ROOF_BATTEN");
         attributes.SetUserString(MaterialEnabledKey, materialsEnabled ? "YES" : "NO");
         attributes.SetUserString(MaterialModeKey, materialMode);
         attributes.SetUserString(GrainModeKey, spec.GrainMode);
-        attributes.SetUserString(GrainAngleKey, grainAngle);
-        // Kind, side, location and station index go on the attributes only; the texture pass does
-        // not read them.
+        attributes.SetUserString(GrainAngleKey, grainAngleText);
+        // Kind, side, location and station index are added here to the attributes only; the
+        // geometry builder already wrote them on the Brep, and the texture pass does not read them.
         attributes.SetUserString(KindKey, spec.Kind);
         attributes.SetUserString(SideKey, spec.Side);
         attributes.SetUserString(LocationKey, spec.Location);

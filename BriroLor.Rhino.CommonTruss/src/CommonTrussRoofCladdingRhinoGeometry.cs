@@ -179,15 +179,15 @@ internal static class CommonTrussRoofCladdingRhinoGeometry
             throw new InvalidOperationException($"Rhino could not extrude {name}.");
         }
 
-        Brep? seed = surface.ToBrep();
-        if (seed is null || !seed.IsValid)
+        Brep? extruded = surface.ToBrep();
+        if (extruded is null || !extruded.IsValid)
         {
             throw new InvalidOperationException($"Rhino could not create the {name} Brep.");
         }
 
         // CapPlanarHoles closes both planar ends of the extrusion. The IsSolid check catches
         // profiles whose ends could not be capped.
-        Brep? solid = seed.CapPlanarHoles(tolerance);
+        Brep? solid = extruded.CapPlanarHoles(tolerance);
         if (solid is null || !solid.IsValid || !solid.IsSolid)
         {
             throw new InvalidOperationException(

@@ -169,7 +169,7 @@ internal static class CommonTrussGableCladdingPresentation {
             CommonTrussNativeTexturePresentation.ApplyMapping(
                 doc,
                 rhinoObject,
-                1,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
                 mapping);
         }
     }

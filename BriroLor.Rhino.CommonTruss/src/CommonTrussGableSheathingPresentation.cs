@@ -148,7 +148,7 @@ internal static class CommonTrussGableSheathingPresentation
             CommonTrussNativeTexturePresentation.ApplyMapping(
                 doc,
                 blockObject,
-                1,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
                 baseMapping);
 
             if (materialDefinition.Exterior?.FileName is not null)
@@ -162,7 +162,7 @@ internal static class CommonTrussGableSheathingPresentation
                 CommonTrussNativeTexturePresentation.ApplyMapping(
                     doc,
                     blockObject,
-                    2,
+                    CommonTrussNativeTexturePresentation.SecondaryMappingChannel,
                     exteriorMapping);
             }
         }
@@ -257,7 +257,7 @@ internal static class CommonTrussGableSheathingPresentation
                 materialId,
                 "talbelix_wall_sheathing",
                 System.Drawing.Color.FromArgb(221, 221, 221),
-                1);
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
             attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
             attributes.ColorSource = ObjectColorSource.ColorFromMaterial;
             attributes.WireDensity = -1;
@@ -286,12 +286,12 @@ internal static class CommonTrussGableSheathingPresentation
                 doc,
                 $"{MaterialPrefix}_{definition.Id.ToLowerInvariant()}_base",
                 definition.Base.FileName,
-                1);
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
             var exteriorRender = CommonTrussNativeTexturePresentation.EnsureImageRenderMaterial(
                 doc,
                 $"{MaterialPrefix}_{definition.Id.ToLowerInvariant()}_exterior",
                 definition.Exterior.FileName,
-                2);
+                CommonTrussNativeTexturePresentation.SecondaryMappingChannel);
             bridge = EnsureCompositeBridge(doc, definition.Id, baseRender, exteriorRender);
         }
         else if (definition.Base.FileName is not null)
@@ -300,7 +300,7 @@ internal static class CommonTrussGableSheathingPresentation
                 doc,
                 $"{MaterialPrefix}_{definition.Id.ToLowerInvariant()}_base",
                 definition.Base.FileName,
-                1);
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
             int parent = CommonTrussNativeTexturePresentation.EnsureRenderBackedDocumentMaterial(
                 doc,
                 render,

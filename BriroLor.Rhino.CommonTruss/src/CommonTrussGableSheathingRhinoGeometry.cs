@@ -29,7 +29,7 @@ internal static class CommonTrussGableSheathingRhinoGeometry
         if (scale <= 0.0 || !double.IsFinite(scale)) throw new InvalidOperationException($"Unsupported Rhino model unit system for gable-wall sheathing: {units}.");
         // A zero or negative tolerance would make the depth check and capping meaningless, so the
         // magnitude is used with a tiny floor.
-        double tolerance = Math.Max(Math.Abs(absoluteTolerance), 2.3283064365386963e-10);
+        double tolerance = Math.Max(Math.Abs(absoluteTolerance), global::Rhino.RhinoMath.ZeroTolerance);
         var leaves = new List<CommonTrussGableSheathingRhinoLeaf>(plan.Panels.Count);
         foreach (CommonTrussGableSheathingPanelSpec spec in plan.Panels)
         {

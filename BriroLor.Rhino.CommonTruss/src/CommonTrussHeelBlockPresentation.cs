@@ -53,11 +53,17 @@ internal static class CommonTrussHeelBlockPresentation
         var textured = materialsEnabled && IsWood(settings.Materials.LumberTexture);
         var lumberMaterial = textured
             ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
-                doc, "talbelix_lumber_horz", "LUMBERHORZ.jpg", 1)
+                doc,
+                CommonTrussRhinoPresentation.WoodLumberMaterialName,
+                CommonTrussRhinoPresentation.LumberTextureFileName,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
             : -1;
         var mpcMaterial = materialsEnabled
             ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
-                doc, "talbelix_mpc", "METAL_MPC.jpg", 1)
+                doc,
+                CommonTrussMetalPlatePresentation.MetalPlateMaterialName,
+                CommonTrussMetalPlatePresentation.MetalPlateTextureFileName,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
             : -1;
         var solidLumber = materialsEnabled && !textured
             ? EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor)
@@ -179,15 +185,18 @@ internal static class CommonTrussHeelBlockPresentation
                     doc,
                     Vector3d.YAxis,
                     Vector3d.ZAxis,
-                    2.0,
-                    1.375,
+                    CommonTrussMetalPlatePresentation.MetalPlateTextureWidthInches,
+                    CommonTrussMetalPlatePresentation.MetalPlateTextureHeightInches,
                     null);
             }
 
             if (mapping is not null)
             {
                 CommonTrussNativeTexturePresentation.ApplyMapping(
-                    doc, rhinoObject, 1, mapping);
+                    doc,
+                    rhinoObject,
+                    CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
+                    mapping);
             }
         }
     }
@@ -270,7 +279,7 @@ internal static class CommonTrussHeelBlockPresentation
     {
         var material = new Material
         {
-            Name = "talbelix_lumber",
+            Name = CommonTrussRhinoPresentation.SolidLumberMaterialName,
             DiffuseColor = System.Drawing.Color.FromArgb(color.R, color.G, color.B)
         };
         // An existing material with this name is reused as is, so a later change to LumberColor

@@ -45,7 +45,7 @@ internal static class CommonTrussMetalPlatePresentation
                 doc,
                 MetalPlateMaterialName,
                 MetalPlateTextureFileName,
-                1)
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
             : -1;
 
         var attributes = new List<ObjectAttributes>(leaves.Count);
@@ -154,7 +154,11 @@ internal static class CommonTrussMetalPlatePresentation
                 vAxis,
                 MetalPlateTextureWidthInches,
                 MetalPlateTextureHeightInches);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(
+                doc,
+                rhinoObject,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
+                mapping);
         }
     }
 

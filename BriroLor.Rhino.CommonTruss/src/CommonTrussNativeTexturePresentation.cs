@@ -362,7 +362,14 @@ internal static class CommonTrussNativeTexturePresentation
             throw new InvalidOperationException("Unsupported native lumber grain mode '" + grainMode + "'.");
         }
 
-        return CreateBoxMapping(doc, geometry, uAxis, vAxis, 120.0, 5.0, 5.0);
+        return CreateBoxMapping(
+            doc,
+            geometry,
+            uAxis,
+            vAxis,
+            CommonTrussRhinoPresentation.LumberTextureLengthInches,
+            CommonTrussRhinoPresentation.LumberTextureWidthInches,
+            CommonTrussRhinoPresentation.LumberTextureWidthInches);
     }
 
     public static bool ApplyMapping(

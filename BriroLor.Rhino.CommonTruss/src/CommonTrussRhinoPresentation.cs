@@ -105,7 +105,7 @@ internal static class CommonTrussRhinoPresentation
                     doc,
                     WoodLumberMaterialName,
                     LumberTextureFileName,
-                    1)
+                    CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                 : EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor);
         }
 
@@ -226,7 +226,11 @@ internal static class CommonTrussRhinoPresentation
                 "XZ",
                 grainAngle,
                 false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(
+                doc,
+                rhinoObject,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
+                mapping);
         }
     }
 
@@ -261,10 +265,8 @@ internal static class CommonTrussRhinoPresentation
     private static int EnsureFlatLayer(RhinoDoc doc, string configuredName)
     {
         var name = string.IsNullOrWhiteSpace(configuredName) ? "roof_truss" : configuredName.Trim();
-        // The int.MinValue + 1 value is both the "not found" default passed in and the sentinel
-        // checked, so the two must stay equal.
-        var existingIndex = doc.Layers.FindByFullPath(name, -2147483647);
-        if (existingIndex != -2147483647)
+        var existingIndex = doc.Layers.FindByFullPath(name, RhinoMath.UnsetIntIndex);
+        if (existingIndex != RhinoMath.UnsetIntIndex)
         {
             return existingIndex;
         }

@@ -51,9 +51,9 @@ internal static class CommonTrussRoofBattenPresentation
             : nativeWoodEnabled
                 ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(
                     doc,
-                    "talbelix_lumber_horz",
-                    "LUMBERHORZ.jpg",
-                    1)
+                    CommonTrussRhinoPresentation.WoodLumberMaterialName,
+                    CommonTrussRhinoPresentation.LumberTextureFileName,
+                    CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                 : EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor);
 
         var attributes = new System.Collections.Generic.List<ObjectAttributes>(leaves.Count);
@@ -117,7 +117,11 @@ internal static class CommonTrussRoofBattenPresentation
                 grainMode,
                 grainAngle,
                 false);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(
+                doc,
+                rhinoObject,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
+                mapping);
         }
     }
 
@@ -191,7 +195,7 @@ internal static class CommonTrussRoofBattenPresentation
     {
         var material = new Material
         {
-            Name = "talbelix_lumber",
+            Name = CommonTrussRhinoPresentation.SolidLumberMaterialName,
             DiffuseColor = Color.FromArgb(color.R, color.G, color.B)
         };
         var existingIndex = doc.Materials.Find(material.Name, true);
@@ -212,9 +216,8 @@ internal static class CommonTrussRoofBattenPresentation
     private static int EnsureFlatLayer(RhinoDoc doc, string configuredName, string fallbackName)
     {
         var name = string.IsNullOrWhiteSpace(configuredName) ? fallbackName : configuredName.Trim();
-        // The sentinel passed in and the one compared must match, as in the truss layer lookup.
-        var existingIndex = doc.Layers.FindByFullPath(name, -2147483647);
-        if (existingIndex != -2147483647)
+        var existingIndex = doc.Layers.FindByFullPath(name, RhinoMath.UnsetIntIndex);
+        if (existingIndex != RhinoMath.UnsetIntIndex)
         {
             return existingIndex;
         }

@@ -79,7 +79,7 @@ internal static class CommonTrussRoofCladdingPresentation
                         leaf.MaterialId,
                         MaterialPrefix,
                         System.Drawing.Color.FromArgb(204, 204, 204),
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 else
                 {
@@ -89,7 +89,7 @@ internal static class CommonTrussRoofCladdingPresentation
                         doc,
                         CommonTrussRoofReturnCladdingPresentation.MaterialName(leaf.MaterialId),
                         fileName,
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 attribute.MaterialSource = ObjectMaterialSource.MaterialFromObject;
                 attribute.ColorSource = ObjectColorSource.ColorFromMaterial;
@@ -177,7 +177,11 @@ internal static class CommonTrussRoofCladdingPresentation
                     spec.VAxis,
                     spec.SourceUInches,
                     spec.SourceVInches);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, item, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(
+                doc,
+                item,
+                CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
+                mapping);
             appliedAny = true;
         }
 

@@ -39,7 +39,7 @@ internal static class CommonTrussGableCladdingRhinoGeometry
         var leaves = new List<CommonTrussGableCladdingRhinoLeaf>(plan.Panels.Count);
         foreach (var panel in plan.Panels)
         {
-            var brep = BuildSolid(panel, scale, depth: tolerance);
+            var brep = BuildSolid(panel, scale, tolerance);
             AttachMetadata(brep, panel);
             leaves.Add(new CommonTrussGableCladdingRhinoLeaf(brep, panel));
         }
@@ -50,7 +50,7 @@ internal static class CommonTrussGableCladdingRhinoGeometry
     private static global::Rhino.Geometry.Brep BuildSolid(
         CommonTrussGableCladdingPanelSpec spec,
         double scale,
-        double depth)
+        double tolerance)
     {
         if (spec.Profile.Count < 3)
         {
@@ -62,7 +62,7 @@ internal static class CommonTrussGableCladdingRhinoGeometry
         var depthLength = depthMax - depthMin;
         // Panels no thicker than the tolerance are rejected, as are reversed bounds (max below
         // min), because capping could not yield a solid.
-        if (depthLength <= depth || double.IsNaN(depthLength) || double.IsInfinity(depthLength))
+        if (depthLength <= tolerance || double.IsNaN(depthLength) || double.IsInfinity(depthLength))
         {
             throw new InvalidOperationException($"{spec.Name} has no valid extrusion depth.");
         }
@@ -131,7 +131,7 @@ internal static class CommonTrussGableCladdingRhinoGeometry
 
             // Capping closes the open extrusion ends; IsSolid confirms a closed volume, which an
             // open tube would not be.
-            var cappedBrep = brep.CapPlanarHoles(depth);
+            var cappedBrep = brep.CapPlanarHoles(tolerance);
             if (cappedBrep is null || !cappedBrep.IsValid || !cappedBrep.IsSolid)
             {
                 throw new InvalidOperationException($"Rhino could not cap {spec.Name} as a valid closed gable-wall cladding solid.");

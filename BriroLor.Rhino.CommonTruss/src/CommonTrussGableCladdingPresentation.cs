@@ -162,7 +162,7 @@ internal static class CommonTrussGableCladdingPresentation {
             var mapping = CommonTrussNativeTexturePresentation.CreatePlanarMapping(
                 doc,
                 frame.XDirection,
-                frame.Normal,
+                frame.VDirection,
                 material.UInches,
                 material.VInches,
                 frame.Origin);
@@ -303,7 +303,7 @@ internal static class CommonTrussGableCladdingPresentation {
     /// cases. The horizontal offset moves the origin along the texture direction and the vertical
     /// offset moves it along Z.
     /// </summary>
-    private static (Vector3d XDirection, Vector3d Normal, Point3d Origin) MappingFrame(
+    private static (Vector3d XDirection, Vector3d VDirection, Point3d Origin) MappingFrame(
         RhinoDoc doc,
         string axis,
         double horizontalOffsetInches,

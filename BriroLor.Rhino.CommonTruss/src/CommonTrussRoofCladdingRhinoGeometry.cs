@@ -210,8 +210,8 @@ internal static class CommonTrussRoofCladdingRhinoGeometry
         string materialId,
         double phiRadians,
         CommonTrussRoofVector2? normal,
-        double yMin,
-        double yMax,
+        double yMinInches,
+        double yMaxInches,
         IReadOnlyList<CommonTrussPoint2> profile)
     {
         // Role is written under both the generic object-type key and the cladding-specific key.
@@ -220,8 +220,8 @@ internal static class CommonTrussRoofCladdingRhinoGeometry
         brep.SetUserString("talbelix_roof_side", side);
         brep.SetUserString("talbelix_material_id", materialId);
         brep.SetUserString("talbelix_phi_radians", phiRadians.ToString("R", CultureInfo.InvariantCulture));
-        brep.SetUserString("talbelix_y_min_inches", yMin.ToString("R", CultureInfo.InvariantCulture));
-        brep.SetUserString("talbelix_y_max_inches", yMax.ToString("R", CultureInfo.InvariantCulture));
+        brep.SetUserString("talbelix_y_min_inches", yMinInches.ToString("R", CultureInfo.InvariantCulture));
+        brep.SetUserString("talbelix_y_max_inches", yMaxInches.ToString("R", CultureInfo.InvariantCulture));
         if (normal is CommonTrussRoofVector2 outwardNormal)
         {
             brep.SetUserString("talbelix_roof_normal_x",

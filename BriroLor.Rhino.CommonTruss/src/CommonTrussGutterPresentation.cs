@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Numerics;
 using global::Rhino;
 using global::Rhino.DocObjects;
-using global::Rhino.DocObjects.Tables;
 using global::Rhino.Geometry;
 using BriroLor.Core.Settings;
 
@@ -82,9 +81,8 @@ internal static class CommonTrussGutterPresentation
         // a missing one is added under that literal name at top level.
         int existing = doc.Layers.FindByFullPath(name, RhinoMath.UnsetIntIndex);
         if (existing != RhinoMath.UnsetIntIndex) return existing;
-        LayerTable layers = doc.Layers;
         var layer = new Layer { Name = name };
-        int index = layers.Add(layer);
+        int index = doc.Layers.Add(layer);
         if (index < 0) throw new InvalidOperationException($"Rhino could not create configured gutter layer '{name}'.");
         return index;
     }

@@ -310,9 +310,7 @@ internal static class CommonTrussHeelBlockPresentation
             return existing;
         }
 
-        var layers = doc.Layers;
-        var layer = new Layer { Name = name };
-        var index = layers.Add(layer);
+        var index = doc.Layers.Add(new Layer { Name = name });
         return index >= 0
             ? index
             : throw new InvalidOperationException(

@@ -356,13 +356,12 @@ internal static class CommonTrussHeelBlockRhinoGeometry
                             $"{name} has an invalid heel-block vent-hole specification.");
                     }
 
-                    double normalizedZ = hole.CenterZInches;
                     // This projects the hole centre onto the end edge from a toward b, giving its
                     // distance along that edge in inches. Each circle is then drawn in the plane
                     // spanned by Y and that edge, so it lies in the end face.
                     double alongEdgeInches =
                         (hole.CenterXInches - a.X) * ux +
-                        (normalizedZ - a.Z) * uz;
+                        (hole.CenterZInches - a.Z) * uz;
                     double radius = hole.RadiusInches * scale;
                     RhinoPoint3d[] points = new RhinoPoint3d[hole.Segments];
                     for (int i = 0; i < hole.Segments; i++)

@@ -186,8 +186,7 @@ internal static class CommonTrussMetalPlatePresentation
     {
         // The returned string is never null, so the case-insensitive comparisons that follow
         // simply fail on missing data.
-        string value = string.IsNullOrWhiteSpace(first) ? second?.Trim() ?? string.Empty : first.Trim();
-        return value;
+        return string.IsNullOrWhiteSpace(first) ? second?.Trim() ?? string.Empty : first.Trim();
     }
 
     private static bool IsYes(string value) =>

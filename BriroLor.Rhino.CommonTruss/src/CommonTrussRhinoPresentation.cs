@@ -252,8 +252,7 @@ internal static class CommonTrussRhinoPresentation
             return 0;
         }
 
-        var layers = doc.Layers;
-        var added = layers.Add(new Layer { Name = "Default" });
+        var added = doc.Layers.Add(new Layer { Name = "Default" });
         if (added < 0)
         {
             throw new InvalidOperationException("Rhino could not resolve the default layer.");
@@ -271,8 +270,7 @@ internal static class CommonTrussRhinoPresentation
             return existingIndex;
         }
 
-        var layers = doc.Layers;
-        var addedIndex = layers.Add(new Layer { Name = name });
+        var addedIndex = doc.Layers.Add(new Layer { Name = name });
         if (addedIndex < 0)
         {
             throw new InvalidOperationException($"Rhino could not create layer '{name}'.");

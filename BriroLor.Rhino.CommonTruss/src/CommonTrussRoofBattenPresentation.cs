@@ -222,8 +222,7 @@ internal static class CommonTrussRoofBattenPresentation
             return existingIndex;
         }
 
-        var layers = doc.Layers;
-        var addedIndex = layers.Add(new Layer { Name = name });
+        var addedIndex = doc.Layers.Add(new Layer { Name = name });
         if (addedIndex < 0)
         {
             throw new InvalidOperationException(

@@ -46,13 +46,13 @@ namespace BriroLor.Rhino.CommonTruss
             // Rounds the span to a whole number using invariant culture, so the name does not
             // depend on the machine's locale; for example 359.5 becomes "360".
             string spanText = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-            // Instances built within the same second share a timestamp and layer path; the
-            // assembly id in the instance name still keeps the names apart.
+            // Instances built within the same second share a timestamp and assembly name; the
+            // assembly id in the definition name still keeps the names apart.
             string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-            string instanceName = "FINK_TRUSS_" + spanText + "_" + timestamp + "_" + assemblyId.ToString("N");
-            string layerPath = "TRUSS_ASSEMBLY_" + timestamp;
+            string definitionName = "FINK_TRUSS_" + spanText + "_" + timestamp + "_" + assemblyId.ToString("N");
+            string assemblyName = "TRUSS_ASSEMBLY_" + timestamp;
             Transform instanceTransform = CreateInstanceTransform(payload.Placement, parameters, fink, units);
-            return new StandardFinkRhinoBuild(fink, geometry, attributes, instanceTransform, instanceName, layerPath);
+            return new StandardFinkRhinoBuild(fink, geometry, attributes, instanceTransform, definitionName, assemblyName);
         }
 
         public static Transform CreateInstanceTransform(CommonTrussPlacementData placement, CommonTrussParameters parameters, FinkStandardGeometry fink, UnitSystem units)

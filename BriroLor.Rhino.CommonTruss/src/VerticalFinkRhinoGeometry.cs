@@ -50,14 +50,14 @@ namespace BriroLor.Rhino.CommonTruss
             string spanToken = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
                 .ToString("0", System.Globalization.CultureInfo.InvariantCulture);
             // The stamp uses local time to the second. Builds made within the same second share
-            // it, and only the part code also carries the assembly id.
+            // it, and only the definition name also carries the assembly id.
             string stamp = DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-            string partCode = $"FINK_TRUSS_VERT_{spanToken}_{stamp}_{assemblyId:N}";
-            string blockName = "TRUSS_ASSEMBLY_" + stamp;
+            string definitionName = $"FINK_TRUSS_VERT_{spanToken}_{stamp}_{assemblyId:N}";
+            string assemblyName = "TRUSS_ASSEMBLY_" + stamp;
             // The instance transform is built here from the same parameters, so the solids and
             // their placement always come from one calculation.
-            Transform orientation = CreateInstanceTransform(payload.Placement, parameters, fink, units);
-            return new VerticalFinkRhinoBuild(fink, geometries, attributes, orientation, partCode, blockName);
+            Transform instanceTransform = CreateInstanceTransform(payload.Placement, parameters, fink, units);
+            return new VerticalFinkRhinoBuild(fink, geometries, attributes, instanceTransform, definitionName, assemblyName);
         }
 
         public static Transform CreateInstanceTransform(
@@ -101,9 +101,8 @@ namespace BriroLor.Rhino.CommonTruss
             double span = parameters.SpanInches * scale;
             double building = parameters.BuildingLengthInches * scale;
             Point3d frontLeft = TransformPoint(Point3d.Origin, placementTransform);
-            // The placement transform has unit-length axes, so the far corners are rebuilt from
-            // the span and building length. For example, with a 240 in span the front-right corner
-            // lands 240 in along the span axis, whatever the instance's own scale.
+            // Corners are rebuilt from the span and building length, so a scaled instance yields
+            // corners that differ from those lengths.
             Point3d frontRight = TransformPoint(new Point3d(span, 0, 0), placementTransform);
             Point3d rearLeft = TransformPoint(new Point3d(0, building, 0), placementTransform);
             Point3d rearRight = TransformPoint(new Point3d(span, building, 0), placementTransform);
@@ -153,20 +152,20 @@ namespace BriroLor.Rhino.CommonTruss
 
         private static Transform CreatePlacementTransform(RhinoCommonTrussPlacementData placement)
         {
-            Point3d ordinal = ToRhino(placement.FrontLeft);
+            Point3d origin = ToRhino(placement.FrontLeft);
             // Only the plan direction of the span counts. The height of FrontRight is ignored, and
             // the truss stays vertical.
-            Vector3d outward = ToRhino(placement.FrontRight) - ordinal;
-            outward.Z = 0.0;
+            Vector3d spanAxis = ToRhino(placement.FrontRight) - origin;
+            spanAxis.Z = 0.0;
             // Unitize fails for a zero-length vector. This happens when the two corners coincide
             // in plan.
-            if (!outward.Unitize())
+            if (!spanAxis.Unitize())
             {
                 throw new RhinoCommonTrussCalculationException("The Common Truss placement span axis is invalid.");
             }
-            Vector3d rear = ToRhino(placement.RearLeft) - ordinal;
-            rear.Z = 0.0;
-            if (!rear.Unitize())
+            Vector3d buildingAxis = ToRhino(placement.RearLeft) - origin;
+            buildingAxis.Z = 0.0;
+            if (!buildingAxis.Unitize())
             {
                 throw new RhinoCommonTrussCalculationException("The Common Truss placement building axis is invalid.");
             }
@@ -174,19 +173,19 @@ namespace BriroLor.Rhino.CommonTruss
             // as the origin. The two axes are not made perpendicular, so a skewed placement shears
             // the block in plan.
             Transform transform = Transform.Identity;
-            transform.M00 = outward.X;
-            transform.M01 = rear.X;
+            transform.M00 = spanAxis.X;
+            transform.M01 = buildingAxis.X;
             transform.M02 = 0.0;
-            transform.M03 = ordinal.X;
-            transform.M10 = outward.Y;
-            transform.M11 = rear.Y;
+            transform.M03 = origin.X;
+            transform.M10 = spanAxis.Y;
+            transform.M11 = buildingAxis.Y;
             transform.M12 = 0.0;
-            transform.M13 = ordinal.Y;
+            transform.M13 = origin.Y;
             transform.M20 = 0.0;
             transform.M21 = 0.0;
             transform.M22 = 1.0;
             // Only FrontLeft's height sets the base elevation.
-            transform.M23 = ordinal.Z;
+            transform.M23 = origin.Z;
             return transform;
         }
 

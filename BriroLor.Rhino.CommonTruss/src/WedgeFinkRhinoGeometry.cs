@@ -46,17 +46,17 @@ internal static class WedgeFinkRhinoGeometry
 
         // The span is rounded half away from zero to whole inches for the definition name, so
         // 287.5 gives "288".
-        string truss = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
-        // Local time to the second: two builds in the same second share a layer name, and the
+        // Local time to the second: two builds in the same second share an assembly name, and the
         // definition name stays distinct only through the assembly id.
         string stamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-        string definition = $"FINK_TRUSS_WEDGE_{truss}_{stamp}_{assemblyId:N}";
-        string layer = "TRUSS_ASSEMBLY_" + stamp;
+        string definitionName = $"FINK_TRUSS_WEDGE_{spanLabel}_{stamp}_{assemblyId:N}";
+        string assemblyName = "TRUSS_ASSEMBLY_" + stamp;
         return new WedgeFinkRhinoBuild(
             fink, geometry, attributes,
             CreateInstanceTransform(payload.Placement, parameters, fink, units),
-            definition, layer);
+            definitionName, assemblyName);
     }
 
     /// <summary>
@@ -74,9 +74,9 @@ internal static class WedgeFinkRhinoGeometry
         double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
         // Shifts the members by one ply along Y and by the butt cut along Z. Members are extruded
         // from Y = -ply, so this moves them back to Y = 0.
-        Transform a2LocalOffset = Transform.Translation(
+        Transform buildOffset = Transform.Translation(
             0, parameters.PlyThicknessInches * scale, fink.ButtCutInches * scale);
-        return placementTransform * a2LocalOffset;
+        return placementTransform * buildOffset;
     }
 
     /// <summary>
@@ -91,9 +91,9 @@ internal static class WedgeFinkRhinoGeometry
         ArgumentNullException.ThrowIfNull(parameters);
         FinkWedgeGeometry fink = FinkWedgeCalculator.Calculate(parameters);
         double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
-        Transform localToA2 = Transform.Translation(
+        Transform inverseBuildOffset = Transform.Translation(
             0, -parameters.PlyThicknessInches * scale, -fink.ButtCutInches * scale);
-        Transform placementTransform = instance.InstanceXform * localToA2;
+        Transform placementTransform = instance.InstanceXform * inverseBuildOffset;
 
         double span = parameters.SpanInches * scale;
         double building = parameters.BuildingLengthInches * scale;

@@ -1,16 +1,9 @@
+using BriroLor.Core.CommonTruss;
 using System;
 using System.Collections.Generic;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using RhinoCommonTrussPoint2 = BriroLor.Core.CommonTruss.CommonTrussPoint2;
-using RhinoCommonTrussMemberProfile = BriroLor.Core.CommonTruss.CommonTrussMemberProfile;
-using RhinoCommonTrussParameters = BriroLor.Core.CommonTruss.CommonTrussParameters;
-using RhinoCommonTrussPlacementData = BriroLor.Core.CommonTruss.CommonTrussPlacementData;
-using RhinoCommonTrussAssemblyPayload = BriroLor.Core.CommonTruss.CommonTrussAssemblyPayload;
-using RhinoCommonTrussCalculationException = BriroLor.Core.CommonTruss.CommonTrussCalculationException;
-using RhinoFinkVerticalCalculator = BriroLor.Core.CommonTruss.FinkVerticalCalculator;
-using RhinoFinkVerticalGeometry = BriroLor.Core.CommonTruss.FinkVerticalGeometry;
 
 namespace BriroLor.Rhino.CommonTruss
 {
@@ -18,29 +11,29 @@ namespace BriroLor.Rhino.CommonTruss
     {
         public const string GeometryState = "PHASE2_FINK_VERTICAL_SINGLE_TRUSS";
 
-        public static VerticalFinkRhinoBuild Build(RhinoCommonTrussAssemblyPayload payload, UnitSystem units, Guid assemblyId)
+        public static VerticalFinkRhinoBuild Build(CommonTrussAssemblyPayload payload, UnitSystem units, Guid assemblyId)
         {
             System.ArgumentNullException.ThrowIfNull(payload);
             System.ArgumentNullException.ThrowIfNull(payload.Parameters);
-            RhinoCommonTrussParameters parameters = payload.Parameters;
+            CommonTrussParameters parameters = payload.Parameters;
             if (!string.Equals(parameters.RaisedHeel, "YES", StringComparison.OrdinalIgnoreCase))
             {
-                throw new RhinoCommonTrussCalculationException("VERTICAL Fink framing requires Raised Heel = YES.");
+                throw new CommonTrussCalculationException("VERTICAL Fink framing requires Raised Heel = YES.");
             }
             if (!string.Equals(parameters.GableEndTrusses, "NO", StringComparison.OrdinalIgnoreCase))
             {
-                throw new RhinoCommonTrussCalculationException("VERTICAL Fink framing requires Gable End Trusses = NO.");
+                throw new CommonTrussCalculationException("VERTICAL Fink framing requires Gable End Trusses = NO.");
             }
             if (!string.Equals(parameters.AdvancedRoofOptions, "NO", StringComparison.OrdinalIgnoreCase))
             {
-                throw new RhinoCommonTrussCalculationException("VERTICAL Fink framing requires Advanced Roof Options = NO.");
+                throw new CommonTrussCalculationException("VERTICAL Fink framing requires Advanced Roof Options = NO.");
             }
-            RhinoFinkVerticalGeometry fink = RhinoFinkVerticalCalculator.Calculate(parameters);
+            FinkVerticalGeometry fink = FinkVerticalCalculator.Calculate(parameters);
             double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
             double ply = parameters.PlyThicknessInches * scale;
             List<GeometryBase> geometries = new List<GeometryBase>(fink.NormalMembers.Count);
             List<ObjectAttributes> attributes = new List<ObjectAttributes>(fink.NormalMembers.Count);
-            foreach (RhinoCommonTrussMemberProfile member in fink.NormalMembers)
+            foreach (CommonTrussMemberProfile member in fink.NormalMembers)
             {
                 geometries.Add(CreateMember(member, ply, scale));
                 attributes.Add(new ObjectAttributes { Name = member.Name });
@@ -61,9 +54,9 @@ namespace BriroLor.Rhino.CommonTruss
         }
 
         public static Transform CreateInstanceTransform(
-            RhinoCommonTrussPlacementData placement,
-            RhinoCommonTrussParameters parameters,
-            RhinoFinkVerticalGeometry fink,
+            CommonTrussPlacementData placement,
+            CommonTrussParameters parameters,
+            FinkVerticalGeometry fink,
             UnitSystem units)
         {
             System.ArgumentNullException.ThrowIfNull(placement);
@@ -81,14 +74,14 @@ namespace BriroLor.Rhino.CommonTruss
             return placementTransform * profileToWorldAlignment;
         }
 
-        public static RhinoCommonTrussPlacementData SyncPlacementFromInstance(
+        public static CommonTrussPlacementData SyncPlacementFromInstance(
             InstanceObject instance,
-            RhinoCommonTrussParameters parameters,
+            CommonTrussParameters parameters,
             UnitSystem units)
         {
             System.ArgumentNullException.ThrowIfNull(instance);
             System.ArgumentNullException.ThrowIfNull(parameters);
-            RhinoFinkVerticalGeometry fink = RhinoFinkVerticalCalculator.Calculate(parameters);
+            FinkVerticalGeometry fink = FinkVerticalCalculator.Calculate(parameters);
             double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
             // This is the exact inverse of the alignment in CreateInstanceTransform. Any change to
             // one must be mirrored in the other, or the synced corners drift by the ply or the
@@ -113,7 +106,7 @@ namespace BriroLor.Rhino.CommonTruss
             // A sign of +1 means the building axis lies counter-clockwise from the span axis in
             // plan. A zero cross product also counts as +1.
             double orientation = Vector3d.CrossProduct(spanAxis, buildingAxis).Z >= 0.0 ? 1.0 : -1.0;
-            return new RhinoCommonTrussPlacementData
+            return new CommonTrussPlacementData
             {
                 FrontLeft = ToCommon(frontLeft),
                 FrontRight = ToCommon(frontRight),
@@ -123,16 +116,16 @@ namespace BriroLor.Rhino.CommonTruss
             };
         }
 
-        private static Extrusion CreateMember(RhinoCommonTrussMemberProfile profile, double ply, double scale)
+        private static Extrusion CreateMember(CommonTrussMemberProfile profile, double ply, double scale)
         {
             // A closed polygon needs at least three vertices. The closing point is appended below,
             // so profiles must not repeat their first point.
             if (profile.Points.Count < 3)
             {
-                throw new RhinoCommonTrussCalculationException("Fink member " + profile.Name + " does not contain a valid closed profile.");
+                throw new CommonTrussCalculationException("Fink member " + profile.Name + " does not contain a valid closed profile.");
             }
             List<Point3d> points = new List<Point3d>(profile.Points.Count + 1);
-            foreach (RhinoCommonTrussPoint2 point in profile.Points)
+            foreach (CommonTrussPoint2 point in profile.Points)
             {
                 // The truss profile lies in the XZ plane, and truss Z becomes world height.
                 points.Add(new Point3d(point.X * scale, -ply, point.Z * scale));
@@ -145,12 +138,12 @@ namespace BriroLor.Rhino.CommonTruss
             Extrusion extrusion = Extrusion.Create(curve, plane, ply, true);
             if (extrusion == null || !extrusion.IsValid)
             {
-                throw new RhinoCommonTrussCalculationException("Rhino could not create the " + profile.Name + " Fink member extrusion.");
+                throw new CommonTrussCalculationException("Rhino could not create the " + profile.Name + " Fink member extrusion.");
             }
             return extrusion;
         }
 
-        private static Transform CreatePlacementTransform(RhinoCommonTrussPlacementData placement)
+        private static Transform CreatePlacementTransform(CommonTrussPlacementData placement)
         {
             Point3d origin = ToRhino(placement.FrontLeft);
             // Only the plan direction of the span counts. The height of FrontRight is ignored, and
@@ -161,13 +154,13 @@ namespace BriroLor.Rhino.CommonTruss
             // in plan.
             if (!spanAxis.Unitize())
             {
-                throw new RhinoCommonTrussCalculationException("The Common Truss placement span axis is invalid.");
+                throw new CommonTrussCalculationException("The Common Truss placement span axis is invalid.");
             }
             Vector3d buildingAxis = ToRhino(placement.RearLeft) - origin;
             buildingAxis.Z = 0.0;
             if (!buildingAxis.Unitize())
             {
-                throw new RhinoCommonTrussCalculationException("The Common Truss placement building axis is invalid.");
+                throw new CommonTrussCalculationException("The Common Truss placement building axis is invalid.");
             }
             // The columns hold the unit span axis, the unit building axis, world Z and FrontLeft
             // as the origin. The two axes are not made perpendicular, so a skewed placement shears

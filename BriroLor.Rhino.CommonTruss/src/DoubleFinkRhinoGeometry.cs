@@ -43,13 +43,13 @@ internal static class DoubleFinkRhinoGeometry
         double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
         double ply = parameters.PlyThicknessInches * scale;
 
-        List<GeometryBase> geometryBase = new(geometry.NormalMembers.Count);
+        List<GeometryBase> members = new(geometry.NormalMembers.Count);
         foreach (CommonTrussMemberProfile profile in geometry.NormalMembers)
         {
-            geometryBase.Add(CreateMember(profile, ply, scale));
+            members.Add(CreateMember(profile, ply, scale));
         }
 
-        string span = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
         // Local time to the second, so two builds in the same second share a timestamp; the
         // assembly id keeps block names apart.
@@ -65,8 +65,8 @@ internal static class DoubleFinkRhinoGeometry
                 "Unsupported Double Fink heel type: " + geometry.HeelType + "."),
         };
 
-        string blockName = $"DOUBLEFINK_TRUSS{heelSuffix}_{span}_{timestamp}_{assemblyId:N}";
-        string containerLayerName = $"TRUSS_ASSEMBLY_{timestamp}";
+        string blockName = $"DOUBLEFINK_TRUSS{heelSuffix}_{spanLabel}_{timestamp}_{assemblyId:N}";
+        string assemblyName = $"TRUSS_ASSEMBLY_{timestamp}";
         Transform instanceTransform = CreateInstanceTransform(
             payload.Placement,
             parameters,
@@ -75,10 +75,10 @@ internal static class DoubleFinkRhinoGeometry
 
         return new DoubleFinkRhinoBuild(
             geometry,
-            geometryBase,
+            members,
             instanceTransform,
             blockName,
-            containerLayerName);
+            assemblyName);
     }
 
     public static CommonTrussPlacementData SyncPlacementFromInstance(
@@ -138,19 +138,18 @@ internal static class DoubleFinkRhinoGeometry
                 "Double Fink member " + profile.Name + " does not contain a valid closed profile.");
         }
 
-        List<Point3d> planPoints = new(profile.Points.Count + 1);
+        List<Point3d> points = new(profile.Points.Count + 1);
         foreach (CommonTrussPoint2 point in profile.Points)
         {
             // The profile lies in the XZ plane, pushed back to y = -ply so the extrusion fills y
             // from -ply to 0.
-            planPoints.Add(new Point3d(point.X * scale, -ply, point.Z * scale));
+            points.Add(new Point3d(point.X * scale, -ply, point.Z * scale));
         }
 
         // Repeats the first point so the polyline is closed, which a capped extrusion needs.
-        planPoints.Add(planPoints[0]);
-        PolylineCurve curve = new(planPoints);
-        // A Z axis of -Y, given X and -Z as the plane axes, makes the extrusion run toward +Y over
-        // the ply depth.
+        points.Add(points[0]);
+        PolylineCurve curve = new(points);
+        // The plane normal is X × (−Z) = +Y, so the extrusion runs toward +Y over the ply depth.
         Plane plane = new(
             new Point3d(0.0, -ply, 0.0),
             Vector3d.XAxis,

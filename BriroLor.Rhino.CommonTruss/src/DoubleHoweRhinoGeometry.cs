@@ -40,15 +40,15 @@ internal static class DoubleHoweRhinoGeometry
         double scale = RhinoMath.UnitScale(UnitSystem.Inches, units);
         double ply = parameters.PlyThicknessInches * scale;
 
-        List<GeometryBase> geometryBase = new(geometry.NormalMembers.Count);
+        List<GeometryBase> members = new(geometry.NormalMembers.Count);
         foreach (CommonTrussMemberProfile profile in geometry.NormalMembers)
         {
-            geometryBase.Add(CreateMember(profile, ply, scale));
+            members.Add(CreateMember(profile, ply, scale));
         }
 
-        string span = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
-        // Shared with the container layer name; the same second gives the same layer.
+        // Shared with the assembly name; the same second gives the same assembly name.
         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
         // An unknown heel type throws, so a new type needs a suffix here.
         string heelSuffix = geometry.HeelType switch
@@ -61,8 +61,8 @@ internal static class DoubleHoweRhinoGeometry
                 "Unsupported Double Howe heel type: " + geometry.HeelType + "."),
         };
 
-        string blockName = $"DOUBLEHOWE_TRUSS{heelSuffix}_{span}_{timestamp}_{assemblyId:N}";
-        string containerLayerName = $"TRUSS_ASSEMBLY_{timestamp}";
+        string blockName = $"DOUBLEHOWE_TRUSS{heelSuffix}_{spanLabel}_{timestamp}_{assemblyId:N}";
+        string assemblyName = $"TRUSS_ASSEMBLY_{timestamp}";
         Transform instanceTransform = CreateInstanceTransform(
             payload.Placement,
             parameters,
@@ -71,10 +71,10 @@ internal static class DoubleHoweRhinoGeometry
 
         return new DoubleHoweRhinoBuild(
             geometry,
-            geometryBase,
+            members,
             instanceTransform,
             blockName,
-            containerLayerName);
+            assemblyName);
     }
 
     public static CommonTrussPlacementData SyncPlacementFromInstance(
@@ -134,17 +134,17 @@ internal static class DoubleHoweRhinoGeometry
                 "Double Howe member " + profile.Name + " does not contain a valid closed profile.");
         }
 
-        List<Point3d> planPoints = new(profile.Points.Count + 1);
+        List<Point3d> points = new(profile.Points.Count + 1);
         foreach (CommonTrussPoint2 point in profile.Points)
         {
             // Profile X and Z map to world X and Z, set at y = -ply.
-            planPoints.Add(new Point3d(point.X * scale, -ply, point.Z * scale));
+            points.Add(new Point3d(point.X * scale, -ply, point.Z * scale));
         }
 
         // Closing point for the polyline so the extrusion can be capped.
-        planPoints.Add(planPoints[0]);
-        PolylineCurve curve = new(planPoints);
-        // The normal -Y from X × -Z sends the ply depth toward +Y, ending at y = 0.
+        points.Add(points[0]);
+        PolylineCurve curve = new(points);
+        // The normal +Y from X × -Z sends the ply depth toward +Y, ending at y = 0.
         Plane plane = new(
             new Point3d(0.0, -ply, 0.0),
             Vector3d.XAxis,

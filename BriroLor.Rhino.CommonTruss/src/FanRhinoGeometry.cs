@@ -57,8 +57,8 @@ internal static class FanRhinoGeometry
             MidpointRounding.AwayFromZero).ToString("0", CultureInfo.InvariantCulture);
 
         // The timestamp only resolves to the second, so builds made in the same second share it.
-        // The assembly id keeps the instance name unique, but the group name is the same for those
-        // builds.
+        // The assembly id keeps the definition name unique, but the assembly name is the same for
+        // those builds.
         string timestamp = DateTime.Now.ToString(
             "yyyyMMddHHmmss",
             CultureInfo.InvariantCulture);
@@ -75,9 +75,9 @@ internal static class FanRhinoGeometry
                 $"Unsupported Fan heel type: {geometry.HeelType}.")
         };
 
-        string instanceName =
+        string definitionName =
             $"FAN_TRUSS{heelSuffix}_{spanLabel}_{timestamp}_{assemblyId:N}";
-        string groupName = $"TRUSS_ASSEMBLY_{timestamp}";
+        string assemblyName = $"TRUSS_ASSEMBLY_{timestamp}";
 
         return new FanRhinoBuild(
             geometry,
@@ -87,8 +87,8 @@ internal static class FanRhinoGeometry
                 parameters,
                 geometry.ButtCutInches,
                 units),
-            instanceName,
-            groupName);
+            definitionName,
+            assemblyName);
     }
 
     /// <summary>

@@ -9,8 +9,8 @@ using Rhino.Geometry;
 namespace BriroLor.Rhino.CommonTruss
 {
     /// <summary>
-    /// Turns a frozen Mod Fan payload into Rhino extrusions, a block definition name, a layer name
-    /// and the block instance transform. It also reads the placement back from a placed block.
+    /// Turns a frozen Mod Fan payload into Rhino extrusions, a block definition name, an assembly
+    /// name and the block instance transform. It also reads the placement back from a placed block.
     /// </summary>
     internal static class ModFanRhinoGeometry
     {
@@ -57,11 +57,11 @@ namespace BriroLor.Rhino.CommonTruss
                 _ => throw new CommonTrussCalculationException("Unsupported Mod Fan heel type: " + geometry.HeelType + "."),
             };
             // The timestamp has one-second resolution, and the assembly id keeps names distinct
-            // within one second. Layers are keyed by timestamp alone and may be shared.
+            // within one second. The assembly name uses the timestamp alone and may be shared.
             string definitionName = $"MODFAN_TRUSS{heelSuffix}_{spanLabel}_{timestamp}_{assemblyId:N}";
-            string layerName = "TRUSS_ASSEMBLY_" + timestamp;
+            string assemblyName = "TRUSS_ASSEMBLY_" + timestamp;
 
-            return new ModFanRhinoBuild(geometry, members, CreateInstanceTransform(payload.Placement, parameters, geometry.ButtCutInches, units), definitionName, layerName);
+            return new ModFanRhinoBuild(geometry, members, CreateInstanceTransform(payload.Placement, parameters, geometry.ButtCutInches, units), definitionName, assemblyName);
         }
 
         /// <summary>
@@ -160,21 +160,21 @@ namespace BriroLor.Rhino.CommonTruss
                 throw new CommonTrussCalculationException("The Common Truss placement span axis is invalid.");
             }
 
-            Vector3d projectedAxis = ToRhino(placement.RearLeft) - origin;
-            projectedAxis.Z = 0.0;
+            Vector3d buildingAxis = ToRhino(placement.RearLeft) - origin;
+            buildingAxis.Z = 0.0;
             // Fails when rear-left coincides with front-left in plan.
-            if (!projectedAxis.Unitize())
+            if (!buildingAxis.Unitize())
             {
                 throw new CommonTrussCalculationException("The Common Truss placement building axis is invalid.");
             }
 
             Transform transform = Transform.Identity;
             transform.M00 = xAxis.X;
-            transform.M01 = projectedAxis.X;
+            transform.M01 = buildingAxis.X;
             transform.M02 = 0.0;
             transform.M03 = origin.X;
             transform.M10 = xAxis.Y;
-            transform.M11 = projectedAxis.Y;
+            transform.M11 = buildingAxis.Y;
             transform.M12 = 0.0;
             transform.M13 = origin.Y;
             transform.M20 = 0.0;

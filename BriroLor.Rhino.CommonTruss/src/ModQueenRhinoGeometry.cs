@@ -40,8 +40,8 @@ internal static class ModQueenRhinoGeometry
         string spanCode = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
         // Local time to the second plus the assembly GUID keep block names unique across repeated
-        // builds. The layer name uses only the timestamp, so two builds in the same second share a
-        // layer.
+        // builds. The assembly name uses only the timestamp, so two builds in the same second share
+        // it.
         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
         string heelCode = geometry.HeelType switch
         {
@@ -52,9 +52,9 @@ internal static class ModQueenRhinoGeometry
             _ => throw new CommonTrussCalculationException("Unsupported Mod Queen heel type: " + geometry.HeelType + "."),
         };
         string blockName = "MODQUEEN_TRUSS" + heelCode + '_' + spanCode + '_' + timestamp + '_' + assemblyId.ToString("N");
-        string layerPath = "TRUSS_ASSEMBLY_" + timestamp;
+        string assemblyName = "TRUSS_ASSEMBLY_" + timestamp;
         Transform transform = CreateInstanceTransform(payload.Placement, parameters, geometry.ButtCutInches, units);
-        return new ModQueenRhinoBuild(geometry, geometries, transform, blockName, layerPath);
+        return new ModQueenRhinoBuild(geometry, geometries, transform, blockName, assemblyName);
     }
 
     public static CommonTrussPlacementData SyncPlacementFromInstance(
@@ -67,27 +67,27 @@ internal static class ModQueenRhinoGeometry
 
         ModQueenGeometry geometry = ModQueenCalculator.Calculate(parameters);
         double inchScale = RhinoMath.UnitScale(UnitSystem.Inches, units);
-        // Undoes the butt-cut and ply offsets that CreateInstanceTransform applies after
+        // Undoes the butt-cut and ply offsets that CreateInstanceTransform applies before
         // placement, so the block's local corners map back onto the footprint and not onto the
         // shifted member origin.
-        Transform reverseButt = Transform.Translation(
+        Transform inverseBuildOffset = Transform.Translation(
             0.0,
             -parameters.PlyThicknessInches * inchScale,
             -geometry.ButtCutInches * inchScale);
         // Order matters: the reverse offset must be applied in local space first, then the
-        // instance transform, mirroring placement * buttCut at build time.
-        Transform geometryTransform = instance.InstanceXform * reverseButt;
+        // instance transform, mirroring placement * buildOffset at build time.
+        Transform geometryTransform = instance.InstanceXform * inverseBuildOffset;
 
         double span = parameters.SpanInches * inchScale;
         double building = parameters.BuildingLengthInches * inchScale;
-        Point3d front = TransformPoint(Point3d.Origin, geometryTransform);
-        Point3d right = TransformPoint(new Point3d(span, 0.0, 0.0), geometryTransform);
+        Point3d frontLeft = TransformPoint(Point3d.Origin, geometryTransform);
+        Point3d frontRight = TransformPoint(new Point3d(span, 0.0, 0.0), geometryTransform);
         Point3d rearLeft = TransformPoint(new Point3d(0.0, building, 0.0), geometryTransform);
         Point3d rearRight = TransformPoint(new Point3d(span, building, 0.0), geometryTransform);
 
-        Vector3d spanAxis = right - front;
+        Vector3d spanAxis = frontRight - frontLeft;
         spanAxis.Z = 0.0;
-        Vector3d buildingAxis = rearLeft - front;
+        Vector3d buildingAxis = rearLeft - frontLeft;
         buildingAxis.Z = 0.0;
         // A negative Z marks a mirrored placement where the building axis runs clockwise from the
         // span axis. A zero cross product, from collinear or degenerate axes, counts as +1.
@@ -95,8 +95,8 @@ internal static class ModQueenRhinoGeometry
 
         return new CommonTrussPlacementData
         {
-            FrontLeft = ToCommon(front),
-            FrontRight = ToCommon(right),
+            FrontLeft = ToCommon(frontLeft),
+            FrontRight = ToCommon(frontRight),
             RearRight = ToCommon(rearRight),
             RearLeft = ToCommon(rearLeft),
             OrientationSign = orientationSign,
@@ -123,10 +123,10 @@ internal static class ModQueenRhinoGeometry
         points.Add(points[0]);
         PolylineCurve outline = new(points);
         // The plane sits at y = -thickness with its normal along +Y (X cross -Z), so extruding by
-        // thickness fills y from -thickness to 0. The ButtCut translation later moves it forward
+        // thickness fills y from -thickness to 0. The build offset later moves it forward
         // by one ply.
-        Plane cutterPlane = new(new Point3d(0.0, -thickness, 0.0), Vector3d.XAxis, -Vector3d.ZAxis);
-        Extrusion? extrusion = Extrusion.Create(outline, cutterPlane, thickness, true);
+        Plane profilePlane = new(new Point3d(0.0, -thickness, 0.0), Vector3d.XAxis, -Vector3d.ZAxis);
+        Extrusion? extrusion = Extrusion.Create(outline, profilePlane, thickness, true);
         if (extrusion is null || !extrusion.IsValid)
         {
             throw new CommonTrussCalculationException("Rhino could not create the " + profile.Name + " Mod Queen member extrusion.");
@@ -143,11 +143,11 @@ internal static class ModQueenRhinoGeometry
     {
         Transform placementTransform = CreatePlacementTransform(placement);
         double inchScale = RhinoMath.UnitScale(UnitSystem.Inches, units);
-        Transform buttCut = Transform.Translation(
+        Transform buildOffset = Transform.Translation(
             0.0,
             parameters.PlyThicknessInches * inchScale,
             buttCutInches * inchScale);
-        return placementTransform * buttCut;
+        return placementTransform * buildOffset;
     }
 
     private static Transform CreatePlacementTransform(CommonTrussPlacementData placement)

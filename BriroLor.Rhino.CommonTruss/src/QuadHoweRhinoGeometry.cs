@@ -38,7 +38,7 @@ internal static class QuadHoweRhinoGeometry
             members.Add(CreateMember(member, ply, inchToModel));
 
         // Rounds half away from zero, so a 360.5 in span is named "361".
-        string span = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero).ToString("0", CultureInfo.InvariantCulture);
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero).ToString("0", CultureInfo.InvariantCulture);
         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
         string heelSuffix = geometry.HeelType switch
         {
@@ -50,10 +50,10 @@ internal static class QuadHoweRhinoGeometry
         };
         // The timestamp has one-second resolution, so the assembly id keeps names distinct when
         // two builds fall in the same second.
-        string blockName = "QUADHOWE_TRUSS" + heelSuffix + "_" + span + "_" + timestamp + "_" + assemblyId.ToString("N");
-        string layerName = "TRUSS_ASSEMBLY_" + timestamp;
+        string blockName = "QUADHOWE_TRUSS" + heelSuffix + "_" + spanLabel + "_" + timestamp + "_" + assemblyId.ToString("N");
+        string assemblyName = "TRUSS_ASSEMBLY_" + timestamp;
         Transform instanceTransform = CreateInstanceTransform(payload.Placement, parameters, geometry.ButtCutInches, units);
-        return new QuadHoweRhinoBuild(geometry, members, instanceTransform, blockName, layerName);
+        return new QuadHoweRhinoBuild(geometry, members, instanceTransform, blockName, assemblyName);
     }
 
     public static CommonTrussPlacementData SyncPlacementFromInstance(InstanceObject instance, CommonTrussParameters parameters, UnitSystem units)
@@ -118,7 +118,7 @@ internal static class QuadHoweRhinoGeometry
 
     private static Transform CreateInstanceTransform(CommonTrussPlacementData placement, CommonTrussParameters parameters, double buttCutInches, UnitSystem units)
     {
-        Transform localAlignment = CreatePlacementTransform(placement);
+        Transform placementTransform = CreatePlacementTransform(placement);
         double inchToModel = RhinoMath.UnitScale(UnitSystem.Inches, units);
         Transform layoutAlignment = Transform.Translation(
             0,
@@ -126,7 +126,7 @@ internal static class QuadHoweRhinoGeometry
             buttCutInches * inchToModel);
         // The layout shift applies first in block space, then the plan alignment maps the block
         // onto the outline.
-        return localAlignment * layoutAlignment;
+        return placementTransform * layoutAlignment;
     }
 
     private static Transform CreatePlacementTransform(CommonTrussPlacementData placement)

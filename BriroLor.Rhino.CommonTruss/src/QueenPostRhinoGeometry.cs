@@ -71,8 +71,8 @@ internal static class QueenPostRhinoGeometry
                 "0",
                 System.Globalization.CultureInfo.InvariantCulture);
 
-        // Local time to the second; two builds within one second share a timestamp and so a group
-        // name, but the trailing assembly id keeps instance names distinct.
+        // Local time to the second; two builds within one second share a timestamp and so an
+        // assembly name, but the trailing assembly id keeps definition names distinct.
         var buildTimestamp = DateTime.Now.ToString(
             "yyyyMMddHHmmss",
             System.Globalization.CultureInfo.InvariantCulture);
@@ -90,7 +90,7 @@ internal static class QueenPostRhinoGeometry
                 geometry.HeelType + "."),
         };
 
-        var instanceName = "QUEEN_POST_TRUSS" +
+        var definitionName = "QUEEN_POST_TRUSS" +
             heelSuffix +
             "_" +
             spanIntegerText +
@@ -99,7 +99,7 @@ internal static class QueenPostRhinoGeometry
             "_" +
             assemblyId.ToString("N");
 
-        var groupName = "TRUSS_ASSEMBLY_" + buildTimestamp;
+        var assemblyName = "TRUSS_ASSEMBLY_" + buildTimestamp;
 
         var transform = CreateInstanceTransform(
             payload.Placement,
@@ -111,8 +111,8 @@ internal static class QueenPostRhinoGeometry
             geometry,
             memberGeometry,
             transform,
-            instanceName,
-            groupName);
+            definitionName,
+            assemblyName);
     }
 
     /// <summary>

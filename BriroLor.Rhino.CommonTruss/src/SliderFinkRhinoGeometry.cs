@@ -61,20 +61,20 @@ internal static class SliderFinkRhinoGeometry
             attributes.Add(new ObjectAttributes { Name = member.Name });
         }
 
-        // The span is rounded away from zero to a whole number for the instance name, so 287.5
+        // The span is rounded away from zero to a whole number for the definition name, so 287.5
         // becomes "288".
         var spanInteger = Math.Round(
             parameters.SpanInches,
             MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
 
-        // Local time to the second; two builds in one second share a group name, while the
-        // assembly id keeps instance names unique.
+        // Local time to the second; two builds in one second share an assembly name, while the
+        // assembly id keeps definition names unique.
         var buildTimestamp = DateTime.Now.ToString(
             "yyyyMMddHHmmss",
             CultureInfo.InvariantCulture);
 
-        var instanceName =
+        var definitionName =
             "FINK_TRUSS_SLIDER_" +
             spanInteger +
             "_" +
@@ -82,7 +82,7 @@ internal static class SliderFinkRhinoGeometry
             "_" +
             assemblyId.ToString("N");
 
-        var groupName = "TRUSS_ASSEMBLY_" + buildTimestamp;
+        var assemblyName = "TRUSS_ASSEMBLY_" + buildTimestamp;
         var transform = CreateInstanceTransform(payload.Placement, parameters, fink, units);
 
         return new SliderFinkRhinoBuild(
@@ -90,8 +90,8 @@ internal static class SliderFinkRhinoGeometry
             geometry,
             attributes,
             transform,
-            instanceName,
-            groupName);
+            definitionName,
+            assemblyName);
     }
 
     /// <summary>

@@ -9,8 +9,8 @@ namespace BriroLor.Rhino.CommonTruss;
 internal static class TripleFinkRhinoGeometry
 {
     /// <summary>
-    /// Builds the member solids, the definition and group names, and the transform that lands the
-    /// assembly on the placement corners.
+    /// Builds the member solids, the definition and assembly names, and the transform that lands
+    /// the assembly on the placement corners.
     /// </summary>
     public static TripleFinkRhinoBuild Build(
         CommonTrussAssemblyPayload payload,
@@ -47,7 +47,7 @@ internal static class TripleFinkRhinoGeometry
         }
 
         // Span is rounded half away from zero, so 287.5 inches gives "288".
-        string span = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
         // Local time to the second, so two builds in the same second share a stamp; the assembly
         // id keeps the definition names apart.
@@ -61,8 +61,8 @@ internal static class TripleFinkRhinoGeometry
             "VERTICAL" => "_VERT",
             _ => throw new CommonTrussCalculationException($"Unsupported Triple Fink heel type: {geometry.HeelType}.")
         };
-        string definitionName = $"TRIPLEFINK_TRUSS{heelTag}_{span}_{stamp}_{assemblyId:N}";
-        string groupSuffix = $"TRUSS_ASSEMBLY_{stamp}";
+        string definitionName = $"TRIPLEFINK_TRUSS{heelTag}_{spanLabel}_{stamp}_{assemblyId:N}";
+        string assemblyName = $"TRUSS_ASSEMBLY_{stamp}";
 
         Transform instanceTransform = CreateInstanceTransform(
             payload.Placement,
@@ -75,7 +75,7 @@ internal static class TripleFinkRhinoGeometry
             members,
             instanceTransform,
             definitionName,
-            groupSuffix);
+            assemblyName);
     }
 
     /// <summary>

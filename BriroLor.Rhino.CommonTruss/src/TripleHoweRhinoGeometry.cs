@@ -46,7 +46,7 @@ internal static class TripleHoweRhinoGeometry
         }
 
         // Rounded half away from zero, so 287.5 inches becomes "288".
-        string span = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
+        string spanLabel = Math.Round(parameters.SpanInches, MidpointRounding.AwayFromZero)
             .ToString("0", CultureInfo.InvariantCulture);
         // Seconds resolution; same-second builds repeat the stamp, and the appended assembly id
         // keeps names distinct.
@@ -60,8 +60,8 @@ internal static class TripleHoweRhinoGeometry
             "VERTICAL" => "_VERT",
             _ => throw new CommonTrussCalculationException($"Unsupported Triple Howe heel type: {geometry.HeelType}.")
         };
-        string definitionName = $"TRIPLEHOWE_TRUSS{heelTag}_{span}_{stamp}_{assemblyId:N}";
-        string groupSuffix = $"TRUSS_ASSEMBLY_{stamp}";
+        string definitionName = $"TRIPLEHOWE_TRUSS{heelTag}_{spanLabel}_{stamp}_{assemblyId:N}";
+        string assemblyName = $"TRUSS_ASSEMBLY_{stamp}";
 
         Transform instanceTransform = CreateInstanceTransform(
             payload.Placement,
@@ -74,7 +74,7 @@ internal static class TripleHoweRhinoGeometry
             members,
             instanceTransform,
             definitionName,
-            groupSuffix);
+            assemblyName);
     }
 
     /// <summary>

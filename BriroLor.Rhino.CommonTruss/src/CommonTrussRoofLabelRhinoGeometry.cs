@@ -55,7 +55,7 @@ internal static class CommonTrussRoofLabelRhinoGeometry
     private static Plane LabelPlane(CommonTrussRoofLabelSpec spec, double scale)
     {
         double radians = spec.RoofPitchRadians;
-        double slopeComponent = Math.Cos(radians);
+        double horizontalComponent = Math.Cos(radians);
         double verticalComponent = Math.Sin(radians);
         // Any side other than "LEFT" is laid out as the right side.
         bool left = string.Equals(spec.Side, "LEFT", StringComparison.OrdinalIgnoreCase);
@@ -65,8 +65,8 @@ internal static class CommonTrussRoofLabelRhinoGeometry
             ? new Vector3d(0, -1, 0)
             : new Vector3d(0, 1, 0);
         Vector3d rise = left
-            ? new Vector3d(slopeComponent, 0, verticalComponent)
-            : new Vector3d(-slopeComponent, 0, verticalComponent);
+            ? new Vector3d(horizontalComponent, 0, verticalComponent)
+            : new Vector3d(-horizontalComponent, 0, verticalComponent);
 
         double angle = spec.LabelRotationDegrees * Math.PI / 180d;
         // A near-zero rotation skips the trig so unrotated labels keep the exact axes.

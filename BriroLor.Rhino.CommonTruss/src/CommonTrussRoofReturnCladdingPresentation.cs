@@ -35,7 +35,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
 
         // With layers on, every piece goes on one configured layer (or "roof_clad" when the
         // setting is blank); otherwise the document default layer is used.
-        int fallbackLayer = IsYes(settings.Layers.LayersOption)
+        int layerIndex = IsYes(settings.Layers.LayersOption)
             ? EnsureFlatLayer(doc, settings.Layers.RoofClad, "roof_clad")
             : CommonTrussRhinoPresentation.DefaultLayerIndex(doc);
         bool materials = IsYes(settings.Materials.MaterialsOption);
@@ -46,7 +46,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
             var attribute = new ObjectAttributes
             {
                 Name = leaf.Spec.Name,
-                LayerIndex = fallbackLayer,
+                LayerIndex = layerIndex,
                 WireDensity = -1
             };
             attribute.SetUserString(ObjectTypeKey, "ROOF_RETURN_CLADDING");

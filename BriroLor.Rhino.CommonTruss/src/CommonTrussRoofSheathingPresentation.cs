@@ -144,7 +144,7 @@ internal static class CommonTrussRoofSheathingPresentation
                 continue;
             }
 
-            var customTexture = CommonTrussCustomMaterialPresentation.IsCustomId(materialId)
+            var customMaterial = CommonTrussCustomMaterialPresentation.IsCustomId(materialId)
                 ? CommonTrussCustomMaterialPresentation.Resolve(
                     customMaterials,
                     materialId,
@@ -152,16 +152,16 @@ internal static class CommonTrussRoofSheathingPresentation
                     Color.FromArgb(221, 221, 221))
                 : null;
             // A custom material with no texture keeps its plain colour and gets no mapping.
-            if (customTexture is { IsTexture: false })
+            if (customMaterial is { IsTexture: false })
             {
                 continue;
             }
-            var asset = customTexture is null
+            var asset = customMaterial is null
                 ? Asset(materialId)
                 : new RoofSheathingAsset(
-                    customTexture.TexturePath!,
-                    customTexture.UInches,
-                    customTexture.VInches);
+                    customMaterial.TexturePath!,
+                    customMaterial.UInches,
+                    customMaterial.VInches);
             var outwardNormal = new Vector3d(normalX, 0, normalZ);
             if (!outwardNormal.Unitize())
             {
@@ -186,7 +186,7 @@ internal static class CommonTrussRoofSheathingPresentation
             // Only built-in _HORZ ids swap the axes so the texture's U runs along the ridge (Y);
             // custom textures always run U up the slope.
             var horizontal =
-                customTexture is null &&
+                customMaterial is null &&
                 materialId.EndsWith("_HORZ", StringComparison.OrdinalIgnoreCase);
             var u = horizontal ? Vector3d.YAxis : slopeAxis;
             var v = horizontal ? slopeAxis : Vector3d.YAxis;

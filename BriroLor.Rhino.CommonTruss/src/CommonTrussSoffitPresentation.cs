@@ -48,18 +48,18 @@ internal static class CommonTrussSoffitPresentation
         List<ObjectAttributes> attributes = new(leaves.Count);
         foreach (CommonTrussSoffitRhinoLeaf leaf in leaves)
         {
-            ObjectAttributes value = new()
+            ObjectAttributes leafAttributes = new()
             {
                 Name = leaf.Spec.Name,
                 LayerIndex = layerIndex,
                 WireDensity = -1
             };
-            value.SetUserString(ObjectTypeKey, leaf.Spec.Kind);
-            value.SetUserString(MaterialIdKey, leaf.Spec.MaterialId);
+            leafAttributes.SetUserString(ObjectTypeKey, leaf.Spec.Kind);
+            leafAttributes.SetUserString(MaterialIdKey, leaf.Spec.MaterialId);
             // Stored so texture mapping later skips objects placed with materials off.
-            value.SetUserString(MaterialEnabledKey, materialEnabled ? "YES" : "NO");
-            value.SetUserString("talbelix_side", leaf.Spec.Side);
-            value.SetUserString("talbelix_location", leaf.Spec.Location);
+            leafAttributes.SetUserString(MaterialEnabledKey, materialEnabled ? "YES" : "NO");
+            leafAttributes.SetUserString("talbelix_side", leaf.Spec.Side);
+            leafAttributes.SetUserString("talbelix_location", leaf.Spec.Location);
             if (materialEnabled)
             {
                 // Custom ids get their own material, with a kind-specific name and color used when
@@ -73,7 +73,7 @@ internal static class CommonTrussSoffitPresentation
                     Color fallbackColor = leaf.Spec.Kind == "FINISH_FASCIA"
                         ? Color.FromArgb(221, 204, 170)
                         : Color.FromArgb(170, 204, 170);
-                    value.MaterialIndex = CommonTrussCustomMaterialPresentation.EnsureMaterial(
+                    leafAttributes.MaterialIndex = CommonTrussCustomMaterialPresentation.EnsureMaterial(
                         doc,
                         customMaterials,
                         leaf.Spec.MaterialId,
@@ -83,18 +83,18 @@ internal static class CommonTrussSoffitPresentation
                 }
                 else
                 {
-                    value.MaterialIndex = leaf.Spec.Kind == "FINISH_FASCIA"
+                    leafAttributes.MaterialIndex = leaf.Spec.Kind == "FINISH_FASCIA"
                         ? fasciaMaterial
                         : soffitMaterial;
                 }
 
                 // Without these two settings the assigned material index would not drive display
                 // or color.
-                value.MaterialSource = ObjectMaterialSource.MaterialFromObject;
-                value.ColorSource = ObjectColorSource.ColorFromMaterial;
+                leafAttributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+                leafAttributes.ColorSource = ObjectColorSource.ColorFromMaterial;
             }
 
-            attributes.Add(value);
+            attributes.Add(leafAttributes);
         }
 
         return attributes;

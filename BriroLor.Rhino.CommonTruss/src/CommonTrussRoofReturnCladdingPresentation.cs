@@ -82,7 +82,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
                         leaf.Spec.MaterialId,
                         MaterialPrefix,
                         System.Drawing.Color.FromArgb(204, 204, 204),
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 else
                 {
@@ -92,7 +92,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
                         doc,
                         MaterialName(leaf.Spec.MaterialId),
                         asset.FileName,
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 // Both sources must point at the material, or display would use the layer's
                 // material and colour.
@@ -190,7 +190,7 @@ internal static class CommonTrussRoofReturnCladdingPresentation
             CommonTrussNativeTexturePresentation.ApplyMapping(
                 doc,
                 runtimeObject,
-                channel: 1,
+                channel: CommonTrussNativeTexturePresentation.PrimaryMappingChannel,
                 mapping: mapping);
             appliedAny = true;
         }

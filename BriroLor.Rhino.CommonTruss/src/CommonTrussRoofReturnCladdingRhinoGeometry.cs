@@ -47,7 +47,7 @@ namespace BriroLor.Rhino.CommonTruss
             // Uses the magnitude of the caller's tolerance and never goes below 2^-32, so a zero
             // or negative tolerance cannot make the planarity, extrusion-length and capping checks
             // demand exact equality.
-            double tolerance = Math.Max(Math.Abs(absoluteTolerance), 2.3283064365386963e-10);
+            double tolerance = Math.Max(Math.Abs(absoluteTolerance), RhinoMath.ZeroTolerance);
             var specs = plan.ReturnSolids.Concat(plan.MainSolids).ToArray();
             var leaves = new List<CommonTrussRoofReturnCladdingRhinoLeaf>(specs.Length);
 

@@ -55,7 +55,7 @@ namespace BriroLor.Rhino.CommonTruss
             {
                 material = useLumberTexture
                     ? CommonTrussNativeTexturePresentation.EnsureImageMaterial(doc,
-                        "talbelix_lumber_horz", "LUMBERHORZ.jpg", 1)
+                        "talbelix_lumber_horz", "LUMBERHORZ.jpg", CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                     : EnsureSolidLumberMaterial(doc, settings.Materials.LumberColor);
             }
 
@@ -108,7 +108,7 @@ namespace BriroLor.Rhino.CommonTruss
                 if (!TryReadWoodMetadata(geometry, rhinoObject!.Attributes, out Vector3d grain)) continue;
 
                 TextureMapping mapping = CreateArbitraryLumberMapping(doc, geometry, grain);
-                CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, 1, mapping);
+                CommonTrussNativeTexturePresentation.ApplyMapping(doc, rhinoObject, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
             }
         }
 
@@ -137,7 +137,7 @@ namespace BriroLor.Rhino.CommonTruss
                 // The strict "<= best" test keeps the earlier candidate on ties, so Z is
                 // preferred, then Y, then X. For example, grain along Z gives Z a length of 0, so
                 // Y is chosen.
-                if (length <= 2.3283064365386963e-10 || length <= best) continue;
+                if (length <= RhinoMath.ZeroTolerance || length <= best) continue;
                 transverse = orthogonal;
                 best = length;
                 found = true;
@@ -148,7 +148,9 @@ namespace BriroLor.Rhino.CommonTruss
 
             return CommonTrussNativeTexturePresentation.CreateBoxMapping(
                 doc, geometry, grain, transverse,
-                uInches: 120.0, vInches: 5.0, wInches: 5.0);
+                uInches: CommonTrussRhinoPresentation.LumberTextureLengthInches,
+                vInches: CommonTrussRhinoPresentation.LumberTextureWidthInches,
+                wInches: CommonTrussRhinoPresentation.LumberTextureWidthInches);
         }
 
         private static void SetMetadata(
@@ -201,7 +203,7 @@ namespace BriroLor.Rhino.CommonTruss
                 return false;
             grain = new Vector3d(gx, gy, gz);
             // A near-zero grain vector is rejected here so the mapping step does not throw on it.
-            return grain.IsValid && grain.Length > 2.3283064365386963e-10;
+            return grain.IsValid && grain.Length > RhinoMath.ZeroTolerance;
         }
 
         private static bool TryDouble(string? text, out double value) =>
@@ -213,7 +215,7 @@ namespace BriroLor.Rhino.CommonTruss
             var material = new Material
             {
                 Name = "talbelix_lumber",
-                DiffuseColor = System.Drawing.Color.FromArgb((int)color.R, (int)color.G, (int)color.B)
+                DiffuseColor = System.Drawing.Color.FromArgb(color.R, color.G, color.B)
             };
 
             // Any existing material with this name is reused as is, so a changed lumber color does

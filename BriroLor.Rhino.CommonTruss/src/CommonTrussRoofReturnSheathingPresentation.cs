@@ -55,9 +55,9 @@ internal static class CommonTrussRoofReturnSheathingPresentation
                 objectAttributes.MaterialIndex = CommonTrussCustomMaterialPresentation.IsCustomId(leaf.Spec.MaterialId)
                     ? CommonTrussCustomMaterialPresentation.EnsureMaterial(
                         doc, customMaterials, leaf.Spec.MaterialId, MaterialPrefix,
-                        Color.FromArgb(221, 221, 221), 1)
+                        Color.FromArgb(221, 221, 221), CommonTrussNativeTexturePresentation.PrimaryMappingChannel)
                     : CommonTrussNativeTexturePresentation.EnsureImageMaterial(
-                        doc, MaterialName(leaf.Spec.MaterialId), Asset(leaf.Spec.MaterialId).FileName, 1);
+                        doc, MaterialName(leaf.Spec.MaterialId), Asset(leaf.Spec.MaterialId).FileName, CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 // The material takes effect only once the source is set to the object, and the
                 // display colour then comes from that material.
                 objectAttributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
@@ -113,7 +113,7 @@ internal static class CommonTrussRoofReturnSheathingPresentation
             Vector3d v = swapAxes ? slope : transverse;
             var mapping = CommonTrussNativeTexturePresentation.CreatePlanarMapping(
                 doc, u, v, asset.UInches, asset.VInches);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, objectInstance, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, objectInstance, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
         }
     }
 

@@ -78,7 +78,7 @@ internal static class CommonTrussRoofSheathingPresentation
                         leaf.Spec.MaterialId,
                         MaterialPrefix,
                         Color.FromArgb(221, 221, 221),
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 else
                 {
@@ -87,7 +87,7 @@ internal static class CommonTrussRoofSheathingPresentation
                         doc,
                         MaterialName(leaf.Spec.MaterialId),
                         asset.FileName,
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 // Material and colour come from the object itself, not its layer, so the assigned
                 // material actually shows.
@@ -197,7 +197,7 @@ internal static class CommonTrussRoofSheathingPresentation
                 asset.UInches,
                 asset.VInches,
                 null);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, obj, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, obj, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
         }
     }
 

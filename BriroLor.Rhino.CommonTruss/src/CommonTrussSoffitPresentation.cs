@@ -79,7 +79,7 @@ internal static class CommonTrussSoffitPresentation
                         leaf.Spec.MaterialId,
                         fallbackName,
                         fallbackColor,
-                        1);
+                        CommonTrussNativeTexturePresentation.PrimaryMappingChannel);
                 }
                 else
                 {
@@ -169,7 +169,7 @@ internal static class CommonTrussSoffitPresentation
                 resolved.UInches,
                 resolved.VInches,
                 resolved.VInches);
-            CommonTrussNativeTexturePresentation.ApplyMapping(doc, member, 1, mapping);
+            CommonTrussNativeTexturePresentation.ApplyMapping(doc, member, CommonTrussNativeTexturePresentation.PrimaryMappingChannel, mapping);
             mapped = true;
         }
 

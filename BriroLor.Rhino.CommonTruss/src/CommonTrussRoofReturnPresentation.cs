@@ -236,9 +236,8 @@ namespace BriroLor.Rhino.CommonTruss
             int existing = doc.Layers.FindByFullPath(name, RhinoMath.UnsetIntIndex);
             if (existing != RhinoMath.UnsetIntIndex) return existing;
 
-            LayerTable table = doc.Layers;
             var layer = new Layer { Name = name };
-            int index = table.Add(layer);
+            int index = doc.Layers.Add(layer);
             if (index < 0)
                 throw new InvalidOperationException("Rhino could not create configured Roof Return layer '" + name + "'.");
             return index;

@@ -292,9 +292,8 @@ internal static class CommonTrussSoffitPresentation
             return existing;
         }
 
-        LayerTable table = doc.Layers;
         Layer layer = new() { Name = fullPath };
-        int created = table.Add(layer);
+        int created = doc.Layers.Add(layer);
         if (created < 0)
         {
             throw new InvalidOperationException("Rhino could not create configured finish-fascia/soffit layer '" + fullPath + "'.");

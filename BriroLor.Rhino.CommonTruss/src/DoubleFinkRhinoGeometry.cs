@@ -99,8 +99,7 @@ internal static class DoubleFinkRhinoGeometry
         // Undoes the ply and butt-cut offset that CreateInstanceTransform applies, so corners come
         // out at the footprint reference rather than the block origin.
         Transform localToReference = Transform.Translation(0.0, -ply, -buttCut);
-        Transform instanceTransform = instance.InstanceXform;
-        Transform placementTransform = instanceTransform * localToReference;
+        Transform placementTransform = instance.InstanceXform * localToReference;
 
         Point3d frontLeft = TransformPoint(Point3d.Origin, placementTransform);
         Point3d frontRight = TransformPoint(new Point3d(span, 0.0, 0.0), placementTransform);

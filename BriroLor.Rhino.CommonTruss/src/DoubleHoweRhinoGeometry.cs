@@ -95,8 +95,7 @@ internal static class DoubleHoweRhinoGeometry
         // Inverse of the build offset, so a truss built and then read back returns its footprint
         // corners.
         Transform localToReference = Transform.Translation(0.0, -ply, -buttCut);
-        Transform instanceTransform = instance.InstanceXform;
-        Transform placementTransform = instanceTransform * localToReference;
+        Transform placementTransform = instance.InstanceXform * localToReference;
 
         // Corners are the local footprint rectangle, span along X and building length along Y,
         // carried into the world.

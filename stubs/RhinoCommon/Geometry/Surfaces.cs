@@ -112,7 +112,7 @@ namespace Rhino.Geometry
     public class Brep : GeometryBase
     {
         internal List<BrepFace> FaceList = [];
-        internal List<List<Point3d>> OpenLoops = []; // closed boundary loops not yet capped
+        internal List<List<Point3d>> UncappedLoops = []; // closed boundary loops not yet capped
         internal bool Solid;
 
         internal Brep() { }
@@ -123,16 +123,16 @@ namespace Rhino.Geometry
 
         public override bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.IsValid);
 
-        /// <summary>Caps each planar open loop with a face; solid when every loop was capped. Null when there is
+        /// <summary>Caps each planar uncapped loop with a face; solid when every loop was capped. Null when there is
         /// no planar loop to cap.</summary>
         public Brep CapPlanarHoles(double tolerance)
         {
-            var planar = OpenLoops.Where(loop => Planes.TryFit(loop, tolerance, out _)).ToList();
+            var planar = UncappedLoops.Where(loop => Planes.TryFit(loop, tolerance, out _)).ToList();
             if (planar.Count == 0) return null;
             var capped = (Brep)Duplicate();
-            capped.OpenLoops = OpenLoops.Except(planar).Select(loop => new List<Point3d>(loop)).ToList();
+            capped.UncappedLoops = UncappedLoops.Except(planar).Select(loop => new List<Point3d>(loop)).ToList();
             capped.FaceList.AddRange(planar.Select(loop => new BrepFace(loop)));
-            capped.Solid = capped.OpenLoops.Count == 0;
+            capped.Solid = capped.UncappedLoops.Count == 0;
             return capped;
         }
 
@@ -242,7 +242,7 @@ namespace Rhino.Geometry
                 }
                 else
                 {
-                    brep.OpenLoops = [[.. rings[0]], [.. rings[^1]]];
+                    brep.UncappedLoops = [[.. rings[0]], [.. rings[^1]]];
                 }
             }
             return brep;
@@ -253,13 +253,13 @@ namespace Rhino.Geometry
         internal override void Apply(Transform xform)
         {
             foreach (BrepFace face in FaceList) face.Apply(xform);
-            OpenLoops = OpenLoops.Select(loop => Moved(loop, xform)).ToList();
+            UncappedLoops = UncappedLoops.Select(loop => Moved(loop, xform)).ToList();
         }
 
         internal override void CopyOwnData()
         {
             FaceList = FaceList.Select(f => (BrepFace)f.Duplicate()).ToList();
-            OpenLoops = OpenLoops.Select(loop => new List<Point3d>(loop)).ToList();
+            UncappedLoops = UncappedLoops.Select(loop => new List<Point3d>(loop)).ToList();
         }
     }
 }

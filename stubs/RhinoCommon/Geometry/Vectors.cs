@@ -63,7 +63,7 @@ public struct Vector3d
     public static Vector3d CrossProduct(Vector3d a, Vector3d b)
         => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
-    public static double Multiply(Vector3d point1, Vector3d point2) => point1 * point2;
+    public static double Multiply(Vector3d vector1, Vector3d vector2) => vector1 * vector2;
 
     public static Vector3d operator *(Vector3d v, double t) => new(v.X * t, v.Y * t, v.Z * t);
     public static Vector3d operator *(double t, Vector3d v) => v * t;

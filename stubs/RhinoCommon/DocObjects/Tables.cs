@@ -184,8 +184,8 @@ public sealed class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
         return true;
     }
 
-    /// <summary>Marks the definition deleted. While block references use it (document objects or other
-    /// definitions), it fails unless deleteReferences is set, which deletes the document's references first.</summary>
+    /// <summary>Marks the definition deleted. It fails while other definitions use it, and while document
+    /// objects use it unless deleteReferences is set (which deletes the document's references first).</summary>
     public bool Delete(int idefIndex, bool deleteReferences, bool quiet)
     {
         InstanceDefinition definition = this[idefIndex];

@@ -113,7 +113,7 @@ public static class HostUi
     static Screen NewScreen()
     {
         var handler = (Screen.IHandler)HeadlessHandler.Create(typeof(Screen.IHandler));
-        var values = ((HeadlessHandler)(object)handler).Values;
+        var values = ((HeadlessHandler)handler).Values;
         values["Bounds"] = values["WorkingArea"] = new RectangleF(0, 0, 1920, 1080);
         (values["Scale"], values["RealScale"], values["BitsPerPixel"], values["IsPrimary"]) = (1f, 1f, 32, true);
         return new Screen(handler);

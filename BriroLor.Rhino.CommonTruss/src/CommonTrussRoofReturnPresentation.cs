@@ -4,7 +4,6 @@ using BriroLor.Core.CommonTruss;
 using BriroLor.Core.Settings;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 using Rhino.Render;
 

@@ -6,7 +6,6 @@ using BriroLor.Core.Materials;
 using BriroLor.Core.Settings;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 using Rhino.Render;
 

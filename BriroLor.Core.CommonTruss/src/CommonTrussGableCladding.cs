@@ -24,7 +24,7 @@ public sealed record CommonTrussGableCladdingPanelSpec
     public required double MaterialHorizontalOffsetInches { get; init; }
 }
 
-/// <summary>Temporary pre-correction gable siding panels. No Godot/runtime dependencies.</summary>
+/// <summary>Temporary pre-correction gable siding panels.</summary>
 public sealed record CommonTrussGableCladdingPlan
 {
     /// <summary>

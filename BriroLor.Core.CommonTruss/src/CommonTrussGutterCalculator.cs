@@ -291,10 +291,8 @@ public static class CommonTrussGutterCalculator
         }
         else
         {
-            gutterStart = -returnExtension - rakeWidth;
-            gutterLength = arrayPlan.GableMode == "FRONT"
-                ? arrayPlan.ArrayLengthInches + returnExtension + rakeWidth
-                : arrayPlan.ArrayLengthInches + returnExtension * 2.0 + rakeWidth * 2.0;
+            gutterStart = -returnExtension;
+            gutterLength = arrayPlan.ArrayLengthInches + returnExtension * 2.0;
         }
 
         var gutterEnd = gutterStart + gutterLength;

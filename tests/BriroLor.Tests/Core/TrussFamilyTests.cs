@@ -43,6 +43,9 @@ public class TrussFamilyTests
             Assert.All(points, p => Assert.Contains(points, q => Near(q.X, Span - p.X) && Near(q.Z, p.Z)));
             Assert.All(plates, p => Assert.Contains(plates, q => Near(q.CenterXInches, Span - p.CenterXInches) && Near(q.CenterZInches, p.CenterZInches)));
             Assert.Contains(plates, plate => plate.Name == heelPlate);
+            // A slider's grain runs with the top chord it lies under.
+            Assert.All(members.Where(member => member.Name.StartsWith("SLDR", StringComparison.Ordinal)), slider =>
+                Assert.Equal(members.Single(member => member.Name == "TC" + slider.Name[^1]).GrainAngleRadians, slider.GrainAngleRadians, 6));
             Assert.True(heelType != "WEDGE" || plates.All(plate => plate.Name != "PLSL"));
         }
     }
